@@ -1,0 +1,19 @@
+namespace QopsModule
+{
+  public class DetachedReloadResult
+  {
+    public string Id { get; set; }
+    public string Status { get; set; }
+
+    public void PrintWithColour()
+    {
+      // Writes the same text as ToString, "Id Status", without colour.
+      System.Console.WriteLine(this);
+    }
+
+    public override string ToString()
+    {
+      return Id + " " + Status;
+    }
+  }
+}

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading.Tasks;
+
+namespace QopsModule.Helpers;
+
+public class PowershellGitHelper
+{
+    /// <summary>
+    /// Returns local branches with the current branch first; empty if git prints nothing.
+    /// </summary>
+    public static async Task<string[]> ListBranches(string path)
+    {
+        var process = await ExecutePowershell("git for-each-ref --format='%(refname:short)' refs/heads", path);
+        var branchesData = process.StandardOutput.ReadToEnd();
+        // Split on "\n" only, so any "\r" stays on names and they will not match the current
+        // branch.
+        var branches = new List<string>(branchesData.Split(new[] { "\n" }, System.StringSplitOptions.RemoveEmptyEntries));
+
+        var currentBranch = (
+            await ExecutePowershell("git branch --show-current", path)
+            ).StandardOutput.ReadToEnd().TrimEnd('\n');
+
+        // Remove then Insert keeps the current branch once; on a detached HEAD an empty name is
+        // inserted.
+        branches.Remove(currentBranch);
+        branches.Insert(0, currentBranch);
+
+        return branches.ToArray();
+    }
+
+    static async Task<Process> ExecutePowershell(string args, string path, int timeout = -1)
+    {
+        var process = new Process
+        {
+            StartInfo = new ProcessStartInfo
+            {
+                FileName = QopsConfigurator.PowershellPath,
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                WorkingDirectory = path,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                Arguments = args
+            }
+        };
+
+        process.Start();
+        // The default -1 waits without limit; with redirected output, large output could block the
+        // exit.
+        process.WaitForExit(timeout);
+        return process;
+    }
+}

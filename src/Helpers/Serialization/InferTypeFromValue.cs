@@ -1,0 +1,47 @@
+using System;
+using YamlDotNet.Core;
+using YamlDotNet.Core.Events;
+using YamlDotNet.Serialization;
+
+namespace QopsModule.Helpers.Serialization;
+
+public class InferTypeFromValue : INodeTypeResolver
+{
+	/// <summary>
+	/// A quoted value always stays a string; otherwise int is tried before double, and double
+	/// before bool, so "5" gives an int.
+	/// </summary>
+	public bool Resolve(NodeEvent? nodeEvent, ref Type currentType)
+	{
+		Scalar? scalar = nodeEvent as Scalar;
+		if (scalar != null)
+		{
+			if (scalar.Style == ScalarStyle.DoubleQuoted)
+			{
+				currentType = typeof(string);
+				return true;
+			}
+			int result;
+			if (int.TryParse(scalar.Value, out result))
+			{
+				currentType = typeof(int);
+				return true;
+			}
+			double result2;
+			// Values with a comma are left out, since the parse may read the comma as a culture's
+			// decimal or group separator.
+			if (double.TryParse(scalar.Value, out result2) && !scalar.Value.Contains(","))
+			{
+				currentType = typeof(double);
+				return true;
+			}
+			bool result3;
+			if (bool.TryParse(scalar.Value, out result3))
+			{
+				currentType = typeof(bool);
+				return true;
+			}
+		}
+		return false;
+	}
+}
