@@ -150,7 +150,7 @@ namespace QopsModule
             Directory.CreateDirectory(target.FullName);
 
             // Copies all files
-            foreach (FileInfo file in source.GetFiles())
+            foreach (System.IO.FileInfo file in source.GetFiles())
                 file.CopyTo(Path.Combine(target.FullName, file.Name), true);
 
             // Recursively copies all directories
@@ -414,7 +414,7 @@ namespace QopsModule
 
             }
             // localComments stays null when there is no old file or the format is not YAML.
-            _fileAdapter.WriteWithRetries(path, obj, _eolStyle, yamlComments: localComments!);
+            _fileAdapter.WriteWithRetries(path, obj, _eolStyle, comments: localComments!);
         }
 
         public void SaveObjectOrLocal(IEnumerable<OneAndOnlyOneSelections> selections, string path)
@@ -446,7 +446,7 @@ namespace QopsModule
             }
             
 
-            _fileAdapter.WriteWithRetries(path, selections, _eolStyle, yamlComments: localComments!);
+            _fileAdapter.WriteWithRetries(path, selections, _eolStyle, comments: localComments!);
             
         }
 
@@ -566,7 +566,7 @@ namespace QopsModule
                 }
             }
 
-            _fileAdapter.WriteWithRetries(TempSelectionsFilePath, selections, _eolStyle,yamlComments: localComments!);
+            _fileAdapter.WriteWithRetries(TempSelectionsFilePath, selections, _eolStyle, comments: localComments!);
 
             _logger.LogInformation($"Written selections");
         }
@@ -647,7 +647,7 @@ namespace QopsModule
                         sheetAndWidgets.Sheet.Approved = true;
                     }
 
-                    _fileAdapter.WriteWithRetries(sheetFilePath, sheetAndWidgets, _eolStyle,yamlComments: localComments);
+                    _fileAdapter.WriteWithRetries(sheetFilePath, sheetAndWidgets, _eolStyle, comments: localComments);
 
                     SaveAppObject(sheetAndWidgets.Widgets, sheetWidgetsDir);
                   

@@ -20,15 +20,11 @@ using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Extension;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Cms;
-using QOPSHELPERS;
-using QOPSHELPERS.Properties;
-using QOPSREST;
 using ExifLibrary;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using YamlDotNet.Serialization;
 
-using QOPSAPPMGMT.Certificates;
 using System.Security.Cryptography.Xml;
 using System.Runtime.Versioning;
 using System.Management.Automation.Runspaces;

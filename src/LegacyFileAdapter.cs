@@ -820,7 +820,7 @@ namespace QopsModule
 
         private void SaveQsWidget(QSWidget widget, string path)
         {
-            foreach (var child in widget.ChildrenFull)
+            foreach (QSWidget child in widget.ChildrenFull)
             {
                 var childrenPath = path + widget.Id + @"\";
                 if (!Directory.Exists(childrenPath))

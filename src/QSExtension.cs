@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using QopsModule.Helpers;
 
 namespace QopsModule
 {

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using QmsApi.Api;
-using QmsApi.Model;
 using Qlik.Engine;
 using Qlik.Sense.Client;
 using Qlik.Sense.JsonRpc;

@@ -14,7 +14,6 @@ using QopsModule.Dtos.QlikSense;
 using Qlik.Engine;
 using Qlik.Sense.JsonRpc;
 using Qlik.Sense.Client;
-using QopsModuleCommands;
 using Newtonsoft.Json.Linq;
 using YamlDotNet.RepresentationModel;
 using System.Management.Automation.Language;
@@ -77,7 +76,7 @@ namespace QopsModule
                     if (senseApp != null)
                     {
                         Logger.LogInformation("Replacing app " + senseApp.Id);
-                        qrsHelper.ReplaceApp(identifier.AppId, senseApp.Id);
+                        qrsHelper.ReplaceApp(identifier.AppId, senseApp.Id, false);
                         baseApp.Id = senseApp.Id;
 
                     }
@@ -103,7 +102,7 @@ namespace QopsModule
                     {
                         Logger.LogInformation($"Replacing local app: {identifier.AppId}->{appForUpdate}");
                         baseApp.Id = appForUpdate;
-                        qrsHelper.ReplaceApp(identifier.AppId, appForUpdate);
+                        qrsHelper.ReplaceApp(identifier.AppId, appForUpdate, false);
                     }
                     else
                     {
@@ -319,7 +318,7 @@ namespace QopsModule
                                         newApp.Extensions.Select(x => (QrsExtensionFull) x)
                                             .Select(x => x.ToQSExtension(appProperty.prjPath, Config.GetHost()));
 
-                                    qrsHelper.CreateExtensions(qsExtensions, appProperty.prjPath, false);
+                                    qrsHelper.CreateExtensions(qsExtensions, appProperty.prjPath, false, publish);
                                 }
 
                                 SetAppProps(app, newApp);

@@ -14,15 +14,9 @@ using QmsApi;
 using Qlik.Engine;
 using Qlik.Engine.Communication;
 using Qlik.Sense.Client;
-using QopsModule.Dtos.Extension;
-using QopsModule.Dtos.PowerShell;
 using QopsModule.Dtos.QlikSense;
 using QopsModule.Helpers;
-using QopsModule.Helpers.Qlik;
 using QopsModule.Helpers.Serialization;
-using ApiKeyPSCredential = QopsModule.Dtos.PowerShell.ApiKeyPSCredential;
-using AppLoader = QopsModule.Helpers.Serialization.AppLoader;
-using AppSaver = QopsModule.Helpers.Serialization.AppSaver;
 using Field = Qlik.Engine.Field;
 using Path = System.IO.Path;
 using StringExtensions = QopsModule.Helpers.StringExtensions;
@@ -1712,8 +1706,8 @@ namespace QopsModule
             List<string> dirs = GetAllProjectDirs(dirsList, SerializationService);
             foreach (var dir in dirs)
             {
-                QSApp qsApp = new AppLoader(dir, Logger, SerializationService, Config).Load();
-                new AppSaver(qsApp, dir, Logger, new SerializationService(isYaml), Config, false, true).Save();
+                QSApp qsApp = new AppLoader(dir, Logger, SerializationService, Config, null, false, true, true, true, true).Load();
+                new AppSaver(qsApp, dir, Logger, new SerializationService(isYaml), Config, false, true, true).Save();
                 // The old top-level app files use the opposite extension of the new format and are
                 // deleted once the app has been saved in the new format.
                 var ext = isYaml ? ".json" : ".yaml";

@@ -172,7 +172,7 @@ namespace QopsModule
                     // It never contacts a server and never touches the stored key.
                     if (LicensePath != null)
                     {
-                        var sourceFile = new FileInfo(LicensePath);
+                        var sourceFile = new System.IO.FileInfo(LicensePath);
                         var ipManagerPath = LicenseHelper.GetOrCreateIpManagerPath(User);
                         // Slot 1 is the primary licence. -Additional asks LicenseHelper for the
                         // next free slot, and -1 means every parallel slot is already taken.
@@ -187,7 +187,7 @@ namespace QopsModule
 
                         // This sequence is lazy. The directory is read again only when Any runs
                         // below, which happens after the target-file check.
-                        var existingFiles = Directory.GetFiles(ipManagerPath).Select(f => new FileInfo(f));
+                        var existingFiles = Directory.GetFiles(ipManagerPath).Select(f => new System.IO.FileInfo(f));
                         var licenseFilePath = this.LicenseHelper.LicenseFilePath(licenseId, null);
                         // An existing file in the target slot stops the copy, so an installed
                         // licence is never overwritten.
@@ -221,7 +221,7 @@ namespace QopsModule
             /// are always 16 bytes, so indexing secondHash by the position in firstHash stays in
             /// range.
             /// </summary>
-            private static bool CompareFiles(FileInfo first, FileInfo second)
+            private static bool CompareFiles(System.IO.FileInfo first, System.IO.FileInfo second)
             {
                 byte[] firstHash;
                 byte[] secondHash;
@@ -601,23 +601,21 @@ namespace QopsModule
                     var path = SessionState.Path.CurrentFileSystemLocation.Path;
                     // Bookmark and build-diff switches are OR-ed with the config, so a switch can
                     // turn these on but cannot turn off a config-enabled option.
-                    var buildDocumentsOutput = actions.BuildDocuments(isLocal: true,
-                        renamePrefixes: true,
+                    var buildDocumentsOutput = actions.BuildDocuments(allSheets: true,
+                        allPublishedSheets: true,
                         includeBookmarks: _includeBookmarks || localConfig.IncludeBookmarks,
-                        allbookmarks: _allbookmarks || localConfig.AllBookmarks,
-                        rootDir: RootDir,
+                        allBookmarks: _allbookmarks || localConfig.AllBookmarks,
+                        RootDir: RootDir,
                         useLocalExtensions: _useLocalExtensions,
-                        reduces: reduces,
+                        ReduceList: reduces,
                         reload: _reload,
                         useBuildDiffs: _useBuildDiffs || localConfig.UseBuildDiffs,
-                        filters: filters,
+                        Filter: filters,
                         skipCustomProperties: _skipCustomProperties,
                         placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders),
                         inplace: _inplace,
-                        includeImages: false,
-                        includeHashedResources: false,
-                        sort: Sort,
-                        setOwner: SetOwner);
+                        sortFilters: Sort,
+                        ownerToSet: SetOwner);
                     // An empty result is written as a single null. Output is set only when there
                     // is something to report.
                     if (IsEmptyList(buildDocumentsOutput))
@@ -1115,8 +1113,8 @@ namespace QopsModule
                     var path = SessionState.Path.CurrentFileSystemLocation.Path;
                     // RootDir and Message are named, while Branch and ignores are positional.
                     // Their places in the call must match the Commit signature.
-                    var res = actions.Commit(RootDir: RootDir, Branch, Message: Message, filters: filters,
-                        reduces: reduces, ignores, Sort: Sort, noPrepare: noprepare);
+                    var res = actions.Commit(rootDir: RootDir, Branch, message: Message, filter: filters,
+                        reduce: reduces, ignores, sortFilter: Sort, noprepare: noprepare);
                     Output = res;
                     WriteObject(res);
 
@@ -1174,7 +1172,7 @@ namespace QopsModule
                         var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                         // Files are converted before the config changes. If conversion throws, the
                         // config still names the old type, which matches the files left on disk.
-                        actions.ChangeSerializationType(RootDir, newSeriaizationAsYaml: false);
+                        actions.ChangeSerializationType(RootDir, isYaml: false);
                     }
 
                     localConfig.SerializationType = SerializationType.Json;
@@ -1212,7 +1210,7 @@ namespace QopsModule
                     if (localConfig.SerializationType == SerializationType.Json)
                     {
                         var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
-                        actions.ChangeSerializationType(RootDir, newSeriaizationAsYaml: true);
+                        actions.ChangeSerializationType(RootDir, isYaml: true);
                     }
 
                     localConfig.SerializationType = SerializationType.Yaml;
@@ -1717,10 +1715,10 @@ namespace QopsModule
                     var reduces = SplitBySemicolon(Reduce);
                     var filters = SplitBySemicolon(Filter);
                     // Bookmark switches are OR-ed with the config, just as in Build.
-                    var preparedott = actions.PrepareDocuments(_includeBookmarks || localConfig.IncludeBookmarks, RootDir, _maintainExtensions, reduces: reduces,
-                        allbookmarks: _allbookmarks || localConfig.AllBookmarks,
-                        filters: filters, allSheets: _allSheets, allVariables: _allVariables,
-                        noData: _noData, skipCustomProperties: _skipCustomProperties, Sort: Sort);
+                    var preparedott = actions.PrepareDocuments(_includeBookmarks || localConfig.IncludeBookmarks, RootDir, _maintainExtensions, reduce: reduces,
+                        allBookmarks: _allbookmarks || localConfig.AllBookmarks,
+                        filter: filters, allSheets: _allSheets, allVariables: _allVariables,
+                        noData: _noData, skipCustomProperties: _skipCustomProperties, sortFilters: Sort);
                     if (IsEmptyList(preparedott))
                     {
                         WriteObject(null);
@@ -2183,7 +2181,7 @@ namespace QopsModule
                     var filters = SplitBySemicolon(Filter);
                     // Pull always runs with an empty ignore list. Placeholders merge the
                     // configured values with -Placeholders.
-                    var res = actions.Pull(RootDir, LocalBranch, filters, reduces,ignores : new string[]{},
+                    var res = actions.Pull(RootDir, LocalBranch, filters, reduces, IgnoreList: new string[]{},
                         RemoteBranch, URL, placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders), Sort,
                         nobuild);
                     Output = res;
@@ -2426,13 +2424,13 @@ namespace QopsModule
                     // Strips any double quotes, so a quoted path such as "\"C:\\out\"" becomes
                     // C:\out.
                     FinalPath = FinalPath?.Replace("\"", "");
-                    var res = actions.Release(_allSheets: _allSheets, _allPublishedSheets: _allPublishedSheets,
-                        _reload: _reload,
-                        rootDir: RootDir, LocalBranch, filters, skipCustomProperties: _skipCustomProperties,
-                        reduces: reduces, ignores, RemoteBranch, URL, FinalPath,
+                    var res = actions.Release(allSheets: _allSheets, allPublishedSheets: _allPublishedSheets,
+                        reload: _reload,
+                        RootDir: RootDir, LocalBranch, filters, skipCustomProperties: _skipCustomProperties,
+                        ReduceList: reduces, ignores, RemoteBranch, URL, FinalPath,
                         placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders), nopull: nopull,
                         inplace: inplace,
-                        removeArtefacts: RemoveArtefacts, user: null);
+                        removeArtefacts: RemoveArtefacts, sortFilter: Sort);
                     if (IsEmptyList(res))
                     {
                         WriteObject(null);
@@ -2645,13 +2643,13 @@ namespace QopsModule
 
                             apps = actions.Reload(RootDir, Filter, ServiceUrl, _detached,
                                 placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders), wait: Wait,
-                                showLogs: isShowLogs, logLines: numLinesInLog, Sort);
+                                showLogs: isShowLogs, tail: numLinesInLog, Sort);
                         }
                         else
                         {
-                            apps = actions.Reload(RootDir, Filter, serviceUrl: ServiceUrl, detached: _detached,
+                            apps = actions.Reload(RootDir, Filter, ServiceUrl: ServiceUrl, detached: _detached,
                                 placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders), wait: Wait,
-                                showLogs: isShowLogs, logLines: numLinesInLog, sort: Sort);
+                                showLogs: isShowLogs, tail: numLinesInLog, sortFilters: Sort);
                         }
 
                         // Results are collected only when -Wait and -ShowLogs are both set.
@@ -3157,7 +3155,7 @@ namespace QopsModule
                     if (SerializationType != null && SerializationType != localConfig.SerializationType)
                     {
                         var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
-                        actions.ChangeSerializationType(RootDir, newSeriaizationAsYaml: SerializationType == QopsModule.SerializationType.Yaml);
+                        actions.ChangeSerializationType(RootDir, isYaml: SerializationType == QopsModule.SerializationType.Yaml);
                     }
                     if (AreParamsNull(Filter, ExtensionsFilter, Ignore, Reduce, SenseUser, SenseURL, SenseCertificate, SenseCertificatePassword, Mode, SkipExtensions, QopsProxyOauthUrl, SenseAuthMode, License, EOLStyle, GlobalEOLStyle, JwtToken, ApiKey, Prefix, AppSubfolders, UseBuildDiffs, SerializationType, GlobalSerializationType))
                     {

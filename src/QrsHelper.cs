@@ -13,7 +13,6 @@ using Qlik.Sense.Client;
 using QopsModule.Dtos;
 using QopsModule.Helpers;
 using QopsModule.Helpers.Serialization;
-using Tag = QopsModule.Dtos.QlikSense.Tag;
 
 namespace QopsModule
 {

@@ -1536,7 +1536,7 @@ namespace QopsModule
             Directory.CreateDirectory(target.FullName);
 
             // Copy each file into the new directory.
-            foreach (FileInfo fi in source.GetFiles())
+            foreach (System.IO.FileInfo fi in source.GetFiles())
             {
                 fi.CopyTo(Path.Combine(target.FullName, fi.Name), true);
             }

@@ -1,11 +1,7 @@
 using Qlik.Engine;
 using Qlik.Engine.Communication;
 using QmsApi;
-using QopsModule.FilteringLogic;
 using QopsModule.Helpers;
-using QopsModule.QlikSenseActions;
-using QopsModule.QlikSenseActions.ExtractModels.QSEModels;
-using QopsModule.RemotingObjects;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -136,7 +132,7 @@ namespace QopsModule.Cmdlets
 
                     // The "as" cast yields null if the factory returns another actions type, which
                     // the two mode checks above are meant to rule out.
-                    var qlikSenseActions = QlikActionsFactory.Create(config.Mode, config, this, Logger) as QlikSenseActions.QlikSenseActions;
+                    var qlikSenseActions = QlikActionsFactory.Create(config.Mode, config, this, Logger) as QlikSenseActions;
                     try
                     {
                         // The stored key is loaded into LicenseHelper and deactivated before a new

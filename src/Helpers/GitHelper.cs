@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
-using QopsModule.Config;
 using QopsModule.Dtos;
-using QopsModule.ImportableTypes;
 using System;
 using System.Collections.Generic;
 using System.IO;

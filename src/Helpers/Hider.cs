@@ -1,5 +1,3 @@
-using QopsModule.Config;
-using QopsModule.Exceptions;
 using System.Management.Automation;
 
 namespace QopsModule.Helpers

@@ -1,5 +1,3 @@
-using QopsModule.Config;
-using QopsModule.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.IO;

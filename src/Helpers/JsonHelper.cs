@@ -148,4 +148,23 @@ namespace QopsModule.Helpers
             return Regex.Replace(json, pattern, replacement, RegexOptions.IgnoreCase);
         }
     }
+
+    public static class JsonExtensions
+    {
+        /// <summary>
+        /// The object as sorted, indented JSON (JsonHelper.SortJson).
+        /// </summary>
+        public static string SortJson(this object obj)
+        {
+            return JsonHelper.SortJson(obj);
+        }
+
+        /// <summary>
+        /// Sets every "appid" string value in the JSON text to newAppId (JsonHelper.ReplaceAppIdInJson).
+        /// </summary>
+        public static string ReplaceAppIdInJson(this string json, string newAppId)
+        {
+            return JsonHelper.ReplaceAppIdInJson(json, newAppId);
+        }
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using QopsApp.Domain.Models;
 using Newtonsoft.Json;
 using System.IO.Compression;
 using System.Net.Http;

@@ -1,4 +1,3 @@
-using QopsApp.Domain.Models;
 using QopsModule.Helpers.Serialization;
 using System;
 using System.Collections.Generic;

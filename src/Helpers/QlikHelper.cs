@@ -4,7 +4,6 @@ using Qlik.Engine.Communication;
 using Qlik.Sense.Client;
 using QmsApi;
 using QopsModule.Dtos;
-using QopsModule.SerializableObjects;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

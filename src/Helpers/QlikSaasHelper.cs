@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Qlik.Engine;
-using QMS.ApiDomain.Resources;
 using QopsModule.Dtos;
 using System;
 using System.Collections.Generic;
@@ -113,7 +112,7 @@ namespace QopsModule.Helpers
         public QlikSaasApp GetAppById(string appId)
         {
             var response =
-                MakeRequest(_serverUrl, "/api/v1/apps/" + appId, "", "GET", null);
+                MakeRequest(_serverUrl, "/api/v1/apps/" + appId, "", "GET");
             var appResult = JsonConvert.DeserializeObject<QlikSaasApp>(response.Body);
             return appResult;
         }

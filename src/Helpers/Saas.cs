@@ -147,9 +147,4 @@ namespace QopsModule.Helpers
     {
         public string href { get; set; }
     }
-
-    public class LegacyLinks1
-    {
-        public LegacySelf self { get; set; }
-    }
 }

@@ -21,6 +21,15 @@ public class SerializationService : ISerializationService
 
 	public bool UseYaml { get; set; }
 
+	/// <summary>
+	/// YAML when the config's serialization type says so, JSON otherwise.
+	/// </summary>
+	public SerializationService(QopsConfig config)
+		: this(config.SerializationType == SerializationType.Yaml)
+	{
+		_config = config;
+	}
+
 	public SerializationService(bool useYaml, bool qlik = false)
 	{
 		_qlik = qlik;
@@ -59,7 +68,7 @@ public class SerializationService : ISerializationService
 		}
 		// JSON output replaces the app id with "_self" no matter what shouldReplaceAppId says;
 		// YAML output is never changed this way.
-		return JsonHelper.ReplaceAppIdInJson(JsonHelper.SortJson(obj, ignoreNullValues: false, Formatting.Indented), "_self");
+		return JsonHelper.ReplaceAppIdInJson(JsonHelper.SortJson(obj, shouldReplaceAppId: false, Formatting.Indented), "_self");
 	}
 
 	public string SerializeToYaml(object obj)
@@ -69,7 +78,7 @@ public class SerializationService : ISerializationService
 
 	public string SerializeToJson(object obj)
 	{
-		return JsonHelper.SortJson(obj, ignoreNullValues: false, Formatting.Indented);
+		return JsonHelper.SortJson(obj, shouldReplaceAppId: false, Formatting.Indented);
 	}
 
 	public T DeserializeYaml<T>(string obj)
