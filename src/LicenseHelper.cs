@@ -278,7 +278,14 @@ namespace QopsModule
             }
 
             Logger.LogInformation($"Deactivating license #{concurentId}");
-            license.Deactivate(user);
+            try
+            {
+                license.Deactivate(user);
+            }
+            catch (ExtendedLicenseException e)
+            {
+                Logger.LogException(e);
+            }
             var licenseFilePath = LicenseFilePath(concurentId, user);
             var appInstancePath = AppInstanceFilePath(concurentId, user);
             try

@@ -1436,7 +1436,7 @@ namespace QopsModule
                     if (!res.Any())
                     {
                         Logger.LogInformation("Nothing found.");
-                        QopsGetApps.SavedApps = Config.Filter = "";
+                        QopsModuleCommands.QopsGetApps.SavedApps = Config.Filter = "";
                         return new List<IAppInfo>();
 
                     }
@@ -1453,8 +1453,8 @@ namespace QopsModule
                     var config = configurator.GetConfigOrConfigure(true, false);
                     config.Filter = 
                         senseFilters.All(x => x.IsEmpty) ? "*" : string.Join(@";", senseFilters);
-                    QopsGetApps.SavedApps = config.Filter;
-                    QopsGetApps.SavedAppsCount = res.Count();
+                    QopsModuleCommands.QopsGetApps.SavedApps = config.Filter;
+                    QopsModuleCommands.QopsGetApps.SavedAppsCount = res.Count();
                     return res.Cast<IAppInfo>().ToList();
                 }
             }

@@ -51,7 +51,9 @@ namespace QopsModule
         /// <summary>
         /// Gets path for powershell executable file
         /// </summary>
-        public static string PowershellPath => "powershell.exe";
+        public static string PowershellPath => Environment.OSVersion.Platform == PlatformID.Win32NT
+            ? "powershell.exe"
+            : "pwsh";
 
         /// <summary>
         /// Gets path for update binary file
@@ -1139,14 +1141,12 @@ namespace QopsModule
         /// <param name="profileName">profile name</param>
         public void RemoveProfile(string profileName)
         {
-            // ProfilePath is joined by plain concatenation, unlike other methods, which use
-            // StringExtensions.Cd.
-            if (!File.Exists(ProfilePath + ".qopsconfig"))
+            if (!File.Exists(StringExtensions.Cd(ProfilePath, ".qopsconfig")))
             {
                 return;
             }
 
-            var cfg = File.ReadAllText(ProfilePath + ".qopsconfig");
+            var cfg = File.ReadAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"));
             var profiles = _serializationService.Deserialize<List<QopsConfigProfile>>(cfg);
 
             // Stored names are lower-cased before comparison, but the argument is not, so the
@@ -1164,7 +1164,7 @@ namespace QopsModule
             }
 
             // The file is written back even when no profile was removed.
-            File.WriteAllText(ProfilePath + ".qopsconfig", _serializationService.SerializeToYaml(profiles));
+            File.WriteAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"), _serializationService.SerializeToYaml(profiles));
         }
 
         /// <summary>
@@ -1172,9 +1172,9 @@ namespace QopsModule
         /// </summary>
         public void RemoveProfilesConfig()
         {
-            if (File.Exists(ProfilePath + ".qopsconfig"))
+            if (File.Exists(StringExtensions.Cd(ProfilePath, ".qopsconfig")))
             {
-                File.Delete(ProfilePath + ".qopsconfig");
+                File.Delete(StringExtensions.Cd(ProfilePath, ".qopsconfig"));
             }
 
             this.Logger.LogInformation($"Profiles config has been successfully deleted");

@@ -1,0 +1,26 @@
+// Stands in for the analytics server: starts the parts on loopback with a self-signed certificate.
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn.Server;
+
+var options = ServerOptions.Parse(args);
+var store = new AppStore(options.DataFolder);
+X509Certificate2 certificate = SelfSignedCertificate.Create();
+
+var builder = WebApplication.CreateBuilder();
+builder.Services.AddSingleton(store);
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
+});
+
+var app = builder.Build();
+EngineEndpoints.UsePrefixedPaths(app);
+app.UseRouting();
+EngineEndpoints.Map(app);
+Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
+app.Run();
