@@ -4119,7 +4119,7 @@ namespace QopsModule
                         client.SetServiceKey(key);
                         // FirstOrDefault gives null when no server of that type exists.
                         var qvservice = client.GetServicesAsync(ServiceTypes.QlikViewServer).Result.FirstOrDefault();
-                        Logger.LogInformation($"QvsID: {qvservice}");
+                        Logger.LogInformation($"QvsID: {qvservice?.ID}");
                     }
                     catch (Exception e)
                     {
