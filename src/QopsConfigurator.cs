@@ -1315,15 +1315,17 @@ namespace QopsModule
 
         public static string GetUserFolderPath(string username)
         {
-            // The folder is guessed from the standard home-directory location and is not looked
-            // up, so other home layouts are not found. Other platforms throw.
+            // Another user's folder is guessed from the standard home-directory location and is
+            // not looked up, so other home layouts are not found. Other platforms throw.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 return Path.Combine(@"C:\Users", username);
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
-                return Path.Combine(@"/home", username);
+                return username == Environment.UserName
+                    ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
+                    : Path.Combine(@"/home", username);
             }
 
             throw new PlatformNotSupportedException("This platform is not supported");

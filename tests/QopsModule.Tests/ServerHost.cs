@@ -15,11 +15,15 @@ namespace QopsModule.Tests
         private readonly Process _process;
 
         public string DataFolder { get; } = Directory.CreateTempSubdirectory("qops-server-").FullName;
-        public int EnginePort { get; } = FreePort();
+        public int EnginePort { get; }
         public string EngineUrl => $"https://localhost:{EnginePort}";
 
-        public ServerHost()
+        /// <summary>
+        /// Listens on enginePort, or on a free port when it is 0.
+        /// </summary>
+        public ServerHost(int enginePort = 0)
         {
+            EnginePort = enginePort == 0 ? FreePort() : enginePort;
             // The test's own output path, with the same configuration, names the server's.
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
