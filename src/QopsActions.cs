@@ -1699,20 +1699,20 @@ namespace QopsModule
             QsFileAdapter adapter = QsFileAdapter.Create(rootDir, Logger, SerializationService, Config.EOLStyle);
             adapter.ChangeSerializationType<QlikSenseTag>(rootDir, "Tags", isYaml);
             adapter.ChangeSerializationType<QrsCustomProperty>(rootDir, "CustomProperties", isYaml);
-            adapter.ChangeSerializationType<QrsReloadTaskFull>(rootDir, "ReloadTasks", isYaml);
+            adapter.ChangeSerializationType<Dtos.QlikSense.ReloadTask>(rootDir, "ReloadTasks", isYaml);
             adapter.ChangeSerializationType<DataConnection>(rootDir, "DataConnections", isYaml);
             adapter.ChangeExtensionsSerializationType(rootDir, isYaml);
 
             List<string> dirs = GetAllProjectDirs(dirsList, SerializationService);
             foreach (var dir in dirs)
             {
-                QSApp qsApp = new AppLoader(dir, Logger, SerializationService, Config, null, false, true, true, true, true).Load();
+                QSApp qsApp = new AppLoader(dir, Logger, new SerializationService(!isYaml, true), Config, null, false, true, true, true, true).Load();
                 new AppSaver(qsApp, dir, Logger, new SerializationService(isYaml), Config, false, true, true).Save();
                 // The old top-level app files use the opposite extension of the new format and are
                 // deleted once the app has been saved in the new format.
                 var ext = isYaml ? ".json" : ".yaml";
-                string appOld = Path.Combine(dir, "app" + ext);
-                string appOldLockal = Path.Combine(dir, "app.local" + ext);
+                string appOld = Path.Combine(dir, "App" + ext);
+                string appOldLockal = Path.Combine(dir, "App.local" + ext);
                 if (File.Exists(appOld)) File.Delete(appOld);
                 if (File.Exists(appOldLockal)) File.Delete(appOldLockal);
             }

@@ -2539,6 +2539,32 @@ namespace QopsModule
             WriteWithRetries(path, data, eolStyle, withBOM, comments);
         }
 
+        /// <summary>
+        /// Writes the text itself as UTF-8 (with a BOM only when asked for), after the kept YAML
+        /// comments are put back and the line endings changed. A failed write is tried again.
+        /// </summary>
+        public void WriteWithRetries(string path, string data, EOLStyle? eolStyle, bool withBOM = false, List<YamlCommentMerger.YamlComment> comments = null)
+        {
+            if (comments != null && comments.Any())
+            {
+                data = YamlCommentMerger.YamlMerger.AddCommentsToYaml(data, comments);
+            }
+
+            data = ChangeEolStyle(data, eolStyle);
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.WriteAllText(path, data, new System.Text.UTF8Encoding(withBOM));
+                    return;
+                }
+                catch (IOException) when (attempt < NumberOfRetries)
+                {
+                    System.Threading.Thread.Sleep(DelayOnRetry);
+                }
+            }
+        }
+
         private void AddCustomProppertiesToMapping(IEnumerable<string> customPropertiesNames, string server)
         {
             var customPropName = "CustomPropertiesMapper." + FileExtension;
