@@ -36,7 +36,7 @@ namespace QopsModule
         [JsonIgnore, YamlIgnore]
         public string JwtToken { get; set; }
 
-        [JsonIgnore]
+        [JsonIgnore, YamlIgnore]
         public string ApiKey { get; set; }
 
         public Hashtable Placeholders { get; set; }
@@ -104,7 +104,7 @@ namespace QopsModule
                 }
 
                 var senseUrl = senseUrlBuilder.Uri.ToString().TrimEnd('/');
-                this._senseUrl = senseUrl.StartsWith("https") ? senseUrl + "/" : senseUrl.Replace("http", "https") + "/";
+                this._senseUrl = senseUrl.StartsWith("https") ? senseUrl + "/" : senseUrl.Replace("http://", "https://") + "/";
             }
         }
 
@@ -150,7 +150,7 @@ namespace QopsModule
                 this.EOLStyle = globalConfig.EolStyle ?? (QopsConfigurator.GetGitEolStyle() ?? QopsConfigurator.GetSystemEolStyle());
             }
 
-            AddProfileInfo(globalConfig.Profiles, profileName, envProfileName, profilePath, newProfile);
+            AddProfileInfo(globalConfig.Profiles ?? new List<QopsConfigProfile>(), profileName, envProfileName, profilePath, newProfile);
             return this;
         }
 

@@ -1147,7 +1147,8 @@ namespace QopsModule
             }
 
             var cfg = File.ReadAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"));
-            var profiles = _serializationService.Deserialize<List<QopsConfigProfile>>(cfg);
+            var globalConfig = _serializationService.Deserialize<GlobalConfig>(cfg);
+            var profiles = globalConfig.Profiles ?? new List<QopsConfigProfile>();
 
             // Stored names are lower-cased before comparison, but the argument is not, so the
             // caller must pass a lower-case name.
@@ -1164,7 +1165,7 @@ namespace QopsModule
             }
 
             // The file is written back even when no profile was removed.
-            File.WriteAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"), _serializationService.SerializeToYaml(profiles));
+            File.WriteAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"), _serializationService.SerializeToYaml(globalConfig));
         }
 
         /// <summary>

@@ -3250,9 +3250,10 @@ namespace QopsModule
                     localConfig.SenseUser = SenseUser ?? localConfig.SenseUser;
                     localConfig.SenseCertificate = SenseCertificate ?? localConfig.SenseCertificate;
                     localConfig.Mode = Mode ?? localConfig.Mode;
+                    // The auth mode is set before the URL because the SenseUrl setter depends on it.
+                    localConfig.QlikSenseAuthMode = SenseAuthMode ?? localConfig.QlikSenseAuthMode;
                     localConfig.SenseUrl = SenseURL ?? localConfig.SenseUrl;
                     localConfig.SkipExtensions = SkipExtensions ?? localConfig.SkipExtensions;
-                    localConfig.QlikSenseAuthMode = SenseAuthMode ?? localConfig.QlikSenseAuthMode;
                     localConfig.QopsProxyOauthUrl = QopsProxyOauthUrl ?? localConfig.QopsProxyOauthUrl;
                     // Profile names are stored in lower case.
                     localConfig.Profile = Profile?.ToLower() ?? localConfig.Profile;
