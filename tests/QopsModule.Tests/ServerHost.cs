@@ -19,16 +19,16 @@ namespace QopsModule.Tests
         public string EngineUrl => $"https://localhost:{EnginePort}";
 
         /// <summary>
-        /// Listens on enginePort, or on a free port when it is 0.
+        /// Listens on enginePort, or on a free port when it is 0; options are further command-line options.
         /// </summary>
-        public ServerHost(int enginePort = 0)
+        public ServerHost(int enginePort = 0, string options = "")
         {
             EnginePort = enginePort == 0 ? FreePort() : enginePort;
             // The test's own output path, with the same configuration, names the server's.
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
             var dll = Path.Combine(root, "stubs/Server/bin", configuration, "net10.0/Server.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{DataFolder}\" --engine-port {EnginePort}")
+            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{DataFolder}\" --engine-port {EnginePort} {options}")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false
@@ -55,7 +55,7 @@ namespace QopsModule.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
