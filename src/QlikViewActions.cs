@@ -65,8 +65,10 @@ namespace QopsModule
 
 			var filters = Filter.Select(x => QlikViewPrepareFilter.FromString(x));
 
+			// A filter names documents, so it is matched against the document a folder builds:
+			// Sales-prj builds Sales.qvw.
 			var Dirs = GetAllAccessibleDirectories(RootDir, "-prj", null)
-				.Where(x => filters.Any(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(x))).ToArray();
+				.Where(x => filters.Any(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(Path.GetFileName(x)[..^4] + ".qvw"))).ToArray();
 			Logger.LogInformation("Found prj`s: ");
 			for (int i = 0; i < Dirs.Length; i++)
 			{
@@ -447,10 +449,9 @@ namespace QopsModule
 			int JobsCompleted = 0;
 			Logger.LogInformation("Found qvws:");
 			var filters = Filter.Select(x => QlikViewPrepareFilter.FromString(x));
-			// The pattern "*.qvw " ends in a space, and only paths the Filter wildcards match are
-			// kept; a file is processed only if at least one filter name matches its full path.
-			var files = Directory.GetFiles(RootDir, "*.qvw ", SearchOption.AllDirectories).Where(x =>
-				filters.FirstOrDefault(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(x)) != null).ToArray();
+			// A file is processed only if at least one filter name matches its file name.
+			var files = Directory.GetFiles(RootDir, "*.qvw", SearchOption.AllDirectories).Where(x =>
+				filters.FirstOrDefault(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(Path.GetFileName(x))) != null).ToArray();
 			for (int i = 0; i < files.Length; i++)
 			{
 				Logger.LogInformation($"{files[i]}");
@@ -834,9 +835,10 @@ namespace QopsModule
 				.Where(x => excludeFiles.FirstOrDefault(f => new WildcardPattern(f, WildcardOptions.IgnoreCase).IsMatch(x)) == null).ToArray();
 			foreach (var d in dirs)
 			{
-				if (!Directory.Exists(d))
+				var targetDir = target + d.Replace(rootDir, "");
+				if (!Directory.Exists(targetDir))
 				{
-					Directory.CreateDirectory(d);
+					Directory.CreateDirectory(targetDir);
 				}
 			}
 			Logger.LogInformation("Moving files:");
@@ -884,8 +886,8 @@ namespace QopsModule
 			}
 			Logger.LogInformation("");
 
-			var accessibleFiles = GetAllAccessibleFiles(RootDir, "*.qvw ", null);
-			var files = accessibleFiles.Where(x => parsedFilters.Any(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(x)));
+			var accessibleFiles = GetAllAccessibleFiles(RootDir, "*.qvw", null);
+			var files = accessibleFiles.Where(x => parsedFilters.Any(f => new WildcardPattern(f.Name, WildcardOptions.IgnoreCase).IsMatch(Path.GetFileName(x))));
 
 			foreach (var file in files)
 			{

@@ -2652,9 +2652,10 @@ namespace QopsModule
                                 showLogs: isShowLogs, tail: numLinesInLog, sortFilters: Sort);
                         }
 
-                        // Results are collected only when -Wait and -ShowLogs are both set.
-                        // Otherwise reloadResults stays empty and the cmdlet writes null.
-                        if (Wait && isShowLogs)
+                        // Results are collected only when -Wait and -ShowLogs are both set and the
+                        // reload gave results. Otherwise reloadResults stays empty and the cmdlet
+                        // writes null.
+                        if (Wait && isShowLogs && apps != null)
                         {
                             using (var helper = new QrsHelper(Logger, new SerializationService(localConfig)))
                             {
@@ -4078,8 +4079,11 @@ namespace QopsModule
         [OutputType(typeof(object))]
         public class QopsStartQmcRunner : QopsCmdlet
         {
+            // PSCmdlet has a read-only Host, which -Host could not be bound to, so the field has
+            // its own name and -Host is its alias.
             [Parameter(Mandatory = false)]
-            public string Host = "http://localhost:4799/QMS/Service";
+            [Alias("Host")]
+            public string ServiceHost = "http://localhost:4799/QMS/Service";
 
             protected override void BeginProcessing()
             {
@@ -4111,7 +4115,7 @@ namespace QopsModule
 
                     try
                     {
-                        var client = QMSHelper.GetClient(this.Host);
+                        var client = QMSHelper.GetClient(this.ServiceHost);
                         // .Result blocks until the call completes, and a failure arrives wrapped
                         // in an AggregateException.
                         var key = client.GetTimeLimitedServiceKeyAsync().Result;

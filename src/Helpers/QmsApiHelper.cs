@@ -42,11 +42,13 @@ namespace QopsModule.Helpers
                 await client.SaveDocumentTaskAsync(task);
 
                 await client.RunTaskAsync(taskId);
+                TaskStatusValue? status = null;
                 SpinWait.SpinUntil(() =>
                 {
                     Thread.Sleep(1000);
                     Logger.LogInformation("Checking the task...");
                     var taskStatus = client.GetTaskStatusAsync(taskId, TaskStatusScope.All).Result;
+                    status = taskStatus?.General.Status;
                     return taskStatus != null && (
                         taskStatus.General.Status == TaskStatusValue.Completed
                         || taskStatus.General.Status == TaskStatusValue.Unrunnable
@@ -54,7 +56,7 @@ namespace QopsModule.Helpers
                         || taskStatus.General.Status == TaskStatusValue.Failed
                         );
                 });
-                Logger.LogInformation(doc.Name);
+                Logger.LogInformation($"{doc.Name}: {status}");
             }
         }
     }

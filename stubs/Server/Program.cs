@@ -13,14 +13,18 @@ X509Certificate2 certificate = SelfSignedCertificate.Create();
 
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
+ManagementService.AddServices(builder.Services, options.DataFolder);
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
+    kestrel.ListenLocalhost(options.ManagementPort);
 });
 
 var app = builder.Build();
 EngineEndpoints.UsePrefixedPaths(app);
+ManagementService.Use(app, options.ManagementPort);
 app.UseRouting();
 EngineEndpoints.Map(app);
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
+Console.WriteLine($"Management service on http://localhost:{options.ManagementPort}/QMS/Service");
 app.Run();

@@ -4,7 +4,8 @@ using System;
 namespace StandIn.Server
 {
     /// <summary>
-    /// Command-line options: --data &lt;folder&gt; (required) and --engine-port &lt;port&gt; (4747).
+    /// Command-line options: --data &lt;folder&gt; (required), --engine-port &lt;port&gt; (4747) and
+    /// --management-port &lt;port&gt; (4799).
     /// </summary>
     public sealed class ServerOptions
     {
@@ -17,6 +18,11 @@ namespace StandIn.Server
         /// The https port of the engine documents.
         /// </summary>
         public int EnginePort { get; private set; } = 4747;
+
+        /// <summary>
+        /// The http port of the management service.
+        /// </summary>
+        public int ManagementPort { get; private set; } = 4799;
 
         /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
@@ -34,6 +40,9 @@ namespace StandIn.Server
                         break;
                     case "--engine-port":
                         options.EnginePort = int.Parse(value);
+                        break;
+                    case "--management-port":
+                        options.ManagementPort = int.Parse(value);
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");
