@@ -19,7 +19,8 @@ namespace QopsModule.Tests
         public string EngineUrl => $"https://localhost:{EnginePort}";
 
         /// <summary>
-        /// Listens on enginePort, or on a free port when it is 0; options are further command-line options.
+        /// Listens on enginePort, or on a free port when it is 0, and the management service on a free
+        /// port; options are further command-line options (a later option wins).
         /// </summary>
         public ServerHost(int enginePort = 0, string options = "")
         {
@@ -28,7 +29,7 @@ namespace QopsModule.Tests
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
             var dll = Path.Combine(root, "stubs/Server/bin", configuration, "net10.0/Server.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{DataFolder}\" --engine-port {EnginePort} {options}")
+            var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{DataFolder}\" --engine-port {EnginePort} --management-port {FreePort()} {options}")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false
