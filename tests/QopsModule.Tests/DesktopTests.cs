@@ -272,6 +272,12 @@ namespace QopsModule.Tests
             string server = (string)_server.State["Services"].AsArray().Single(x => (string)x["Type"] == "QlikViewServer")["ID"];
             Assert.Matches("ServiceKey: \\S{20,}", output);
             Assert.Contains($"QvsID: {server}", output);
+
+            // The real cmdlet takes -Host and goes on to its licence check.
+            host.Run($"QOps-StartQmcRunner -Host '{_server.Url}'");
+            output = host.Output.ToString();
+            Assert.DoesNotContain("Cannot bind parameter", output);
+            Assert.Contains("The serial number is not configured", output);
         }
 
         [Fact]
