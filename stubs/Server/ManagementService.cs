@@ -111,7 +111,7 @@ namespace StandIn.Server
         public DocumentNode[] GetUserDocuments(Guid qvsId)
         {
             CheckKey();
-            Service(qvsId, ServiceTypes.QlikViewServer);
+            FindService(qvsId, ServiceTypes.QlikViewServer);
             return Directory.GetFiles(DocumentFolder, "*.qvw", SearchOption.AllDirectories)
                 .OrderBy(x => x, StringComparer.Ordinal)
                 .Select(x => Node(Path.GetRelativePath(DocumentFolder, x)))
@@ -127,7 +127,7 @@ namespace StandIn.Server
                 throw new FaultException("A task needs an ID and a document.");
             }
 
-            Service(task.QDSID, ServiceTypes.QlikViewDistributionService);
+            FindService(task.QDSID, ServiceTypes.QlikViewDistributionService);
             string document = Path.Combine(task.Document.RelativePath ?? "", task.Document.Name ?? "");
             if (!File.Exists(Path.Combine(DocumentFolder, document)) || Node(document).ID != task.Document.ID)
             {
@@ -155,7 +155,7 @@ namespace StandIn.Server
             CheckKey();
             lock (_sync)
             {
-                TaskRecord task = Task(taskId);
+                TaskRecord task = FindTask(taskId);
                 if (task.Status == TaskStatusValue.Running)
                 {
                     throw new FaultException($"Task {taskId} is running already.");
@@ -178,7 +178,7 @@ namespace StandIn.Server
             CheckKey();
             lock (_sync)
             {
-                return new TaskStatus { General = new TaskStatusGeneral { Status = Task(taskId).Status } };
+                return new TaskStatus { General = new TaskStatusGeneral { Status = FindTask(taskId).Status } };
             }
         }
 
@@ -215,7 +215,7 @@ namespace StandIn.Server
             }
         }
 
-        private ServiceRecord Service(Guid id, ServiceTypes type)
+        private ServiceRecord FindService(Guid id, ServiceTypes type)
         {
             lock (_sync)
             {
@@ -224,7 +224,7 @@ namespace StandIn.Server
             }
         }
 
-        private TaskRecord Task(Guid id)
+        private TaskRecord FindTask(Guid id)
         {
             return _state.Tasks.FirstOrDefault(x => x.ID == id) ?? throw new FaultException($"Task not found: {id}");
         }
