@@ -35,6 +35,17 @@ namespace QopsModule.Helpers
 
         public static Logger Logger { get; set; }
 
+        /// <summary>
+        /// The environment variable QopsUpdateSource, when set, names a base URL that replaces the
+        /// published addresses: raw files under {source}/raw, the contents listing under
+        /// {source}/api.
+        /// </summary>
+        private static string UpdateSource => Environment.GetEnvironmentVariable("QopsUpdateSource")?.TrimEnd('/');
+
+        private static string RawBaseUrl => UpdateSource == null ? "https://raw.githubusercontent.com/qops-hub/qops" : UpdateSource + "/raw";
+
+        private static string ApiBaseUrl => UpdateSource == null ? "https://api.github.com/repos/qops-hub/qops" : UpdateSource + "/api";
+
         public static string TempPath { get; set; } = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "QopsTemp/");
 
@@ -172,7 +183,7 @@ namespace QopsModule.Helpers
         /// </summary>
         public static string GetArchitectureString()
         {
-            if (QopsConfigurator.IsNetStandard)
+            if (QopsConfigurator.IsNetStandard && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 return "x64";
             }
@@ -218,7 +229,7 @@ namespace QopsModule.Helpers
                             // Keeps a server-supplied file name from writing outside the temp
                             // module folder.
                             var filePath = GetPathInsideDirectory(tempModulePath, file.Filename);
-                            var url = $"https://raw.githubusercontent.com/qops-hub/qops/{branch}/{architectureString}/{moduleName}/{file.Filename}";
+                            var url = $"{RawBaseUrl}/{branch}/{architectureString}/{moduleName}/{file.Filename}";
 
                             var client = new HttpClient();
                             var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -303,7 +314,7 @@ namespace QopsModule.Helpers
             var version = new Version();
             try
             {
-                var url = $"https://raw.githubusercontent.com/qops-hub/qops/{branch}/{architectureString}/{module}/{ module}.version";
+                var url = $"{RawBaseUrl}/{branch}/{architectureString}/{module}/{ module}.version";
 
 
                 Logger.LogDebug("Sending request to " + url);
@@ -345,7 +356,7 @@ namespace QopsModule.Helpers
         {
             try
             {
-                var url = $"https://api.github.com/repos/qops-hub/qops/contents/{architectureString}/{moduleName}?ref={branch}";
+                var url = $"{ApiBaseUrl}/contents/{architectureString}/{moduleName}?ref={branch}";
                 var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Accept", "application/vnd.github+json");
@@ -424,7 +435,7 @@ namespace QopsModule.Helpers
             moduleMove.From = Path.Combine(TempPath, moduleName);
             if (moduleName == "QOpsModule")
             {
-                if (QopsConfigurator.IsNetStandard)
+                if (QopsConfigurator.IsNetStandard && Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
                     moduleMove.To = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "WindowsPowerShell", "Modules", "QOpsModule");
                 }

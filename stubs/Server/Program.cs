@@ -16,11 +16,19 @@ builder.Services.AddSingleton(store);
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
+    if (options.UpdatePort != 0)
+    {
+        kestrel.ListenLocalhost(options.UpdatePort);
+    }
 });
 
 var app = builder.Build();
 EngineEndpoints.UsePrefixedPaths(app);
 app.UseRouting();
 EngineEndpoints.Map(app);
+if (options.UpdatePort != 0)
+{
+    UpdateSource.Map(app, options);
+}
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
 app.Run();

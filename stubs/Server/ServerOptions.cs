@@ -19,6 +19,11 @@ namespace StandIn.Server
         public int EnginePort { get; private set; } = 4747;
 
         /// <summary>
+        /// The http port of the update source; 0 (the default) leaves it off.
+        /// </summary>
+        public int UpdatePort { get; private set; }
+
+        /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
         /// </summary>
         public static ServerOptions Parse(string[] args)
@@ -34,6 +39,9 @@ namespace StandIn.Server
                         break;
                     case "--engine-port":
                         options.EnginePort = int.Parse(value);
+                        break;
+                    case "--update-port":
+                        options.UpdatePort = int.Parse(value);
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");
