@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Threading.Tasks;
 using QopsModule.Helpers;
 using Xunit;
 
@@ -176,7 +177,7 @@ namespace QopsModule.Tests
         }
 
         [Fact]
-        public void AFileWhoseSha1DoesNotMatchTheListingIsRefusedAndTheDownloadRemoved()
+        public async Task AFileWhoseSha1DoesNotMatchTheListingIsRefusedAndTheDownloadRemoved()
         {
             var folder = Directory.CreateDirectory(Path.Combine(_source.Server.DataFolder, "updates", "staging", "linux-x64", "QOpsModule")).FullName;
             File.WriteAllText(Path.Combine(folder, "a.txt"), "first");
@@ -188,12 +189,12 @@ namespace QopsModule.Tests
             Updater.Logger = new Logger("UpdateTests", false);
             try
             {
-                var files = Updater.GetRepositoryFilesInfo("QOpsModule", "linux-x64", true, "staging").GetAwaiter().GetResult();
+                var files = await Updater.GetRepositoryFilesInfo("QOpsModule", "linux-x64", true, "staging");
                 Assert.Equal(new[] { "a.txt", "b.txt" }, files.Select(x => x.Filename));
 
                 // The source changes after the listing, so the b.txt downloaded no longer has the listed SHA-1.
                 File.WriteAllText(Path.Combine(folder, "b.txt"), "changed");
-                var e = Assert.Throws<Exception>(() => Updater.GetFiles(files, "QOpsModule", "linux-x64", true, "staging").GetAwaiter().GetResult());
+                var e = await Assert.ThrowsAsync<Exception>(() => Updater.GetFiles(files, "QOpsModule", "linux-x64", true, "staging"));
                 Assert.Equal("Cant download module QOpsModule. Please try again later.", e.Message);
                 Assert.False(Directory.Exists(Path.Combine(temp, "QOpsModule")));
             }
