@@ -25,6 +25,11 @@ namespace StandIn.Server
         public int ManagementPort { get; private set; } = 4799;
 
         /// <summary>
+        /// The http port of the update source; 0 (the default) leaves it off.
+        /// </summary>
+        public int UpdatePort { get; private set; }
+
+        /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
         /// </summary>
         public static ServerOptions Parse(string[] args)
@@ -43,6 +48,9 @@ namespace StandIn.Server
                         break;
                     case "--management-port":
                         options.ManagementPort = int.Parse(value);
+                        break;
+                    case "--update-port":
+                        options.UpdatePort = int.Parse(value);
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");
