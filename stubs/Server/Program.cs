@@ -13,14 +13,27 @@ X509Certificate2 certificate = SelfSignedCertificate.Create();
 
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
+builder.Services.AddSingleton(new TenantStore(options.DataFolder, store, options.ApiKeys, options.TenantUsers));
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
+    if (options.TenantPort != 0)
+    {
+        kestrel.ListenLocalhost(options.TenantPort, listen => listen.UseHttps(certificate));
+    }
 });
 
 var app = builder.Build();
+if (options.TenantPort != 0)
+{
+    TenantEndpoints.UseApiKeys(app, options.TenantPort);
+}
 EngineEndpoints.UsePrefixedPaths(app);
 app.UseRouting();
 EngineEndpoints.Map(app);
+if (options.TenantPort != 0)
+{
+    TenantEndpoints.Map(app, options.TenantPort);
+}
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
 app.Run();

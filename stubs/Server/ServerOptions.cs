@@ -1,5 +1,6 @@
 // Stands in for the analytics server: the command-line options.
 using System;
+using System.Collections.Generic;
 
 namespace StandIn.Server
 {
@@ -19,6 +20,21 @@ namespace StandIn.Server
         public int EnginePort { get; private set; } = 4747;
 
         /// <summary>
+        /// The https port of the cloud tenant (--tenant-port); 0 serves no tenant.
+        /// </summary>
+        public int TenantPort { get; private set; }
+
+        /// <summary>
+        /// The tenant's API keys, each "key=e-mail" naming its user (--api-key, repeatable).
+        /// </summary>
+        public List<string> ApiKeys { get; } = new List<string>();
+
+        /// <summary>
+        /// Further tenant users by e-mail (--tenant-user, repeatable).
+        /// </summary>
+        public List<string> TenantUsers { get; } = new List<string>();
+
+        /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
         /// </summary>
         public static ServerOptions Parse(string[] args)
@@ -34,6 +50,15 @@ namespace StandIn.Server
                         break;
                     case "--engine-port":
                         options.EnginePort = int.Parse(value);
+                        break;
+                    case "--tenant-port":
+                        options.TenantPort = int.Parse(value);
+                        break;
+                    case "--api-key":
+                        options.ApiKeys.Add(value);
+                        break;
+                    case "--tenant-user":
+                        options.TenantUsers.Add(value);
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");

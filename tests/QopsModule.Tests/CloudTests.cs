@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Management.Automation;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Qlik.Engine;
+using QopsModule.Helpers;
+using Xunit;
+
+namespace QopsModule.Tests
+{
+    /// <summary>
+    /// Makes the calls a cloud cmdlet makes after its licence check: the repository's configuration,
+    /// the actions for its mode, then the test's job on them (the cmdlet's own call).
+    /// </summary>
+    [Cmdlet(VerbsLifecycle.Invoke, "CloudJob")]
+    public class InvokeCloudJobCmdlet : QopsCmdlet
+    {
+        internal static Func<InvokeCloudJobCmdlet, QopsConfig, IQopsActions, object> Job;
+
+        protected override void ProcessRecord()
+        {
+            var config = Configurator.GetConfigOrConfigure(false);
+            var actions = QlikActionsFactory.Create(config.Mode, config, this, Logger);
+            WriteObject(Job(this, config, actions));
+        }
+    }
+
+    /// <summary>
+    /// One tenant stand-in for the cloud tests: alice's key, bob and carol as further users.
+    /// </summary>
+    public sealed class TenantFixture : IDisposable
+    {
+        public const string Key = "key-alice";
+
+        public TenantFixture()
+        {
+            TenantPort = ServerHost.FreePort();
+            Server = new ServerHost(0, $"--tenant-port {TenantPort} --api-key {Key}=alice@example.com --tenant-user bob@example.com --tenant-user carol@example.com");
+        }
+
+        public ServerHost Server { get; }
+        public int TenantPort { get; }
+        public string Url => $"https://localhost:{TenantPort}";
+
+        /// <summary>
+        /// A call of the tenant's REST API with alice's key; the answer's JSON, or null when empty.
+        /// </summary>
+        public JToken Rest(HttpMethod method, string path, string json = null, byte[] bytes = null)
+        {
+            using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
+            using var client = new HttpClient(handler);
+            using var request = new HttpRequestMessage(method, Url + path);
+            request.Headers.Add("Authorization", "Bearer " + Key);
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+            else if (bytes != null)
+            {
+                request.Content = new ByteArrayContent(bytes);
+            }
+
+            using HttpResponseMessage response = client.Send(request);
+            string text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+            return string.IsNullOrEmpty(text) || !text.TrimStart().StartsWith("{") ? null : JToken.Parse(text);
+        }
+
+        /// <summary>
+        /// The tenant's apps as its REST API lists them, all pages.
+        /// </summary>
+        public List<JToken> Apps()
+        {
+            var apps = new List<JToken>();
+            for (int next = 0; ; next += 100)
+            {
+                JToken page = Rest(HttpMethod.Get, $"/api/v1/apps?limit=100&next={next}");
+                apps.AddRange(page["data"]);
+                if (page["links"]?["next"] == null)
+                {
+                    return apps;
+                }
+            }
+        }
+
+        public JToken App(string name)
+        {
+            return Apps().Single(x => (string)x["attributes"]["name"] == name)["attributes"];
+        }
+
+        public string UserId(string email)
+        {
+            return (string)Rest(HttpMethod.Get, "/api/v1/users?limit=100")["data"].Single(x => (string)x["email"] == email)["id"];
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+
+    public class CloudTests : IClassFixture<TenantFixture>, IDisposable
+    {
+        private readonly TenantFixture _tenant;
+        private readonly ModuleHost _host;
+
+        public CloudTests(TenantFixture tenant)
+        {
+            _tenant = tenant;
+            _host = new ModuleHost();
+            // Imported as a module, the test cmdlet finds LOGO.jpg beside its own dll, as the module's cmdlets do.
+            _host.Run($"Import-Module '{typeof(InvokeCloudJobCmdlet).Assembly.Location}'");
+            _host.Run($"QOps-SetConfig -Mode QlikSaaS -SenseURL {tenant.Url} -ApiKeyValue (ConvertTo-SecureString '{TenantFixture.Key}' -AsPlainText -Force)");
+        }
+
+        public void Dispose()
+        {
+            _host.Dispose();
+        }
+
+        private string Output => _host.Output.ToString();
+
+        /// <summary>
+        /// Runs the job in the test cmdlet; what it returned.
+        /// </summary>
+        private T Job<T>(Func<InvokeCloudJobCmdlet, QopsConfig, IQopsActions, object> job, string parameters = "")
+        {
+            InvokeCloudJobCmdlet.Job = job;
+            return (T)_host.Run("Invoke-CloudJob " + parameters).SingleOrDefault()?.BaseObject;
+        }
+
+        /// <summary>
+        /// Makes an app on the tenant through the module's REST and engine calls, with a script and
+        /// one sheet; returns its id.
+        /// </summary>
+        private string MakeApp(string name, string space = null)
+        {
+            return Job<string>((cmdlet, config, actions) =>
+            {
+                var helper = new QlikSaasHelper(config, cmdlet.Logger, cmdlet);
+                var location = QcsLocation.FromUri(config.SenseUrl);
+                location.AsApiKey(TenantFixture.Key);
+                string id = helper.CreateAppWithName(name, location).AppId;
+                using (IApp app = location.App(id))
+                {
+                    app.SetScript("LOAD 1 as X AutoGenerate 1; // " + name);
+                    app.DoSave();
+                }
+
+                if (space != null)
+                {
+                    helper.SetAppSpace(id, space);
+                }
+
+                return id;
+            });
+        }
+
+        private string MakeSpace(string name, string type)
+        {
+            return (string)_tenant.Rest(HttpMethod.Post, "/api/v1/spaces", $"{{\"name\":\"{name}\",\"type\":\"{type}\"}}")["id"];
+        }
+
+        [Fact]
+        public void AppsListsTheMatchingAppsWithOwnerAndSpaceSorted()
+        {
+            MakeSpace("Finance", "shared");
+            MakeApp("List B", "Finance");
+            MakeApp("List A");
+            MakeApp("List C", "Finance");
+
+            var apps = Job<IEnumerable<SenseAppInfo>>((cmdlet, config, actions) =>
+                SenseAppInfo.Sort(actions.ShowApps(cmdlet.RootDir, new[] { "Name=List*" }).Cast<SenseAppInfo>(), "name=desc")).ToList();
+
+            Assert.True(apps.Count == 3, Output);
+            Assert.Equal(new[] { "List C", "List B", "List A" }, apps.Select(x => x.Name));
+            Assert.Equal(new[] { "Finance", "Finance", "" }, apps.Select(x => x.Stream));
+            Assert.All(apps, x => Assert.Equal("alice@example.com", x.Owner.name));
+
+            var inSpace = Job<List<IAppInfo>>((cmdlet, config, actions) => actions.ShowApps(cmdlet.RootDir, new[] { "Name=List*,Stream=Finance,Owner=alice*" }));
+            Assert.Equal(new[] { "List B", "List C" }, inSpace.Cast<SenseAppInfo>().Select(x => x.Name).OrderBy(x => x));
+
+            var none = Job<List<IAppInfo>>((cmdlet, config, actions) => actions.ShowApps(cmdlet.RootDir, new[] { "Name=List*,Owner=nobody" }));
+            Assert.Empty(none);
+            Assert.Contains("Nothing found.", Output);
+        }
+    }
+}
