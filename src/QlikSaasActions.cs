@@ -187,11 +187,12 @@ namespace QopsModule
             if (publish)
             {
                 // An in-place publish works on a copy of the current app so the app in the space
-                // stays untouched until PublishWithReplace swaps it in.
+                // stays untouched until PublishWithReplace swaps it in. The list is read again to
+                // find the copy.
                 if (inplace && currentAppInfo != null)
                 {
                     var newAppId = qlikHelper.CopyApp(currentAppInfo.Id);
-                    updatedAppId = all.FirstOrDefault(x => x.AppId.IsMatch(newAppId));
+                    updatedAppId = location.GetAppIdentifiers(qlikHelper).FirstOrDefault(x => x.AppId.IsMatch(newAppId));
                     Logger.LogInformation("Created new app: " + updatedAppId.AppName + "(" + updatedAppId.AppId + ")");
                 }
                 else
@@ -455,9 +456,9 @@ namespace QopsModule
                                 PublishApp(qsApp, qlikenginelocation, qlikSaasHelper, appId, item.prjPath, baseApp);
                             }
 
-                            // PublishApp replaces baseApp.Id with the id of a replaced app in the
-                            // space. When no replacement happened the ids still match, so
-                            // unapproved sheets go into the app that is open now.
+                            // PublishApp replaces baseApp.Id with the id of the app in the space,
+                            // replaced or newly published. When nothing was published the ids
+                            // still match, so unapproved sheets go into the app that is open now.
                             if (baseApp.Id == appId.AppId && qsApp.Properites.Published)
                             {
                               
@@ -476,7 +477,7 @@ namespace QopsModule
 
                         }
                     }
-                    // After a replace publish, baseApp.Id points at the app in the space, so that
+                    // After a publish, baseApp.Id points at the app in the space, so that
                     // app is opened separately to receive the unapproved sheets, their state and
                     // the ownership.
                     if (publish && baseApp.Id != appId.AppId && qsApp.Properites.Published)
@@ -585,8 +586,8 @@ namespace QopsModule
 
                 Logger.LogInformation($"Publishing into {space.id}...");
                 // An app of the same name already in the target space is replaced and its id is
-                // kept. Otherwise a new publish is done and its source id is saved as ReleaseId in
-                // the local properties.
+                // kept. Otherwise a new publish is done, and the published app's id is kept and
+                // saved as ReleaseId in the local properties.
                 var senseApp = location.GetAppIdentifiers(qlikHelper).Where(x => x.AppName == qsApp.Properites.Name).Select(x => x.GetSenseAppInfo(qlikHelper)).Where(x => x.Stream == qsApp.Properites.Space).FirstOrDefault();
                 if (senseApp != null)
                 {
@@ -597,8 +598,8 @@ namespace QopsModule
                 }
                 else
                 {
-                    qlikHelper.Publish(appId.AppId, qsApp.Properites.Space, appId.AppName, true);
-                    qsApp.LocalProperties.ReleaseId = appId.AppId;
+                    baseApp.Id = qlikHelper.Publish(appId.AppId, qsApp.Properites.Space, appId.AppName, true);
+                    qsApp.LocalProperties.ReleaseId = baseApp.Id;
                     QsFileAdapter.SaveLocalProperties(qsApp?.LocalProperties, prjPath, Logger, SerializationService);
                 }
             }
@@ -609,7 +610,7 @@ namespace QopsModule
             var helper = new QlikSaasHelper(Config, Logger, Cmdlet);
             var datacons = helper.GetDataConnectionsNames();
             datacons = datacons.Where(x => filters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name)));
-            return null;
+            return datacons.Select(x => new QlikSenseBaseOutput { Id = x.Id, Name = x.Name }).ToList();
         }
 
         public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtesionFilter> filters)
@@ -739,7 +740,7 @@ namespace QopsModule
                         else
                         {
                             Logger.LogInformation($"Publishing into {space.name}...");
-                            qlikHelper.Publish(filter.Id, space.name, filter.Name, removeArtefacts);
+                            baseApp.Id = qlikHelper.Publish(filter.Id, space.name, filter.Name, removeArtefacts);
                             baseApp.Name = filter.Name;
                             results.Add(baseApp.GetActionResult("Done"));
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Done"));
@@ -1054,7 +1055,18 @@ namespace QopsModule
                 if (info != null && Cmdlet.Force)
                 {
                     Logger.LogInformation($"Removing {info.AppName}");
-                    qlikHelper.RemoveApp(filter.Id);
+                    try
+                    {
+                        qlikHelper.RemoveApp(filter.Id);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogError(e.Message);
+                        Logger.LogDebug(e);
+                        results.Add(baseApp.GetActionResult("Failed"));
+                        Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Failed"));
+                        continue;
+                    }
                     results.Add(baseApp.GetActionResult("Done"));
                     Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Done"));
                 }

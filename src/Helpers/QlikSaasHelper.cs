@@ -123,18 +123,23 @@ namespace QopsModule.Helpers
             MakeRequest(_serverUrl, $"/api/v1/apps/{appId}/space", "", "PUT", "{ \"spaceId\": \"" + spaceId + "\" }");
         }
 
-        public void Publish(string appId, string spaceName, string appName, bool removeArtefacts)
+        /// <summary>
+        /// Publishes the app into the space; returns the id of the published app.
+        /// </summary>
+        public string Publish(string appId, string spaceName, string appName, bool removeArtefacts)
         {
             var spaceId = GetSpaceId(spaceName);
 
             // "moveApp" is false, so publishing copies the app into the managed space. The source
             // app is deleted afterwards only when removeArtefacts is set.
             var body = "{\r\n  \"data\": \"source\",\r\n  \"moveApp\": false,\r\n  \"spaceId\": \"" + spaceId + "\",\r\n  \"attributes\": {\r\n    \"name\": \"" + appName + "\",\r\n    \"description\": \"\"\r\n  },\r\n \"originAppId\": \"" + appId + "\"\r\n}";
-            MakeRequest(_serverUrl, $"/api/v1/apps/{appId}/publish", "", "POST", body);
+            var response = MakeRequest(_serverUrl, $"/api/v1/apps/{appId}/publish", "", "POST", body);
             if (removeArtefacts)
             {
                 DeleteApp(appId);
             }
+
+            return JsonConvert.DeserializeObject<QlikSaasApp>(response.Body).attributes.id;
         }
 
         public void PublishWithReplace(string appId, string appName, bool removeArtefacts, string targetAppId)
@@ -310,6 +315,7 @@ namespace QopsModule.Helpers
                         name = app.attributes.owner,
                         ownerId = app.attributes.ownerId
                     },
+                    AppId = new AppIdentifier { AppId = app.attributes.id, AppName = app.attributes.name },
                     Stream = String.IsNullOrEmpty(app.attributes.spaceId) ? "" : GetSpace(app.attributes.spaceId).name,
                     Published = !string.IsNullOrEmpty(app.attributes.publishTime),
                     FileSize = items.FirstOrDefault(x => (x.resourceAttributes?._resourcetype == "app" && x?.resourceAttributes.id == app.attributes.id))?.resourceSize.appFile ?? 0
@@ -402,7 +408,7 @@ namespace QopsModule.Helpers
         {
             try
             {
-                MakeRequest(_serverUrl, $"/api/v1/spaces/", "", "POST", "{\r\n  \"name\": \"" + name + "\",\r\n  \"type\": \"shared\",\r\n  \"description\": \"\"\r\n}");
+                MakeRequest(_serverUrl, $"/api/v1/spaces/", "", "POST", "{\r\n  \"name\": \"" + name + "\",\r\n  \"type\": \"managed\",\r\n  \"description\": \"\"\r\n}");
             }
             catch (Exception e)
             {
@@ -576,10 +582,9 @@ namespace QopsModule.Helpers
             }
             catch (WebException e)
             {
-                // Every HTTP failure is rethrown as a plain Exception carrying the server's
-                // response text. Callers that catch WebException therefore never see one from this
-                // path.
-                throw new Exception($"Status: {e.Status}. Response: {new StreamReader(e.Response.GetResponseStream()).ReadToEnd()}");
+                // Every HTTP failure is rethrown as a WebException carrying the server's response
+                // text and the response, whose status the callers read.
+                throw new WebException($"Status: {e.Status}. Response: {new StreamReader(e.Response.GetResponseStream()).ReadToEnd()}", e, e.Status, e.Response);
             }
         }
 
@@ -928,11 +933,10 @@ namespace QopsModule.Helpers
 
         public string CopyApp(string id)
         {
-            // The response is read as an array, and the id of its first element is returned. It is
-            // null when nothing is returned.
+            // The response is the copy; its id is returned.
             var response = MakeRequest(_serverUrl, $"api/v1/apps/{id}/copy", "", "POST");
-            var result = JsonConvert.DeserializeObject<IEnumerable<QlikSaasApp>>(response.Body);
-            return result.FirstOrDefault()?.attributes?.id;
+            var result = JsonConvert.DeserializeObject<QlikSaasApp>(response.Body);
+            return result?.attributes?.id;
         }
     }
 }

@@ -488,17 +488,17 @@ namespace StandIn.Server
         }
 
         /// <summary>
-        /// Marks the published sheets of an app approved, as publishing does.
+        /// Marks the sheets of a published app published and approved, as publishing does.
         /// </summary>
         private static void ApproveSheets(TenantStore tenant, string appId)
         {
             JsonObject document = tenant.Apps.Read(appId);
             foreach (JsonObject node in Nodes(document["objects"]).Where(x => (string)x["qProperty"]?["qInfo"]?["qType"] == "sheet"))
             {
-                if (node["qMeta"] is JsonObject meta && (bool?)meta["published"] == true)
-                {
-                    meta["approved"] = true;
-                }
+                JsonObject meta = node["qMeta"] as JsonObject ?? new JsonObject();
+                meta["published"] = true;
+                meta["approved"] = true;
+                node["qMeta"] = meta;
             }
 
             tenant.Apps.Save(appId, document);

@@ -161,7 +161,7 @@ namespace StandIn.Server
                     ["lastReloadTime"] = document["lastReloadTime"]?.DeepClone() ?? "",
                     ["createdDate"] = tenant["createdDate"]?.DeepClone(),
                     ["modifiedDate"] = tenant["modifiedDate"]?.DeepClone(),
-                    ["owner"] = "",
+                    ["owner"] = (string)Find("users", (string)tenant["ownerId"])?["email"] ?? "",
                     ["ownerId"] = tenant["ownerId"]?.DeepClone(),
                     ["dynamicColor"] = "",
                     ["published"] = !string.IsNullOrEmpty((string)tenant["publishTime"]),

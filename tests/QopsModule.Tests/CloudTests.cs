@@ -189,5 +189,129 @@ namespace QopsModule.Tests
             Assert.Empty(none);
             Assert.Contains("Nothing found.", Output);
         }
+
+        private IEnumerable<QopsActionResult> Prepare(string filter)
+        {
+            return Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => actions.PrepareDocuments(
+                config.IncludeBookmarks, cmdlet.RootDir, false, SplitOrEmpty(config.Reduce), config.AllBookmarks,
+                new[] { filter }, false, false, false, false, ""));
+        }
+
+        private IEnumerable<QopsActionResult> Build(string filter, bool useBuildDiffs = false, string setOwner = null, bool inplace = false)
+        {
+            return Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => actions.BuildDocuments(allSheets: true,
+                allPublishedSheets: true, includeBookmarks: config.IncludeBookmarks, allBookmarks: config.AllBookmarks,
+                RootDir: cmdlet.RootDir, useLocalExtensions: false, ReduceList: SplitOrEmpty(config.Reduce), reload: false,
+                useBuildDiffs: useBuildDiffs || config.UseBuildDiffs, Filter: new[] { filter }, skipCustomProperties: false,
+                placeholders: new Dictionary<string, string>(), inplace: inplace, sortFilters: "", ownerToSet: setOwner));
+        }
+
+        private static string[] SplitOrEmpty(string value)
+        {
+            return QopsCmdlet.SplitBySemicolon(value);
+        }
+
+        private static string Files(string folder)
+        {
+            return string.Join("\n", Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(folder, x)).OrderBy(x => x));
+        }
+
+        private string Script(string appId)
+        {
+            return Job<string>((cmdlet, config, actions) =>
+            {
+                var location = QcsLocation.FromUri(config.SenseUrl);
+                location.AsApiKey(TenantFixture.Key);
+                using IApp app = location.App(appId);
+                return app.GetScript();
+            });
+        }
+
+        private void Git(string arguments)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("git", "-c user.name=tester -c user.email=tester@example.com " + arguments) { WorkingDirectory = _host.Work, RedirectStandardOutput = true };
+            using var git = System.Diagnostics.Process.Start(start);
+            git.StandardOutput.ReadToEnd();
+            git.WaitForExit();
+        }
+
+        [Fact]
+        public void PrepareWritesTheAppsAndTheirMediaFilesAndBuildMakesThemAgainWithTheOwnerAsked()
+        {
+            string a = MakeApp("Prep A");
+            string b = MakeApp("Prep B");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{a}/media/files/pic.png", bytes: new byte[] { 1, 2, 3 });
+
+            var prepared = Prepare("Name=Prep*").ToList();
+
+            Assert.True(prepared.Count == 2, Output);
+            Assert.All(prepared, x => Assert.Equal("Done", x.Status));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_host.Work, "Prep A-prj/LibraryContent/_self/appcontent/pic.png")));
+            Assert.Contains("// Prep B", File.ReadAllText(Path.Combine(_host.Work, "Prep B-prj/Script.qvs")));
+
+            File.WriteAllText(Path.Combine(_host.Work, "Prep A-prj/Script.qvs"), "LOAD 2 as Y AutoGenerate 1;");
+            _tenant.Rest(HttpMethod.Delete, $"/api/v1/apps/{a}/media/files/pic.png");
+            _tenant.Rest(HttpMethod.Delete, $"/api/v1/apps/{b}");
+            string bob = _tenant.UserId("bob@example.com");
+
+            var built = Build("Name=Prep*", setOwner: bob).ToList();
+
+            Assert.True(built.Count == 2 && built.All(x => x.Status == "Done"), Output);
+            Assert.Equal(a, _tenant.App("Prep A")["id"]);
+            Assert.Equal("LOAD 2 as Y AutoGenerate 1;", Script(a));
+            Assert.Equal(new byte[] { 1, 2, 3 }, Fetch($"/api/v1/apps/{a}/media/files/pic.png"));
+            string newB = (string)_tenant.App("Prep B")["id"];
+            Assert.NotEqual(b, newB);
+            Assert.Contains("// Prep B", Script(newB));
+            Assert.Equal(new[] { bob, bob }, new[] { a, newB }.Select(x => (string)_tenant.Rest(HttpMethod.Get, "/api/v1/apps/" + x)["attributes"]["ownerId"]));
+        }
+
+        [Fact]
+        public void BuildWritesTheAppHashIntoTheLogoFilesAndBuildDiffsBuildOnlyWhatChanged()
+        {
+            string id = MakeApp("Diff A");
+            Prepare("Name=Diff A");
+            Git("init -q");
+            Git("add -A");
+            Git("commit -qm prepared");
+            string commit = File.ReadAllText(Path.Combine(_host.Work, ".git", File.ReadAllText(Path.Combine(_host.Work, ".git/HEAD")).Substring(5).Trim())).Trim();
+
+            Assert.Equal("Done", Build("Name=Diff A").Single().Status);
+            string hash = Job<string>((cmdlet, config, actions) => new QlikSaasHelper(config, cmdlet.Logger, cmdlet).GetAppHashFromQlik(id));
+            Assert.Equal(commit, (string)JObject.Parse(hash)["Hash"]);
+            byte[] logo = Fetch($"/api/v1/apps/{id}/media/files/LOGO0.jpg");
+            Assert.Contains(commit, Encoding.ASCII.GetString(logo));
+
+            SetScript(id, "changed on the tenant");
+            Assert.Equal("Done", Build("Name=Diff A", useBuildDiffs: true).Single().Status);
+            Assert.Equal("changed on the tenant", Script(id));
+
+            File.WriteAllText(Path.Combine(_host.Work, "Diff A-prj/Script.qvs"), "LOAD 3 as Z AutoGenerate 1;");
+            Assert.Equal("Done", Build("Name=Diff A", useBuildDiffs: true).Single().Status);
+            Assert.Equal("LOAD 3 as Z AutoGenerate 1;", Script(id));
+        }
+
+        private void SetScript(string appId, string script)
+        {
+            Job<object>((cmdlet, config, actions) =>
+            {
+                var location = QcsLocation.FromUri(config.SenseUrl);
+                location.AsApiKey(TenantFixture.Key);
+                using IApp app = location.App(appId);
+                app.SetScript(script);
+                app.DoSave();
+                return null;
+            });
+        }
+
+        private byte[] Fetch(string path)
+        {
+            using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
+            using var client = new HttpClient(handler);
+            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + TenantFixture.Key);
+            using HttpResponseMessage response = client.GetAsync(_tenant.Url + path).Result;
+            Assert.True(response.IsSuccessStatusCode, path + ": " + (int)response.StatusCode);
+            return response.Content.ReadAsByteArrayAsync().Result;
+        }
     }
 }
