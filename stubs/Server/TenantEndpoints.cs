@@ -137,9 +137,9 @@ namespace StandIn.Server
                     return Error(StatusCodes.Status404NotFound, app == null ? "app not found" : "user not found");
                 }
 
-                if ((string)app["attributes"]["ownerId"] != (string)User(context)["id"])
+                if ((string)app["attributes"]["ownerId"] != (string)User(context)["id"] && !IsAdmin(User(context)))
                 {
-                    return Error(StatusCodes.Status403Forbidden, "only the owner can change the owner");
+                    return Error(StatusCodes.Status403Forbidden, "only the owner or a tenant admin can change the owner");
                 }
 
                 tenant.SetApp(id, "ownerId", ownerId);
@@ -538,6 +538,11 @@ namespace StandIn.Server
         private static IResult Error(int status, string title)
         {
             return Results.Json(new JsonObject { ["errors"] = new JsonArray(new JsonObject { ["status"] = status, ["title"] = title }) }, statusCode: status);
+        }
+
+        private static bool IsAdmin(JsonObject user)
+        {
+            return (user["roles"] as JsonArray ?? new JsonArray()).Any(x => (string)x == "TenantAdmin");
         }
 
         private static JsonObject User(HttpContext context)

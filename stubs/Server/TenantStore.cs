@@ -14,7 +14,8 @@ namespace StandIn.Server
     /// The tenant's state in &lt;data&gt;/tenant: users.json, spaces.json, apps.json (the tenant
     /// attributes of each app, by app id; the app documents stay in the AppStore), extensions.json
     /// with extensions/&lt;id&gt;.zip, data-connections.json, reloads.json and
-    /// media/&lt;app id&gt;/&lt;path&gt;. Each API key names a user.
+    /// media/&lt;app id&gt;/&lt;path&gt;. Each API key names a user, a tenant admin; further users have
+    /// no role.
     /// </summary>
     public sealed class TenantStore
     {
@@ -46,12 +47,12 @@ namespace StandIn.Server
                     throw new ArgumentException($"--api-key wants key=e-mail, not {key}");
                 }
 
-                _keys[pair[0]] = AddUser(pair[1]);
+                _keys[pair[0]] = AddUser(pair[1], true);
             }
 
             foreach (string email in users)
             {
-                AddUser(email);
+                AddUser(email, false);
             }
         }
 
@@ -208,12 +209,12 @@ namespace StandIn.Server
             lock (_sync)
             {
                 var owner = new JsonObject { ["userDirectory"] = "", ["userId"] = user["id"]?.DeepClone() };
-                string id = (string)Apps.Create(name, owner)["id"];
+                string id = (string)Apps.Create(name, (JsonObject)owner.DeepClone())["id"];
                 if (sourceId != null)
                 {
                     JsonObject document = Apps.Read(sourceId);
                     document["name"] = name;
-                    document["owner"] = owner;
+                    document["owner"] = owner.DeepClone();
                     Apps.Save(id, document);
                     CopyMedia(sourceId, id);
                 }
@@ -364,7 +365,7 @@ namespace StandIn.Server
             return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         }
 
-        private string AddUser(string email)
+        private string AddUser(string email, bool admin)
         {
             string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(email))).Substring(0, 24).ToLowerInvariant();
             if (Find("users", id) == null)
@@ -378,7 +379,7 @@ namespace StandIn.Server
                     ["subject"] = "idp|" + local,
                     ["name"] = local,
                     ["email"] = email,
-                    ["roles"] = new JsonArray("TenantAdmin"),
+                    ["roles"] = admin ? new JsonArray("TenantAdmin") : new JsonArray(),
                     ["assignedRoles"] = new JsonArray(),
                     ["assignedGroups"] = new JsonArray(),
                     ["createdAt"] = Now(),

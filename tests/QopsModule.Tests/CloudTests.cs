@@ -37,6 +37,11 @@ namespace QopsModule.Tests
     {
         public const string Key = "key-alice";
 
+        /// <summary>
+        /// More records than one page of the tenant's lists holds.
+        /// </summary>
+        public const int PageSizePlus = 7;
+
         public TenantFixture()
         {
             TenantPort = ServerHost.FreePort();
@@ -312,6 +317,283 @@ namespace QopsModule.Tests
             using HttpResponseMessage response = client.GetAsync(_tenant.Url + path).Result;
             Assert.True(response.IsSuccessStatusCode, path + ": " + (int)response.StatusCode);
             return response.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        private string Owner(string appId)
+        {
+            return (string)_tenant.Rest(HttpMethod.Get, "/api/v1/apps/" + appId)["attributes"]["ownerId"];
+        }
+
+        private static byte[] ExtensionZip(string name)
+        {
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry(name + ".qext").Open()))
+                {
+                    writer.Write($"{{\"name\":\"{name}\",\"type\":\"visualization\",\"version\":\"1.0.0\"}}");
+                }
+
+                using (var writer = new StreamWriter(archive.CreateEntry(name + ".js").Open()))
+                {
+                    writer.Write("define([], function () { return {}; });");
+                }
+            }
+
+            return zip.ToArray();
+        }
+
+        [Fact]
+        public void ConfigureForTheCloudNeedsNoConnectionTestAndSetAppOwnerRunsOnIt()
+        {
+            string a = MakeApp("Conf A");
+            string b = MakeApp("Conf B");
+            using var host = new ModuleHost();
+
+            string answers = ConfigTests.Configure(host, "cloud", "qlikcloud", TenantFixture.Key, _tenant.Url, "C", "alice", "*", "*", "L", "", "apps", "f", "f", "Y", "J", "C");
+            host.Run("QOps-SetAppOwner -Filter 'Name=Conf*' -Owner carol@example.com");
+
+            Assert.DoesNotContain("rror", answers);
+            string carol = _tenant.UserId("carol@example.com");
+            Assert.True(Owner(a) == carol && Owner(b) == carol, answers + host.Output);
+        }
+
+        [Fact]
+        public void SetAppOwnerFindsTheUserByEmailOrSubjectAndStopsOnAnUnknownOne()
+        {
+            string a = MakeApp("Owner A");
+            string b = MakeApp("Owner B");
+            string bob = _tenant.UserId("bob@example.com");
+            string carol = _tenant.UserId("carol@example.com");
+
+            _host.Run("QOps-SetAppOwner -Filter 'Name=Owner*' -Owner bob@example.com");
+            Assert.True(Owner(a) == bob && Owner(b) == bob, Output);
+
+            _host.Run("QOps-SetAppOwner -Filter 'Name=Owner A' -Owner 'idp|carol'");
+            Assert.Equal((carol, bob), (Owner(a), Owner(b)));
+
+            _host.Run("QOps-SetAppOwner -Filter 'Name=Owner*' -Owner nobody@example.com");
+            Assert.Contains("Sequence contains no matching element", Output);
+            Assert.Equal((carol, bob), (Owner(a), Owner(b)));
+        }
+
+        [Fact]
+        public void RemoveAppsRemovesWithForceOnlyAndGoesOnAfterAFailedRemoval()
+        {
+            string a = MakeApp("Remove A");
+            string b = MakeApp("Remove B");
+            string c = MakeApp("Remove C");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{b}/owner", $"{{\"ownerId\":\"{_tenant.UserId("bob@example.com")}\"}}");
+            string[] filters = { a, b, c, "Id=no-such-app" };
+
+            var kept = Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => actions.RemoveApps(filters, ""));
+            Assert.Empty(kept);
+            Assert.Contains("Founded applications by mention ids: ", Output);
+            Assert.All(new[] { "Remove A", "Remove B", "Remove C" }, x => Assert.Contains(x, Output));
+            Assert.Equal(3, _tenant.Apps().Count(x => ((string)x["attributes"]["name"]).StartsWith("Remove")));
+
+            var removed = Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => actions.RemoveApps(filters, "id=asc"), "-Force").ToList();
+
+            var expected = new[] { (a, "Done"), (b, "Failed"), (c, "Done") }.OrderBy(x => x.Item1);
+            Assert.Equal(expected, removed.Select(x => (x.Id, x.Status)));
+            Assert.Contains($"Can`t remove app {b}. Check if you have rights to remove it.", Output);
+            Assert.Equal(new[] { "Remove B" }, _tenant.Apps().Select(x => (string)x["attributes"]["name"]).Where(x => x.StartsWith("Remove")));
+        }
+
+        [Fact]
+        public void ShowExtensionsAndShowDataConnectionsListWhatMatchesSorted()
+        {
+            _tenant.Rest(HttpMethod.Post, "/api/v1/extensions", bytes: ExtensionZip("show-ext-b"));
+            _tenant.Rest(HttpMethod.Post, "/api/v1/extensions", bytes: ExtensionZip("show-ext-a"));
+            _tenant.Rest(HttpMethod.Post, "/api/v1/data-connections", "{\"qName\":\"Show DC B\",\"qConnectStatement\":\"CUSTOM CONNECT TO x\",\"qType\":\"folder\"}");
+            string dcA = (string)_tenant.Rest(HttpMethod.Post, "/api/v1/data-connections", "{\"qName\":\"Show DC A\",\"qConnectStatement\":\"CUSTOM CONNECT TO y\",\"qType\":\"folder\"}")["id"];
+
+            List<IQlikSenseBaseOutput> Extensions(string filter) => Job<IEnumerable<IQlikSenseBaseOutput>>((cmdlet, config, actions) =>
+                QlikSenseBaseOutput.Sort(actions.GetExtensions(new[] { ExtesionFilter.FromString(filter) }), "name=desc", cmdlet.Logger)).ToList();
+            List<IQlikSenseBaseOutput> Connections(string filter) => Job<IEnumerable<IQlikSenseBaseOutput>>((cmdlet, config, actions) =>
+                QlikSenseBaseOutput.Sort(actions.GetDataconnections(new[] { QlikSensePrepareExtensionFilter.FromString(filter) }), "", cmdlet.Logger)).ToList();
+
+            Assert.Equal(new[] { "show-ext-b", "show-ext-a" }, Extensions("Name=show-ext*").Select(x => x.Name));
+            Assert.Empty(Extensions("Name=no-such*"));
+            Assert.Equal(new[] { ("Show DC A", dcA), ("Show DC B", null) }, Connections("Name=Show DC*").Select(x => (x.Name, x.Name == "Show DC A" ? x.Id : null)));
+            Assert.Empty(Connections("Name=no-such*"));
+        }
+
+        [Fact]
+        public void ReloadReloadsTheMatchingAppsThroughTheEngine()
+        {
+            string a = MakeApp("Reload A");
+            string b = MakeApp("Reload B");
+
+            var reloaded = Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) =>
+                actions.Reload(cmdlet.RootDir, "Name=Reload*", null, false, new Dictionary<string, string>(), false, false, 0, "")).ToList();
+
+            Assert.True(reloaded.Count == 2, Output);
+            Assert.Equal(new[] { (a, "Done"), (b, "Done") }, reloaded.Select(x => (x.Id, x.Status)));
+            Assert.All(new[] { a, b }, x => Assert.False(string.IsNullOrEmpty((string)_tenant.Rest(HttpMethod.Get, "/api/v1/apps/" + x)["attributes"]["lastReloadTime"])));
+            Assert.Empty(Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) =>
+                actions.Reload(cmdlet.RootDir, "Name=Reload*,Stream=NoSuchSpace", null, false, new Dictionary<string, string>(), false, false, 0, "")));
+        }
+
+        [Fact]
+        public void PublishCopiesTheAppsIntoAManagedSpaceAndReplacesOnlyWithForce()
+        {
+            string a = MakeApp("Publish A");
+            string b = MakeApp("Publish B");
+
+            IEnumerable<QopsActionResult> Publish(string[] filters, bool removeArtefacts, string parameters = "") =>
+                Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => actions.PublishDocuments(filters, "", removeArtefacts), parameters);
+
+            var first = Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false).Single();
+            var second = Publish(new[] { $"Id={a},Name=Publish A,Stream=Publish Space" }, true).Single();
+
+            var space = _tenant.Rest(HttpMethod.Get, "/api/v1/spaces?limit=100")["data"].Single(x => (string)x["name"] == "Publish Space");
+            Assert.Equal("managed", (string)space["type"]);
+            var published = _tenant.Apps().Select(x => x["attributes"]).Where(x => (string)x["spaceId"] == (string)space["id"]).ToDictionary(x => (string)x["name"]);
+            Assert.True(published.Count == 2, Output);
+            Assert.Equal(("Done", (string)published["Publish B"]["id"]), (first.Status, first.Id));
+            Assert.Equal(("Done", (string)published["Publish A"]["id"]), (second.Status, second.Id));
+            Assert.Equal((b, a), ((string)published["Publish B"]["originAppId"], (string)published["Publish A"]["originAppId"]));
+            Assert.True((bool)published["Publish A"]["published"]);
+            Assert.Contains("// Publish A", Script(second.Id));
+            Assert.Equal(new[] { b }, _tenant.Apps().Select(x => x["attributes"]).Where(x => (string)x["spaceId"] == "" && ((string)x["name"]).StartsWith("Publish")).Select(x => (string)x["id"]));
+
+            SetScript(b, "LOAD 9 as N AutoGenerate 1;");
+            Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false).Single().Status);
+            Assert.Contains("Use flag -Force", Output);
+            Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space,Owner=nobody" }, false, "-Force").Single().Status);
+            Assert.DoesNotContain("LOAD 9", Script(first.Id));
+
+            var replaced = Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false, "-Force").Single();
+            Assert.Equal(("Done", first.Id), (replaced.Status, replaced.Id));
+            Assert.Equal("LOAD 9 as N AutoGenerate 1;", Script(first.Id));
+        }
+
+        [Fact]
+        public void ReleasePutsAppsIntoSharedAndManagedSpacesInplaceAndRemovesArtefacts()
+        {
+            MakeSpace("Release Team", "shared");
+            MakeApp("Release Shared");
+            MakeApp("Release Managed");
+            Prepare("Name=Release*");
+            string shared = Path.Combine(_host.Work, "Release Shared-prj");
+            string managed = Path.Combine(_host.Work, "Release Managed-prj");
+            File.WriteAllText(Path.Combine(shared, "App.yaml"), File.ReadAllText(Path.Combine(shared, "App.yaml")).Replace("Published: false", "Published: false\nSpace: Release Team"));
+            File.WriteAllText(Path.Combine(managed, "App.yaml"), File.ReadAllText(Path.Combine(managed, "App.yaml")).Replace("Published: false", "Published: true\nSpace: Release Prod"));
+
+            IEnumerable<QopsActionResult> Release(string filter, bool inplace, bool removeArtefacts) =>
+                Job<IEnumerable<QopsActionResult>>((cmdlet, config, actions) => ((QopsActions)actions).Release(false, false, false, cmdlet.RootDir, null,
+                    filter.Split(';'), false, SplitOrEmpty(config.Reduce), SplitOrEmpty(config.Ignore), null, null, null,
+                    new Dictionary<string, string>(), true, inplace, removeArtefacts, ""));
+            Dictionary<string, JToken> InSpace(string name)
+            {
+                string spaceId = (string)_tenant.Rest(HttpMethod.Get, "/api/v1/spaces?limit=100")["data"].Single(x => (string)x["name"] == name)["id"];
+                return _tenant.Apps().Select(x => x["attributes"]).Where(x => (string)x["spaceId"] == spaceId).ToDictionary(x => (string)x["name"]);
+            }
+
+            var first = Release("Name=Release*", false, false).ToList();
+
+            Assert.True(first.Count == 2 && first.All(x => x.Status == "Done"), Output);
+            JToken inTeam = InSpace("Release Team")["Release Shared"];
+            JToken inProd = InSpace("Release Prod")["Release Managed"];
+            Assert.Equal(string.Empty, (string)inTeam["publishTime"]);
+            Assert.True((bool)inProd["published"]);
+            Assert.Equal(new[] { (string)inProd["id"], (string)inTeam["id"] }, first.Select(x => x.Id).OrderBy(x => x == (string)inTeam["id"]));
+            Assert.Equal(2, _tenant.Apps().Count(x => (string)x["attributes"]["name"] == "Release Managed"));
+
+            File.WriteAllText(Path.Combine(managed, "Script.qvs"), "LOAD 5 as R AutoGenerate 1;");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{inProd["id"]}/media/files/kept.png", bytes: new byte[] { 7 });
+            var again = Release("Name=Release Managed", true, true).Single();
+
+            Assert.True(again.Status == "Done", Output);
+            Assert.Equal((string)inProd["id"], again.Id);
+            Assert.Equal("LOAD 5 as R AutoGenerate 1;", Script(again.Id));
+            Assert.Equal(new byte[] { 7 }, Fetch($"/api/v1/apps/{again.Id}/media/files/kept.png"));
+            Assert.Single(InSpace("Release Prod"));
+            Assert.Equal(2, _tenant.Apps().Count(x => (string)x["attributes"]["name"] == "Release Managed"));
+            Assert.False(Directory.Exists(managed));
+            Assert.True(Directory.Exists(shared));
+            Assert.Empty(Release("Name=No such app", false, false) ?? new List<QopsActionResult>());
+        }
+
+        [Fact]
+        public void ListsAreReadPageByPageAndATrailingSlashIsFollowed()
+        {
+            for (int i = 0; i < TenantFixture.PageSizePlus; i++)
+            {
+                _tenant.Rest(HttpMethod.Post, "/api/v1/apps", $"{{\"attributes\":{{\"name\":\"Paged {i}\"}}}}");
+            }
+
+            int all = _tenant.Apps().Count;
+            var read = Job<Tuple<List<string>, List<string>, int>>((cmdlet, config, actions) =>
+            {
+                var helper = new QlikSaasHelper(config, cmdlet.Logger, cmdlet);
+                return Tuple.Create(
+                    helper.GetAppIdentifiers().Select(x => x.AppName).ToList(),
+                    helper.GetApps().Select(x => x.attributes.name).ToList(),
+                    helper.GetItems().Count());
+            });
+
+            Assert.True(read != null && all > TenantFixture.PageSizePlus, Output);
+            Assert.Equal(all, read.Item1.Count);
+            Assert.Equal(read.Item1, read.Item2);
+            Assert.Equal(all, read.Item3);
+            Assert.Equal(Enumerable.Range(0, TenantFixture.PageSizePlus).Select(x => $"Paged {x}"), read.Item1.Where(x => x.StartsWith("Paged ")));
+        }
+
+        [Fact]
+        public void SpacesAreFoundByNameAndTypeAndTheCurrentUserByTheMeRedirect()
+        {
+            string team = MakeSpace("Lookup Team", "shared");
+            string prod = MakeSpace("Lookup Prod", "managed");
+
+            var read = Job<Dictionary<string, object>>((cmdlet, config, actions) =>
+            {
+                var helper = new QlikSaasHelper(config, cmdlet.Logger, cmdlet);
+                helper.CreateSpace("Lookup New");
+                return new Dictionary<string, object>
+                {
+                    ["team"] = helper.GetSpaceId("Lookup Team"),
+                    ["unknown"] = helper.GetSpaceId("Lookup Nothing"),
+                    ["managed"] = helper.GetManagedSpaces().Select(x => x.name).Where(x => x.StartsWith("Lookup")).OrderBy(x => x).ToList(),
+                    ["shared"] = helper.GetSharedSpaces().Select(x => x.name).Where(x => x.StartsWith("Lookup")).ToList(),
+                    ["byId"] = helper.GetSpace(prod).name,
+                    ["me"] = helper.GetCurrentUserId()
+                };
+            });
+
+            Assert.True(read != null, Output);
+            Assert.Equal(team, read["team"]);
+            Assert.Null(read["unknown"]);
+            Assert.Equal(new List<string> { "Lookup New", "Lookup Prod" }, read["managed"]);
+            Assert.Equal(new List<string> { "Lookup Team" }, read["shared"]);
+            Assert.Equal("Lookup Prod", read["byId"]);
+            Assert.Equal(_tenant.UserId("alice@example.com"), read["me"]);
+        }
+
+        [Fact]
+        public void ALongAppHashIsSplitOverSeveralLogoFilesAndReadBackWhole()
+        {
+            string id = MakeApp("Hash A");
+            var hash = new QopsModule.Dtos.AppHash { Hash = "abc123", UntrackedFiles = Enumerable.Range(0, 5000).Select(x => $"Hash A-prj/Sheets/sheet-{x:D5}/file.yaml").ToList() };
+
+            string read = Job<string>((cmdlet, config, actions) =>
+            {
+                var helper = new QlikSaasHelper(config, cmdlet.Logger, cmdlet);
+                foreach (var entry in helper.GetAppHashContentEntries(hash))
+                {
+                    helper.UploadStaticContent(id, entry);
+                }
+
+                return helper.GetAppHashFromQlik(id);
+            });
+
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(hash);
+            Assert.True(json.Length > 2 * 64512, "the hash fits in fewer than three files");
+            Assert.Equal(json, read);
+            Fetch($"/api/v1/apps/{id}/media/files/LOGO2.jpg");
+            string none = MakeApp("Hash B");
+            Assert.Equal(0, Job<int>((cmdlet, config, actions) => new QlikSaasHelper(config, cmdlet.Logger, cmdlet).GetAppHashFromQlik(none).Length));
         }
     }
 }
