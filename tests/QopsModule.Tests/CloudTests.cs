@@ -253,6 +253,7 @@ namespace QopsModule.Tests
             Assert.All(prepared, x => Assert.Equal("Done", x.Status));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_host.Work, "Prep A-prj/LibraryContent/_self/appcontent/pic.png")));
             Assert.Contains("// Prep B", File.ReadAllText(Path.Combine(_host.Work, "Prep B-prj/Script.qvs")));
+            Assert.Empty(Prepare("Name=No such app") ?? new List<QopsActionResult>());
 
             File.WriteAllText(Path.Combine(_host.Work, "Prep A-prj/Script.qvs"), "LOAD 2 as Y AutoGenerate 1;");
             _tenant.Rest(HttpMethod.Delete, $"/api/v1/apps/{a}/media/files/pic.png");
@@ -268,7 +269,12 @@ namespace QopsModule.Tests
             string newB = (string)_tenant.App("Prep B")["id"];
             Assert.NotEqual(b, newB);
             Assert.Contains("// Prep B", Script(newB));
-            Assert.Equal(new[] { bob, bob }, new[] { a, newB }.Select(x => (string)_tenant.Rest(HttpMethod.Get, "/api/v1/apps/" + x)["attributes"]["ownerId"]));
+            Assert.Equal(new[] { bob, bob }, new[] { a, newB }.Select(Owner));
+
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{newB}/owner", $"{{\"ownerId\":\"{_tenant.UserId("alice@example.com")}\"}}");
+            Assert.Equal("Done", Build("Name=Prep B", setOwner: "no-such-user").Single().Status);
+            Assert.Contains("Can`t change app owner", Output);
+            Assert.Equal(_tenant.UserId("alice@example.com"), Owner(newB));
         }
 
         [Fact]
