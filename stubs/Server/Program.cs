@@ -14,6 +14,7 @@ X509Certificate2 certificate = SelfSignedCertificate.Create();
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
 ManagementService.AddServices(builder.Services, options.DataFolder);
+builder.Services.AddSingleton(new TenantStore(options.DataFolder, store, options.ApiKeys, options.TenantUsers));
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
@@ -22,9 +23,17 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     {
         kestrel.ListenLocalhost(options.UpdatePort);
     }
+    if (options.TenantPort != 0)
+    {
+        kestrel.ListenLocalhost(options.TenantPort, listen => listen.UseHttps(certificate));
+    }
 });
 
 var app = builder.Build();
+if (options.TenantPort != 0)
+{
+    TenantEndpoints.UseApiKeys(app, options.TenantPort);
+}
 EngineEndpoints.UsePrefixedPaths(app);
 ManagementService.Use(app, options.ManagementPort);
 app.UseRouting();
@@ -32,6 +41,10 @@ EngineEndpoints.Map(app);
 if (options.UpdatePort != 0)
 {
     UpdateSource.Map(app, options);
+}
+if (options.TenantPort != 0)
+{
+    TenantEndpoints.Map(app, options.TenantPort);
 }
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
 Console.WriteLine($"Management service on http://localhost:{options.ManagementPort}/QMS/Service");
