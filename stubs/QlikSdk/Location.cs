@@ -195,7 +195,7 @@ namespace Qlik.Engine
     /// </summary>
     public class Location : ILocation
     {
-        private readonly Uri _baseUri;
+        private Uri _baseUri;
         private readonly Dictionary<string, string> _authHeaders = new Dictionary<string, string>();
         private readonly X509Certificate2Collection _clientCertificates = new X509Certificate2Collection();
         private bool _certificateValidation = true;
@@ -256,6 +256,12 @@ namespace Qlik.Engine
         {
             _authHeaders.Clear();
             _authHeaders["X-Engine-User"] = $"UserDirectory={userDirectory}; UserId={userId}";
+            // A direct connection goes to the engine's own port unless the url names one.
+            if (_baseUri.IsDefaultPort)
+            {
+                _baseUri = new UriBuilder(_baseUri) { Port = 4747 }.Uri;
+            }
+
             if (certificates != null)
             {
                 _clientCertificates.AddRange(certificates);

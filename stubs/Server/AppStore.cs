@@ -177,6 +177,127 @@ namespace StandIn.Server
         }
 
         /// <summary>
+        /// Changes the document of an app and writes it back; returns it, or null when there is
+        /// no such app.
+        /// </summary>
+        public JsonObject Update(string id, Action<JsonObject> change)
+        {
+            lock (_sync)
+            {
+                JsonObject document = Read(id);
+                if (document == null)
+                {
+                    return null;
+                }
+
+                change(document);
+                document["id"] = id;
+                Write(id, document);
+                return document;
+            }
+        }
+
+        /// <summary>
+        /// Deletes an app; false when there is no such app.
+        /// </summary>
+        public bool Delete(string id)
+        {
+            lock (_sync)
+            {
+                string path = PathOf(id);
+                if (path == null || !File.Exists(path))
+                {
+                    return false;
+                }
+
+                File.Delete(path);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Adds a document as a new, unpublished app with the given name and owner; returns its
+        /// document.
+        /// </summary>
+        public JsonObject Add(JsonObject document, string name, JsonObject owner)
+        {
+            string id = Guid.NewGuid().ToString();
+            document = document.DeepClone().AsObject();
+            document["id"] = id;
+            document["name"] = name;
+            document["owner"] = owner;
+            document["createdDate"] = DateTime.UtcNow.ToString("o");
+            document["published"] = false;
+            document["publishTime"] = null;
+            document["stream"] = null;
+            lock (_sync)
+            {
+                Write(id, document);
+                return document;
+            }
+        }
+
+        /// <summary>
+        /// Puts the content of the source app (script, objects, data and the rest) into the
+        /// target app, which keeps its id, name, owner, stream, publishing, tags and custom
+        /// properties; a published target gets its new sheets published and approved. Returns the
+        /// target document, or null when either app is unknown.
+        /// </summary>
+        public JsonObject Replace(string sourceId, string targetId)
+        {
+            string[] kept = { "id", "name", "owner", "createdDate", "published", "publishTime", "stream", "tags", "customProperties" };
+            lock (_sync)
+            {
+                JsonObject source = Read(sourceId);
+                JsonObject target = Read(targetId);
+                if (source == null || target == null)
+                {
+                    return null;
+                }
+
+                JsonObject replaced = source.DeepClone().AsObject();
+                foreach (string name in kept)
+                {
+                    replaced[name] = target[name]?.DeepClone();
+                }
+
+                if ((bool?)replaced["published"] == true)
+                {
+                    foreach (JsonObject node in (replaced["objects"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    {
+                        if ((string)node["qProperty"]?["qInfo"]?["qType"] == "sheet")
+                        {
+                            JsonObject meta = node["qMeta"] as JsonObject ?? new JsonObject();
+                            meta["published"] = true;
+                            meta["approved"] = true;
+                            node["qMeta"] = meta;
+                        }
+                    }
+                }
+
+                Write(targetId, replaced);
+                return replaced;
+            }
+        }
+
+        /// <summary>
+        /// Adds a stream; returns it.
+        /// </summary>
+        public JsonObject AddStream(string name)
+        {
+            lock (_sync)
+            {
+                List<JsonObject> streams = Streams().ToList();
+                var stream = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = name };
+                streams.Add(stream);
+                string temporary = _streamsFile + ".tmp";
+                File.WriteAllText(temporary, new JsonArray(streams.Select(x => (JsonNode)x.DeepClone()).ToArray()).ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                File.Move(temporary, _streamsFile, true);
+                return stream;
+            }
+        }
+
+        /// <summary>
         /// The streams.
         /// </summary>
         public IEnumerable<JsonObject> Streams()

@@ -4,23 +4,39 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Server;
 
 var options = ServerOptions.Parse(args);
 var store = new AppStore(options.DataFolder);
 X509Certificate2 certificate = SelfSignedCertificate.Create();
+X509Certificate2 clientCertificate = ClientCertificate.LoadOrCreate(options.DataFolder, options.ClientPassword);
 
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
+builder.Services.AddSingleton(new UserStore(options.DataFolder));
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
+    // The repository and proxy take only the client certificate written into the data folder.
+    var clientLogin = new HttpsConnectionAdapterOptions
+    {
+        ServerCertificate = certificate,
+        ClientCertificateMode = ClientCertificateMode.RequireCertificate,
+        ClientCertificateValidation = (sent, chain, errors) => sent.Thumbprint == clientCertificate.Thumbprint
+    };
+    kestrel.ListenLocalhost(options.RepositoryPort, listen => listen.UseHttps(clientLogin));
+    kestrel.ListenLocalhost(options.ProxyPort, listen => listen.UseHttps(clientLogin));
 });
 
 var app = builder.Build();
 EngineEndpoints.UsePrefixedPaths(app);
+Repository.UseRequestChecks(app, options.RepositoryPort, options.ProxyPort);
 app.UseRouting();
 EngineEndpoints.Map(app);
-Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
+RepositoryEndpoints.Map(app);
+RepositoryAppEndpoints.Map(app, options.DataFolder);
+ProxyEndpoints.Map(app);
+Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, repository on {options.RepositoryPort}, proxy on {options.ProxyPort} (client certificate {Path.GetFullPath(Path.Combine(options.DataFolder, ClientCertificate.FileName))}), data in {Path.GetFullPath(options.DataFolder)}");
 app.Run();

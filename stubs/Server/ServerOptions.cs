@@ -4,7 +4,9 @@ using System;
 namespace StandIn.Server
 {
     /// <summary>
-    /// Command-line options: --data &lt;folder&gt; (required) and --engine-port &lt;port&gt; (4747).
+    /// Command-line options: --data &lt;folder&gt; (required), --engine-port &lt;port&gt; (4747),
+    /// --repository-port &lt;port&gt; (4242), --proxy-port &lt;port&gt; (4243) and
+    /// --client-password &lt;password&gt; (the password of the client certificate it writes).
     /// </summary>
     public sealed class ServerOptions
     {
@@ -17,6 +19,21 @@ namespace StandIn.Server
         /// The https port of the engine documents.
         /// </summary>
         public int EnginePort { get; private set; } = 4747;
+
+        /// <summary>
+        /// The https port of the repository service.
+        /// </summary>
+        public int RepositoryPort { get; private set; } = 4242;
+
+        /// <summary>
+        /// The https port of the proxy session API.
+        /// </summary>
+        public int ProxyPort { get; private set; } = 4243;
+
+        /// <summary>
+        /// The password of the client certificate (client.pfx in the data folder).
+        /// </summary>
+        public string ClientPassword { get; private set; } = "";
 
         /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
@@ -34,6 +51,15 @@ namespace StandIn.Server
                         break;
                     case "--engine-port":
                         options.EnginePort = int.Parse(value);
+                        break;
+                    case "--repository-port":
+                        options.RepositoryPort = int.Parse(value);
+                        break;
+                    case "--proxy-port":
+                        options.ProxyPort = int.Parse(value);
+                        break;
+                    case "--client-password":
+                        options.ClientPassword = value;
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");

@@ -24,6 +24,11 @@ namespace QopsModule.Tests
         public ServerHost(int enginePort = 0, string options = "")
         {
             EnginePort = enginePort == 0 ? FreePort() : enginePort;
+            // The repository and proxy take free ports unless the options name theirs.
+            if (!options.Contains("--repository-port"))
+            {
+                options += $" --repository-port {FreePort()} --proxy-port {FreePort()}";
+            }
             // The test's own output path, with the same configuration, names the server's.
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
