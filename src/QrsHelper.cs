@@ -969,7 +969,7 @@ namespace QopsModule
                     var tempId = Guid.NewGuid().ToString();
                     var response = MakeRequest(QrsUrl, $"/qrs/app/{app.AppId}/export/{tempId}", $"skipData={noData}", "POST", null).Body;
                     var path = JObject.Parse(response)["downloadPath"].ToString();
-                    var qvfName = path.Split('/').Last().Split('?')[0];
+                    var qvfName = WebUtility.UrlDecode(path.Split('/').Last().Split('?')[0]);
                     Logger.LogInformation("Writing " + qvfName);
                     var param = path.Split('?')[1];
                     path = path.Split('?')[0];
@@ -1282,7 +1282,7 @@ namespace QopsModule
             }
             string userDirectory;
             string name;
-            if (ownerFull.Contains("\\\\"))
+            if (ownerFull.Contains("\\"))
             {
                 name = ownerFull.Replace("\\\\", "\\").Split('\\')[1];
                 userDirectory = ownerFull.Replace("\\\\", "\\").Split('\\')[0];

@@ -16,6 +16,11 @@ X509Certificate2 clientCertificate = ClientCertificate.LoadOrCreate(options.Data
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
 builder.Services.AddSingleton(new UserStore(options.DataFolder));
+builder.Services.AddSingleton(new ReloadTaskStore(options.DataFolder));
+foreach (string kind in RepositoryItemEndpoints.Kinds)
+{
+    builder.Services.AddSingleton(new ItemStore(options.DataFolder, kind));
+}
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
@@ -24,7 +29,9 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     {
         ServerCertificate = certificate,
         ClientCertificateMode = ClientCertificateMode.RequireCertificate,
-        ClientCertificateValidation = (sent, chain, errors) => sent.Thumbprint == clientCertificate.Thumbprint
+        ClientCertificateValidation = (sent, chain, errors) => sent.Thumbprint == clientCertificate.Thumbprint,
+        // A TLS session resumed here on another port confuses the listener that takes no client certificate.
+        OnAuthenticate = (connection, ssl) => ssl.AllowTlsResume = false
     };
     kestrel.ListenLocalhost(options.RepositoryPort, listen => listen.UseHttps(clientLogin));
     kestrel.ListenLocalhost(options.ProxyPort, listen => listen.UseHttps(clientLogin));
@@ -37,6 +44,9 @@ app.UseRouting();
 EngineEndpoints.Map(app);
 RepositoryEndpoints.Map(app);
 RepositoryAppEndpoints.Map(app, options.DataFolder);
+RepositoryReloadEndpoints.Map(app);
+RepositoryItemEndpoints.Map(app);
+RepositoryObjectEndpoints.Map(app);
 ProxyEndpoints.Map(app);
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, repository on {options.RepositoryPort}, proxy on {options.ProxyPort} (client certificate {Path.GetFullPath(Path.Combine(options.DataFolder, ClientCertificate.FileName))}), data in {Path.GetFullPath(options.DataFolder)}");
 app.Run();

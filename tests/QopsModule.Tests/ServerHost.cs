@@ -40,6 +40,8 @@ namespace QopsModule.Tests
             };
             _process = Process.Start(start);
             _process.StandardOutput.ReadLine();
+            // The rest of the server's output is read away, so that a full pipe never stops it.
+            new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
             for (int i = 0; i < 100 && !Listening(EnginePort); i++)
             {
                 Thread.Sleep(100);
