@@ -4,17 +4,25 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.DependencyInjection;
 using StandIn.Server;
 
 var options = ServerOptions.Parse(args);
 var store = new AppStore(options.DataFolder);
 X509Certificate2 certificate = SelfSignedCertificate.Create();
+X509Certificate2 clientCertificate = ClientCertificate.LoadOrCreate(options.DataFolder, options.ClientPassword);
 
 var builder = WebApplication.CreateBuilder();
 builder.Services.AddSingleton(store);
 ManagementService.AddServices(builder.Services, options.DataFolder);
 builder.Services.AddSingleton(new TenantStore(options.DataFolder, store, options.ApiKeys, options.TenantUsers));
+builder.Services.AddSingleton(new UserStore(options.DataFolder));
+builder.Services.AddSingleton(new ReloadTaskStore(options.DataFolder));
+foreach (string kind in RepositoryItemEndpoints.Kinds)
+{
+    builder.Services.AddSingleton(new ItemStore(options.DataFolder, kind));
+}
 builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.ListenLocalhost(options.EnginePort, listen => listen.UseHttps(certificate));
@@ -27,6 +35,17 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     {
         kestrel.ListenLocalhost(options.TenantPort, listen => listen.UseHttps(certificate));
     }
+    // The repository and proxy take only the client certificate written into the data folder.
+    var clientLogin = new HttpsConnectionAdapterOptions
+    {
+        ServerCertificate = certificate,
+        ClientCertificateMode = ClientCertificateMode.RequireCertificate,
+        ClientCertificateValidation = (sent, chain, errors) => sent.Thumbprint == clientCertificate.Thumbprint,
+        // A TLS session resumed here on another port confuses the listener that takes no client certificate.
+        OnAuthenticate = (connection, ssl) => ssl.AllowTlsResume = false
+    };
+    kestrel.ListenLocalhost(options.RepositoryPort, listen => listen.UseHttps(clientLogin));
+    kestrel.ListenLocalhost(options.ProxyPort, listen => listen.UseHttps(clientLogin));
 });
 
 var app = builder.Build();
@@ -36,8 +55,15 @@ if (options.TenantPort != 0)
 }
 EngineEndpoints.UsePrefixedPaths(app);
 ManagementService.Use(app, options.ManagementPort);
+Repository.UseRequestChecks(app, options.RepositoryPort, options.ProxyPort);
 app.UseRouting();
 EngineEndpoints.Map(app);
+RepositoryEndpoints.Map(app);
+RepositoryAppEndpoints.Map(app, options.DataFolder);
+RepositoryReloadEndpoints.Map(app);
+RepositoryItemEndpoints.Map(app);
+RepositoryObjectEndpoints.Map(app);
+ProxyEndpoints.Map(app);
 if (options.UpdatePort != 0)
 {
     UpdateSource.Map(app, options);
@@ -46,6 +72,6 @@ if (options.TenantPort != 0)
 {
     TenantEndpoints.Map(app, options.TenantPort);
 }
-Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, data in {Path.GetFullPath(options.DataFolder)}");
+Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, repository on {options.RepositoryPort}, proxy on {options.ProxyPort} (client certificate {Path.GetFullPath(Path.Combine(options.DataFolder, ClientCertificate.FileName))}), data in {Path.GetFullPath(options.DataFolder)}");
 Console.WriteLine($"Management service on http://localhost:{options.ManagementPort}/QMS/Service");
 app.Run();
