@@ -2662,10 +2662,10 @@ namespace QopsModule
 
                                 foreach (var app in apps)
                                 {
-                                    // With -Attached the result carries an app id that must be
-                                    // resolved to its task id; in the other modes it already is a
-                                    // task id.
-                                    var taskId = Attached ? helper.GetTaskId(app.Id) : app.Id;
+                                    // An attached reload (the default) gives an app id that must
+                                    // be resolved to its task id; status and detached runs
+                                    // already give a task id.
+                                    var taskId = !_status && !_detached ? helper.GetTaskId(app.Id) : app.Id;
                                     // Only status and detached runs report server task states.
                                     // Failed, FinishedFail and Error mark a failed run for the log
                                     // reader.

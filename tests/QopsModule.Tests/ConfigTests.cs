@@ -31,7 +31,7 @@ namespace QopsModule.Tests
         /// Runs QOps-Configure in pwsh in a terminal (script), typing each answer once the
         /// output has gone quiet, and answering the terminal's cursor position queries.
         /// </summary>
-        private static string Configure(ModuleHost host, params string[] answers)
+        internal static string Configure(ModuleHost host, params string[] answers)
         {
             var command = $"pwsh -NoProfile -NoLogo -Command \"Import-Module '{typeof(QopsCmdlet).Assembly.Location}' -WarningAction SilentlyContinue; QOps-Configure\"";
             var start = new ProcessStartInfo("script") { ArgumentList = { "-qec", command, "/dev/null" }, WorkingDirectory = host.Work, RedirectStandardInput = true, RedirectStandardOutput = true };

@@ -404,6 +404,78 @@ namespace QopsModule.Tests
             return id;
         }
 
+        /// <summary>
+        /// QOps-Reload -Filter filter [-Detached] -Wait -ShowLogs tail after its check, with the
+        /// cmdlet's reading of the script logs.
+        /// </summary>
+        private static List<ReloadResult> Reload(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool detached, int tail)
+        {
+            var apps = Actions(cmdlet, config).Reload(cmdlet.RootDir, filter, null, detached, InvokeSenseJobCmdlet.Placeholders(config), true, tail != 0, tail, "");
+            var results = new List<ReloadResult>();
+            using (var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config)))
+            {
+                helper.Connect(config, cmdlet);
+                foreach (var app in apps)
+                {
+                    var taskId = !detached ? helper.GetTaskId(app.Id) : app.Id;
+                    bool isFailBySenseTaskStatus = detached && (app.Status == "Failed" || app.Status == "FinishedFail" || app.Status == "Error");
+                    results.Add(app.GetReloadResult(helper.GetTaskLog(taskId, tail, isFailBySenseTaskStatus)));
+                }
+            }
+
+            return results;
+        }
+
+        [Fact]
+        public void ReloadAttachedReloadsEachMatchedAppInTheEngine()
+        {
+            string first = MakeApp("Rla One", "SET vA = 1;\nLOAD 1 as X AutoGenerate 1;");
+            string second = MakeApp("Rla Two", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            List<ReloadResult> results = null;
+
+            var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rla*", false, 0));
+
+            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done" }) == true, run.Output);
+            Assert.NotNull((string)Document(first)["lastReloadTime"]);
+            Assert.Contains(Document(second)["variables"], x => (string)x["qProperty"]["qName"] == "vB" && (bool)x["qIsScriptCreated"]);
+        }
+
+        [Fact]
+        public void ReloadDetachedRunsTheAppsTasksAndStatusAndLogsFollowHowTheyEnded()
+        {
+            string good = MakeApp("Rld Good", "SET vGood = 1;\nLOAD 1 as X AutoGenerate 1;");
+            string bad = MakeApp("Rld Bad", "LOAD 'unclosed as X AutoGenerate 1;");
+            List<ReloadResult> results = null;
+
+            var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rld*", true, 5));
+
+            // Each app got its manually triggered task; the bad script's reload failed and only
+            // its log is printed.
+            Assert.True(results?.Count == 2, run.Output);
+            ReloadResult goodResult = results.Single(x => x.Name == "Manually triggered reload of Rld Good");
+            ReloadResult badResult = results.Single(x => x.Name == "Manually triggered reload of Rld Bad");
+            Assert.Equal("FinishedSuccess", goodResult.Status);
+            Assert.Equal("FinishedFail", badResult.Status);
+            Assert.Contains("Execution finished.", goodResult.Log);
+            Assert.Contains("Syntax error: unclosed '", badResult.Log);
+            Assert.Contains("Logs for task " + badResult.Id, run.Output);
+            Assert.DoesNotContain("Logs for task " + goodResult.Id, run.Output);
+            Assert.NotNull((string)Document(good)["lastReloadTime"]);
+            Assert.Null((string)Document(bad)["lastReloadTime"]);
+
+            // QOps-Reload -Status -Filter 'Name=Rld*' after its check.
+            var status = _fixture.Run((cmdlet, config) =>
+            {
+                using var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                helper.Connect(config, cmdlet);
+                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), false, true), true);
+            });
+
+            Assert.True(status.Objects.Count == 2, status.Output);
+            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess") },
+                status.Objects.Select(x => (QopsActionResult)x.BaseObject).Select(x => (x.Id, x.Status)).OrderBy(x => x.Status));
+        }
+
         [Fact]
         public void AppsListsTheServersAppsThatMatchTheFilter()
         {
@@ -419,6 +491,26 @@ namespace QopsModule.Tests
             Assert.True(run.Objects.Count == 2, run.Output);
             Assert.Equal(new[] { "List Beta", "List Alpha" }, run.Objects.Select(x => ((SenseAppInfo)x.BaseObject).Name).ToArray());
             Assert.All(run.Objects, x => Assert.Equal("tester", ((SenseAppInfo)x.BaseObject).Owner.name));
+        }
+    }
+
+    public class SenseConfigureTests
+    {
+        [Fact]
+        public void ConfigureInServerModeAsksAgainForAWrongPasswordAndItsConnectionTestPasses()
+        {
+            using var server = new ServerHost(4747, $"--repository-port 4242 --proxy-port 4243 --client-password {SenseFixture.Password}");
+            using var host = new ModuleHost();
+            string certificate = Path.Combine(server.DataFolder, "client.pfx");
+
+            var output = ConfigTests.Configure(host, "onprem", "qliksense", "1", certificate, "wrong", certificate, SenseFixture.Password,
+                "https://localhost", "L", "TESTDIR\\tester", "*", "", "L", "", "", "f", "t", "Y", "Y", "L");
+
+            Assert.Contains("Incorrect password or certificate path", output);
+            Assert.Contains("QlikSense connection validated successfully", output);
+            Assert.DoesNotContain("validation failed", output);
+            string local = File.ReadAllText(Path.Combine(host.Work, ".qopsconfig"));
+            Assert.Contains("Profile: onprem", local);
         }
     }
 }
