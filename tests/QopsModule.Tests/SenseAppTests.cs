@@ -476,21 +476,66 @@ namespace QopsModule.Tests
                 status.Objects.Select(x => (QopsActionResult)x.BaseObject).Select(x => (x.Id, x.Status)).OrderBy(x => x.Status));
         }
 
-        [Fact]
-        public void AppsListsTheServersAppsThatMatchTheFilter()
+        /// <summary>
+        /// QOps-Apps -Filter filter -Sort sort after its check: ShowApps, then SenseAppInfo.Sort.
+        /// </summary>
+        private (List<PSObject> Objects, string Output) Apps(string filter, string sort = "")
         {
-            MakeApps("List Alpha", "List Beta", "Other Gamma");
-
-            // QOps-Apps -Filter 'Name=List*' -Sort name=desc after its check: ShowApps, then SenseAppInfo.Sort.
-            var run = _fixture.Run((cmdlet, config) =>
+            return _fixture.Run((cmdlet, config) =>
             {
-                var apps = Actions(cmdlet, config).ShowApps(cmdlet.RootDir, QopsCmdlet.SplitBySemicolon("Name=List*"));
-                cmdlet.WriteObject(SenseAppInfo.Sort(apps.Select(x => (SenseAppInfo)x), "name=desc"), true);
+                var apps = Actions(cmdlet, config).ShowApps(cmdlet.RootDir, QopsCmdlet.SplitBySemicolon(filter));
+                cmdlet.WriteObject(SenseAppInfo.Sort(apps.Select(x => (SenseAppInfo)x), sort), true);
             });
+        }
 
-            Assert.True(run.Objects.Count == 2, run.Output);
-            Assert.Equal(new[] { "List Beta", "List Alpha" }, run.Objects.Select(x => ((SenseAppInfo)x.BaseObject).Name).ToArray());
-            Assert.All(run.Objects, x => Assert.Equal("tester", ((SenseAppInfo)x.BaseObject).Owner.name));
+        private static string[] Names(IEnumerable<PSObject> objects)
+        {
+            return objects.Select(x => ((SenseAppInfo)x.BaseObject).Name).ToArray();
+        }
+
+        [Fact]
+        public void AppsListsTheAppsMatchedByNameStreamAndOwnerSortedAndSaysWhenNothingMatches()
+        {
+            MakeApp("Flt North", "LOAD 1 as X AutoGenerate 1;", "Flt Stream");
+            MakeApp("Flt South", "LOAD 1 as X AutoGenerate 1;", "Flt Stream");
+            MakeApp("Flt Draft", "LOAD 1 as X AutoGenerate 1;");
+
+            Assert.Equal(new[] { "Flt North", "Flt South" }, Names(Apps("Name=Flt*,Stream=flt stream", "name=asc").Objects));
+            Assert.Equal(new[] { "Flt Draft", "Flt North" }, Names(Apps("Name=Flt Draft;Name=*north", "name=asc").Objects));
+            Assert.Equal(new[] { "Flt South", "Flt North", "Flt Draft" }, Names(Apps("Name=Flt*,Owner=TEST*", "name=desc").Objects));
+            var none = Apps("Name=Flt*,Owner=nobody");
+            Assert.Empty(none.Objects);
+            Assert.Contains("Nothing found.", none.Output);
+        }
+
+        [Fact]
+        public void SetAppOwnerLeavesTheOwnerForAnUnknownUserOrAUserWithoutDirectory()
+        {
+            MakeApp("Keep Owner", "LOAD 1 as X AutoGenerate 1;");
+
+            _fixture.Host.Output.GetStringBuilder().Clear();
+            _fixture.Host.Run("QOps-SetAppOwner -Filter 'Name=Keep Owner' -Owner 'TESTDIR\\ghost'; QOps-SetAppOwner -Filter 'Name=Keep Owner' -Owner 'ghost'");
+
+            string output = _fixture.Host.Output.ToString();
+            Assert.Contains("Can`t find user TESTDIR\\ghost", output);
+            Assert.Contains("Warning: Incorrect format of user", output);
+            Assert.Equal("tester", ServerApp("Keep Owner").owner.userId);
+        }
+
+        [Fact]
+        public void PublishRefusesAnAppAlreadyInAStreamAndAFilterWithoutStream()
+        {
+            string published = MakeApp("Pub Done", "LOAD 1 as X AutoGenerate 1;", "Pub Done Stream");
+            string draft = MakeApp("Pub Half", "LOAD 1 as X AutoGenerate 1;");
+
+            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).PublishDocuments(
+                QopsCmdlet.SplitBySemicolon($"Id={published},Name=Pub Done,Stream=Other Stream;Id={draft},Name=Pub Half"), "", false), true));
+
+            Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Failed" }), run.Output);
+            Assert.Contains("has already been published in stream:Pub Done Stream", run.Output);
+            Assert.Contains("Please fill empty values in this filter", run.Output);
+            Assert.Equal("Pub Done Stream", (string)Document(published)["stream"]["name"]);
+            Assert.False(Document(draft)["published"].Value<bool>());
         }
     }
 
