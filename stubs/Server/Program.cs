@@ -62,6 +62,8 @@ RepositoryEndpoints.Map(app);
 RepositoryAppEndpoints.Map(app, options.DataFolder);
 RepositoryReloadEndpoints.Map(app);
 RepositoryItemEndpoints.Map(app);
+RepositoryItemWriteEndpoints.Map(app, options.DataFolder);
+RepositoryReloadTaskWriteEndpoints.Map(app);
 RepositoryObjectEndpoints.Map(app);
 ProxyEndpoints.Map(app);
 if (options.UpdatePort != 0)

@@ -117,6 +117,34 @@ namespace StandIn.Server
         }
 
         /// <summary>
+        /// Replaces the fields of a task with the given ones, keeping its id and operational
+        /// record; false when there is none with this id.
+        /// </summary>
+        public bool Put(string id, JsonObject fields)
+        {
+            lock (_sync)
+            {
+                List<JsonObject> tasks = All();
+                JsonObject task = tasks.FirstOrDefault(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
+                if (task == null)
+                {
+                    return false;
+                }
+
+                foreach (KeyValuePair<string, JsonNode> field in fields)
+                {
+                    if (field.Key != "id" && field.Key != "operational")
+                    {
+                        task[field.Key] = field.Value?.DeepClone();
+                    }
+                }
+
+                Write(tasks);
+                return true;
+            }
+        }
+
+        /// <summary>
         /// The manually triggered task of an app, added ("Manually triggered reload of NAME") when
         /// it has none.
         /// </summary>

@@ -7,14 +7,14 @@ namespace StandIn.Server
 {
     /// <summary>
     /// GET qrs/{kind}, qrs/{kind}/full (with filter) and qrs/{kind}/{id} for tag,
-    /// CustomPropertyDefinition and extension, each kept in an ItemStore of the data folder.
+    /// CustomPropertyDefinition, extension and dataconnection, each kept in an ItemStore of the data folder.
     /// </summary>
     public static class RepositoryItemEndpoints
     {
         /// <summary>
         /// The kinds served, which name both the path and the store's file.
         /// </summary>
-        public static readonly string[] Kinds = { "tag", "CustomPropertyDefinition", "extension" };
+        public static readonly string[] Kinds = { "tag", "CustomPropertyDefinition", "extension", "dataconnection" };
 
         /// <summary>
         /// The store of a kind (one of Kinds).
