@@ -150,5 +150,116 @@ namespace QopsModule.Tests
             Assert.Contains("Tag with name Tag Alpha already exists.", built.Output);
             Assert.NotNull(Id("tag", "Tag Beta"));
         }
+
+        [Fact]
+        public void CustomPropertiesAreListedPreparedAndBuilt()
+        {
+            EnsureDefinition("Cp Region", "North", "South");
+            EnsureDefinition("Cp Owner", "Sales");
+
+            // QOps-ShowCustomProperties -Filter 'Cp*' -Sort name=asc after its check.
+            var shown = WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Cp*").Select(QlikSensePrepareExtensionFilter.FromString).ToList();
+                QopsModuleCommands.QopsShowCustomProperties.SavedFilter = senseFilters.All(x => x.IsEmpty) ? "*" : string.Join(";", senseFilters);
+                var found = qrs.GetCustomPropertiesWithId().Where(x => senseFilters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name))).ToList();
+                cmdlet.WriteObject(QlikSenseBaseOutputNoId.Sort(found, "name=asc", cmdlet.Logger).Select(x => (QrsCustomPropertyFull)x), true);
+            });
+            Assert.True(shown.Objects.Count == 2, shown.Output);
+            Assert.Equal(new[] { "Cp Owner", "Cp Region" }, shown.Objects.Select(x => ((QrsCustomPropertyFull)x.BaseObject).Name));
+            Assert.Equal("Name=Cp*,Id=*", QopsModuleCommands.QopsShowCustomProperties.SavedFilter);
+
+            // QOps-PrepareCustomProperties -Filter 'Cp*' after its check.
+            var prepared = WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Cp*").Select(QlikSensePrepareExtensionFilter.FromString).ToList();
+                var found = qrs.GetCustomProperties().Where(x => senseFilters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name))).ToList();
+                var res = QlikSenseBaseOutputNoId.Sort(found, "", cmdlet.Logger).Select(x => (QrsCustomProperty)x);
+                cmdlet.WriteObject(Files(cmdlet, config).SaveCustomProperties(res, cmdlet.HookHelper), true);
+            });
+            Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
+            string folder = Path.Combine(Work, "CustomProperties", "Cp Region");
+            string file = Directory.GetFiles(folder).Single();
+            Assert.Contains("- South", File.ReadAllText(file));
+
+            // QOps-BuildCustomProperties -Filter 'Cp*' after its check: a new value updates the
+            // existing definition, a removed one is made again.
+            File.WriteAllText(file, File.ReadAllText(file).Replace("- South", "- South\n- East"));
+            Qrs("DELETE", "qrs/CustomPropertyDefinition/" + Id("CustomPropertyDefinition", "Cp Owner"));
+            var built = WithQrs((cmdlet, config, qrs) =>
+            {
+                var filters = QopsCmdlet.SplitBySemicolon("Cp*").Select(ExtesionFilter.FromString).ToList();
+                var local = Files(cmdlet, config).LoadCustomProperties().Where(x => filters.Any(f => x.Name.IsMatch(f.Name))).ToList();
+                cmdlet.WriteObject(qrs.CreateCustomProperties(QlikSenseBaseOutputNoId.Sort(local, "", cmdlet.Logger).Select(x => (QrsCustomProperty)x)), true);
+            });
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done", "Done" }), built.Output);
+            Assert.Equal(new[] { "North", "South", "East" }, List("CustomPropertyDefinition").Single(x => (string)x["name"] == "Cp Region")["choiceValues"].Select(x => (string)x));
+            Assert.NotNull(Id("CustomPropertyDefinition", "Cp Owner"));
+        }
+
+        [Fact]
+        public void DataConnectionsAreListedPreparedAndBuiltWithTheirPropertiesOfThisServer()
+        {
+            EnsureTag("Dc Tag");
+            EnsureDefinition("Dc Zone", "Red", "Blue");
+            foreach (string name in new[] { "Dc Sales", "Dc Stock" })
+            {
+                if (Id("dataconnection", name) == null)
+                {
+                    Qrs("POST", "qrs/dataconnection", new JObject
+                    {
+                        ["name"] = name,
+                        ["connectionstring"] = "/data/" + name,
+                        ["type"] = "folder",
+                        ["tags"] = new JArray(new JObject { ["id"] = Id("tag", "Dc Tag") }),
+                        ["customProperties"] = new JArray(new JObject { ["value"] = "Red", ["definition"] = new JObject { ["id"] = Id("CustomPropertyDefinition", "Dc Zone") } })
+                    }.ToString());
+                }
+            }
+
+            // QOps-ShowDataConnections -Filter 'Dc*' -Sort name=desc after its check.
+            var shown = _fixture.Run((cmdlet, config) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Dc*").Select(QlikSensePrepareExtensionFilter.FromString).ToList();
+                QopsModuleCommands.QopsShowDataConnections.SavedFilter = senseFilters.All(x => x.IsEmpty) ? "*" : string.Join(";", senseFilters);
+                var actions = QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger);
+                cmdlet.WriteObject(QlikSenseBaseOutput.Sort(actions.GetDataconnections(senseFilters), "name=desc", cmdlet.Logger), true);
+            });
+            Assert.True(shown.Objects.Count == 2, shown.Output);
+            Assert.Equal(new[] { "Dc Stock", "Dc Sales" }, shown.Objects.Select(x => ((IQlikSenseBaseOutput)x.BaseObject).Name));
+
+            // QOps-PrepareDataConnections -Filter 'Dc*' after its check.
+            var prepared = _fixture.Run((cmdlet, config) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Dc*").Select(QlikSensePrepareExtensionFilter.FromString).ToList();
+                var actions = QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger);
+                cmdlet.WriteObject(actions.PrepareDataConnections(senseFilters, "", cmdlet.RootDir).ToList(), true);
+            });
+            Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
+            string file = Directory.GetFiles(Path.Combine(Work, "DataConnections", "Dc Sales")).Single();
+            string text = File.ReadAllText(file);
+            Assert.Contains("/data/Dc Sales", text);
+            Assert.Contains("server: localhost", text);
+            Assert.Contains("Dc Tag", text);
+
+            // QOps-BuildDataConnections -Filter 'Dc Sales' after its check: the connection is made
+            // again with its tag and the custom property of this server, not another server's.
+            File.WriteAllText(file, text.Replace("/data/Dc Sales", "/data/Dc Sales 2").Replace("- Red", "- Blue")
+                .Replace("QOpsVersion:", "- server: elsewhere\n  customProperties:\n  - name: Dc Zone\n    values:\n    - Red\nQOpsVersion:"));
+            var built = _fixture.Run((cmdlet, config) =>
+            {
+                using (new QlikSenseActions(cmdlet, config, cmdlet.Logger).ConnectProtected(false)) { }
+                using var qrs = new QrsHelper(cmdlet.Logger, new SerializationService(config));
+                qrs.Connect(config, cmdlet);
+                var filters = QopsCmdlet.SplitBySemicolon("Dc Sales").Select(ExtesionFilter.FromString);
+                var local = Files(cmdlet, config).LoadDataConnections().Where(x => filters.Any(f => x.Name.IsMatch(f.Name))).ToList();
+                cmdlet.WriteObject(qrs.CreateDataConnections(local, ""), true);
+            });
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
+            JToken sales = List("dataconnection").Single(x => (string)x["name"] == "Dc Sales");
+            Assert.Equal("/data/Dc Sales 2", (string)sales["connectionstring"]);
+            Assert.Equal(new[] { "Dc Tag" }, sales["tags"].Select(x => (string)x["name"]));
+            Assert.Equal(new[] { "Blue" }, sales["customProperties"].Select(x => (string)x["value"]));
+        }
     }
 }
