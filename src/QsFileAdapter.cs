@@ -1146,12 +1146,12 @@ namespace QopsModule
                 QrsReloadTaskFull reloadTask;
                 if (IsLegacyStructure(reloadTaskText, _serializationService))
                 {
-                    var qopsReloadTask = _serializationService.Deserialize<ReloadTask>(reloadTaskText);
-                    reloadTask = qopsReloadTask.ToQrsReloadTask();
+                    reloadTask = _serializationService.Deserialize<QrsReloadTaskFull>(reloadTaskText);
                 }
                 else
                 {
-                    reloadTask = _serializationService.Deserialize<QrsReloadTaskFull>(reloadTaskText);
+                    var qopsReloadTask = _serializationService.Deserialize<ReloadTask>(reloadTaskText);
+                    reloadTask = qopsReloadTask.ToQrsReloadTask();
                 }
 
                 reloadTasks.Add(reloadTask);

@@ -261,5 +261,91 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "Dc Tag" }, sales["tags"].Select(x => (string)x["name"]));
             Assert.Equal(new[] { "Blue" }, sales["customProperties"].Select(x => (string)x["value"]));
         }
+
+        /// <summary>
+        /// Makes an app with a script on the server through the engine; returns its id.
+        /// </summary>
+        private string MakeApp(string name, string script)
+        {
+            string id = null;
+            _fixture.Run((cmdlet, config) =>
+            {
+                var actions = (QlikSenseActions)QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger);
+                using Qlik.Engine.ILocation location = actions.ConnectProtected();
+                id = QlikSenseActions.CreateAppWithRetries(name, location).AppId;
+                using Qlik.Engine.IApp app = location.App(id);
+                app.SetScript(script);
+                app.DoSave();
+            });
+            Assert.True(id != null, _fixture.Host.Output.ToString());
+            return id;
+        }
+
+        private JObject Document(string appId)
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(_fixture.Server.DataFolder, "apps", appId + ".json")));
+        }
+
+        [Fact]
+        public void TasksAreListedPreparedBuiltAndTriggered()
+        {
+            EnsureTag("Task Tag");
+            string first = MakeApp("Task App One", "LOAD 1 as X AutoGenerate 1;");
+            string second = MakeApp("Task App Two", "LOAD 2 as X AutoGenerate 1;");
+            Qrs("POST", "qrs/reloadtask", new JObject { ["name"] = "Task One", ["app"] = new JObject { ["id"] = first }, ["tags"] = new JArray(new JObject { ["id"] = Id("tag", "Task Tag") }) }.ToString());
+            Qrs("POST", "qrs/reloadtask", new JObject { ["name"] = "Task Two", ["app"] = new JObject { ["id"] = second } }.ToString());
+
+            // QOps-ShowTasks -Filter 'Name=Task*' -Sort name=desc after its check.
+            var shown = WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Name=Task*").Select(QlikSenseReloadTasksFilter.FromString).ToList();
+                QopsModuleCommands.QopsShowReloadTasks.SavedFilter = senseFilters.All(x => x.IsEmpty) ? "*" : string.Join(";", senseFilters);
+                var tasks = qrs.GetReloadTasksFull().Where(x => senseFilters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name) && x.app.id.IsMatch(f.AppId)));
+                cmdlet.WriteObject(ReloadTaskOutput.Sort(tasks.Select(x => x.GetOutput()), "name=desc"), true);
+            });
+            Assert.True(shown.Objects.Count == 2, shown.Output);
+            Assert.Equal(new[] { ("Task Two", second), ("Task One", first) }, shown.Objects.Select(x => ((ReloadTaskOutput)x.BaseObject)).Select(x => (x.Name, x.AppId)));
+            Assert.Equal("Name=Task*,Id=*,AppId=*", QopsModuleCommands.QopsShowReloadTasks.SavedFilter);
+
+            // QOps-PrepareTasks -Filter 'Name=Task*' after its check.
+            var prepared = WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Name=Task*").Select(QlikSenseReloadTasksFilter.FromString);
+                var tasks = qrs.GetReloadTasksFull().Where(x => senseFilters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name) && x.app.id.IsMatch(f.AppId))).ToList();
+                var res = QlikSenseBaseOutputNoId.Sort(tasks, "", cmdlet.Logger).Select(x => (QrsReloadTaskFull)x).ToList();
+                cmdlet.WriteObject(Files(cmdlet, config).SaveReloadTasks(res, config.GetHost(), cmdlet.HookHelper), true);
+            });
+            Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
+            string file = Directory.GetFiles(Path.Combine(Work, "ReloadTasks", "Task One")).Single();
+            Assert.Contains("name: Task App One", File.ReadAllText(file));
+            Assert.Contains("- Task Tag", File.ReadAllText(file));
+
+            // QOps-BuildTasks -Filter 'Name=Task*' after its check: Task One is made again for its
+            // app, Task Two fails, its app being gone.
+            Qrs("DELETE", "qrs/reloadtask/" + Id("reloadtask", "Task One"));
+            Qrs("DELETE", "qrs/app/" + second);
+            var built = WithQrs((cmdlet, config, qrs) =>
+            {
+                var filters = QopsCmdlet.SplitBySemicolon("Name=Task*").Select(QlikSenseReloadTasksFilter.FromString).ToList();
+                var local = Files(cmdlet, config).LoadReloadTasks().Where(x => filters.Any(f => x.Name.IsMatch(f.Name) && x.app.id.IsMatch(f.Id) && x.app.id.IsMatch(f.AppId))).ToList();
+                cmdlet.WriteObject(qrs.CreateReloadTasks(local, ""), true);
+            });
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done", "Failed" }), built.Output);
+            Assert.Contains("There is no app named 'Task App Two'.", built.Output);
+            JToken task = List("reloadtask").Single(x => (string)x["name"] == "Task One");
+            Assert.Equal(first, (string)task["app"]["id"]);
+            Assert.Equal(new[] { "Task Tag" }, task["tags"].Select(x => (string)x["name"]));
+
+            // QOps-TriggerTasks -Filter 'Name=Task One' after its check.
+            Assert.Null((string)Document(first)["lastReloadTime"]);
+            var triggered = WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Name=Task One").Select(QlikSensePrepareExtensionFilter.FromString);
+                var tasks = qrs.GetReloadTasksFull().Where(x => senseFilters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name)));
+                cmdlet.WriteObject(qrs.TriggerTasks(QlikSenseBaseOutputNoId.Sort(tasks, "", cmdlet.Logger).Select(x => (QrsReloadTaskFull)x)).ToList(), true);
+            });
+            Assert.True(Statuses(triggered.Objects).SequenceEqual(new[] { "Done" }), triggered.Output);
+            Assert.NotNull((string)Document(first)["lastReloadTime"]);
+        }
     }
 }
