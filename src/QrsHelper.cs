@@ -567,7 +567,7 @@ namespace QopsModule
                     qsFileRepo.SaveExtensionLocalJson(sextension, rootDir.Cd("Extensions"),qsex.Properties.Name);
                 }
 
-                var prop = sextension.Properties.FirstOrDefault(x => x.server == Config.GetHost());
+                var prop = sextension.Properties?.FirstOrDefault(x => x.server == Config.GetHost());
                 if (prop != null)
                 {
                     try

@@ -166,7 +166,7 @@ namespace StandIn.Server
                     ["privileges"] = null
                 };
                 Stamp(extension, null);
-                return Results.Json(new JsonArray(store.Add(extension)), statusCode: StatusCodes.Status201Created);
+                return Results.Json(new JsonArray(store.Add(extension).DeepClone()), statusCode: StatusCodes.Status201Created);
             });
 
             app.MapGet("/extensions/{name}/{**path}", (string name, string path) =>

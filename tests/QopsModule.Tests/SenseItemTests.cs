@@ -347,5 +347,117 @@ namespace QopsModule.Tests
             Assert.True(Statuses(triggered.Objects).SequenceEqual(new[] { "Done" }), triggered.Output);
             Assert.NotNull((string)Document(first)["lastReloadTime"]);
         }
+
+        /// <summary>
+        /// Uploads an extension (a .qext, a .js and a file in a subfolder) unless the server has one
+        /// of that name.
+        /// </summary>
+        private void EnsureExtension(string name)
+        {
+            if (Id("extension", name) != null)
+            {
+                return;
+            }
+
+            using var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                foreach ((string path, string content) in new[] { (name + ".qext", "{\"name\":\"" + name + "\",\"type\":\"visualization\"}"),
+                    (name + ".js", "define([], function () { return { name: '" + name + "' }; });"), ("lib/util.js", "var util = 1;") })
+                {
+                    using var writer = new StreamWriter(archive.CreateEntry(name + "/" + path).Open());
+                    writer.Write(content);
+                }
+            }
+
+            var handler = new System.Net.Http.HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
+            handler.ClientCertificates.Add(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(
+                Path.Combine(_fixture.Server.DataFolder, "client.pfx"), SenseFixture.Password));
+            using var client = new System.Net.Http.HttpClient(handler);
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "https://localhost:4242/qrs/extension/upload?xrfkey=0123456789abcdef")
+            {
+                Content = new System.Net.Http.ByteArrayContent(zip.ToArray())
+            };
+            request.Headers.Add("X-Qlik-Xrfkey", "0123456789abcdef");
+            client.Send(request).EnsureSuccessStatusCode();
+        }
+
+        private static IEnumerable<ExtensionResult> BuildExtensions(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool skipCustomProperties, bool publish)
+        {
+            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtesionFilter.FromString);
+            return QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).BuildExtensions(filters, "", cmdlet.RootDir, skipCustomProperties, publish).ToList();
+        }
+
+        [Fact]
+        public void ExtensionsAreListedPreparedBuiltReleasedAndRemoved()
+        {
+            EnsureTag("Ext Tag");
+            EnsureDefinition("Ext Kind", "Chart", "Table");
+            EnsureExtension("ExtBar");
+            EnsureExtension("ExtPie");
+            string bar = Id("extension", "ExtBar");
+            JObject barRecord = (JObject)List("extension").Single(x => (string)x["id"] == bar);
+            barRecord["tags"] = new JArray(new JObject { ["id"] = Id("tag", "Ext Tag") });
+            barRecord["customProperties"] = new JArray(new JObject { ["value"] = "Chart", ["definition"] = new JObject { ["id"] = Id("CustomPropertyDefinition", "Ext Kind") } });
+            Qrs("PUT", "qrs/extension/" + bar, barRecord.ToString());
+
+            // QOps-ShowExtensions -Filter 'Ext*' -Sort name=desc after its check.
+            var shown = _fixture.Run((cmdlet, config) =>
+            {
+                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtesionFilter.FromString).ToList();
+                var found = QlikSenseBaseOutput.Sort(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).GetExtensions(filters), "name=desc", cmdlet.Logger);
+                QopsModuleCommands.QopsShowExtensions.SavedFilter = found.Any() ? (filters.All(x => x.IsEmpty) ? "*" : string.Join(";", filters)) : "";
+                cmdlet.WriteObject(found, true);
+            });
+            Assert.True(shown.Objects.Count == 2, shown.Output);
+            Assert.Equal(new[] { "ExtPie", "ExtBar" }, shown.Objects.Select(x => ((IQlikSenseBaseOutput)x.BaseObject).Name));
+            Assert.Equal("Name=Ext*", QopsModuleCommands.QopsShowExtensions.SavedFilter);
+
+            // QOps-PrepareExtensions -Filter 'Ext*' after its check: each with its files.
+            var prepared = _fixture.Run((cmdlet, config) =>
+            {
+                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtesionFilter.FromString);
+                cmdlet.WriteObject(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).PrepareExtensions(filters, "", cmdlet.RootDir, false).ToList(), true);
+            });
+            Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
+            string extensions = Path.Combine(Work, "Extensions");
+            Assert.Equal("var util = 1;", File.ReadAllText(Path.Combine(extensions, "ExtBar", "lib", "util.js")));
+            Assert.True(File.Exists(Path.Combine(extensions, "ExtPie", "ExtPie.qext")), prepared.Output);
+            string barFile = File.ReadAllText(Path.Combine(extensions, "ExtBar.yaml"));
+            Assert.Contains("- Ext Tag", barFile);
+            Assert.Contains("- Chart", barFile);
+
+            // QOps-BuildExtensions -Filter 'ExtBar' [-SkipCustomProperties] after its check: the
+            // user's work copy, with the tag, and the custom properties unless skipped.
+            File.WriteAllText(Path.Combine(extensions, "ExtBar", "lib", "util.js"), "var util = 2;");
+            var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtBar", false, false), true));
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
+            JToken copy = List("extension").Single(x => (string)x["name"] == "_WIP_TESTDIR_tester_ExtBar");
+            Assert.Equal(new[] { "Ext Tag" }, copy["tags"].Select(x => (string)x["name"]));
+            Assert.Equal(new[] { "Chart" }, copy["customProperties"].Select(x => (string)x["value"]));
+            Assert.Equal("var util = 2;", Qrs("GET", "extensions/_WIP_TESTDIR_tester_ExtBar/lib/util.js"));
+            var skipped = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtPie", true, false), true));
+            Assert.True(Statuses(skipped.Objects).SequenceEqual(new[] { "Done" }), skipped.Output);
+            Assert.Empty(List("extension").Single(x => (string)x["name"] == "_WIP_TESTDIR_tester_ExtPie")["customProperties"]);
+
+            // QOps-ReleaseExtensions -Filter 'ExtBar' after its check: the published extension is
+            // replaced under its own name.
+            var released = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtBar", false, true), true));
+            Assert.True(Statuses(released.Objects).SequenceEqual(new[] { "Done" }), released.Output);
+            Assert.NotEqual(bar, Id("extension", "ExtBar"));
+            Assert.Equal("var util = 2;", Qrs("GET", "extensions/ExtBar/lib/util.js"));
+
+            // QOps-RemoveExtensions -Filter 'Name=..;Name=..;Name=ExtGone' [-Force] after its check:
+            // names are matched exactly, one the server lacks is reported.
+            string filter = "Name=_WIP_TESTDIR_tester_ExtBar;Name=_WIP_TESTDIR_tester_ExtPie;Name=ExtGone";
+            var unforced = WithQrs((cmdlet, config, qrs) => cmdlet.WriteObject(qrs.RemoveExtensions(QopsCmdlet.SplitBySemicolon(filter).Select(QlikSenseRemoveExtensionFilter.FromString), false), true));
+            Assert.True(Id("extension", "_WIP_TESTDIR_tester_ExtBar") != null, unforced.Output);
+            Assert.Contains("To remove extensions use force key", unforced.Output);
+            var removed = WithQrs((cmdlet, config, qrs) => cmdlet.WriteObject(qrs.RemoveExtensions(QopsCmdlet.SplitBySemicolon(filter).Select(QlikSenseRemoveExtensionFilter.FromString), true).ToList(), true));
+            Assert.True(removed.Objects.Select(x => ((QopsActionResult)x.BaseObject).Status).SequenceEqual(new[] { "Done", "Done" }), removed.Output);
+            Assert.Contains("Can`t find extension ExtGone", removed.Output);
+            Assert.Equal(new[] { "ExtBar", "ExtPie" }, List("extension").Select(x => (string)x["name"]).OrderBy(x => x));
+            Assert.False(Directory.Exists(Path.Combine(_fixture.Server.DataFolder, "extensions", "_WIP_TESTDIR_tester_ExtBar")));
+        }
     }
 }
