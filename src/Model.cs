@@ -29,16 +29,16 @@ namespace QopsModule
         {
             List<QopsCustomProperty> customProperties = new List<QopsCustomProperty>();
             List<Tag> tags = new List<Tag>();
-            foreach (var property in Properties)
+            foreach (var property in Properties ?? Enumerable.Empty<QlikSensePropery>())
             {
-                foreach (var property2 in property.customProperties)
+                foreach (var property2 in property.customProperties ?? Enumerable.Empty<ExtensionCustomProperty>())
                 {
                     foreach (var value in property2.values)
                     {
                         customProperties.Add(new QopsCustomProperty { name = property2.name, value = value, server = property.server });
                     }
                 }
-                foreach (var tag in property.tags)
+                foreach (var tag in property.tags ?? Enumerable.Empty<string>())
                 {
                     tags.Add(new Tag { Name = tag, server = property.server });
                 }

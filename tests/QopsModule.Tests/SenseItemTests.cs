@@ -459,5 +459,70 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "ExtBar", "ExtPie" }, List("extension").Select(x => (string)x["name"]).OrderBy(x => x));
             Assert.False(Directory.Exists(Path.Combine(_fixture.Server.DataFolder, "extensions", "_WIP_TESTDIR_tester_ExtBar")));
         }
+
+        private static IEnumerable<ExtensionResult> PrepareExtensions(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
+        {
+            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtesionFilter.FromString);
+            return QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).PrepareExtensions(filters, "", cmdlet.RootDir, false).ToList();
+        }
+
+        [Fact]
+        public void SetLocalExtensionAndRenameExtensionGiveTheNextBuildTheNewName()
+        {
+            EnsureExtension("ExtMap");
+            EnsureExtension("ExtOld");
+            var prepared = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(PrepareExtensions(cmdlet, config, "ExtMap;ExtOld"), true));
+            Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
+
+            // QOps-SetLocalExtension -OriginExtensionName ExtMap -TargetExtensionName ExtMapDev after
+            // its check; then QOps-BuildExtensions -Filter ExtMap.
+            var mapped = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Files(cmdlet, config).SetLocalExtension("ExtMap", "ExtMapDev", cmdlet.RootDir, config.GetHost())));
+            Assert.True(mapped.Objects.Count == 1, mapped.Output);
+            Assert.Equal("Done", ((SetLocalExtensionOutput)mapped.Objects.Single().BaseObject).Status);
+            Assert.Contains("name: ExtMapDev", File.ReadAllText(Path.Combine(Work, "Extensions", "ExtMap.local.yaml")));
+            var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtMap", false, false), true));
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
+            Assert.NotNull(Id("extension", "ExtMapDev"));
+            Assert.NotNull(Qrs("GET", "extensions/ExtMapDev/ExtMapDev.qext"));
+
+            // QOps-RenameExtension -OldExtension ExtOld -NewExtension ExtNew after its check; then
+            // QOps-ReleaseExtensions -Filter ExtNew.
+            var renamed = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Files(cmdlet, config).RenameExtension("ExtOld", "ExtNew", config.GetHost())));
+            Assert.True(renamed.Objects.Count == 1 && (bool)renamed.Objects.Single().BaseObject, renamed.Output);
+            Assert.True(File.Exists(Path.Combine(Work, "Extensions", "ExtNew", "ExtNew.qext")), renamed.Output);
+            var released = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtNew", false, true), true));
+            Assert.True(Statuses(released.Objects).SequenceEqual(new[] { "Done" }), released.Output);
+            Assert.NotNull(Id("extension", "ExtNew"));
+
+            // A name the folder does not have changes nothing.
+            var missing = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Files(cmdlet, config).RenameExtension("ExtNone", "ExtOther", config.GetHost())));
+            Assert.False((bool)missing.Objects.Single().BaseObject);
+            Assert.Contains("Can`t find extension with name ExtNone", missing.Output);
+        }
+
+        [Fact]
+        public void SetLocalAppPointsTheFolderAtAnotherAppThatTheNextBuildUpdates()
+        {
+            string origin = MakeApp("Local Origin", "LOAD 1 as X AutoGenerate 1;");
+            string target = MakeApp("Local Target", "LOAD 2 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) => ((QlikSenseActions)QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger)).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,
+                QopsCmdlet.SplitBySemicolon("Name=Local Origin"), false, false, false, false, "").ToList());
+            string folder = Path.Combine(Work, "Local Origin-prj");
+            File.WriteAllText(Path.Combine(folder, "Script.qvs"), "LOAD 3 as X AutoGenerate 1;");
+
+            // QOps-SetLocalApp -OriginAppId origin -TargetAppId target after its check.
+            var set = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(QsFileAdapter.SetLocalApp(origin, target, cmdlet.RootDir, cmdlet.Logger, config.AppSubfolders, new SerializationService(config))));
+            Assert.Equal("Done", ((SetLocalAppOutput)set.Objects.Single().BaseObject).Status);
+            var unknown = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(QsFileAdapter.SetLocalApp(Guid.NewGuid().ToString(), target, cmdlet.RootDir, cmdlet.Logger, config.AppSubfolders, new SerializationService(config))));
+            Assert.Equal("Failed", ((SetLocalAppOutput)unknown.Objects.Single().BaseObject).Status);
+
+            // QOps-Build -Filter 'Name=Local Origin' after its check.
+            var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(((QlikSenseActions)QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger)).BuildDocuments(true, true, config.IncludeBookmarks, config.AllBookmarks, cmdlet.RootDir, false,
+                QopsCmdlet.SplitBySemicolon(config.Reduce), false, config.UseBuildDiffs, QopsCmdlet.SplitBySemicolon("Name=Local Origin"), false,
+                InvokeSenseJobCmdlet.Placeholders(config), false, sortFilters: "", ownerToSet: null), true));
+            Assert.True(built.Objects.Select(x => ((QopsActionResult)x.BaseObject).Id).SequenceEqual(new[] { target }), built.Output);
+            Assert.Equal("LOAD 3 as X AutoGenerate 1;", (string)Document(target)["script"]);
+            Assert.Equal("LOAD 1 as X AutoGenerate 1;", (string)Document(origin)["script"]);
+        }
     }
 }
