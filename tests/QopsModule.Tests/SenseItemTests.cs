@@ -524,5 +524,82 @@ namespace QopsModule.Tests
             Assert.Equal("LOAD 3 as X AutoGenerate 1;", (string)Document(target)["script"]);
             Assert.Equal("LOAD 1 as X AutoGenerate 1;", (string)Document(origin)["script"]);
         }
+
+        /// <summary>
+        /// What a QOps-Add* cmdlet does after its check: the last listing's filter (or -Filter)
+        /// goes into the configuration's field, before the old one unless -NoAppend or the app
+        /// filter is "*".
+        /// </summary>
+        private void Add(string savedFilter, Func<QopsConfig, string> get, Action<QopsConfig, string> set, string filter = null, bool noAppend = false)
+        {
+            _fixture.Run((cmdlet, unused) =>
+            {
+                var config = cmdlet.Configurator.GetConfigOrConfigure(false);
+                var oldFilter = get(config);
+                set(config, string.IsNullOrWhiteSpace(filter) ? savedFilter : filter);
+                if (!noAppend && !string.IsNullOrEmpty(oldFilter) && config.Filter != "*")
+                {
+                    set(config, get(config) + ";" + oldFilter);
+                }
+
+                cmdlet.Configurator.SaveLocalConfig(config);
+            });
+        }
+
+        private QopsConfig Config()
+        {
+            QopsConfig config = null;
+            _fixture.Run((cmdlet, unused) => config = cmdlet.Configurator.GetConfigOrConfigure(false));
+            return config;
+        }
+
+        [Fact]
+        public void AddCmdletsKeepTheListingsFiltersAndClearFiltersStartsThemAfresh()
+        {
+            MakeApp("Flt App", "LOAD 1 as X AutoGenerate 1;");
+            EnsureTag("Flt Tag");
+
+            // QOps-Apps -Filter 'Name=Flt*' and QOps-ShowTags -Filter 'Flt*' after their checks.
+            var apps = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).ShowApps(cmdlet.RootDir, QopsCmdlet.SplitBySemicolon("Name=Flt*")), true));
+            Assert.True(apps.Objects.Count == 1, apps.Output);
+            WithQrs((cmdlet, config, qrs) =>
+            {
+                var senseFilters = QopsCmdlet.SplitBySemicolon("Flt*").Select(QlikSensePrepareExtensionFilter.FromString).ToList();
+                QopsModuleCommands.QopsShowTags.SavedFilter = senseFilters.All(x => x.IsEmpty) ? "*" : string.Join(";", senseFilters);
+            });
+            string savedApps = QopsModuleCommands.QopsGetApps.SavedApps;
+            Assert.StartsWith("Name=Flt*", savedApps);
+
+            // QOps-AddTags as a user runs it ends at its licence check and changes nothing.
+            _fixture.Host.Output.GetStringBuilder().Clear();
+            _fixture.Host.Run("QOps-AddTags");
+            Assert.Contains("icense", _fixture.Host.Output.ToString());
+            Assert.Null(Config().TagsFilter);
+
+            // QOps-AddApps, QOps-AddTags, then QOps-AddTasks/AddCustomProperties/AddDataConnections/
+            // AddExtensions with -Filter, after their checks.
+            Add(savedApps, c => c.Filter, (c, v) => c.Filter = v);
+            Add(QopsModuleCommands.QopsShowTags.SavedFilter, c => c.TagsFilter, (c, v) => c.TagsFilter = v);
+            Add(null, c => c.TagsFilter, (c, v) => c.TagsFilter = v, "Name=Other,Id=*");
+            Add(null, c => c.TasksFilter, (c, v) => c.TasksFilter = v, "Name=Flt Task,Id=*,AppId=*");
+            Add(null, c => c.CustomPropertiesFilter, (c, v) => c.CustomPropertiesFilter = v, "Name=Flt Cp,Id=*");
+            Add(null, c => c.DataConnectionsFilter, (c, v) => c.DataConnectionsFilter = v, "Name=Flt Dc,Id=*");
+            Add(null, c => c.ExtensionsFilter, (c, v) => c.ExtensionsFilter = v, "Name=FltExt");
+            QopsConfig added = Config();
+            Assert.Equal(savedApps, added.Filter);
+            Assert.Equal("Name=Other,Id=*;Name=Flt*,Id=*", added.TagsFilter);
+            Assert.Equal(("Name=Flt Task,Id=*,AppId=*", "Name=Flt Cp,Id=*", "Name=Flt Dc,Id=*", "Name=FltExt"),
+                (added.TasksFilter, added.CustomPropertiesFilter, added.DataConnectionsFilter, added.ExtensionsFilter));
+
+            // QOps-ClearFilters after its check; the next QOps-AddTags replaces the tag filter.
+            _fixture.Run((cmdlet, unused) =>
+            {
+                var config = cmdlet.Configurator.GetConfigOrConfigure(false, false);
+                config.Filter = "*";
+                cmdlet.Configurator.SaveLocalConfig(config, false);
+            });
+            Add(QopsModuleCommands.QopsShowTags.SavedFilter, c => c.TagsFilter, (c, v) => c.TagsFilter = v);
+            Assert.Equal(("*", "Name=Flt*,Id=*"), (Config().Filter, Config().TagsFilter));
+        }
     }
 }
