@@ -23,7 +23,8 @@ namespace QopsModule
         /// <summary>
         /// Flattens per-server properties into one list: each custom property value becomes its own
         /// entry tagged with that server. Two values on one property give two entries with the same
-        /// name. A null Properties or values array throws.
+        /// name. A null Properties (an extension without tags or custom properties) gives empty
+        /// lists; a null values array throws.
         /// </summary>
         public QrsExtensionFull ToQrsExtension()
         {
@@ -31,14 +32,14 @@ namespace QopsModule
             List<Tag> tags = new List<Tag>();
             foreach (var property in Properties ?? Enumerable.Empty<QlikSensePropery>())
             {
-                foreach (var property2 in property.customProperties ?? Enumerable.Empty<ExtensionCustomProperty>())
+                foreach (var property2 in property.customProperties)
                 {
                     foreach (var value in property2.values)
                     {
                         customProperties.Add(new QopsCustomProperty { name = property2.name, value = value, server = property.server });
                     }
                 }
-                foreach (var tag in property.tags ?? Enumerable.Empty<string>())
+                foreach (var tag in property.tags)
                 {
                     tags.Add(new Tag { Name = tag, server = property.server });
                 }
