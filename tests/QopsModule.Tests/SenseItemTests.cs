@@ -601,5 +601,32 @@ namespace QopsModule.Tests
             Add(QopsModuleCommands.QopsShowTags.SavedFilter, c => c.TagsFilter, (c, v) => c.TagsFilter = v);
             Assert.Equal(("*", "Name=Flt*,Id=*"), (Config().Filter, Config().TagsFilter));
         }
+
+        [Fact]
+        public void BuildTasksReplacesOnlyTheTaskOfTheSameNameAndApp()
+        {
+            string first = MakeApp("Same App One", "LOAD 1 as X AutoGenerate 1;");
+            string second = MakeApp("Same App Two", "LOAD 1 as X AutoGenerate 1;");
+            Qrs("POST", "qrs/reloadtask", new JObject { ["name"] = "Same Task", ["app"] = new JObject { ["id"] = first } }.ToString());
+            Qrs("POST", "qrs/reloadtask", new JObject { ["name"] = "Same Task", ["app"] = new JObject { ["id"] = second } }.ToString());
+            string kept = List("reloadtask").Single(x => (string)x["app"]["id"] == second)["id"].ToString();
+            Directory.CreateDirectory(Path.Combine(Work, "ReloadTasks", "Same Task"));
+            File.WriteAllText(Path.Combine(Work, "ReloadTasks", "Same Task", "Same Task.yaml"),
+                $"name: Same Task\napp:\n  id: {first}\n  name: Same App One\nenabled: false\nProperties: []\n");
+
+            // QOps-BuildTasks -Filter 'Name=Same Task' after its check.
+            var built = WithQrs((cmdlet, config, qrs) =>
+            {
+                var filters = QopsCmdlet.SplitBySemicolon("Name=Same Task").Select(QlikSenseReloadTasksFilter.FromString).ToList();
+                var local = Files(cmdlet, config).LoadReloadTasks().Where(x => filters.Any(f => x.Name.IsMatch(f.Name) && x.app.id.IsMatch(f.Id) && x.app.id.IsMatch(f.AppId))).ToList();
+                cmdlet.WriteObject(qrs.CreateReloadTasks(local, ""), true);
+            });
+
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
+            var tasks = List("reloadtask").Where(x => (string)x["name"] == "Same Task").ToList();
+            Assert.Equal(2, tasks.Count);
+            Assert.Equal(kept, (string)tasks.Single(x => (string)x["app"]["id"] == second)["id"]);
+            Assert.False((bool)tasks.Single(x => (string)x["app"]["id"] == first)["enabled"]);
+        }
     }
 }
