@@ -124,6 +124,8 @@ namespace QopsModule.Tests
             Assert.True(shown.Objects.Count == 2, shown.Output);
             Assert.Equal(new[] { "Tag Beta", "Tag Alpha" }, shown.Objects.Select(x => ((IQlikSenseBaseOutput)x.BaseObject).Name));
             Assert.Equal("Name=Tag*,Id=*", QopsModuleCommands.QopsShowTags.SavedFilter);
+            var none = WithQrs((cmdlet, config, qrs) => cmdlet.WriteObject(qrs.GetTagsWithId().Where(x => x.Name.IsMatch(QlikSensePrepareExtensionFilter.FromString("NoSuch*").Name)), true));
+            Assert.Empty(none.Objects);
 
             // QOps-PrepareTags -Filter 'Tag*' after its check.
             var prepared = WithQrs((cmdlet, config, qrs) =>
