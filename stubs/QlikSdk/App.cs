@@ -21,7 +21,8 @@ namespace Qlik.Engine
         QlikConnection Session { get; }
 
         /// <summary>
-        /// Runs the load script: records the reload time and the variables the script sets.
+        /// Runs the load script: records the reload time and the variables the script sets. A
+        /// script with an unclosed quote, bracket or parenthesis fails (false) and changes nothing.
         /// </summary>
         bool DoReload(int mode = 0, bool partial = false, bool debug = false);
 
@@ -226,6 +227,11 @@ namespace Qlik.Engine
         {
             lock (Sync)
             {
+                if (HasSyntaxError(GetScript() ?? ""))
+                {
+                    return false;
+                }
+
                 Doc["lastReloadTime"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
                 JArray variables = Nodes.Arr(Doc, "variables");
                 foreach (JObject old in variables.OfType<JObject>().Where(x => (bool?)x["qIsScriptCreated"] == true).ToList())
@@ -262,6 +268,41 @@ namespace Qlik.Engine
 
                 return true;
             }
+        }
+
+        /// <summary>
+        /// Whether a script leaves a quote, bracket or parenthesis open (comments left aside).
+        /// </summary>
+        private static bool HasSyntaxError(string script)
+        {
+            var open = new Stack<char>();
+            for (int i = 0; i < script.Length; i++)
+            {
+                char c = script[i];
+                char top = open.Count > 0 ? open.Peek() : '\0';
+                bool quoted = top == '\'' || top == '"' || top == '[';
+                if (!quoted && c == '/' && i + 1 < script.Length && (script[i + 1] == '/' || script[i + 1] == '*'))
+                {
+                    int end = script[i + 1] == '/' ? script.IndexOf('\n', i) : script.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    i = end < 0 ? script.Length : end + (script[i + 1] == '/' ? 0 : 1);
+                    continue;
+                }
+
+                if (quoted && c == (top == '[' ? ']' : top))
+                {
+                    open.Pop();
+                }
+                else if (!quoted && (c == '\'' || c == '"' || c == '[' || c == '('))
+                {
+                    open.Push(c);
+                }
+                else if (!quoted && c == ')' && top == '(')
+                {
+                    open.Pop();
+                }
+            }
+
+            return open.Count > 0;
         }
 
         public void DoSave()

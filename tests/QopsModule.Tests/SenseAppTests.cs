@@ -427,17 +427,19 @@ namespace QopsModule.Tests
         }
 
         [Fact]
-        public void ReloadAttachedReloadsEachMatchedAppInTheEngine()
+        public void ReloadAttachedReloadsEachMatchedAppInTheEngineAndReportsAFailedScript()
         {
             string first = MakeApp("Rla One", "SET vA = 1;\nLOAD 1 as X AutoGenerate 1;");
             string second = MakeApp("Rla Two", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            string broken = MakeApp("Rla Zero", "SET vC = (3;");
             List<ReloadResult> results = null;
 
             var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rla*", false, 0));
 
-            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done" }) == true, run.Output);
+            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done", "Failed" }) == true, run.Output);
             Assert.NotNull((string)Document(first)["lastReloadTime"]);
             Assert.Contains(Document(second)["variables"], x => (string)x["qProperty"]["qName"] == "vB" && (bool)x["qIsScriptCreated"]);
+            Assert.Null((string)Document(broken)["lastReloadTime"]);
         }
 
         [Fact]
