@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Qlik.Engine;
 using QopsModule.Helpers;
@@ -140,28 +141,79 @@ namespace QopsModule.Tests
             return id;
         }
 
+        private static System.Dynamic.ExpandoObject Json(string json)
+        {
+            return JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(json, new Newtonsoft.Json.Converters.ExpandoObjectConverter());
+        }
+
         [Fact]
-        public void PrepareWritesTheMatchedAppsWithTheirRepositoryProperties()
+        public void PrepareWritesTheMatchedAppsWithTheirRepositoryPropertiesAsTheConfigSays()
         {
             MakeApp("Prep Sales", "SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;");
-            MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
-
-            // QOps-Prepare -Filter 'Name=Prep*' after its check.
-            var run = _fixture.Run((cmdlet, config) =>
+            string finance = MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
+            // A sheet with a widget, a master dimension, a bookmark and a description in the sales app.
+            _fixture.Run((cmdlet, config) =>
             {
-                var result = Actions(cmdlet, config).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,
-                    QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
-                cmdlet.WriteObject(result, true);
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
+                actions.SetAppSheets(app, new List<QSSheetAndWidgets>
+                {
+                    new QSSheetAndWidgets
+                    {
+                        Sheet = new QSSheet("s1") { Title = "Overview" },
+                        SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
+                        Widgets = new List<QSWidget>
+                        {
+                            new QSWidget
+                            {
+                                Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
+                                Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
+                            }
+                        }
+                    }
+                }, false, cmdlet.RootDir);
+                app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
+                app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
+                var properties = app.GetAppProperties();
+                properties.Set("description", "Sales of the year");
+                app.SetAppProperties(properties);
+                app.DoSave();
             });
 
-            Assert.True(run.Objects.Count == 2, run.Output);
-            string finance = File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.yaml"));
-            Assert.Contains("Stream: Prep Stream", finance);
-            Assert.Contains("Published: true", finance);
-            Assert.Contains("name: tester", finance);
-            Assert.Contains("userDirectory: TESTDIR", finance);
-            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Script.qvs")));
-            Assert.Contains("Definition: \"'North'\"", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Variables", "vRegion.yaml")));
+            // QOps-Prepare -Filter 'Name=Prep*' -IncludeBookmarks after its check, in a repository
+            // whose configuration asks for JSON files.
+            var (objects, output) = _fixture.Run((cmdlet, config) =>
+            {
+                config.SerializationType = SerializationType.Json;
+                try
+                {
+                    var result = Actions(cmdlet, config).PrepareDocuments(true, cmdlet.RootDir, false, new string[0], config.AllBookmarks,
+                        QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
+                    cmdlet.WriteObject(result, true);
+                }
+                finally
+                {
+                    // The connection saves the configuration; the other tests keep YAML.
+                    config.SerializationType = SerializationType.Yaml;
+                    cmdlet.Configurator.SaveConfig(config);
+                }
+            });
+
+            Assert.True(objects.Count == 2, output);
+            JObject financeApp = JObject.Parse(File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.json")));
+            Assert.Equal((finance, "Prep Stream", true, "tester", "TESTDIR"),
+                ((string)financeApp["Id"], (string)financeApp["Stream"], (bool)financeApp["Published"], (string)financeApp["Owner"]["name"], (string)financeApp["Owner"]["userDirectory"]));
+            string sales = Path.Combine(_fixture.Host.Work, "Prep Sales-prj");
+            Assert.Equal("Sales of the year", (string)JObject.Parse(File.ReadAllText(Path.Combine(sales, "App.json")))["Description"]);
+            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(sales, "Script.qvs")));
+            Assert.Contains("\"Definition\": \"'North'\"", File.ReadAllText(Path.Combine(sales, "Variables", "vRegion.json")));
+            string[] files = Directory.GetFiles(sales, "*.json", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(sales, x).Replace('\\', '/')).ToArray();
+            Assert.Contains("Sheets/s1/sheet.json", files);
+            Assert.Contains("Sheets/s1/Widgets/w1/widget.json", files);
+            Assert.Contains("Dimensions/d1/dimension.json", files);
+            Assert.Contains("Bookmarks/b1/bookmark.json", files);
+            Assert.Contains("Revenue", string.Join("\n", Directory.GetFiles(Path.Combine(sales, "Sheets"), "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
         }
 
         private static IEnumerable<QopsActionResult> Prepare(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
