@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Qlik.Engine;
 using QopsModule.Helpers;
@@ -140,28 +141,79 @@ namespace QopsModule.Tests
             return id;
         }
 
+        private static System.Dynamic.ExpandoObject Json(string json)
+        {
+            return JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(json, new Newtonsoft.Json.Converters.ExpandoObjectConverter());
+        }
+
         [Fact]
-        public void PrepareWritesTheMatchedAppsWithTheirRepositoryProperties()
+        public void PrepareWritesTheMatchedAppsWithTheirRepositoryPropertiesAsTheConfigSays()
         {
             MakeApp("Prep Sales", "SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;");
-            MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
-
-            // QOps-Prepare -Filter 'Name=Prep*' after its check.
-            var run = _fixture.Run((cmdlet, config) =>
+            string finance = MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
+            // A sheet with a widget, a master dimension, a bookmark and a description in the sales app.
+            _fixture.Run((cmdlet, config) =>
             {
-                var result = Actions(cmdlet, config).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,
-                    QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
-                cmdlet.WriteObject(result, true);
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
+                actions.SetAppSheets(app, new List<QSSheetAndWidgets>
+                {
+                    new QSSheetAndWidgets
+                    {
+                        Sheet = new QSSheet("s1") { Title = "Overview" },
+                        SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
+                        Widgets = new List<QSWidget>
+                        {
+                            new QSWidget
+                            {
+                                Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
+                                Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
+                            }
+                        }
+                    }
+                }, false, cmdlet.RootDir);
+                app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
+                app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
+                var properties = app.GetAppProperties();
+                properties.Set("description", "Sales of the year");
+                app.SetAppProperties(properties);
+                app.DoSave();
             });
 
-            Assert.True(run.Objects.Count == 2, run.Output);
-            string finance = File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.yaml"));
-            Assert.Contains("Stream: Prep Stream", finance);
-            Assert.Contains("Published: true", finance);
-            Assert.Contains("name: tester", finance);
-            Assert.Contains("userDirectory: TESTDIR", finance);
-            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Script.qvs")));
-            Assert.Contains("Definition: \"'North'\"", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Variables", "vRegion.yaml")));
+            // QOps-Prepare -Filter 'Name=Prep*' -IncludeBookmarks after its check, in a repository
+            // whose configuration asks for JSON files.
+            var (objects, output) = _fixture.Run((cmdlet, config) =>
+            {
+                config.SerializationType = SerializationType.Json;
+                try
+                {
+                    var result = Actions(cmdlet, config).PrepareDocuments(true, cmdlet.RootDir, false, new string[0], config.AllBookmarks,
+                        QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
+                    cmdlet.WriteObject(result, true);
+                }
+                finally
+                {
+                    // The connection saves the configuration; the other tests keep YAML.
+                    config.SerializationType = SerializationType.Yaml;
+                    cmdlet.Configurator.SaveConfig(config);
+                }
+            });
+
+            Assert.True(objects.Count == 2, output);
+            JObject financeApp = JObject.Parse(File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.json")));
+            Assert.Equal((finance, "Prep Stream", true, "tester", "TESTDIR"),
+                ((string)financeApp["Id"], (string)financeApp["Stream"], (bool)financeApp["Published"], (string)financeApp["Owner"]["name"], (string)financeApp["Owner"]["userDirectory"]));
+            string sales = Path.Combine(_fixture.Host.Work, "Prep Sales-prj");
+            Assert.Equal("Sales of the year", (string)JObject.Parse(File.ReadAllText(Path.Combine(sales, "App.json")))["Description"]);
+            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(sales, "Script.qvs")));
+            Assert.Contains("\"Definition\": \"'North'\"", File.ReadAllText(Path.Combine(sales, "Variables", "vRegion.json")));
+            string[] files = Directory.GetFiles(sales, "*.json", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(sales, x).Replace('\\', '/')).ToArray();
+            Assert.Contains("Sheets/s1/sheet.json", files);
+            Assert.Contains("Sheets/s1/Widgets/w1/widget.json", files);
+            Assert.Contains("Dimensions/d1/dimension.json", files);
+            Assert.Contains("Bookmarks/b1/bookmark.json", files);
+            Assert.Contains("Revenue", string.Join("\n", Directory.GetFiles(Path.Combine(sales, "Sheets"), "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
         }
 
         private static IEnumerable<QopsActionResult> Prepare(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
@@ -404,21 +456,160 @@ namespace QopsModule.Tests
             return id;
         }
 
-        [Fact]
-        public void AppsListsTheServersAppsThatMatchTheFilter()
+        /// <summary>
+        /// QOps-Reload -Filter filter [-Detached] -Wait -ShowLogs tail after its check, with the
+        /// cmdlet's reading of the script logs.
+        /// </summary>
+        private static List<ReloadResult> Reload(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool detached, int tail)
         {
-            MakeApps("List Alpha", "List Beta", "Other Gamma");
-
-            // QOps-Apps -Filter 'Name=List*' -Sort name=desc after its check: ShowApps, then SenseAppInfo.Sort.
-            var run = _fixture.Run((cmdlet, config) =>
+            var apps = Actions(cmdlet, config).Reload(cmdlet.RootDir, filter, null, detached, InvokeSenseJobCmdlet.Placeholders(config), true, tail != 0, tail, "");
+            var results = new List<ReloadResult>();
+            using (var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config)))
             {
-                var apps = Actions(cmdlet, config).ShowApps(cmdlet.RootDir, QopsCmdlet.SplitBySemicolon("Name=List*"));
-                cmdlet.WriteObject(SenseAppInfo.Sort(apps.Select(x => (SenseAppInfo)x), "name=desc"), true);
+                helper.Connect(config, cmdlet);
+                foreach (var app in apps)
+                {
+                    var taskId = !detached ? helper.GetTaskId(app.Id) : app.Id;
+                    bool isFailBySenseTaskStatus = detached && (app.Status == "Failed" || app.Status == "FinishedFail" || app.Status == "Error");
+                    results.Add(app.GetReloadResult(helper.GetTaskLog(taskId, tail, isFailBySenseTaskStatus)));
+                }
+            }
+
+            return results;
+        }
+
+        [Fact]
+        public void ReloadAttachedReloadsEachMatchedAppInTheEngineAndReportsAFailedScript()
+        {
+            string first = MakeApp("Rla One", "SET vA = 1;\nLOAD 1 as X AutoGenerate 1;");
+            string second = MakeApp("Rla Two", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            string broken = MakeApp("Rla Zero", "SET vC = (3;");
+            List<ReloadResult> results = null;
+
+            var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rla*", false, 0));
+
+            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done", "Failed" }) == true, run.Output);
+            Assert.NotNull((string)Document(first)["lastReloadTime"]);
+            Assert.Contains(Document(second)["variables"], x => (string)x["qProperty"]["qName"] == "vB" && (bool)x["qIsScriptCreated"]);
+            Assert.Null((string)Document(broken)["lastReloadTime"]);
+        }
+
+        [Fact]
+        public void ReloadDetachedRunsTheAppsTasksAndStatusAndLogsFollowHowTheyEnded()
+        {
+            string good = MakeApp("Rld Good", "SET vGood = 1;\nLOAD 1 as X AutoGenerate 1;");
+            string bad = MakeApp("Rld Bad", "LOAD 'unclosed as X AutoGenerate 1;");
+            List<ReloadResult> results = null;
+
+            var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rld*", true, 5));
+
+            // Each app got its manually triggered task; the bad script's reload failed and only
+            // its log is printed.
+            Assert.True(results?.Count == 2, run.Output);
+            ReloadResult goodResult = results.Single(x => x.Name == "Manually triggered reload of Rld Good");
+            ReloadResult badResult = results.Single(x => x.Name == "Manually triggered reload of Rld Bad");
+            Assert.Equal("FinishedSuccess", goodResult.Status);
+            Assert.Equal("FinishedFail", badResult.Status);
+            Assert.Contains("Execution finished.", goodResult.Log);
+            Assert.Contains("Syntax error: unclosed '", badResult.Log);
+            Assert.Contains("Logs for task " + badResult.Id, run.Output);
+            Assert.DoesNotContain("Logs for task " + goodResult.Id, run.Output);
+            Assert.NotNull((string)Document(good)["lastReloadTime"]);
+            Assert.Null((string)Document(bad)["lastReloadTime"]);
+
+            // QOps-Reload -Status -Filter 'Name=Rld*' after its check.
+            var status = _fixture.Run((cmdlet, config) =>
+            {
+                using var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                helper.Connect(config, cmdlet);
+                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), false, true), true);
             });
 
-            Assert.True(run.Objects.Count == 2, run.Output);
-            Assert.Equal(new[] { "List Beta", "List Alpha" }, run.Objects.Select(x => ((SenseAppInfo)x.BaseObject).Name).ToArray());
-            Assert.All(run.Objects, x => Assert.Equal("tester", ((SenseAppInfo)x.BaseObject).Owner.name));
+            Assert.True(status.Objects.Count == 2, status.Output);
+            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess") },
+                status.Objects.Select(x => (QopsActionResult)x.BaseObject).Select(x => (x.Id, x.Status)).OrderBy(x => x.Status));
+        }
+
+        /// <summary>
+        /// QOps-Apps -Filter filter -Sort sort after its check: ShowApps, then SenseAppInfo.Sort.
+        /// </summary>
+        private (List<PSObject> Objects, string Output) Apps(string filter, string sort = "")
+        {
+            return _fixture.Run((cmdlet, config) =>
+            {
+                var apps = Actions(cmdlet, config).ShowApps(cmdlet.RootDir, QopsCmdlet.SplitBySemicolon(filter));
+                cmdlet.WriteObject(SenseAppInfo.Sort(apps.Select(x => (SenseAppInfo)x), sort), true);
+            });
+        }
+
+        private static string[] Names(IEnumerable<PSObject> objects)
+        {
+            return objects.Select(x => ((SenseAppInfo)x.BaseObject).Name).ToArray();
+        }
+
+        [Fact]
+        public void AppsListsTheAppsMatchedByNameStreamAndOwnerSortedAndSaysWhenNothingMatches()
+        {
+            MakeApp("Flt North", "LOAD 1 as X AutoGenerate 1;", "Flt Stream");
+            MakeApp("Flt South", "LOAD 1 as X AutoGenerate 1;", "Flt Stream");
+            MakeApp("Flt Draft", "LOAD 1 as X AutoGenerate 1;");
+
+            Assert.Equal(new[] { "Flt North", "Flt South" }, Names(Apps("Name=Flt*,Stream=flt stream", "name=asc").Objects));
+            Assert.Equal(new[] { "Flt Draft", "Flt North" }, Names(Apps("Name=Flt Draft;Name=*north", "name=asc").Objects));
+            Assert.Equal(new[] { "Flt South", "Flt North", "Flt Draft" }, Names(Apps("Name=Flt*,Owner=TEST*", "name=desc").Objects));
+            var none = Apps("Name=Flt*,Owner=nobody");
+            Assert.Empty(none.Objects);
+            Assert.Contains("Nothing found.", none.Output);
+        }
+
+        [Fact]
+        public void SetAppOwnerLeavesTheOwnerForAnUnknownUserOrAUserWithoutDirectory()
+        {
+            MakeApp("Keep Owner", "LOAD 1 as X AutoGenerate 1;");
+
+            _fixture.Host.Output.GetStringBuilder().Clear();
+            _fixture.Host.Run("QOps-SetAppOwner -Filter 'Name=Keep Owner' -Owner 'TESTDIR\\ghost'; QOps-SetAppOwner -Filter 'Name=Keep Owner' -Owner 'ghost'");
+
+            string output = _fixture.Host.Output.ToString();
+            Assert.Contains("Can`t find user TESTDIR\\ghost", output);
+            Assert.Contains("Warning: Incorrect format of user", output);
+            Assert.Equal("tester", ServerApp("Keep Owner").owner.userId);
+        }
+
+        [Fact]
+        public void PublishRefusesAnAppAlreadyInAStreamAndAFilterWithoutStream()
+        {
+            string published = MakeApp("Pub Done", "LOAD 1 as X AutoGenerate 1;", "Pub Done Stream");
+            string draft = MakeApp("Pub Half", "LOAD 1 as X AutoGenerate 1;");
+
+            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).PublishDocuments(
+                QopsCmdlet.SplitBySemicolon($"Id={published},Name=Pub Done,Stream=Other Stream;Id={draft},Name=Pub Half"), "", false), true));
+
+            Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Failed" }), run.Output);
+            Assert.Contains("has already been published in stream:Pub Done Stream", run.Output);
+            Assert.Contains("Please fill empty values in this filter", run.Output);
+            Assert.Equal("Pub Done Stream", (string)Document(published)["stream"]["name"]);
+            Assert.False(Document(draft)["published"].Value<bool>());
+        }
+    }
+
+    public class SenseConfigureTests
+    {
+        [Fact]
+        public void ConfigureInServerModeAsksAgainForAWrongPasswordAndItsConnectionTestPasses()
+        {
+            using var server = new ServerHost(4747, $"--repository-port 4242 --proxy-port 4243 --client-password {SenseFixture.Password}");
+            using var host = new ModuleHost();
+            string certificate = Path.Combine(server.DataFolder, "client.pfx");
+
+            var output = ConfigTests.Configure(host, "onprem", "qliksense", "1", certificate, "wrong", certificate, SenseFixture.Password,
+                "https://localhost", "L", "TESTDIR\\tester", "*", "", "L", "", "", "f", "t", "Y", "Y", "L");
+
+            Assert.Contains("Incorrect password or certificate path", output);
+            Assert.Contains("QlikSense connection validated successfully", output);
+            Assert.DoesNotContain("validation failed", output);
+            string local = File.ReadAllText(Path.Combine(host.Work, ".qopsconfig"));
+            Assert.Contains("Profile: onprem", local);
         }
     }
 }
