@@ -276,7 +276,7 @@ namespace QopsModule
                     break;
                 case QlikSenseAuthMode.QopsProxyViaAzureAD:
                     QrsUrl = ServerUrl = config.SenseUrl;
-                    QpsUrl = ServerUrl;
+                    QpsUrl = ServerUrl.TrimEnd('/');
                     var senseActions = new QlikSenseActions(Cmdlet, config, Logger);
                     senseActions.RefreshTokens(true);
                     config.QlikSenseOAuthAccessToken = senseActions.Config.QlikSenseOAuthAccessToken;
@@ -2012,8 +2012,6 @@ namespace QopsModule
 
         private void SetActualJWTCookie()
         {
-            var request = CreateRequest(QrsUrl, "qrs/about", "", "GET", null);
-
             var success = false;
             Exception caughtException = null;
 
@@ -2021,6 +2019,7 @@ namespace QopsModule
             {
                 try
                 {
+                    var request = CreateRequest(QrsUrl, "qrs/about", "", "GET", null);
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
                         WebHeaderCollection myWebHeaderCollection = response.Headers;

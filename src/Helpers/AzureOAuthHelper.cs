@@ -109,7 +109,7 @@ namespace QopsModule.Helpers
 
             JToken contents = JToken.Parse(result);
             Logger.LogDebug("<<Token refresh response>>>");
-            Logger.LogDebug(contents.Value<string>("error"));
+            Logger.LogDebug(contents.Value<string>("error") ?? "");
             // An error field in the response makes this return null instead of a pair.
             if (!string.IsNullOrEmpty(contents.Value<string>("error")))
             {

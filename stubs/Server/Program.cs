@@ -19,6 +19,7 @@ ManagementService.AddServices(builder.Services, options.DataFolder);
 builder.Services.AddSingleton(new TenantStore(options.DataFolder, store, options.ApiKeys, options.TenantUsers));
 builder.Services.AddSingleton(new UserStore(options.DataFolder));
 builder.Services.AddSingleton(new ReloadTaskStore(options.DataFolder));
+builder.Services.AddSingleton(new SignInStore(options.DataFolder));
 foreach (string kind in RepositoryItemEndpoints.Kinds)
 {
     builder.Services.AddSingleton(new ItemStore(options.DataFolder, kind));
@@ -46,6 +47,18 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     };
     kestrel.ListenLocalhost(options.RepositoryPort, listen => listen.UseHttps(clientLogin));
     kestrel.ListenLocalhost(options.ProxyPort, listen => listen.UseHttps(clientLogin));
+    if (options.JwtPort != 0)
+    {
+        kestrel.ListenLocalhost(options.JwtPort, listen => listen.UseHttps(certificate));
+    }
+    if (options.SignInProxyPort != 0)
+    {
+        kestrel.ListenLocalhost(options.SignInProxyPort, listen => listen.UseHttps(certificate));
+    }
+    if (options.SignInPort != 0)
+    {
+        kestrel.ListenLocalhost(options.SignInPort);
+    }
 });
 
 var app = builder.Build();
@@ -53,6 +66,9 @@ if (options.TenantPort != 0)
 {
     TenantEndpoints.UseApiKeys(app, options.TenantPort);
 }
+VirtualProxy.Use(app, options);
+SignInProxy.Use(app, options);
+SignInService.Use(app, options);
 EngineEndpoints.UsePrefixedPaths(app);
 ManagementService.Use(app, options.ManagementPort);
 Repository.UseRequestChecks(app, options.RepositoryPort, options.ProxyPort);
@@ -74,4 +90,12 @@ if (options.TenantPort != 0)
 }
 Console.WriteLine($"Engine documents on https://localhost:{options.EnginePort}/, repository on {options.RepositoryPort}, proxy on {options.ProxyPort} (client certificate {Path.GetFullPath(Path.Combine(options.DataFolder, ClientCertificate.FileName))}), data in {Path.GetFullPath(options.DataFolder)}");
 Console.WriteLine($"Management service on http://localhost:{options.ManagementPort}/QMS/Service");
+if (options.JwtPort != 0)
+{
+    Console.WriteLine($"Virtual proxy with the JWT login on https://localhost:{options.JwtPort}/{options.JwtPrefix}/");
+}
+if (options.SignInProxyPort != 0 || options.SignInPort != 0)
+{
+    Console.WriteLine($"Sign-in proxy on https://localhost:{options.SignInProxyPort}/, sign-in service on http://localhost:{options.SignInPort}/");
+}
 app.Run();

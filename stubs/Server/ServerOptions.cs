@@ -8,7 +8,8 @@ namespace StandIn.Server
     /// Command-line options: --data &lt;folder&gt; (required), --engine-port &lt;port&gt; (4747),
     /// --repository-port &lt;port&gt; (4242), --proxy-port &lt;port&gt; (4243), --client-password
     /// &lt;password&gt; (the password of the client certificate it writes), --management-port
-    /// &lt;port&gt; (4799) and the options of the update source and the cloud tenant.
+    /// &lt;port&gt; (4799) and the options of the update source, the cloud tenant, the JWT
+    /// virtual proxy and the sign-in proxy and service.
     /// </summary>
     public sealed class ServerOptions
     {
@@ -63,6 +64,43 @@ namespace StandIn.Server
         public string ClientPassword { get; private set; } = "";
 
         /// <summary>
+        /// The https port of the virtual proxy with the JWT login (--jwt-port); 0 serves none.
+        /// The module reaches it on 443.
+        /// </summary>
+        public int JwtPort { get; private set; }
+
+        /// <summary>
+        /// The virtual proxy's prefix (--jwt-prefix, "jwt").
+        /// </summary>
+        public string JwtPrefix { get; private set; } = "jwt";
+
+        /// <summary>
+        /// The JWT the virtual proxy accepts (--jwt-token).
+        /// </summary>
+        public string JwtToken { get; private set; }
+
+        /// <summary>
+        /// The user the JWT names, DIRECTORY\user (--jwt-user).
+        /// </summary>
+        public string JwtUser { get; private set; }
+
+        /// <summary>
+        /// The https port of the sign-in proxy (--signin-proxy-port); 0 serves none.
+        /// </summary>
+        public int SignInProxyPort { get; private set; }
+
+        /// <summary>
+        /// The http port of the sign-in service (--signin-port); 0 serves none. The module reaches
+        /// it on 80.
+        /// </summary>
+        public int SignInPort { get; private set; }
+
+        /// <summary>
+        /// The user who signs in at the sign-in service, DIRECTORY\user (--signin-user).
+        /// </summary>
+        public string SignInUser { get; private set; }
+
+        /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
         /// </summary>
         public static ServerOptions Parse(string[] args)
@@ -103,6 +141,27 @@ namespace StandIn.Server
                     case "--client-password":
                         options.ClientPassword = value;
                         break;
+                    case "--jwt-port":
+                        options.JwtPort = int.Parse(value);
+                        break;
+                    case "--jwt-prefix":
+                        options.JwtPrefix = value;
+                        break;
+                    case "--jwt-token":
+                        options.JwtToken = value;
+                        break;
+                    case "--jwt-user":
+                        options.JwtUser = value;
+                        break;
+                    case "--signin-proxy-port":
+                        options.SignInProxyPort = int.Parse(value);
+                        break;
+                    case "--signin-port":
+                        options.SignInPort = int.Parse(value);
+                        break;
+                    case "--signin-user":
+                        options.SignInUser = value;
+                        break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");
                 }
@@ -113,6 +172,16 @@ namespace StandIn.Server
             if (string.IsNullOrEmpty(options.DataFolder))
             {
                 throw new ArgumentException("--data <folder> is required");
+            }
+
+            if (options.JwtPort != 0 && (string.IsNullOrEmpty(options.JwtToken) || !(options.JwtUser ?? "").Contains('\\')))
+            {
+                throw new ArgumentException("--jwt-port needs --jwt-token <token> and --jwt-user DIRECTORY\\user");
+            }
+
+            if (options.SignInPort != 0 && !(options.SignInUser ?? "").Contains('\\'))
+            {
+                throw new ArgumentException("--signin-port needs --signin-user DIRECTORY\\user");
             }
 
             return options;
