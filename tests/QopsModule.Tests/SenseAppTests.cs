@@ -146,6 +146,42 @@ namespace QopsModule.Tests
             return JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(json, new Newtonsoft.Json.Converters.ExpandoObjectConverter());
         }
 
+        /// <summary>
+        /// Adds sheet s1 ("Overview") with bar chart w1 ("Revenue") to an open app.
+        /// </summary>
+        private static void AddSheet(QlikSenseActions actions, IApp app, string rootDir)
+        {
+            actions.SetAppSheets(app, new List<QSSheetAndWidgets>
+            {
+                new QSSheetAndWidgets
+                {
+                    Sheet = new QSSheet("s1") { Title = "Overview" },
+                    SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
+                    Widgets = new List<QSWidget>
+                    {
+                        new QSWidget
+                        {
+                            Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
+                            Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
+                        }
+                    }
+                }
+            }, false, rootDir);
+        }
+
+        /// <summary>
+        /// Makes a user known to the server: it signs in once.
+        /// </summary>
+        private void SignIn(string user)
+        {
+            _fixture.Run((cmdlet, config) =>
+            {
+                config.SenseUser = user;
+                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                qrs.Connect(config, cmdlet);
+            });
+        }
+
         [Fact]
         public void PrepareWritesTheMatchedAppsWithTheirRepositoryPropertiesAsTheConfigSays()
         {
@@ -157,22 +193,7 @@ namespace QopsModule.Tests
                 QlikSenseActions actions = Actions(cmdlet, config);
                 using ILocation location = actions.ConnectProtected();
                 using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
-                actions.SetAppSheets(app, new List<QSSheetAndWidgets>
-                {
-                    new QSSheetAndWidgets
-                    {
-                        Sheet = new QSSheet("s1") { Title = "Overview" },
-                        SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
-                        Widgets = new List<QSWidget>
-                        {
-                            new QSWidget
-                            {
-                                Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
-                                Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
-                            }
-                        }
-                    }
-                }, false, cmdlet.RootDir);
+                AddSheet(actions, app, cmdlet.RootDir);
                 app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
                 app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
                 var properties = app.GetAppProperties();
@@ -333,9 +354,22 @@ namespace QopsModule.Tests
         public void ReleaseWithoutPullBuildsPublishesToTheFoldersStreamAndReloads()
         {
             string sourceId = MakeApp("Rel App", "SET vRel = 5;\nLOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) =>
+            {
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(sourceId);
+                AddSheet(actions, app, cmdlet.RootDir);
+                app.DoSave();
+            });
+            SignIn("TESTDIR\\releaser");
             _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Rel App"));
             string folder = Path.Combine(_fixture.Host.Work, "Rel App-prj");
             File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel Stream\nQOpsVersion:"));
+            // The sheet is to belong to another user on the server.
+            string sheet = Path.Combine(folder, "Sheets", "s1", "sheet.yaml");
+            Assert.Contains("userId: tester", File.ReadAllText(sheet));
+            File.WriteAllText(sheet, File.ReadAllText(sheet).Replace("userId: tester", "userId: releaser"));
 
             // QOps-Release -NoPull -Reload -Filter 'Name=Rel App' after its check.
             var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
@@ -349,6 +383,9 @@ namespace QopsModule.Tests
             Assert.Equal("Rel Stream", (string)released["stream"]["name"]);
             Assert.True(released["published"].Value<bool>());
             Assert.NotNull((string)released["lastReloadTime"]);
+            JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
+            Assert.Equal("releaser", (string)releasedSheet["qMeta"]["owner"]["userId"]);
+            Assert.True((bool)releasedSheet["qMeta"]["published"]);
         }
 
         [Fact]
@@ -374,13 +411,7 @@ namespace QopsModule.Tests
         {
             MakeApp("Own One", "LOAD 1 as X AutoGenerate 1;");
             MakeApp("Own Two", "LOAD 1 as X AutoGenerate 1;");
-            // The other user is known to the server once it has signed in.
-            _fixture.Run((cmdlet, config) =>
-            {
-                config.SenseUser = "TESTDIR\\other";
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-            });
+            SignIn("TESTDIR\\other");
 
             _fixture.Host.Output.GetStringBuilder().Clear();
             _fixture.Host.Run("QOps-SetAppOwner -Filter 'Name=Own*' -Owner 'testdir\\OTHER'");
