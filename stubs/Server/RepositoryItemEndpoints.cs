@@ -1,7 +1,9 @@
 // Stands in for the analytics server: the repository's reads of tags, custom property definitions and extensions that the app jobs make.
 using System;
+using System.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace StandIn.Server
 {
@@ -21,15 +23,7 @@ namespace StandIn.Server
         /// </summary>
         public static ItemStore Store(HttpContext context, string kind)
         {
-            foreach (ItemStore store in (System.Collections.Generic.IEnumerable<ItemStore>)context.RequestServices.GetService(typeof(System.Collections.Generic.IEnumerable<ItemStore>)))
-            {
-                if (store.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase))
-                {
-                    return store;
-                }
-            }
-
-            return null;
+            return context.RequestServices.GetServices<ItemStore>().FirstOrDefault(x => x.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

@@ -95,21 +95,6 @@ namespace QopsModule.Tests
         }
 
         /// <summary>
-        /// Makes apps on the server through the engine as the configured user.
-        /// </summary>
-        private void MakeApps(params string[] names)
-        {
-            _fixture.Run((cmdlet, config) =>
-            {
-                using ILocation location = Actions(cmdlet, config).ConnectProtected();
-                foreach (string name in names)
-                {
-                    QlikSenseActions.CreateAppWithRetries(name, location);
-                }
-            });
-        }
-
-        /// <summary>
         /// Makes an app with a script and a variable; publishes it when a stream is given (the
         /// stream is made when missing). Returns its id.
         /// </summary>
@@ -308,19 +293,6 @@ namespace QopsModule.Tests
 
             Assert.True(ServerApp("Build Me")?.id == app.id, rebuilt.Output);
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", (string)Document(app.id)["script"]);
-        }
-
-        /// <summary>
-        /// Runs a job with a connected repository helper.
-        /// </summary>
-        private (List<PSObject> Objects, string Output) WithQrs(Action<InvokeSenseJobCmdlet, QopsConfig, QrsHelper> job)
-        {
-            return _fixture.Run((cmdlet, config) =>
-            {
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-                job(cmdlet, config, qrs);
-            });
         }
 
         private static string[] Statuses(IEnumerable<PSObject> objects)
