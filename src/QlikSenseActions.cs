@@ -71,8 +71,6 @@ namespace QopsModule
                         .Select(x => x.GetSenseAppInfo(qrsHelper))
                         .FirstOrDefault(x => x.Stream == qsApp.Properites.Stream);
 
-                    app.Publish(destStream.Id, WebUtility.UrlEncode(qsApp.Properites.Name));
-
                     if (senseApp != null)
                     {
                         Logger.LogInformation("Replacing app " + senseApp.Id);
@@ -82,6 +80,7 @@ namespace QopsModule
                     }
                     else
                     {
+                        app.Publish(destStream.Id, WebUtility.UrlEncode(qsApp.Properites.Name));
                         qsApp.LocalProperties.ReleaseId = identifier.AppId;
                         QsFileAdapter.SaveLocalProperties(qsApp?.LocalProperties, prjPath, Logger, SerializationService);
                     }

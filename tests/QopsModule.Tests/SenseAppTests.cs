@@ -344,9 +344,10 @@ namespace QopsModule.Tests
             File.WriteAllText(sheet, File.ReadAllText(sheet).Replace("userId: tester", "userId: releaser"));
 
             // QOps-Release -NoPull -Reload -Filter 'Name=Rel App' after its check.
-            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
+            Action<InvokeSenseJobCmdlet, QopsConfig> release = (cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
                 "Name=Rel App".Split(';'), false, (config.Reduce ?? "").Split(';'), (config.Ignore ?? "").Split(';'), null, null, null,
-                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true));
+                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true);
+            var run = _fixture.Run(release);
 
             Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Done" }), run.Output);
             string releasedId = ((QopsActionResult)run.Objects.Single().BaseObject).Id;
@@ -358,6 +359,17 @@ namespace QopsModule.Tests
             JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
             Assert.Equal("releaser", (string)releasedSheet["qMeta"]["owner"]["userId"]);
             Assert.True((bool)releasedSheet["qMeta"]["published"]);
+
+            // A second release replaces the app in the stream, which keeps one app of that name.
+            File.WriteAllText(Path.Combine(folder, "Script.qvs"), "SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;");
+            var again = _fixture.Run(release);
+
+            Assert.True(Statuses(again.Objects).SequenceEqual(new[] { "Done" }), again.Output);
+            Assert.Equal(releasedId, ((QopsActionResult)again.Objects.Single().BaseObject).Id);
+            Assert.Equal("SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;", (string)Document(releasedId)["script"]);
+            string[] inStream = Directory.GetFiles(Path.Combine(_fixture.Server.DataFolder, "apps"), "*.json").Select(x => JObject.Parse(File.ReadAllText(x)))
+                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel Stream").Select(x => (string)x["id"]).ToArray();
+            Assert.Equal(new[] { releasedId }, inStream);
         }
 
         [Fact]
