@@ -155,7 +155,7 @@ namespace QopsModule
             cmd += $"(git fetch origin {QuoteShellArgument(remoteBranch)});";
             // The -or runs the second checkout as a fallback when creating the branch fails, for
             // example when it already exists.
-            cmd += $"(git checkout -b -f {QuoteShellArgument(localBranch)}) -or (git checkout -f {QuoteShellArgument(localBranch)});";
+            cmd += $"(git checkout -f -b {QuoteShellArgument(localBranch)}) -or (git checkout -f {QuoteShellArgument(localBranch)});";
             cmd += $"git pull origin {QuoteShellArgument(remoteBranch)};";
             Logger.LogInformation(cmd);
             return StartShellInWindows(cmd, Folder);
@@ -640,11 +640,16 @@ namespace QopsModule
                 }
                 Logger.LogInformation("Setting repo url as " + url);
                 StartShellInWindows("git remote add origin " + QuoteShellArgument(url), rootDir);
-                // When origin has just been added, a local .gitignore is removed before the branch
-                // is pulled.
+                // When origin has just been added, the local .gitignore and .qopsconfig (which the
+                // cmdlet writes into a new folder) are removed before the branch is pulled, so the
+                // branch's own files can take their place.
                 if (File.Exists(Path.Combine(rootDir, ".gitignore")))
                 {
                     File.Delete(Path.Combine(rootDir, ".gitignore"));
+                }
+                if (File.Exists(Path.Combine(rootDir, ".qopsconfig")))
+                {
+                    File.Delete(Path.Combine(rootDir, ".qopsconfig"));
                 }
             }
             else if (!CheckRepo(rootDir, url ?? ""))
@@ -655,7 +660,7 @@ namespace QopsModule
             }
             if (branch != remoteBranch)
             {
-                var cmd = $"(git show-ref --verify {QuoteShellArgument("refs/head/" + branch)})";
+                var cmd = $"(git show-ref --verify {QuoteShellArgument("refs/heads/" + branch)})";
                 var res = StartShellInWindows(cmd, rootDir);
                 if (res == 0)
                 {
@@ -816,7 +821,7 @@ namespace QopsModule
 
                 if (Branch != remoteBranch)
                 {
-                    var cmd = $"(git show-ref --verify {QuoteShellArgument("refs/head/" + Branch)})";
+                    var cmd = $"(git show-ref --verify {QuoteShellArgument("refs/heads/" + Branch)})";
                     var res = StartShell(cmd, RootDir);
                     if (res == 0)
                     {
@@ -940,9 +945,9 @@ namespace QopsModule
             cmd.ErrorDataReceived += (s, e) => { data += e.Data; };
             cmd.BeginErrorReadLine();
 
-            // Waits at most two seconds. Standard output and error are joined into one string, and
-            // that string is returned as the url when the exit code is 0.
-            cmd.WaitForExit(2000);
+            // Standard output and error are joined into one string, and that string is returned as
+            // the url when the exit code is 0.
+            cmd.WaitForExit();
             var res = cmd.ExitCode;
             cmd.Close();
             if (res != 0)

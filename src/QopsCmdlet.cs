@@ -306,7 +306,7 @@ if (Test-Path '.git'){
     $process.StartInfo.WorkingDirectory = (Get-Location).Path;
     $process.StartInfo.RedirectStandardError =$true;
     $process.StartInfo.RedirectStandardOutput =$true;
-    $process.StartInfo.Arguments = 'git branch --show-current';
+    $process.StartInfo.Arguments = '-Command git branch --show-current';
     $process.Start() | Out-Null;
     $process.WaitForExit();
     if ($process.ExitCode -eq 0){

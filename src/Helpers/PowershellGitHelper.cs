@@ -41,7 +41,7 @@ public class PowershellGitHelper
                 WorkingDirectory = path,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                Arguments = args
+                Arguments = "-Command " + args
             }
         };
 
