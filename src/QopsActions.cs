@@ -813,6 +813,11 @@ namespace QopsModule
                             "Repo doesnt contain any origin. Please, specify Url parameter.");
                         return null;
                     }
+                    // As in Pull, the folder becomes a repository with Url as origin, and the
+                    // .gitignore and .qopsconfig the cmdlet wrote make way for the branch's own.
+                    StartShell("git init; git remote add origin " + QuoteShellArgument(Url), RootDir);
+                    File.Delete(Path.Combine(RootDir, ".gitignore"));
+                    File.Delete(Path.Combine(RootDir, ".qopsconfig"));
                 }
                 else if (!CheckRepo(RootDir, Url ?? ""))
                 {

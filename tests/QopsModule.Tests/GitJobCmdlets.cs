@@ -170,4 +170,81 @@ namespace QopsModule.Tests
             }
         }
     }
+
+    /// <summary>
+    /// QOps-Release after its licence check.
+    /// </summary>
+    [Cmdlet(VerbsLifecycle.Invoke, "ReleaseJob")]
+    public class InvokeReleaseJobCmdlet : FilteredQopsCmdlet
+    {
+        [Parameter]
+        public string FinalPath;
+        [Parameter(Mandatory = false)]
+        public QopsMode? Mode;
+        [Parameter]
+        public string Sort { get; set; } = "";
+        [Parameter]
+        public string Reduce;
+        [Parameter]
+        public string Ignore;
+        [Parameter]
+        public Hashtable Placeholders;
+        [Parameter]
+        public string LocalBranch;
+        [Parameter]
+        public string RemoteBranch;
+        [Parameter(Mandatory = false)]
+        public string URL;
+        [Parameter]
+        public SwitchParameter Inplace;
+        [Parameter]
+        public SwitchParameter NoPull;
+        [Parameter]
+        public SwitchParameter RemoveArtefacts;
+        [Parameter]
+        public SwitchParameter SkipCustomProperties;
+        [Parameter]
+        public SwitchParameter Reload;
+        [Parameter]
+        public SwitchParameter AllSheets;
+        [Parameter]
+        public SwitchParameter AllPublishedSheets;
+
+        protected override void ProcessRecord()
+        {
+            try
+            {
+                var localConfig = Configurator.GetConfigOrConfigure(false);
+                if (localConfig == null)
+                {
+                    return;
+                }
+                Mode ??= localConfig.Mode;
+                var actions = QlikActionsFactory.Create(Mode.Value, localConfig, this, Logger);
+                Reduce ??= localConfig.Reduce;
+                Filter ??= localConfig.Filter;
+                Ignore ??= localConfig.Ignore;
+                bool nopull = NoPull || String.IsNullOrEmpty(RemoteBranch) || String.IsNullOrEmpty(LocalBranch);
+                FinalPath = FinalPath?.Replace("\"", "");
+                var res = actions.Release(allSheets: AllSheets, allPublishedSheets: AllPublishedSheets, reload: Reload,
+                    RootDir: RootDir, LocalBranch, Filter.Split(';'), skipCustomProperties: SkipCustomProperties,
+                    ReduceList: Reduce.Split(';'), Ignore.Split(';'), RemoteBranch, URL, FinalPath,
+                    placeholders: ConvertHashtable(localConfig.Placeholders, Placeholders), nopull: nopull,
+                    inplace: Inplace, removeArtefacts: RemoveArtefacts, sortFilter: Sort);
+                if (IsEmptyList(res))
+                {
+                    WriteObject(null);
+                }
+                else
+                {
+                    Output = res;
+                    WriteObject(res);
+                }
+            }
+            catch (Exception e)
+            {
+                ShowError(e);
+            }
+        }
+    }
 }
