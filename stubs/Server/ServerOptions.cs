@@ -1,11 +1,14 @@
 // Stands in for the analytics server: the command-line options.
 using System;
+using System.Collections.Generic;
 
 namespace StandIn.Server
 {
     /// <summary>
-    /// Command-line options: --data &lt;folder&gt; (required), --engine-port &lt;port&gt; (4747) and
-    /// --management-port &lt;port&gt; (4799).
+    /// Command-line options: --data &lt;folder&gt; (required), --engine-port &lt;port&gt; (4747),
+    /// --repository-port &lt;port&gt; (4242), --proxy-port &lt;port&gt; (4243), --client-password
+    /// &lt;password&gt; (the password of the client certificate it writes), --management-port
+    /// &lt;port&gt; (4799) and the options of the update source and the cloud tenant.
     /// </summary>
     public sealed class ServerOptions
     {
@@ -30,6 +33,36 @@ namespace StandIn.Server
         public int UpdatePort { get; private set; }
 
         /// <summary>
+        /// The https port of the cloud tenant (--tenant-port); 0 serves no tenant.
+        /// </summary>
+        public int TenantPort { get; private set; }
+
+        /// <summary>
+        /// The tenant's API keys, each "key=e-mail" naming its user (--api-key, repeatable).
+        /// </summary>
+        public List<string> ApiKeys { get; } = new List<string>();
+
+        /// <summary>
+        /// Further tenant users by e-mail (--tenant-user, repeatable).
+        /// </summary>
+        public List<string> TenantUsers { get; } = new List<string>();
+
+        /// <summary>
+        /// The https port of the repository service.
+        /// </summary>
+        public int RepositoryPort { get; private set; } = 4242;
+
+        /// <summary>
+        /// The https port of the proxy session API.
+        /// </summary>
+        public int ProxyPort { get; private set; } = 4243;
+
+        /// <summary>
+        /// The password of the client certificate (client.pfx in the data folder).
+        /// </summary>
+        public string ClientPassword { get; private set; } = "";
+
+        /// <summary>
         /// Reads the options; unknown options and a missing data folder fail.
         /// </summary>
         public static ServerOptions Parse(string[] args)
@@ -51,6 +84,24 @@ namespace StandIn.Server
                         break;
                     case "--update-port":
                         options.UpdatePort = int.Parse(value);
+                        break;
+                    case "--tenant-port":
+                        options.TenantPort = int.Parse(value);
+                        break;
+                    case "--api-key":
+                        options.ApiKeys.Add(value);
+                        break;
+                    case "--tenant-user":
+                        options.TenantUsers.Add(value);
+                        break;
+                    case "--repository-port":
+                        options.RepositoryPort = int.Parse(value);
+                        break;
+                    case "--proxy-port":
+                        options.ProxyPort = int.Parse(value);
+                        break;
+                    case "--client-password":
+                        options.ClientPassword = value;
                         break;
                     default:
                         throw new ArgumentException($"Unknown option {args[i]}");

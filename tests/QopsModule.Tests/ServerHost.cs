@@ -25,6 +25,11 @@ namespace QopsModule.Tests
         public ServerHost(int enginePort = 0, string options = "")
         {
             EnginePort = enginePort == 0 ? FreePort() : enginePort;
+            // The repository and proxy take free ports unless the options name theirs.
+            if (!options.Contains("--repository-port"))
+            {
+                options += $" --repository-port {FreePort()} --proxy-port {FreePort()}";
+            }
             // The test's own output path, with the same configuration, names the server's.
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
@@ -36,6 +41,8 @@ namespace QopsModule.Tests
             };
             _process = Process.Start(start);
             _process.StandardOutput.ReadLine();
+            // The rest of the server's output is read away, so that a full pipe never stops it.
+            new Thread(() => _process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
             for (int i = 0; i < 100 && !Listening(EnginePort); i++)
             {
                 Thread.Sleep(100);
