@@ -95,21 +95,6 @@ namespace QopsModule.Tests
         }
 
         /// <summary>
-        /// Makes apps on the server through the engine as the configured user.
-        /// </summary>
-        private void MakeApps(params string[] names)
-        {
-            _fixture.Run((cmdlet, config) =>
-            {
-                using ILocation location = Actions(cmdlet, config).ConnectProtected();
-                foreach (string name in names)
-                {
-                    QlikSenseActions.CreateAppWithRetries(name, location);
-                }
-            });
-        }
-
-        /// <summary>
         /// Makes an app with a script and a variable; publishes it when a stream is given (the
         /// stream is made when missing). Returns its id.
         /// </summary>
@@ -146,6 +131,42 @@ namespace QopsModule.Tests
             return JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(json, new Newtonsoft.Json.Converters.ExpandoObjectConverter());
         }
 
+        /// <summary>
+        /// Adds sheet s1 ("Overview") with bar chart w1 ("Revenue") to an open app.
+        /// </summary>
+        private static void AddSheet(QlikSenseActions actions, IApp app, string rootDir)
+        {
+            actions.SetAppSheets(app, new List<QSSheetAndWidgets>
+            {
+                new QSSheetAndWidgets
+                {
+                    Sheet = new QSSheet("s1") { Title = "Overview" },
+                    SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
+                    Widgets = new List<QSWidget>
+                    {
+                        new QSWidget
+                        {
+                            Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
+                            Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
+                        }
+                    }
+                }
+            }, false, rootDir);
+        }
+
+        /// <summary>
+        /// Makes a user known to the server: it signs in once.
+        /// </summary>
+        private void SignIn(string user)
+        {
+            _fixture.Run((cmdlet, config) =>
+            {
+                config.SenseUser = user;
+                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                qrs.Connect(config, cmdlet);
+            });
+        }
+
         [Fact]
         public void PrepareWritesTheMatchedAppsWithTheirRepositoryPropertiesAsTheConfigSays()
         {
@@ -157,22 +178,7 @@ namespace QopsModule.Tests
                 QlikSenseActions actions = Actions(cmdlet, config);
                 using ILocation location = actions.ConnectProtected();
                 using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
-                actions.SetAppSheets(app, new List<QSSheetAndWidgets>
-                {
-                    new QSSheetAndWidgets
-                    {
-                        Sheet = new QSSheet("s1") { Title = "Overview" },
-                        SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
-                        Widgets = new List<QSWidget>
-                        {
-                            new QSWidget
-                            {
-                                Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
-                                Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
-                            }
-                        }
-                    }
-                }, false, cmdlet.RootDir);
+                AddSheet(actions, app, cmdlet.RootDir);
                 app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
                 app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
                 var properties = app.GetAppProperties();
@@ -289,19 +295,6 @@ namespace QopsModule.Tests
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", (string)Document(app.id)["script"]);
         }
 
-        /// <summary>
-        /// Runs a job with a connected repository helper.
-        /// </summary>
-        private (List<PSObject> Objects, string Output) WithQrs(Action<InvokeSenseJobCmdlet, QopsConfig, QrsHelper> job)
-        {
-            return _fixture.Run((cmdlet, config) =>
-            {
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-                job(cmdlet, config, qrs);
-            });
-        }
-
         private static string[] Statuses(IEnumerable<PSObject> objects)
         {
             return objects.Select(x => ((QopsActionResult)x.BaseObject).Status).ToArray();
@@ -333,14 +326,28 @@ namespace QopsModule.Tests
         public void ReleaseWithoutPullBuildsPublishesToTheFoldersStreamAndReloads()
         {
             string sourceId = MakeApp("Rel App", "SET vRel = 5;\nLOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) =>
+            {
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(sourceId);
+                AddSheet(actions, app, cmdlet.RootDir);
+                app.DoSave();
+            });
+            SignIn("TESTDIR\\releaser");
             _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Rel App"));
             string folder = Path.Combine(_fixture.Host.Work, "Rel App-prj");
             File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel Stream\nQOpsVersion:"));
+            // The sheet is to belong to another user on the server.
+            string sheet = Path.Combine(folder, "Sheets", "s1", "sheet.yaml");
+            Assert.Contains("userId: tester", File.ReadAllText(sheet));
+            File.WriteAllText(sheet, File.ReadAllText(sheet).Replace("userId: tester", "userId: releaser"));
 
             // QOps-Release -NoPull -Reload -Filter 'Name=Rel App' after its check.
-            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
+            Action<InvokeSenseJobCmdlet, QopsConfig> release = (cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
                 "Name=Rel App".Split(';'), false, (config.Reduce ?? "").Split(';'), (config.Ignore ?? "").Split(';'), null, null, null,
-                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true));
+                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true);
+            var run = _fixture.Run(release);
 
             Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Done" }), run.Output);
             string releasedId = ((QopsActionResult)run.Objects.Single().BaseObject).Id;
@@ -349,6 +356,20 @@ namespace QopsModule.Tests
             Assert.Equal("Rel Stream", (string)released["stream"]["name"]);
             Assert.True(released["published"].Value<bool>());
             Assert.NotNull((string)released["lastReloadTime"]);
+            JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
+            Assert.Equal("releaser", (string)releasedSheet["qMeta"]["owner"]["userId"]);
+            Assert.True((bool)releasedSheet["qMeta"]["published"]);
+
+            // A second release replaces the app in the stream, which keeps one app of that name.
+            File.WriteAllText(Path.Combine(folder, "Script.qvs"), "SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;");
+            var again = _fixture.Run(release);
+
+            Assert.True(Statuses(again.Objects).SequenceEqual(new[] { "Done" }), again.Output);
+            Assert.Equal(releasedId, ((QopsActionResult)again.Objects.Single().BaseObject).Id);
+            Assert.Equal("SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;", (string)Document(releasedId)["script"]);
+            string[] inStream = Directory.GetFiles(Path.Combine(_fixture.Server.DataFolder, "apps"), "*.json").Select(x => JObject.Parse(File.ReadAllText(x)))
+                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel Stream").Select(x => (string)x["id"]).ToArray();
+            Assert.Equal(new[] { releasedId }, inStream);
         }
 
         [Fact]
@@ -374,13 +395,7 @@ namespace QopsModule.Tests
         {
             MakeApp("Own One", "LOAD 1 as X AutoGenerate 1;");
             MakeApp("Own Two", "LOAD 1 as X AutoGenerate 1;");
-            // The other user is known to the server once it has signed in.
-            _fixture.Run((cmdlet, config) =>
-            {
-                config.SenseUser = "TESTDIR\\other";
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-            });
+            SignIn("TESTDIR\\other");
 
             _fixture.Host.Output.GetStringBuilder().Clear();
             _fixture.Host.Run("QOps-SetAppOwner -Filter 'Name=Own*' -Owner 'testdir\\OTHER'");
