@@ -64,8 +64,6 @@ namespace QopsModule
                         Logger.LogInformation("Stream created...");
                     }
 
-                    Logger.LogInformation("Publishing into " + destStream.Id + "...");
-
                     var senseApp = location.GetAppIdentifiers()
                         .Where(x => x.AppName == qsApp.Properites.Name)
                         .Select(x => x.GetSenseAppInfo(qrsHelper))
@@ -80,6 +78,7 @@ namespace QopsModule
                     }
                     else
                     {
+                        Logger.LogInformation("Publishing into " + destStream.Id + "...");
                         app.Publish(destStream.Id, WebUtility.UrlEncode(qsApp.Properites.Name));
                         qsApp.LocalProperties.ReleaseId = identifier.AppId;
                         QsFileAdapter.SaveLocalProperties(qsApp?.LocalProperties, prjPath, Logger, SerializationService);
