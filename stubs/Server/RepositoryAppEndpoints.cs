@@ -11,10 +11,11 @@ using Microsoft.AspNetCore.Http;
 namespace StandIn.Server
 {
     /// <summary>
-    /// qrs/app (and /full, with filter), qrs/app/{id} GET/PUT/DELETE, qrs/app/{id}/copy,
-    /// qrs/app/{id}/replace, qrs/app/{id}/publish, qrs/app/{id}/export/{token} with the download
-    /// under tempcontent, qrs/app/upload, qrs/appcontent/{id}/uploadfile|deletecontent and the
-    /// content under appcontent. An app is the same document the engine part keeps.
+    /// qrs/app (and /full, with filter), qrs/app/{id} GET/PUT/DELETE (DELETE takes its reload
+    /// tasks along), qrs/app/{id}/copy, qrs/app/{id}/replace, qrs/app/{id}/publish,
+    /// qrs/app/{id}/export/{token} with the download under tempcontent, qrs/app/upload,
+    /// qrs/appcontent/{id}/uploadfile|deletecontent and the content under appcontent. An app is
+    /// the same document the engine part keeps.
     /// </summary>
     public static class RepositoryAppEndpoints
     {
@@ -54,8 +55,21 @@ namespace StandIn.Server
                 return document == null ? Results.NotFound() : Results.Json(ToRepository(document, users, store));
             });
 
-            app.MapDelete("/qrs/app/{id}", (string id, AppStore store) =>
-                store.Delete(id) ? Results.NoContent() : Results.NotFound());
+            app.MapDelete("/qrs/app/{id}", (string id, AppStore store, ReloadTaskStore tasks) =>
+            {
+                if (!store.Delete(id))
+                {
+                    return Results.NotFound();
+                }
+
+                // The app's reload tasks go with it.
+                foreach (JsonObject task in tasks.All().Where(x => string.Equals((string)x["app"]?["id"], id, StringComparison.OrdinalIgnoreCase)))
+                {
+                    tasks.Delete((string)task["id"]);
+                }
+
+                return Results.NoContent();
+            });
 
             app.MapPost("/qrs/app/{id}/copy", (string id, string name, HttpContext context, AppStore store, UserStore users) =>
             {
