@@ -1413,7 +1413,9 @@ namespace QopsModule
 
             if (wait)
             {
-                while (reloadResult.Any(x => (int)Enum.Parse(typeof(QlikStatus), x.Status) < 6))
+                // Waits while a task is triggered, started, queued or aborting; one that never
+                // started is not waited for.
+                while (reloadResult.Any(x => (int)Enum.Parse(typeof(QlikStatus), x.Status) is > 0 and < 6))
                 {
                     if (!IsOutputRedirected)
                     {

@@ -532,16 +532,26 @@ namespace QopsModule.Tests
             Assert.NotNull((string)Document(good)["lastReloadTime"]);
             Assert.Null((string)Document(bad)["lastReloadTime"]);
 
-            // QOps-Reload -Status -Filter 'Name=Rld*' after its check.
+            // A second manually triggered task of the good app that never ran.
+            string tasksFile = Path.Combine(_fixture.Server.DataFolder, "reloadtasks.json");
+            JArray tasks = JArray.Parse(File.ReadAllText(tasksFile));
+            JObject idle = (JObject)tasks.First(x => (string)x["id"] == goodResult.Id).DeepClone();
+            idle["id"] = Guid.NewGuid().ToString();
+            idle["operational"]["lastExecutionResult"]["status"] = 0;
+            tasks.Add(idle);
+            File.WriteAllText(tasksFile, tasks.ToString());
+
+            // QOps-Reload -Status -Wait -Filter 'Name=Rld*' after its check: the task that never
+            // ran is not waited for.
             var status = _fixture.Run((cmdlet, config) =>
             {
                 using var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
                 helper.Connect(config, cmdlet);
-                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), false, true), true);
+                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), true, true), true);
             });
 
-            Assert.True(status.Objects.Count == 2, status.Output);
-            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess") },
+            Assert.True(status.Objects.Count == 3, status.Output);
+            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess"), ((string)idle["id"], "NeverStarted") },
                 status.Objects.Select(x => (QopsActionResult)x.BaseObject).Select(x => (x.Id, x.Status)).OrderBy(x => x.Status));
         }
 
