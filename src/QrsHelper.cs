@@ -276,7 +276,7 @@ namespace QopsModule
                     break;
                 case QlikSenseAuthMode.QopsProxyViaAzureAD:
                     QrsUrl = ServerUrl = config.SenseUrl;
-                    QpsUrl = ServerUrl;
+                    QpsUrl = ServerUrl.TrimEnd('/');
                     var senseActions = new QlikSenseActions(Cmdlet, config, Logger);
                     senseActions.RefreshTokens(true);
                     config.QlikSenseOAuthAccessToken = senseActions.Config.QlikSenseOAuthAccessToken;
@@ -1413,7 +1413,9 @@ namespace QopsModule
 
             if (wait)
             {
-                while (reloadResult.Any(x => (int)Enum.Parse(typeof(QlikStatus), x.Status) < 6))
+                // Waits while a task is triggered, started, queued or aborting; one that never
+                // started is not waited for.
+                while (reloadResult.Any(x => (int)Enum.Parse(typeof(QlikStatus), x.Status) is > 0 and < 6))
                 {
                     if (!IsOutputRedirected)
                     {
@@ -2012,8 +2014,6 @@ namespace QopsModule
 
         private void SetActualJWTCookie()
         {
-            var request = CreateRequest(QrsUrl, "qrs/about", "", "GET", null);
-
             var success = false;
             Exception caughtException = null;
 
@@ -2021,6 +2021,7 @@ namespace QopsModule
             {
                 try
                 {
+                    var request = CreateRequest(QrsUrl, "qrs/about", "", "GET", null);
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
                         WebHeaderCollection myWebHeaderCollection = response.Headers;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Qlik.Engine;
 using QopsModule.Helpers;
@@ -94,21 +95,6 @@ namespace QopsModule.Tests
         }
 
         /// <summary>
-        /// Makes apps on the server through the engine as the configured user.
-        /// </summary>
-        private void MakeApps(params string[] names)
-        {
-            _fixture.Run((cmdlet, config) =>
-            {
-                using ILocation location = Actions(cmdlet, config).ConnectProtected();
-                foreach (string name in names)
-                {
-                    QlikSenseActions.CreateAppWithRetries(name, location);
-                }
-            });
-        }
-
-        /// <summary>
         /// Makes an app with a script and a variable; publishes it when a stream is given (the
         /// stream is made when missing). Returns its id.
         /// </summary>
@@ -140,28 +126,100 @@ namespace QopsModule.Tests
             return id;
         }
 
+        private static System.Dynamic.ExpandoObject Json(string json)
+        {
+            return JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(json, new Newtonsoft.Json.Converters.ExpandoObjectConverter());
+        }
+
+        /// <summary>
+        /// Adds sheet s1 ("Overview") with bar chart w1 ("Revenue") to an open app.
+        /// </summary>
+        private static void AddSheet(QlikSenseActions actions, IApp app, string rootDir)
+        {
+            actions.SetAppSheets(app, new List<QSSheetAndWidgets>
+            {
+                new QSSheetAndWidgets
+                {
+                    Sheet = new QSSheet("s1") { Title = "Overview" },
+                    SheetProperties = new QsSheetProperties { Properties = Json("{\"qInfo\":{\"qId\":\"s1\",\"qType\":\"sheet\"},\"qMetaDef\":{\"title\":\"Overview\"},\"columns\":24,\"rows\":12}") },
+                    Widgets = new List<QSWidget>
+                    {
+                        new QSWidget
+                        {
+                            Id = "w1", Type = "barchart", Row = 0, Column = 0, Width = 12, Height = 6, ChildrenFull = new List<QSWidget>(),
+                            Properties = Json("{\"qInfo\":{\"qId\":\"w1\",\"qType\":\"barchart\"},\"title\":\"Revenue\"}")
+                        }
+                    }
+                }
+            }, false, rootDir);
+        }
+
+        /// <summary>
+        /// Makes a user known to the server: it signs in once.
+        /// </summary>
+        private void SignIn(string user)
+        {
+            _fixture.Run((cmdlet, config) =>
+            {
+                config.SenseUser = user;
+                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                qrs.Connect(config, cmdlet);
+            });
+        }
+
         [Fact]
-        public void PrepareWritesTheMatchedAppsWithTheirRepositoryProperties()
+        public void PrepareWritesTheMatchedAppsWithTheirRepositoryPropertiesAsTheConfigSays()
         {
             MakeApp("Prep Sales", "SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;");
-            MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
-
-            // QOps-Prepare -Filter 'Name=Prep*' after its check.
-            var run = _fixture.Run((cmdlet, config) =>
+            string finance = MakeApp("Prep Finance", "LOAD 2 as Y AutoGenerate 1;", "Prep Stream");
+            // A sheet with a widget, a master dimension, a bookmark and a description in the sales app.
+            _fixture.Run((cmdlet, config) =>
             {
-                var result = Actions(cmdlet, config).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,
-                    QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
-                cmdlet.WriteObject(result, true);
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
+                AddSheet(actions, app, cmdlet.RootDir);
+                app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
+                app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
+                var properties = app.GetAppProperties();
+                properties.Set("description", "Sales of the year");
+                app.SetAppProperties(properties);
+                app.DoSave();
             });
 
-            Assert.True(run.Objects.Count == 2, run.Output);
-            string finance = File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.yaml"));
-            Assert.Contains("Stream: Prep Stream", finance);
-            Assert.Contains("Published: true", finance);
-            Assert.Contains("name: tester", finance);
-            Assert.Contains("userDirectory: TESTDIR", finance);
-            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Script.qvs")));
-            Assert.Contains("Definition: \"'North'\"", File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Sales-prj", "Variables", "vRegion.yaml")));
+            // QOps-Prepare -Filter 'Name=Prep*' -IncludeBookmarks after its check, in a repository
+            // whose configuration asks for JSON files.
+            var (objects, output) = _fixture.Run((cmdlet, config) =>
+            {
+                config.SerializationType = SerializationType.Json;
+                try
+                {
+                    var result = Actions(cmdlet, config).PrepareDocuments(true, cmdlet.RootDir, false, new string[0], config.AllBookmarks,
+                        QopsCmdlet.SplitBySemicolon("Name=Prep*"), false, false, false, false, "");
+                    cmdlet.WriteObject(result, true);
+                }
+                finally
+                {
+                    // The connection saves the configuration; the other tests keep YAML.
+                    config.SerializationType = SerializationType.Yaml;
+                    cmdlet.Configurator.SaveConfig(config);
+                }
+            });
+
+            Assert.True(objects.Count == 2, output);
+            JObject financeApp = JObject.Parse(File.ReadAllText(Path.Combine(_fixture.Host.Work, "Prep Finance-prj", "App.json")));
+            Assert.Equal((finance, "Prep Stream", true, "tester", "TESTDIR"),
+                ((string)financeApp["Id"], (string)financeApp["Stream"], (bool)financeApp["Published"], (string)financeApp["Owner"]["name"], (string)financeApp["Owner"]["userDirectory"]));
+            string sales = Path.Combine(_fixture.Host.Work, "Prep Sales-prj");
+            Assert.Equal("Sales of the year", (string)JObject.Parse(File.ReadAllText(Path.Combine(sales, "App.json")))["Description"]);
+            Assert.Equal("SET vMax = 10;\nLOAD 1 as X AutoGenerate 1;", File.ReadAllText(Path.Combine(sales, "Script.qvs")));
+            Assert.Contains("\"Definition\": \"'North'\"", File.ReadAllText(Path.Combine(sales, "Variables", "vRegion.json")));
+            string[] files = Directory.GetFiles(sales, "*.json", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(sales, x).Replace('\\', '/')).ToArray();
+            Assert.Contains("Sheets/s1/sheet.json", files);
+            Assert.Contains("Sheets/s1/Widgets/w1/widget.json", files);
+            Assert.Contains("Dimensions/d1/dimension.json", files);
+            Assert.Contains("Bookmarks/b1/bookmark.json", files);
+            Assert.Contains("Revenue", string.Join("\n", Directory.GetFiles(Path.Combine(sales, "Sheets"), "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
         }
 
         private static IEnumerable<QopsActionResult> Prepare(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
@@ -237,19 +295,6 @@ namespace QopsModule.Tests
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", (string)Document(app.id)["script"]);
         }
 
-        /// <summary>
-        /// Runs a job with a connected repository helper.
-        /// </summary>
-        private (List<PSObject> Objects, string Output) WithQrs(Action<InvokeSenseJobCmdlet, QopsConfig, QrsHelper> job)
-        {
-            return _fixture.Run((cmdlet, config) =>
-            {
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-                job(cmdlet, config, qrs);
-            });
-        }
-
         private static string[] Statuses(IEnumerable<PSObject> objects)
         {
             return objects.Select(x => ((QopsActionResult)x.BaseObject).Status).ToArray();
@@ -281,14 +326,28 @@ namespace QopsModule.Tests
         public void ReleaseWithoutPullBuildsPublishesToTheFoldersStreamAndReloads()
         {
             string sourceId = MakeApp("Rel App", "SET vRel = 5;\nLOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) =>
+            {
+                QlikSenseActions actions = Actions(cmdlet, config);
+                using ILocation location = actions.ConnectProtected();
+                using IApp app = location.App(sourceId);
+                AddSheet(actions, app, cmdlet.RootDir);
+                app.DoSave();
+            });
+            SignIn("TESTDIR\\releaser");
             _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Rel App"));
             string folder = Path.Combine(_fixture.Host.Work, "Rel App-prj");
             File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel Stream\nQOpsVersion:"));
+            // The sheet is to belong to another user on the server.
+            string sheet = Path.Combine(folder, "Sheets", "s1", "sheet.yaml");
+            Assert.Contains("userId: tester", File.ReadAllText(sheet));
+            File.WriteAllText(sheet, File.ReadAllText(sheet).Replace("userId: tester", "userId: releaser"));
 
             // QOps-Release -NoPull -Reload -Filter 'Name=Rel App' after its check.
-            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
+            Action<InvokeSenseJobCmdlet, QopsConfig> release = (cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).Release(false, false, true, cmdlet.RootDir, null,
                 "Name=Rel App".Split(';'), false, (config.Reduce ?? "").Split(';'), (config.Ignore ?? "").Split(';'), null, null, null,
-                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true));
+                InvokeSenseJobCmdlet.Placeholders(config), true, false, false, ""), true);
+            var run = _fixture.Run(release);
 
             Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Done" }), run.Output);
             string releasedId = ((QopsActionResult)run.Objects.Single().BaseObject).Id;
@@ -297,6 +356,20 @@ namespace QopsModule.Tests
             Assert.Equal("Rel Stream", (string)released["stream"]["name"]);
             Assert.True(released["published"].Value<bool>());
             Assert.NotNull((string)released["lastReloadTime"]);
+            JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
+            Assert.Equal("releaser", (string)releasedSheet["qMeta"]["owner"]["userId"]);
+            Assert.True((bool)releasedSheet["qMeta"]["published"]);
+
+            // A second release replaces the app in the stream, which keeps one app of that name.
+            File.WriteAllText(Path.Combine(folder, "Script.qvs"), "SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;");
+            var again = _fixture.Run(release);
+
+            Assert.True(Statuses(again.Objects).SequenceEqual(new[] { "Done" }), again.Output);
+            Assert.Equal(releasedId, ((QopsActionResult)again.Objects.Single().BaseObject).Id);
+            Assert.Equal("SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;", (string)Document(releasedId)["script"]);
+            string[] inStream = Directory.GetFiles(Path.Combine(_fixture.Server.DataFolder, "apps"), "*.json").Select(x => JObject.Parse(File.ReadAllText(x)))
+                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel Stream").Select(x => (string)x["id"]).ToArray();
+            Assert.Equal(new[] { releasedId }, inStream);
         }
 
         [Fact]
@@ -322,13 +395,7 @@ namespace QopsModule.Tests
         {
             MakeApp("Own One", "LOAD 1 as X AutoGenerate 1;");
             MakeApp("Own Two", "LOAD 1 as X AutoGenerate 1;");
-            // The other user is known to the server once it has signed in.
-            _fixture.Run((cmdlet, config) =>
-            {
-                config.SenseUser = "TESTDIR\\other";
-                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
-                qrs.Connect(config, cmdlet);
-            });
+            SignIn("TESTDIR\\other");
 
             _fixture.Host.Output.GetStringBuilder().Clear();
             _fixture.Host.Run("QOps-SetAppOwner -Filter 'Name=Own*' -Owner 'testdir\\OTHER'");
@@ -427,17 +494,19 @@ namespace QopsModule.Tests
         }
 
         [Fact]
-        public void ReloadAttachedReloadsEachMatchedAppInTheEngine()
+        public void ReloadAttachedReloadsEachMatchedAppInTheEngineAndReportsAFailedScript()
         {
             string first = MakeApp("Rla One", "SET vA = 1;\nLOAD 1 as X AutoGenerate 1;");
             string second = MakeApp("Rla Two", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            string broken = MakeApp("Rla Zero", "SET vC = (3;");
             List<ReloadResult> results = null;
 
             var run = _fixture.Run((cmdlet, config) => results = Reload(cmdlet, config, "Name=Rla*", false, 0));
 
-            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done" }) == true, run.Output);
+            Assert.True(results?.Select(x => x.Status).SequenceEqual(new[] { "Done", "Done", "Failed" }) == true, run.Output);
             Assert.NotNull((string)Document(first)["lastReloadTime"]);
             Assert.Contains(Document(second)["variables"], x => (string)x["qProperty"]["qName"] == "vB" && (bool)x["qIsScriptCreated"]);
+            Assert.Null((string)Document(broken)["lastReloadTime"]);
         }
 
         [Fact]
@@ -463,16 +532,26 @@ namespace QopsModule.Tests
             Assert.NotNull((string)Document(good)["lastReloadTime"]);
             Assert.Null((string)Document(bad)["lastReloadTime"]);
 
-            // QOps-Reload -Status -Filter 'Name=Rld*' after its check.
+            // A second manually triggered task of the good app that never ran.
+            string tasksFile = Path.Combine(_fixture.Server.DataFolder, "reloadtasks.json");
+            JArray tasks = JArray.Parse(File.ReadAllText(tasksFile));
+            JObject idle = (JObject)tasks.First(x => (string)x["id"] == goodResult.Id).DeepClone();
+            idle["id"] = Guid.NewGuid().ToString();
+            idle["operational"]["lastExecutionResult"]["status"] = 0;
+            tasks.Add(idle);
+            File.WriteAllText(tasksFile, tasks.ToString());
+
+            // QOps-Reload -Status -Wait -Filter 'Name=Rld*' after its check: the task that never
+            // ran is not waited for.
             var status = _fixture.Run((cmdlet, config) =>
             {
                 using var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
                 helper.Connect(config, cmdlet);
-                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), false, true), true);
+                cmdlet.WriteObject(helper.GetTasksWithStatus(QopsCmdlet.SplitBySemicolon("Name=Rld*").Select(QlikSenseTaskAppFilter.FromString), true, true), true);
             });
 
-            Assert.True(status.Objects.Count == 2, status.Output);
-            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess") },
+            Assert.True(status.Objects.Count == 3, status.Output);
+            Assert.Equal(new[] { (badResult.Id, "FinishedFail"), (goodResult.Id, "FinishedSuccess"), ((string)idle["id"], "NeverStarted") },
                 status.Objects.Select(x => (QopsActionResult)x.BaseObject).Select(x => (x.Id, x.Status)).OrderBy(x => x.Status));
         }
 
