@@ -194,6 +194,8 @@ namespace StandIn.Server
         /// </summary>
         public static string Prepare(HttpContext context, JsonObject body, JsonObject existing)
         {
+            // The module's own version field is no field of the repository's objects.
+            body.Remove("QOpsVersion");
             if (body["tags"] is JsonArray tags)
             {
                 ItemStore tagStore = RepositoryItemEndpoints.Store(context, "tag");

@@ -24,7 +24,7 @@ namespace StandIn.Server
                     return Results.BadRequest("A task with a name is required");
                 }
 
-                string error = Check(context, body, apps);
+                string error = Check(context, body, apps, null);
                 if (error != null)
                 {
                     return Results.BadRequest(error);
@@ -46,7 +46,7 @@ namespace StandIn.Server
                     return Results.BadRequest("A task is required");
                 }
 
-                string error = Check(context, body, apps);
+                string error = Check(context, body, apps, tasks.Get(id));
                 if (error != null)
                 {
                     return Results.BadRequest(error);
@@ -62,9 +62,10 @@ namespace StandIn.Server
 
         /// <summary>
         /// Null when the task's app exists and its tags and custom properties resolve (they are
-        /// then kept as the repository keeps them); else the error.
+        /// then kept as the repository keeps them); else the error. existing is the task a PUT
+        /// changes.
         /// </summary>
-        private static string Check(HttpContext context, JsonObject body, AppStore apps)
+        private static string Check(HttpContext context, JsonObject body, AppStore apps, JsonObject existing)
         {
             string appId = (string)body["app"]?["id"];
             if (string.IsNullOrEmpty(appId) || apps.Read(appId) == null)
@@ -73,8 +74,7 @@ namespace StandIn.Server
             }
 
             body["app"] = new JsonObject { ["id"] = appId };
-            body.Remove("QOpsVersion");
-            return RepositoryItemWriteEndpoints.Prepare(context, body, null);
+            return RepositoryItemWriteEndpoints.Prepare(context, body, existing);
         }
     }
 }
