@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -21,7 +20,7 @@ namespace StandIn.Server
         public const int NeverStarted = 0, FinishedSuccess = 7, FinishedFail = 8, Error = 11;
 
         private readonly object _sync = new object();
-        private readonly string _tasksFile;
+        private readonly ItemStore _tasks;
         private readonly string _logsFolder;
 
         /// <summary>
@@ -29,7 +28,7 @@ namespace StandIn.Server
         /// </summary>
         public ReloadTaskStore(string dataFolder)
         {
-            _tasksFile = Path.Combine(dataFolder, "reloadtasks.json");
+            _tasks = new ItemStore(dataFolder, "reloadtasks");
             _logsFolder = Path.Combine(dataFolder, "scriptlogs");
             Directory.CreateDirectory(_logsFolder);
         }
@@ -39,12 +38,7 @@ namespace StandIn.Server
         /// </summary>
         public List<JsonObject> All()
         {
-            lock (_sync)
-            {
-                return File.Exists(_tasksFile)
-                    ? JsonNode.Parse(File.ReadAllText(_tasksFile)).AsArray().OfType<JsonObject>().Select(x => x.DeepClone().AsObject()).ToList()
-                    : new List<JsonObject>();
-            }
+            return _tasks.All();
         }
 
         /// <summary>
@@ -52,7 +46,7 @@ namespace StandIn.Server
         /// </summary>
         public JsonObject Get(string id)
         {
-            return All().FirstOrDefault(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
+            return _tasks.Get(id);
         }
 
         /// <summary>
@@ -60,10 +54,8 @@ namespace StandIn.Server
         /// </summary>
         public JsonObject Add(string name, string appId, bool manuallyTriggered, JsonObject fields = null)
         {
-            string id = Guid.NewGuid().ToString();
             var task = new JsonObject
             {
-                ["id"] = id,
                 ["name"] = name,
                 ["app"] = new JsonObject { ["id"] = appId },
                 ["isManuallyTriggered"] = manuallyTriggered,
@@ -92,14 +84,7 @@ namespace StandIn.Server
                 }
             }
 
-            lock (_sync)
-            {
-                List<JsonObject> tasks = All();
-                tasks.Add(task);
-                Write(tasks);
-            }
-
-            return task;
+            return _tasks.Add(task);
         }
 
         /// <summary>
@@ -107,13 +92,7 @@ namespace StandIn.Server
         /// </summary>
         public bool Delete(string id)
         {
-            lock (_sync)
-            {
-                List<JsonObject> tasks = All();
-                int removed = tasks.RemoveAll(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
-                Write(tasks);
-                return removed > 0;
-            }
+            return _tasks.Delete(id);
         }
 
         /// <summary>
@@ -124,8 +103,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                List<JsonObject> tasks = All();
-                JsonObject task = tasks.FirstOrDefault(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
+                JsonObject task = Get(id);
                 if (task == null)
                 {
                     return false;
@@ -139,8 +117,7 @@ namespace StandIn.Server
                     }
                 }
 
-                Write(tasks);
-                return true;
+                return _tasks.Put(id, task);
             }
         }
 
@@ -166,8 +143,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                List<JsonObject> tasks = All();
-                JsonObject task = tasks.FirstOrDefault(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
+                JsonObject task = Get(id);
                 if (task == null)
                 {
                     return null;
@@ -195,7 +171,7 @@ namespace StandIn.Server
                 JsonObject execution = Execution(status, start, DateTime.UtcNow.ToString("o"), fileReference);
                 execution["scriptLogSize"] = run.Log.Length;
                 task["operational"]["lastExecutionResult"] = execution;
-                Write(tasks);
+                _tasks.Put(id, task);
                 return execution;
             }
         }
@@ -232,13 +208,6 @@ namespace StandIn.Server
                 ["details"] = new JsonArray(),
                 ["privileges"] = null
             };
-        }
-
-        private void Write(List<JsonObject> tasks)
-        {
-            string temporary = _tasksFile + ".tmp";
-            File.WriteAllText(temporary, new JsonArray(tasks.Select(x => (JsonNode)x).ToArray()).ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, _tasksFile, true);
         }
     }
 }
