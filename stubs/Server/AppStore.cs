@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -290,9 +289,7 @@ namespace StandIn.Server
                 List<JsonObject> streams = Streams().ToList();
                 var stream = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = name };
                 streams.Add(stream);
-                string temporary = _streamsFile + ".tmp";
-                File.WriteAllText(temporary, new JsonArray(streams.Select(x => (JsonNode)x.DeepClone()).ToArray()).ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-                File.Move(temporary, _streamsFile, true);
+                JsonFile.WriteArray(_streamsFile, streams);
                 return stream;
             }
         }
@@ -304,18 +301,13 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                return File.Exists(_streamsFile)
-                    ? JsonNode.Parse(File.ReadAllText(_streamsFile)).AsArray().OfType<JsonObject>().ToList()
-                    : new List<JsonObject>();
+                return JsonFile.ReadArray(_streamsFile);
             }
         }
 
         private void Write(string id, JsonObject document)
         {
-            string path = PathOf(id);
-            string temporary = path + ".tmp";
-            File.WriteAllText(temporary, document.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, path, true);
+            JsonFile.Write(PathOf(id), document);
         }
 
         /// <summary>

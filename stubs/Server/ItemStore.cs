@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -38,9 +37,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                return File.Exists(_file)
-                    ? JsonNode.Parse(File.ReadAllText(_file)).AsArray().OfType<JsonObject>().Select(x => x.DeepClone().AsObject()).ToList()
-                    : new List<JsonObject>();
+                return JsonFile.ReadArray(_file);
             }
         }
 
@@ -63,7 +60,7 @@ namespace StandIn.Server
                 item["id"] = Guid.NewGuid().ToString();
                 List<JsonObject> items = All();
                 items.Add(item);
-                Write(items);
+                JsonFile.WriteArray(_file, items);
                 return item;
             }
         }
@@ -85,7 +82,7 @@ namespace StandIn.Server
                 item = item.DeepClone().AsObject();
                 item["id"] = items[index]["id"]?.DeepClone();
                 items[index] = item;
-                Write(items);
+                JsonFile.WriteArray(_file, items);
                 return true;
             }
         }
@@ -99,16 +96,9 @@ namespace StandIn.Server
             {
                 List<JsonObject> items = All();
                 int removed = items.RemoveAll(x => string.Equals((string)x["id"], id, StringComparison.OrdinalIgnoreCase));
-                Write(items);
+                JsonFile.WriteArray(_file, items);
                 return removed > 0;
             }
-        }
-
-        private void Write(List<JsonObject> items)
-        {
-            string temporary = _file + ".tmp";
-            File.WriteAllText(temporary, new JsonArray(items.Select(x => (JsonNode)x).ToArray()).ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, _file, true);
         }
     }
 }

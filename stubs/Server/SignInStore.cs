@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -110,9 +109,7 @@ namespace StandIn.Server
             {
                 JsonObject state = Read();
                 change(state);
-                string temporary = _file + ".tmp";
-                File.WriteAllText(temporary, state.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-                File.Move(temporary, _file, true);
+                JsonFile.Write(_file, state);
             }
         }
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -76,10 +75,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                string path = Path.Combine(_folder, list + ".json");
-                return File.Exists(path)
-                    ? JsonNode.Parse(File.ReadAllText(path)).AsArray().OfType<JsonObject>().ToList()
-                    : new List<JsonObject>();
+                return JsonFile.ReadArray(Path.Combine(_folder, list + ".json"));
             }
         }
 
@@ -407,19 +403,12 @@ namespace StandIn.Server
 
         private void WriteAttributes(JsonObject all)
         {
-            Write(Path.Combine(_folder, "apps.json"), all);
+            JsonFile.Write(Path.Combine(_folder, "apps.json"), all);
         }
 
         private void WriteList(string list, List<JsonObject> records)
         {
-            Write(Path.Combine(_folder, list + ".json"), new JsonArray(records.Select(x => (JsonNode)x.DeepClone()).ToArray()));
-        }
-
-        private static void Write(string path, JsonNode node)
-        {
-            string temporary = path + ".tmp";
-            File.WriteAllText(temporary, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, path, true);
+            JsonFile.WriteArray(Path.Combine(_folder, list + ".json"), records);
         }
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace StandIn.Server
@@ -36,7 +35,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                return ReadArray(_usersFile);
+                return JsonFile.ReadArray(_usersFile);
             }
         }
 
@@ -47,7 +46,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                List<JsonObject> users = ReadArray(_usersFile);
+                List<JsonObject> users = JsonFile.ReadArray(_usersFile);
                 JsonObject user = users.FirstOrDefault(x => Same(x, userDirectory, userId));
                 if (user == null)
                 {
@@ -61,7 +60,7 @@ namespace StandIn.Server
                         ["privileges"] = null
                     };
                     users.Add(user);
-                    WriteArray(_usersFile, users);
+                    JsonFile.WriteArray(_usersFile, users);
                 }
 
                 return user;
@@ -98,7 +97,7 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                return ReadArray(_sessionsFile);
+                return JsonFile.ReadArray(_sessionsFile);
             }
         }
 
@@ -109,10 +108,10 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                List<JsonObject> sessions = ReadArray(_sessionsFile);
+                List<JsonObject> sessions = JsonFile.ReadArray(_sessionsFile);
                 sessions.RemoveAll(x => string.Equals((string)x["SessionId"], (string)session["SessionId"], StringComparison.OrdinalIgnoreCase));
                 sessions.Add(session);
-                WriteArray(_sessionsFile, sessions);
+                JsonFile.WriteArray(_sessionsFile, sessions);
             }
         }
 
@@ -123,9 +122,9 @@ namespace StandIn.Server
         {
             lock (_sync)
             {
-                List<JsonObject> sessions = ReadArray(_sessionsFile);
+                List<JsonObject> sessions = JsonFile.ReadArray(_sessionsFile);
                 int removed = sessions.RemoveAll(x => string.Equals((string)x["SessionId"], sessionId, StringComparison.OrdinalIgnoreCase));
-                WriteArray(_sessionsFile, sessions);
+                JsonFile.WriteArray(_sessionsFile, sessions);
                 return removed > 0;
             }
         }
@@ -134,21 +133,6 @@ namespace StandIn.Server
         {
             return string.Equals((string)user["userDirectory"], userDirectory, StringComparison.OrdinalIgnoreCase)
                 && string.Equals((string)user["userId"], userId, StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static List<JsonObject> ReadArray(string path)
-        {
-            return File.Exists(path)
-                ? JsonNode.Parse(File.ReadAllText(path)).AsArray().OfType<JsonObject>().Select(x => x.DeepClone().AsObject()).ToList()
-                : new List<JsonObject>();
-        }
-
-        private static void WriteArray(string path, List<JsonObject> items)
-        {
-            var array = new JsonArray(items.Select(x => (JsonNode)x.DeepClone()).ToArray());
-            string temporary = path + ".tmp";
-            File.WriteAllText(temporary, array.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, path, true);
         }
     }
 }
