@@ -180,12 +180,16 @@ namespace StandIn.Server
             app.MapDelete("/qrs/appcontent/{id}/deletecontent", (string id, string externalpath) =>
             {
                 string path = ContentPath(dataFolder, id, externalpath);
-                if (path == null || !File.Exists(path))
+                if (path == null)
                 {
                     return Results.NotFound();
                 }
 
-                File.Delete(path);
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+
                 return Results.NoContent();
             });
 

@@ -229,12 +229,12 @@ namespace QopsModule.Tests
         }
 
         /// <summary>
-        /// QOps-Build -Filter filter [-Inplace] after its check.
+        /// QOps-Build -Filter filter [-Inplace] [-UseBuildDiffs] after its check.
         /// </summary>
-        private static IEnumerable<QopsActionResult> Build(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool inplace = false)
+        private static IEnumerable<QopsActionResult> Build(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool inplace = false, bool useBuildDiffs = false)
         {
             return Actions(cmdlet, config).BuildDocuments(true, true, config.IncludeBookmarks, config.AllBookmarks, cmdlet.RootDir, false,
-                QopsCmdlet.SplitBySemicolon(config.Reduce), false, config.UseBuildDiffs, QopsCmdlet.SplitBySemicolon(filter), false,
+                QopsCmdlet.SplitBySemicolon(config.Reduce), false, useBuildDiffs || config.UseBuildDiffs, QopsCmdlet.SplitBySemicolon(filter), false,
                 InvokeSenseJobCmdlet.Placeholders(config), inplace, sortFilters: "", ownerToSet: null);
         }
 
@@ -293,6 +293,47 @@ namespace QopsModule.Tests
 
             Assert.True(ServerApp("Build Me")?.id == app.id, rebuilt.Output);
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", (string)Document(app.id)["script"]);
+        }
+
+        [Fact]
+        public void BuildUploadsTheFoldersMediaAndTheAppHashThatBuildDiffsReadsBack()
+        {
+            string id = MakeApp("Hash App", "LOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Hash App"));
+            string folder = Path.Combine(_fixture.Host.Work, "Hash App-prj");
+            Directory.CreateDirectory(Path.Combine(folder, "LibraryContent", "_self", "appcontent"));
+            File.WriteAllBytes(Path.Combine(folder, "LibraryContent", "_self", "appcontent", "logo.png"), new byte[] { 1, 2, 3 });
+            GitTests.Git(_fixture.Host.Work, "init -q");
+            try
+            {
+                GitTests.Git(_fixture.Host.Work, "add -A");
+                GitTests.Git(_fixture.Host.Work, "commit -qm prepared");
+                string commit = GitTests.Git(_fixture.Host.Work, "rev-parse HEAD");
+
+                var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Hash App"), true));
+
+                Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
+                string content = Path.Combine(_fixture.Server.DataFolder, "appcontent", id);
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(content, "logo.png")));
+                Assert.Equal(commit, (string)JObject.Parse(File.ReadAllText(Path.Combine(content, "AppHash.txt")))["Hash"]);
+
+                // Nothing changed since the hash: -UseBuildDiffs leaves the server's script alone.
+                _fixture.Run((cmdlet, config) =>
+                {
+                    using ILocation location = Actions(cmdlet, config).ConnectProtected();
+                    using IApp app = location.App(id);
+                    app.SetScript("changed on the server");
+                    app.DoSave();
+                });
+                var rebuilt = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Hash App", useBuildDiffs: true), true));
+                Assert.True(Statuses(rebuilt.Objects).SequenceEqual(new[] { "Done" }), rebuilt.Output);
+                Assert.Equal("changed on the server", (string)Document(id)["script"]);
+            }
+            finally
+            {
+                // The other tests run outside a git repository.
+                Directory.Delete(Path.Combine(_fixture.Host.Work, ".git"), true);
+            }
         }
 
         private static string[] Statuses(IEnumerable<PSObject> objects)
