@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace QopsModule
 {
@@ -10,7 +11,7 @@ namespace QopsModule
         {
             List<QopsCustomProperty> prop = new List<QopsCustomProperty>();
             List<Tag> tags = new List<Tag>();
-            foreach (var item in Properties)
+            foreach (var item in Properties ?? Enumerable.Empty<QlikSensePropery>())
             {
                 foreach (var custom in item.customProperties)
                 {

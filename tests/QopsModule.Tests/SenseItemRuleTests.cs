@@ -73,5 +73,13 @@ namespace QopsModule.Tests
             // A custom property of another server is not sent to this one (before any lookup).
             Assert.Null(task.customProperties.Last().ToQrsCustomProperty(null, "prod"));
         }
+
+        [Fact]
+        public void ADataConnectionFileWithoutPropertiesHasNoTagsOrCustomProperties()
+        {
+            // PrepareDataConnections writes no Properties for a connection that has neither.
+            var connection = new DataConnection { Name = "Bare" }.ToQrsDataConnection();
+            Assert.Empty(connection.Tags.Concat<object>(connection.CustomProperties));
+        }
     }
 }
