@@ -579,6 +579,7 @@ namespace QopsModule
                         }
                         else if (exist?.customProperties?.Any() == true)
                         {
+                            exist.customProperties.ForEach(c => c.server = Config.GetHost());
                             properties = exist?.customProperties?.ToArray() ?? Array.Empty<QopsCustomProperty>();
                         }
                         json = AddProperties(json, properties, QlikSensePropery.GetTags(sextension.Properties));

@@ -430,7 +430,8 @@ namespace QopsModule.Tests
             Assert.Contains("- Chart", barFile);
 
             // QOps-BuildExtensions -Filter 'ExtBar' [-SkipCustomProperties] after its check: the
-            // user's work copy, with the tag, and the custom properties unless skipped.
+            // user's work copy, with the tag, and the custom properties unless skipped (a copy on
+            // the server keeps its own).
             File.WriteAllText(Path.Combine(extensions, "ExtBar", "lib", "util.js"), "var util = 2;");
             var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtBar", false, false), true));
             Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done" }), built.Output);
@@ -438,6 +439,10 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "Ext Tag" }, copy["tags"].Select(x => (string)x["name"]));
             Assert.Equal(new[] { "Chart" }, copy["customProperties"].Select(x => (string)x["value"]));
             Assert.Equal("var util = 2;", Qrs("GET", "extensions/_WIP_TESTDIR_tester_ExtBar/lib/util.js"));
+            File.WriteAllText(Path.Combine(extensions, "ExtBar.yaml"), barFile.Replace("- Chart", "- Table"));
+            var kept = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtBar", true, false), true));
+            Assert.True(Statuses(kept.Objects).SequenceEqual(new[] { "Done" }), kept.Output);
+            Assert.Equal(new[] { "Chart" }, List("extension").Single(x => (string)x["name"] == "_WIP_TESTDIR_tester_ExtBar")["customProperties"].Select(x => (string)x["value"]));
             var skipped = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(BuildExtensions(cmdlet, config, "ExtPie", true, false), true));
             Assert.True(Statuses(skipped.Objects).SequenceEqual(new[] { "Done" }), skipped.Output);
             Assert.Empty(List("extension").Single(x => (string)x["name"] == "_WIP_TESTDIR_tester_ExtPie")["customProperties"]);
