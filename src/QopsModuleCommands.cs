@@ -362,13 +362,14 @@ namespace QopsModule
                     this.LicenseHelper.CheckLicense(Configurator.LicenseKey);
                     // The previous value is kept so it can be appended after the new one.
                     var oldFilter = ConfigFilter;
+                    var oldGeneralFilter = Config.Filter;
                     // An explicit -Filter takes priority over the filter saved by the last Show*
                     // call.
                     ConfigFilter = string.IsNullOrWhiteSpace(Filter) ? SavedFilter : Filter;
-                    // The old filter is kept unless -NoAppend is given or the general Filter is
-                    // "*". Example: old "a", new "b" → "b;a". The "*" test reads Config.Filter,
-                    // not the resource-specific filter.
-                    if (!NoAppend && !string.IsNullOrEmpty(oldFilter) && Config.Filter != "*")
+                    // The old filter is kept unless -NoAppend is given or the general Filter was
+                    // "*". Example: old "a", new "b" → "b;a". The "*" test reads Config.Filter as
+                    // it was before (AddApps writes it), not the resource-specific filter.
+                    if (!NoAppend && !string.IsNullOrEmpty(oldFilter) && oldGeneralFilter != "*")
                     {
                         ConfigFilter = ConfigFilter + ";" + oldFilter;
                     }
@@ -810,7 +811,7 @@ namespace QopsModule
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                     // ToList forces the build to run here, inside the try, so its errors reach
                     // ShowError.
-                    var res = actions.BuildExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties, false).ToList();
+                    var res = actions.BuildExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties, false)?.ToList();
                     if (IsEmptyList(res))
                     {
                         WriteObject(null);
@@ -4017,6 +4018,7 @@ namespace QopsModule
             {
                 try
                 {
+                    Filter = Filter ?? "*";
                     var localConfig = Configurator.GetConfigOrConfigure(false);
                     if (localConfig == null)
                     {

@@ -543,8 +543,9 @@ namespace QopsModule.Tests
             {
                 var config = cmdlet.Configurator.GetConfigOrConfigure(false);
                 var oldFilter = get(config);
+                var oldGeneralFilter = config.Filter;
                 set(config, string.IsNullOrWhiteSpace(filter) ? savedFilter : filter);
-                if (!noAppend && !string.IsNullOrEmpty(oldFilter) && config.Filter != "*")
+                if (!noAppend && !string.IsNullOrEmpty(oldFilter) && oldGeneralFilter != "*")
                 {
                     set(config, get(config) + ";" + oldFilter);
                 }
