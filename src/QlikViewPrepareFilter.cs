@@ -27,11 +27,11 @@ namespace QopsModule
                 (string tag, string filterValue) = GetKeyValueFromFilter(f);
 
                 // Unlike the other filters, the key match here is case sensitive, so "name=x" is
-                // ignored and Name stays "*".
+                // ignored and Name stays "*"; so does an empty keyless value, as in AppFilter.
                 switch (tag)
                 {
                     case "Name":
-                    case null:
+                    case null when filterValue != "":
                         filter.Name = filterValue;
                         break;
                 }

@@ -190,7 +190,7 @@ namespace QopsModule.Tests
         private static ModuleHost Desktop(params string[] files)
         {
             var host = new ModuleHost(Cmdlets);
-            host.Run("QOps-SetConfig -Mode QlikView -Filter '*'");
+            host.Run("QOps-SetConfig -Mode QlikView");
             foreach (string file in files)
             {
                 string path = Path.Combine(host.Work, file);
@@ -211,6 +211,7 @@ namespace QopsModule.Tests
         {
             using var host = Desktop("Transformer First.qvw", "Reports/Transformer Second.qvw", "Sales.qvw", "Sales_variables/Sales_vX.xml", "Budget-prj/LoadScript.txt");
 
+            // The filter SetConfig writes by default ("") lists every document.
             Assert.Equal(new[] { "Sales", "Transformer First", "Transformer Second" }, Names(host.Run("Invoke-DesktopApps")));
             var apps = host.Run("Invoke-DesktopApps 'Transformer *.qvw'");
             Assert.Equal(new[] { "Transformer First", "Transformer Second" }, Names(apps));
