@@ -828,7 +828,7 @@ namespace QopsModule
 
 			// Patterns match full paths, so source folders, variable files, reduced copies, git
 			// files, XML, scripts and logs are kept out of the release.
-			string[] excludeFiles = new string[] { "*-prj", "*-prj\\*", "*_variables", "*_variables\\*", "*-Reduce", "*-Reduce\\*", "*.git*", "*.xml", "*.vbs", "*.log" };
+			string[] excludeFiles = new string[] { "*-prj", $"*-prj{Path.DirectorySeparatorChar}*", "*_variables", $"*_variables{Path.DirectorySeparatorChar}*", "*-Reduce", $"*-Reduce{Path.DirectorySeparatorChar}*", "*.git*", "*.xml", "*.vbs", "*.log" };
 
 			var files = Directory.GetFiles(rootDir, "*", SearchOption.AllDirectories).Where(x => excludeFiles.FirstOrDefault(f => new WildcardPattern(f, WildcardOptions.IgnoreCase).IsMatch(x)) == null).ToArray();
 			var dirs = GetAllAccessibleDirectories(rootDir, "", null)

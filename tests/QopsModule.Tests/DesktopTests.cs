@@ -284,10 +284,11 @@ namespace QopsModule.Tests
         [Fact]
         public void ReleaseCopiesTheBuiltDocumentsIntoTheFinalPathWithTheirFolders()
         {
-            using var host = Desktop("Sales.qvw", "Finance/Budget.qvw", "Sales_variables/Sales_vX.xml", "deploy.vbs");
+            using var host = Desktop("Sales.qvw", "Finance/Budget.qvw", "Sales_variables/Sales_vX.xml", "deploy.vbs", "Finance/Budget-prj/LoadScript.txt");
             string final = Path.Combine(host.Home, "final");
 
-            host.Run($"Invoke-DesktopRelease -FinalPath '{final}'");
+            // No -prj folder builds Sales.qvw, so the desktop program is not needed; Budget-prj stays out.
+            host.Run($"Invoke-DesktopRelease -Filter 'Sales.qvw' -FinalPath '{final}'");
 
             string output = host.Output.ToString();
             Assert.Equal("Finance/Budget.qvw", File.ReadAllText(Path.Combine(final, "Finance", "Budget.qvw")));
@@ -295,6 +296,7 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "Finance/Budget.qvw", "Sales.qvw" },
                 Directory.GetFiles(final, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(final, x)).Where(x => !x.StartsWith(".")).OrderBy(x => x));
             Assert.Contains("Moving files:", output);
+            Assert.DoesNotContain("LoadScript.txt", output);
         }
 
         [Fact]
