@@ -190,7 +190,7 @@ namespace QopsModule.Tests
         private static ModuleHost Desktop(params string[] files)
         {
             var host = new ModuleHost(Cmdlets);
-            host.Run("QOps-SetConfig -Mode QlikView -Filter '*'");
+            host.Run("QOps-SetConfig -Mode QlikView");
             foreach (string file in files)
             {
                 string path = Path.Combine(host.Work, file);
@@ -211,6 +211,7 @@ namespace QopsModule.Tests
         {
             using var host = Desktop("Transformer First.qvw", "Reports/Transformer Second.qvw", "Sales.qvw", "Sales_variables/Sales_vX.xml", "Budget-prj/LoadScript.txt");
 
+            // The filter SetConfig writes by default ("") lists every document.
             Assert.Equal(new[] { "Sales", "Transformer First", "Transformer Second" }, Names(host.Run("Invoke-DesktopApps")));
             var apps = host.Run("Invoke-DesktopApps 'Transformer *.qvw'");
             Assert.Equal(new[] { "Transformer First", "Transformer Second" }, Names(apps));
@@ -283,10 +284,11 @@ namespace QopsModule.Tests
         [Fact]
         public void ReleaseCopiesTheBuiltDocumentsIntoTheFinalPathWithTheirFolders()
         {
-            using var host = Desktop("Sales.qvw", "Finance/Budget.qvw", "Sales_variables/Sales_vX.xml", "deploy.vbs");
+            using var host = Desktop("Sales.qvw", "Finance/Budget.qvw", "Sales_variables/Sales_vX.xml", "deploy.vbs", "Finance/Budget-prj/LoadScript.txt");
             string final = Path.Combine(host.Home, "final");
 
-            host.Run($"Invoke-DesktopRelease -FinalPath '{final}'");
+            // No -prj folder builds Sales.qvw, so the desktop program is not needed; Budget-prj stays out.
+            host.Run($"Invoke-DesktopRelease -Filter 'Sales.qvw' -FinalPath '{final}'");
 
             string output = host.Output.ToString();
             Assert.Equal("Finance/Budget.qvw", File.ReadAllText(Path.Combine(final, "Finance", "Budget.qvw")));
@@ -294,6 +296,7 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "Finance/Budget.qvw", "Sales.qvw" },
                 Directory.GetFiles(final, "*", SearchOption.AllDirectories).Select(x => Path.GetRelativePath(final, x)).Where(x => !x.StartsWith(".")).OrderBy(x => x));
             Assert.Contains("Moving files:", output);
+            Assert.DoesNotContain("LoadScript.txt", output);
         }
 
         [Fact]
