@@ -152,11 +152,11 @@ namespace QopsModule
             }
 
             string cmd = $"(cd {QuoteShellArgument(Folder)});";
-            cmd += $"(git fetch origin {QuoteShellArgument(remoteBranch)});";
+            cmd += $"(git fetch {QuoteShellArgument(GitUrl)} {QuoteShellArgument(remoteBranch)});";
             // The -or runs the second checkout as a fallback when creating the branch fails, for
             // example when it already exists.
             cmd += $"(git checkout -f -b {QuoteShellArgument(localBranch)}) -or (git checkout -f {QuoteShellArgument(localBranch)});";
-            cmd += $"git pull origin {QuoteShellArgument(remoteBranch)};";
+            cmd += $"git pull {QuoteShellArgument(GitUrl)} {QuoteShellArgument(remoteBranch)};";
             Logger.LogInformation(cmd);
             return StartShellInWindows(cmd, Folder);
         }

@@ -114,6 +114,26 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void PullTakesTheGivenUrlOverTheOriginOfTheFolder()
+        {
+            using var host = new ModuleHost(typeof(InvokePullJobCmdlet));
+            string remote = RemoteWithRelease(host);
+            Git(host.Work, $"clone -q -b release \"{remote}\" .");
+            string other = Path.Combine(host.Home, "other.git");
+            Git(host.Home, $"init -q --bare \"{other}\"");
+            string seed = Path.Combine(host.Home, "seed");
+            Write(seed, "Extra/App.json", "{\"name\":\"Extra\"}");
+            Git(seed, "add .");
+            Git(seed, "commit -q -m extra");
+            Git(seed, $"push -q \"{other}\" release");
+
+            host.Run($"Invoke-PullJob -LocalBranch qa -RemoteBranch release -NoBuild -URL '{other}'");
+
+            Assert.True(File.Exists(Path.Combine(host.Work, "Extra/App.json")), host.Output.ToString());
+            Assert.Equal(Git(other, "rev-parse release"), Git(host.Work, "rev-parse qa"));
+        }
+
+        [Fact]
         public void PushAndPullRefuseAnotherBranchNameThatExistsAndAPullWithoutRemote()
         {
             using var host = new ModuleHost(typeof(InvokePushJobCmdlet), typeof(InvokePullJobCmdlet));
