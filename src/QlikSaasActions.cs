@@ -649,9 +649,9 @@ namespace QopsModule
             {
 
                 // Publishing needs an explicit id, name and space in each filter. An incomplete
-                // filter is logged and skipped without running any hook.
+                // filter (a field empty or left at "*") is logged and skipped without running any hook.
                 if (string.IsNullOrEmpty(filter.Id) || string.IsNullOrEmpty(filter.Name) ||
-                    string.IsNullOrEmpty(filter.Stream))
+                    string.IsNullOrEmpty(filter.Stream) || filter.Id == "*" || filter.Name == "*" || filter.Stream == "*")
                 {
                     Logger.LogError("Please fill empty values in this filter:");
                     Logger.LogError("Id: " + filter.Id + "  Name: " + filter.Name + "  Space: " + filter.Stream);

@@ -473,6 +473,11 @@ namespace QopsModule.Tests
             var replaced = Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false, "-Force").Single();
             Assert.Equal(("Done", first.Id), (replaced.Status, replaced.Id));
             Assert.Equal("LOAD 9 as N AutoGenerate 1;", Script(first.Id));
+
+            // A filter that names no space is refused, and no space "*" is made.
+            Assert.Empty(Publish(new[] { $"Id={b},Name=Publish B" }, false));
+            Assert.Contains("Please fill empty values in this filter:", Output);
+            Assert.DoesNotContain(_tenant.Rest(HttpMethod.Get, "/api/v1/spaces?limit=100")["data"], x => (string)x["name"] == "*");
         }
 
         [Fact]
