@@ -502,7 +502,7 @@ namespace QopsModule.Tests
                 return _tenant.Apps().Select(x => x["attributes"]).Where(x => (string)x["spaceId"] == spaceId).ToDictionary(x => (string)x["name"]);
             }
 
-            var first = Release("Name=Release*", false, false).ToList();
+            var first = Release("Space=Release*", false, false).ToList();
 
             Assert.True(first.Count == 2 && first.All(x => x.Status == "Done"), Output);
             JToken inTeam = InSpace("Release Team")["Release Shared"];
