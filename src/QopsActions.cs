@@ -152,11 +152,11 @@ namespace QopsModule
             }
 
             string cmd = $"(cd {QuoteShellArgument(Folder)});";
-            cmd += $"(git fetch origin {QuoteShellArgument(remoteBranch)});";
+            cmd += $"(git fetch {QuoteShellArgument(GitUrl)} {QuoteShellArgument(remoteBranch)});";
             // The -or runs the second checkout as a fallback when creating the branch fails, for
             // example when it already exists.
             cmd += $"(git checkout -f -b {QuoteShellArgument(localBranch)}) -or (git checkout -f {QuoteShellArgument(localBranch)});";
-            cmd += $"git pull origin {QuoteShellArgument(remoteBranch)};";
+            cmd += $"git pull {QuoteShellArgument(GitUrl)} {QuoteShellArgument(remoteBranch)};";
             Logger.LogInformation(cmd);
             return StartShellInWindows(cmd, Folder);
         }
@@ -1751,7 +1751,7 @@ namespace QopsModule
                 appsContainer.Where(x => filters.Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase) &&
                                                           x.Name.IsMatch(f.Name,WildcardOptions.IgnoreCase) &&
                                                           x.Owner.name.IsMatch(f.Owner,WildcardOptions.IgnoreCase) &&
-                                                          (x.Stream ?? "").IsMatch(f.Stream, WildcardOptions.IgnoreCase))
+                                                          (x.Stream ?? x.Space ?? "").IsMatch(f.Stream, WildcardOptions.IgnoreCase))
                 ).Union(appsContainerWL.Where(x => filters.Where(f => f.Id != "*").Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase))));
             allApps = allApps.Where(x => Directory.Exists(x.prjPath)).Distinct();
             // When several folders hold the same app id, GetClosestAppProperty picks one of them
