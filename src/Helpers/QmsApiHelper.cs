@@ -51,6 +51,7 @@ namespace QopsModule.Helpers
                     status = taskStatus?.General.Status;
                     return taskStatus != null && (
                         taskStatus.General.Status == TaskStatusValue.Completed
+                        || taskStatus.General.Status == TaskStatusValue.Warning
                         || taskStatus.General.Status == TaskStatusValue.Unrunnable
                         || taskStatus.General.Status == TaskStatusValue.Disabled
                         || taskStatus.General.Status == TaskStatusValue.Failed
