@@ -485,8 +485,8 @@ namespace QopsModule
 					if (File.Exists(path))
 					{
 						// The untouched original is kept in a __temp__ copy, because the data is
-						// removed from the file at path below. The copy is moved back only when
-						// the -prj folder has files.
+						// removed from the file at path below. The copy is moved back when the
+						// document is done, and also when its -prj folder stays empty.
 						var tempFilePath = path.Replace(".qvw", "__temp__.qvw");
 						if (File.Exists(tempFilePath)) File.Delete(tempFilePath);
 						File.Copy(path, tempFilePath);
@@ -692,6 +692,10 @@ namespace QopsModule
 						else
 						{
 							Logger.LogError($"Error while processing: prj floder is empty for file  {path}");
+							doc.CloseDoc();
+							File.Delete(path);
+							File.Move(tempFilePath, path);
+							continue;
 						}
 						Logger.LogInformation($"Finished with doc: {path}");
 
