@@ -145,6 +145,11 @@ namespace QopsModule
 							qlik = GetQlik();
 							doc = qlik.OpenDocEx(tempFilePath, 0, false);
 						}
+						if (doc == null)
+						{
+							Logger.LogError("Cannot open file. Please, check your license.");
+							return null;
+						}
 						Logger.LogInformation("File opened");
 						doc.SaveAs(tempFilePath);
 						doc.CloseDoc();
