@@ -57,7 +57,7 @@ namespace QopsModule
 
         /// <summary>
         /// Splits on commas that follow an "="; a comma before any "=" stays inside the value, and
-        /// an odd run of backslashes stops commas from splitting.
+        /// an odd run of backslashes stops the comma right after it from splitting.
         /// </summary>
         public static IEnumerable<string> SplitValues(string filter)
         {
@@ -75,6 +75,7 @@ namespace QopsModule
                 if (filter[i] == '=')
                 {
                     hasEqual = true;
+                    escChars = false;
                     continue;
                 }
                 if (filter[i] == ',' && !escChars)
@@ -87,6 +88,7 @@ namespace QopsModule
                     startIndex = i + 1;
                     escChars = hasEqual = false;
                 }
+                escChars = false;
             }
             // Text without any "=", or ending while an escape is open, is returned whole as one
             // value.
