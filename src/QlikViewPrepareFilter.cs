@@ -40,14 +40,14 @@ namespace QopsModule
         }
 
         /// <summary>
-        /// The search starts at index 1, so a leading "=" never counts as the separator; a part
-        /// without "=" returns a null key and the whole text as value.
+        /// The search starts at index 1, so a leading "=" never counts as the separator, nor does
+        /// one after a backslash; a part without "=" returns a null key and the whole text as value.
         /// </summary>
         public static (string key, string value) GetKeyValueFromFilter(string value)
         {
             for (int i = 1; i < value.Length; i++)
             {
-                if (value[i] == '=' && value[i] != '\\')
+                if (value[i] == '=' && value[i - 1] != '\\')
                 {
                     return (value.Substring(0, i), value.Substring(i + 1));
                 }
