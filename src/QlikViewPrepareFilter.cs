@@ -40,14 +40,14 @@ namespace QopsModule
         }
 
         /// <summary>
-        /// The search starts at index 1, so a leading "=" never counts as the separator; a part
-        /// without "=" returns a null key and the whole text as value.
+        /// The search starts at index 1, so a leading "=" never counts as the separator, nor does
+        /// one after a backslash; a part without "=" returns a null key and the whole text as value.
         /// </summary>
         public static (string key, string value) GetKeyValueFromFilter(string value)
         {
             for (int i = 1; i < value.Length; i++)
             {
-                if (value[i] == '=' && value[i] != '\\')
+                if (value[i] == '=' && value[i - 1] != '\\')
                 {
                     return (value.Substring(0, i), value.Substring(i + 1));
                 }
@@ -57,7 +57,7 @@ namespace QopsModule
 
         /// <summary>
         /// Splits on commas that follow an "="; a comma before any "=" stays inside the value, and
-        /// an odd run of backslashes stops commas from splitting.
+        /// an odd run of backslashes stops the comma right after it from splitting.
         /// </summary>
         public static IEnumerable<string> SplitValues(string filter)
         {
@@ -75,6 +75,7 @@ namespace QopsModule
                 if (filter[i] == '=')
                 {
                     hasEqual = true;
+                    escChars = false;
                     continue;
                 }
                 if (filter[i] == ',' && !escChars)
@@ -87,6 +88,7 @@ namespace QopsModule
                     startIndex = i + 1;
                     escChars = hasEqual = false;
                 }
+                escChars = false;
             }
             // Text without any "=", or ending while an escape is open, is returned whole as one
             // value.
