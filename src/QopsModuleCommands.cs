@@ -3117,16 +3117,16 @@ namespace QopsModule
 
             /// <summary>
             /// True when every argument is null. A SwitchParameter is a struct, so it is never null
-            /// when passed here.
+            /// when passed here; one that was not given counts as null.
             /// </summary>
             private static bool AreParamsNull(params object[] variables)
             {
-                return variables.All(x => x == null);
+                return variables.All(x => x == null || x is SwitchParameter { IsPresent: false });
             }
 
             private static bool IsOneParamNotNull(params object[] variables)
             {
-                return variables.Any(x => x != null);
+                return !AreParamsNull(variables);
             }
 
             protected override void ProcessRecord()
@@ -3159,7 +3159,7 @@ namespace QopsModule
                         var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                         actions.ChangeSerializationType(RootDir, isYaml: SerializationType == QopsModule.SerializationType.Yaml);
                     }
-                    if (AreParamsNull(Filter, ExtensionsFilter, Ignore, Reduce, SenseUser, SenseURL, SenseCertificate, SenseCertificatePassword, Mode, SkipExtensions, QopsProxyOauthUrl, SenseAuthMode, License, EOLStyle, GlobalEOLStyle, JwtToken, ApiKey, Prefix, AppSubfolders, UseBuildDiffs, SerializationType, GlobalSerializationType))
+                    if (AreParamsNull(Filter, TagsFilter, TasksFilter, DataConnectionsFilter, CustomPropertiesFilter, ExtensionsFilter, Ignore, Reduce, SenseUser, SenseURL, SenseCertificate, SenseCertificatePassword, SenseCertificatePasswordValue, Mode, SkipExtensions, IncludeBookmarks, AllBookmarks, QopsProxyOauthUrl, SenseAuthMode, License, EOLStyle, GlobalEOLStyle, JwtToken, JwtTokenValue, ApiKey, ApiKeyValue, Prefix, AppSubfolders, UseBuildDiffs, SerializationType, GlobalSerializationType))
                     {
                         // With no setting given, -Profile only switches the active profile.
                         if (Profile == null) return;
