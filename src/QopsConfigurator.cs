@@ -186,11 +186,12 @@ namespace QopsModule
         /// <param name="profileName">name of profile to be changed</param>
         public void ChangeLocalProfile(string profileName)
         {
-            // GetProfiles returns null when the profile file is missing or empty, so this check
-            // relies on Contains accepting that result.
+            // GetProfiles returns null when the profile file is missing, empty or without
+            // profiles, which is reported like any other missing profile. Names match without
+            // regard to case, as when a profile is read.
             var currProfileNames = GetProfiles();
 
-            if (!currProfileNames.Contains(profileName))
+            if (currProfileNames?.Contains(profileName, StringComparer.OrdinalIgnoreCase) != true)
             {
                 this.Logger.LogInformation($"There is no profile named {profileName}");
                 return;
@@ -1338,7 +1339,8 @@ namespace QopsModule
         /// <returns>Profile list or null if Profile configuration</returns>
         internal static IEnumerable<string> GetProfiles()
         {
-            // Null, not an empty list, means that there is no profile file or that it is empty.
+            // Null, not an empty list, means that there is no profile file, that it is empty or
+            // that it holds no profiles.
             if (!File.Exists(StringExtensions.Cd(ProfilePath, ".qopsconfig")))
             {
                 return null;
@@ -1358,7 +1360,7 @@ namespace QopsModule
             }
             catch
             {
-                return _serializationService.Deserialize<GlobalConfig>(file).Profiles.Select(x => x.ProfileName);
+                return _serializationService.Deserialize<GlobalConfig>(file).Profiles?.Select(x => x.ProfileName);
             }
         }
 

@@ -143,6 +143,25 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void SetConfigWithOnlyAProfileSwitchesToAnExistingProfileAndReportsAMissingOne()
+        {
+            using var host = new ModuleHost();
+
+            host.Run("QOps-SetConfig -Profile none");
+            Assert.Contains("There is no profile named none", host.Output.ToString());
+            Assert.DoesNotContain("ProfileName: none", Profiles(host));
+
+            host.Run("QOps-SetConfig -Profile desk -Mode QlikView; QOps-SetConfig -Profile main -SenseUser u; QOps-SetConfig -Profile ghost");
+            Assert.Contains("There is no profile named ghost", host.Output.ToString());
+            Assert.DoesNotContain("ProfileName: ghost", Profiles(host));
+            Assert.Contains("Profile: main", Local(host));
+
+            host.Run("QOps-SetConfig -Profile Desk; QOps-SetConfig -TasksFilter 'Name=T*'");
+            Assert.Contains("Mode: QlikView", Show(host));
+            Assert.Contains("TasksFilter: Name=T*", Local(host));
+        }
+
+        [Fact]
         public void SingleValueCmdletsLandInTheirFilesAndAreReadBack()
         {
             using var host = new ModuleHost();
