@@ -2396,18 +2396,20 @@ namespace QopsModule
                     }
                     var actions = QlikActionsFactory.Create(Mode.Value, localConfig, this, Logger);
 
+                    // A value left empty in the config file reads as null; it counts as the
+                    // empty default, so the splits below have a string.
                     if (Reduce == null)
                     {
-                        Reduce = localConfig.Reduce;
+                        Reduce = localConfig.Reduce ?? "";
                     }
 
                     if (Filter == null)
                     {
-                        Filter = localConfig.Filter;
+                        Filter = localConfig.Filter ?? "";
                     }
                     if (Ignore == null)
                     {
-                        Ignore = localConfig.Ignore;
+                        Ignore = localConfig.Ignore ?? "";
                     }
 
                     // Without both branch names there is nothing to pull from, so the pull step is

@@ -221,9 +221,9 @@ namespace QopsModule.Tests
                 }
                 Mode ??= localConfig.Mode;
                 var actions = QlikActionsFactory.Create(Mode.Value, localConfig, this, Logger);
-                Reduce ??= localConfig.Reduce;
-                Filter ??= localConfig.Filter;
-                Ignore ??= localConfig.Ignore;
+                Reduce ??= localConfig.Reduce ?? "";
+                Filter ??= localConfig.Filter ?? "";
+                Ignore ??= localConfig.Ignore ?? "";
                 bool nopull = NoPull || String.IsNullOrEmpty(RemoteBranch) || String.IsNullOrEmpty(LocalBranch);
                 FinalPath = FinalPath?.Replace("\"", "");
                 var res = actions.Release(allSheets: AllSheets, allPublishedSheets: AllPublishedSheets, reload: Reload,
