@@ -179,8 +179,11 @@ namespace QopsModule.Cmdlets
 
             protected override void ProcessRecord()
             {
-                // Unlike the other commands, a null config is not checked here before use.
                 var config = Configurator.GetConfigOrConfigure(false, false);
+                if (config == null)
+                {
+                    return;
+                }
                 var actions=QlikActionsFactory.Create(config.Mode,config,this, Logger);
                 var filters = SplitBySemicolon(Filter);
                 // Every app matched by the semicolon-separated filter gets the same owner, one
