@@ -127,6 +127,12 @@ namespace QopsModule
                 }
                 else
                 {
+                    // A single backslash before any other character is kept as written.
+                    if (escape)
+                    {
+                        current.Append('\\');
+                        escape = false;
+                    }
                     current.Append(value[i]);
                 }
 

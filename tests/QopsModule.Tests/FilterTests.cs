@@ -25,5 +25,11 @@ namespace QopsModule.Tests
             Assert.Equal(new[] { "Name=a", "Id=b" }, QlikViewPrepareFilter.SplitValues("Name=a,Id=b"));
             Assert.Equal(new[] { "a,b" }, QlikViewPrepareFilter.SplitValues("a,b"));
         }
+
+        [Fact]
+        public void SplitBySemicolonKeepsASingleBackslashAndSplitsAfterIt()
+        {
+            Assert.Equal(new[] { @"apps\sales", "shared", "a;b" }, QopsCmdlet.SplitBySemicolon(@"apps\sales;shared;a\;b"));
+        }
     }
 }
