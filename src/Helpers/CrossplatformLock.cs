@@ -30,8 +30,16 @@ namespace QopsModule.Helpers
 
         public void Dispose()
         {
-            // The lock is released before the underlying handles are disposed.
-            Unlock();
+            // The lock is released before the underlying handles are disposed. A mutex this
+            // thread does not hold (never locked, or already unlocked) throws on release, and
+            // there is nothing to release then.
+            try
+            {
+                Unlock();
+            }
+            catch (ApplicationException)
+            {
+            }
             linuxMutex?.Dispose();
             windowsMutex?.Dispose();
             GC.SuppressFinalize(this);
