@@ -144,7 +144,7 @@ namespace QopsModule
 
         public void Dispose()
         {
-            LicenseHelper.Dispose();
+            LicenseHelper?.Dispose();
             HookHelper?.StartAfterScript(Output);
 
             if (AllowedLicensesForLogging.Contains(LicenseKey))
