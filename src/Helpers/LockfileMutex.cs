@@ -56,6 +56,7 @@ namespace QopsModule.Helpers
             if (_stream != null)
             {
                 _stream.Dispose();
+                _stream = null;
                 try
                 {
                     File.Delete(_fileName);
