@@ -46,9 +46,12 @@ namespace QopsModule.Helpers
                             loopIndex = 0;
                         }
                     }
-                    // Overwrites the Tab cycling result with the last prefix match whenever one
-                    // exists.
-                    userInput = previousMatch ?? userInput;
+                    else
+                    {
+                        // Input that is not a candidate yet is completed to the last prefix
+                        // match, when one exists.
+                        userInput = previousMatch ?? userInput;
+                    }
                 }
                 else if (Regex.IsMatch(keyInfo.KeyChar.ToString(), inputRegex))
                 {
