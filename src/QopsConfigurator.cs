@@ -504,7 +504,8 @@ namespace QopsModule
 
                         string input;
                         var attempt = 0;
-                        // Reading repeats until the entered path names an existing file.
+                        // Reading repeats until the entered path, or the old one for an empty
+                        // answer, names an existing file.
                         do
                         {
                             if (attempt > 0)
@@ -515,7 +516,7 @@ namespace QopsModule
                             input = this.Cmdlet.Host.UI.ReadLine();
                             attempt++;
                         }
-                        while (!File.Exists(input));
+                        while (!File.Exists(string.IsNullOrEmpty(input) ? config.SenseCertificate : input));
 
                         // Only a non-empty answer replaces the old path.
                         if (!string.IsNullOrEmpty(input))
