@@ -1032,7 +1032,7 @@ namespace QopsModule
                     var sense = QlikActionsFactory.Create(config.Mode, config, this, Logger) as QlikSenseActions;
                     using (sense.ConnectProtected(false))
                     {
-                        var helper = new QrsHelper(Logger, new SerializationService(config));
+                        using var helper = new QrsHelper(Logger, new SerializationService(config));
                         helper.Connect(config, this);
                         helper.CleanSessions();
                     }

@@ -481,7 +481,7 @@ namespace QopsModule.Tests
                 var sense = QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger) as QlikSenseActions;
                 using (sense.ConnectProtected(false))
                 {
-                    var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                    using var helper = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
                     helper.Connect(config, cmdlet);
                     helper.CleanSessions();
                 }
