@@ -127,6 +127,12 @@ namespace QopsModule
                 }
                 else
                 {
+                    // A single backslash before any other character is kept as written.
+                    if (escape)
+                    {
+                        current.Append('\\');
+                        escape = false;
+                    }
                     current.Append(value[i]);
                 }
 
@@ -138,7 +144,7 @@ namespace QopsModule
 
         public void Dispose()
         {
-            LicenseHelper.Dispose();
+            LicenseHelper?.Dispose();
             HookHelper?.StartAfterScript(Output);
 
             if (AllowedLicensesForLogging.Contains(LicenseKey))

@@ -186,11 +186,12 @@ namespace QopsModule
         /// <param name="profileName">name of profile to be changed</param>
         public void ChangeLocalProfile(string profileName)
         {
-            // GetProfiles returns null when the profile file is missing or empty, so this check
-            // relies on Contains accepting that result.
+            // GetProfiles returns null when the profile file is missing, empty or without
+            // profiles, which is reported like any other missing profile. Names match without
+            // regard to case, as when a profile is read.
             var currProfileNames = GetProfiles();
 
-            if (!currProfileNames.Contains(profileName))
+            if (currProfileNames?.Contains(profileName, StringComparer.OrdinalIgnoreCase) != true)
             {
                 this.Logger.LogInformation($"There is no profile named {profileName}");
                 return;
@@ -503,7 +504,8 @@ namespace QopsModule
 
                         string input;
                         var attempt = 0;
-                        // Reading repeats until the entered path names an existing file.
+                        // Reading repeats until the entered path, or the old one for an empty
+                        // answer, names an existing file.
                         do
                         {
                             if (attempt > 0)
@@ -514,7 +516,7 @@ namespace QopsModule
                             input = this.Cmdlet.Host.UI.ReadLine();
                             attempt++;
                         }
-                        while (!File.Exists(input));
+                        while (!File.Exists(string.IsNullOrEmpty(input) ? config.SenseCertificate : input));
 
                         // Only a non-empty answer replaces the old path.
                         if (!string.IsNullOrEmpty(input))
@@ -1338,7 +1340,8 @@ namespace QopsModule
         /// <returns>Profile list or null if Profile configuration</returns>
         internal static IEnumerable<string> GetProfiles()
         {
-            // Null, not an empty list, means that there is no profile file or that it is empty.
+            // Null, not an empty list, means that there is no profile file, that it is empty or
+            // that it holds no profiles.
             if (!File.Exists(StringExtensions.Cd(ProfilePath, ".qopsconfig")))
             {
                 return null;
@@ -1358,7 +1361,7 @@ namespace QopsModule
             }
             catch
             {
-                return _serializationService.Deserialize<GlobalConfig>(file).Profiles.Select(x => x.ProfileName);
+                return _serializationService.Deserialize<GlobalConfig>(file).Profiles?.Select(x => x.ProfileName);
             }
         }
 
