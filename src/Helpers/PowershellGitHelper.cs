@@ -11,15 +11,14 @@ public class PowershellGitHelper
     /// </summary>
     public static async Task<string[]> ListBranches(string path)
     {
-        var process = await ExecutePowershell("git for-each-ref --format='%(refname:short)' refs/heads", path);
+        using var process = await ExecutePowershell("git for-each-ref --format='%(refname:short)' refs/heads", path);
         var branchesData = process.StandardOutput.ReadToEnd();
         // Split on "\n" only, so any "\r" stays on names and they will not match the current
         // branch.
         var branches = new List<string>(branchesData.Split(new[] { "\n" }, System.StringSplitOptions.RemoveEmptyEntries));
 
-        var currentBranch = (
-            await ExecutePowershell("git branch --show-current", path)
-            ).StandardOutput.ReadToEnd().TrimEnd('\n');
+        using var currentProcess = await ExecutePowershell("git branch --show-current", path);
+        var currentBranch = currentProcess.StandardOutput.ReadToEnd().TrimEnd('\n');
 
         // Remove then Insert keeps the current branch once; on a detached HEAD an empty name is
         // inserted.
@@ -29,7 +28,7 @@ public class PowershellGitHelper
         return branches.ToArray();
     }
 
-    static async Task<Process> ExecutePowershell(string args, string path, int timeout = -1)
+    static async Task<Process> ExecutePowershell(string args, string path)
     {
         var process = new Process
         {
@@ -46,9 +45,8 @@ public class PowershellGitHelper
         };
 
         process.Start();
-        // The default -1 waits without limit; with redirected output, large output could block the
-        // exit.
-        process.WaitForExit(timeout);
+        // Not waited on here: the caller reads the output to its end, which comes when the process
+        // ends; waiting first would block once a long listing fills the pipe.
         return process;
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace QopsModule.Tests
@@ -180,6 +181,28 @@ namespace QopsModule.Tests
             Assert.Equal($"PS QOps {host.Work} | fix>", prompt);
             Assert.Equal(new[] { "fix", "feature", "main" }, all.Select(x => x.ToString()));
             Assert.Equal(new[] { "fix", "feature" }, f.Select(x => x.ToString()));
+        }
+
+        [Fact]
+        public void CompletionOffersEveryBranchOfARepositoryWithManyBranches()
+        {
+            var host = new ModuleHost();
+            Git(host.Work, "init -q -b main");
+            Git(host.Work, "commit -q --allow-empty -m start");
+            // 3000 branches, whose listing is more than the 64 KB a pipe holds.
+            string head = Git(host.Work, "rev-parse HEAD");
+            for (int i = 0; i < 3000; i++)
+            {
+                Write(host.Work, $".git/refs/heads/feature-with-a-rather-long-name-{i:0000}", head + "\n");
+            }
+
+            var all = Task.Run(() => host.Run("(TabExpansion2 'QOps-Pull -LocalBranch ').CompletionMatches.CompletionText"));
+
+            // A completion that never ends holds the runspace, so the host is disposed only after it.
+            Assert.True(all.Wait(60000), "the branch completion did not end");
+            host.Dispose();
+            Assert.Equal(3001, all.Result.Count);
+            Assert.Equal("main", all.Result[0].ToString());
         }
     }
 }
