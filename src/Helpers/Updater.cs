@@ -562,6 +562,11 @@ namespace QopsModule.Helpers
                 Logger.LogInformation($"Updating update tool to {serverVersion}. Local version: {localVersion}");
 
                 var files = GetRepositoryFilesInfo("QopsUpdateTool", architectureString, beta, branch).GetAwaiter().GetResult();
+                if (files == null)
+                {
+                    Logger.LogInformation("Nothing to update");
+                    return;
+                }
 
                 GetFiles(files, "QopsUpdateTool", architectureString, beta, branch).GetAwaiter().GetResult();
 
@@ -600,7 +605,7 @@ namespace QopsModule.Helpers
                     ProcessStartInfo psi = new ProcessStartInfo("pwsh");
                     // Files downloaded over HTTP come without the execute bit, so it is set again
                     // before the tool is used.
-                    psi.Arguments = "-Command chmod 777 ./QopsUpdateTool";
+                    psi.Arguments = "-Command chmod 755 ./QopsUpdateTool";
                     psi.WorkingDirectory = toolUpdateLocation;
 
                     var process = Process.Start(psi);

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using QopsModule.Helpers;
 using Xunit;
@@ -100,11 +102,11 @@ namespace QopsModule.Tests
         /// Runs the script in a new pwsh with its own HOME and the setting pointing at the source;
         /// returns once pwsh and the update tool it started (which shares its output) have ended.
         /// </summary>
-        private string RunPwsh(string home, string script)
+        private string RunPwsh(string home, string script, int port = 0)
         {
             var start = new ProcessStartInfo("pwsh") { ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", script }, WorkingDirectory = home, RedirectStandardOutput = true, RedirectStandardError = true };
             start.Environment["HOME"] = home;
-            start.Environment["QopsUpdateSource"] = $"http://localhost:{_source.Port}";
+            start.Environment["QopsUpdateSource"] = $"http://localhost:{(port == 0 ? _source.Port : port)}";
             start.Environment.Remove("XDG_DATA_HOME");
             start.Environment.Remove("PSModulePath");
             using var process = Process.Start(start);
@@ -167,12 +169,46 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void DailyUpdateGoesOnWhenTheListingOfTheUpdateToolFails()
+        {
+            // A source that announces a newer update tool and answers every other request, the
+            // listing among them, with an API error object.
+            int port = ServerHost.FreePort();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    bool version = context.Request.Url.AbsolutePath.EndsWith("/QopsUpdateTool/QopsUpdateTool.version");
+                    context.Response.StatusCode = version ? 200 : 403;
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(version ? Newer + "\n" : "{\"message\":\"API rate limit exceeded\"}"));
+                    context.Response.Close();
+                }
+            });
+            var home = NewHome(false);
+
+            var output = RunPwsh(home, $"Import-Module '{typeof(QopsCmdlet).Assembly.Location}' -WarningAction SilentlyContinue; QOps-Version", port);
+
+            Assert.Contains($"Updating update tool to {Newer}", output);
+            Assert.True(output.Contains("Nothing to update"), output);
+            Assert.Contains($"{_source.LocalVersion} ", output);
+            Assert.False(Directory.Exists(Path.Combine(home, ".local/share/Qops/Updater")));
+            Directory.Delete(home, true);
+        }
+
+        [Fact]
         public void UpdateInstallsANewerModuleOncePowerShellEnds()
         {
             var home = NewHome(true);
             _source.Announce(Newer);
             var output = RunPwsh(home, $"Import-Module '{typeof(InvokeUpdateJobCmdlet).Assembly.Location}' -WarningAction SilentlyContinue; Invoke-UpdateJob");
             AssertInstalled(home, output);
+            // The installed tool runs for everyone and only its owner may change it.
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute,
+                File.GetUnixFileMode(Path.Combine(home, ".local/share/Qops/Updater/QopsUpdateTool")));
             Directory.Delete(home, true);
         }
 
