@@ -231,10 +231,10 @@ namespace QopsModule.Helpers
                             var filePath = GetPathInsideDirectory(tempModulePath, file.Filename);
                             var url = $"{RawBaseUrl}/{branch}/{architectureString}/{moduleName}/{file.Filename}";
 
-                            var client = new HttpClient();
+                            using var client = new HttpClient();
                             var request = new HttpRequestMessage(HttpMethod.Get, url);
                             request.Headers.Add("Accept", "application/vnd.github+json");
-                            var response = await client.SendAsync(request);
+                            using var response = await client.SendAsync(request);
                             var fileBytes = await response.Content.ReadAsByteArrayAsync();
 
 
@@ -318,10 +318,10 @@ namespace QopsModule.Helpers
 
 
                 Logger.LogDebug("Sending request to " + url);
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Accept", "application/vnd.github+json");
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
                 var stringVersion = "";
                 using (StringReader reader = new StringReader(responseBody))
@@ -357,12 +357,12 @@ namespace QopsModule.Helpers
             try
             {
                 var url = $"{ApiBaseUrl}/contents/{architectureString}/{moduleName}?ref={branch}";
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Accept", "application/vnd.github+json");
                 // The GitHub API rejects requests that have no User-Agent header.
                 request.Headers.Add("User-Agent", "qops update");
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
                 
                 var filesInfo = JsonConvert.DeserializeObject<List<FileInfo>>(responseBody);
@@ -513,8 +513,8 @@ namespace QopsModule.Helpers
         public static string GetProcessOwner(int processId)
         {
             string queryString = "Select * From Win32_Process Where ProcessID = " + processId;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
-            ManagementObjectCollection processList = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
+            using ManagementObjectCollection processList = searcher.Get();
 
             foreach (ManagementObject obj in processList)
             {
