@@ -1168,13 +1168,14 @@ namespace QopsModule
                 {
                     var selectionFieldList = app.GetCurrentSelection().Where(x => x.OneAndOnlyOne)
                         .Select(x => app.GetField(x.Field))
-                        .Select(y => (y, y.GetNxProperties()));
+                        .Select(y => (y, y.GetNxProperties())).ToList();
                     // Fields currently marked one-and-only-one have the flag switched off before
                     // selections are restored. This lets RestoreFieldSelections clear them. The
-                    // same property objects are written back afterwards.
+                    // list is read once and the flag is switched off on a fresh copy, so the
+                    // property objects read first, flag included, are written back afterwards.
                     foreach ((Field, NxFieldProperties) tuple in selectionFieldList)
                     {
-                        NxFieldProperties nxFieldProperties = tuple.Item2;
+                        NxFieldProperties nxFieldProperties = tuple.Item1.GetNxProperties();
                         nxFieldProperties.OneAndOnlyOne = false;
                         tuple.Item1.SetNxProperties(nxFieldProperties);
                     }

@@ -125,6 +125,43 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void BuildRestoresABookmarkAndGivesTheOneAndOnlyOneFieldItsFlagBack()
+        {
+            using var server = new ServerHost(4747);
+            using var host = new ModuleHost(typeof(InvokeEngineJobCmdlet));
+            (bool Flag, bool Bookmarked)? read = null;
+            QSApp qsApp = NewApp();
+            qsApp.Bookmarks = new List<QSBookmark>
+            {
+                new QSBookmark
+                {
+                    Id = "b1", Name = "North view",
+                    Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"North view\"}}"),
+                    Selections = new[] { new BookmarkSelections("X", new[] { new QOpsFieldValue { Text = "1" } }, false) }
+                }
+            };
+            InvokeEngineJobCmdlet.Job = (actions, location) =>
+            {
+                IAppIdentifier identifier = QlikSenseActions.CreateAppWithRetries("Sales", location);
+                using IApp app = location.App(location.AppWithId(identifier.AppId));
+                // The field Region has a value selected and the one-and-only-one flag.
+                Field region = app.GetField("Region");
+                region.Select("North", true, 0);
+                NxFieldProperties properties = region.GetNxProperties();
+                properties.OneAndOnlyOne = true;
+                region.SetNxProperties(properties);
+
+                actions.SetAppBookmarks(app, qsApp, true);
+
+                read = (app.GetField("Region").GetNxProperties().OneAndOnlyOne, app.GetAllInfos().Any(x => x.Type == "bookmark" && x.Id == "b1"));
+            };
+            host.Run($"Invoke-EngineJob -Url '{server.EngineUrl}'");
+
+            Assert.True(read?.Bookmarked == true, host.Output.ToString());
+            Assert.True(read.Value.Flag);
+        }
+
+        [Fact]
         public void DuplicateVariableIsReportedAndSkippedWhileTheRestAreCreated()
         {
             var read = BuildAndRead(NewApp(
