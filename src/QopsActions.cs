@@ -945,13 +945,14 @@ namespace QopsModule
             };
             cmd.Start();
             string data = "";
-            cmd.OutputDataReceived += (s, e) => { data += e.Data;};
+            cmd.OutputDataReceived += (s, e) => { lock (cmd) { data += e.Data; } };
             cmd.BeginOutputReadLine();
-            cmd.ErrorDataReceived += (s, e) => { data += e.Data; };
+            cmd.ErrorDataReceived += (s, e) => { lock (cmd) { data += e.Data; } };
             cmd.BeginErrorReadLine();
 
             // Standard output and error are joined into one string, and that string is returned as
-            // the url when the exit code is 0.
+            // the url when the exit code is 0. The two handlers run on their own threads, so each
+            // appends under the lock, and WaitForExit returns once both have had their last line.
             cmd.WaitForExit();
             var res = cmd.ExitCode;
             cmd.Close();
