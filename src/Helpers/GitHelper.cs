@@ -64,13 +64,14 @@ namespace QopsModule.Helpers
             {
                 SessionState.Path.SetLocation(AppPath);
                 var result = RunScript("git status").Any();
-                // Not reached when the script throws, so on failure the session stays in the app
+                // Not reached when the script throws; the catch then returns to the caller's
                 // folder.
                 SessionState.Path.SetLocation(CurrentLocation);
                 return result;
             }
             catch
             {
+                SessionState.Path.SetLocation(CurrentLocation);
                 return false;
             }
         }
