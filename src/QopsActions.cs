@@ -945,13 +945,14 @@ namespace QopsModule
             };
             cmd.Start();
             string data = "";
-            cmd.OutputDataReceived += (s, e) => { data += e.Data;};
+            cmd.OutputDataReceived += (s, e) => { lock (cmd) { data += e.Data; } };
             cmd.BeginOutputReadLine();
-            cmd.ErrorDataReceived += (s, e) => { data += e.Data; };
+            cmd.ErrorDataReceived += (s, e) => { lock (cmd) { data += e.Data; } };
             cmd.BeginErrorReadLine();
 
             // Standard output and error are joined into one string, and that string is returned as
-            // the url when the exit code is 0.
+            // the url when the exit code is 0. The two handlers run on their own threads, so each
+            // appends under the lock, and WaitForExit returns once both have had their last line.
             cmd.WaitForExit();
             var res = cmd.ExitCode;
             cmd.Close();
@@ -1168,13 +1169,14 @@ namespace QopsModule
                 {
                     var selectionFieldList = app.GetCurrentSelection().Where(x => x.OneAndOnlyOne)
                         .Select(x => app.GetField(x.Field))
-                        .Select(y => (y, y.GetNxProperties()));
+                        .Select(y => (y, y.GetNxProperties())).ToList();
                     // Fields currently marked one-and-only-one have the flag switched off before
                     // selections are restored. This lets RestoreFieldSelections clear them. The
-                    // same property objects are written back afterwards.
+                    // list is read once and the flag is switched off on a fresh copy, so the
+                    // property objects read first, flag included, are written back afterwards.
                     foreach ((Field, NxFieldProperties) tuple in selectionFieldList)
                     {
-                        NxFieldProperties nxFieldProperties = tuple.Item2;
+                        NxFieldProperties nxFieldProperties = tuple.Item1.GetNxProperties();
                         nxFieldProperties.OneAndOnlyOne = false;
                         tuple.Item1.SetNxProperties(nxFieldProperties);
                     }

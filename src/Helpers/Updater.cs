@@ -231,10 +231,10 @@ namespace QopsModule.Helpers
                             var filePath = GetPathInsideDirectory(tempModulePath, file.Filename);
                             var url = $"{RawBaseUrl}/{branch}/{architectureString}/{moduleName}/{file.Filename}";
 
-                            var client = new HttpClient();
+                            using var client = new HttpClient();
                             var request = new HttpRequestMessage(HttpMethod.Get, url);
                             request.Headers.Add("Accept", "application/vnd.github+json");
-                            var response = await client.SendAsync(request);
+                            using var response = await client.SendAsync(request);
                             var fileBytes = await response.Content.ReadAsByteArrayAsync();
 
 
@@ -318,10 +318,10 @@ namespace QopsModule.Helpers
 
 
                 Logger.LogDebug("Sending request to " + url);
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Accept", "application/vnd.github+json");
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
                 var stringVersion = "";
                 using (StringReader reader = new StringReader(responseBody))
@@ -357,12 +357,12 @@ namespace QopsModule.Helpers
             try
             {
                 var url = $"{ApiBaseUrl}/contents/{architectureString}/{moduleName}?ref={branch}";
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("Accept", "application/vnd.github+json");
                 // The GitHub API rejects requests that have no User-Agent header.
                 request.Headers.Add("User-Agent", "qops update");
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
                 
                 var filesInfo = JsonConvert.DeserializeObject<List<FileInfo>>(responseBody);
@@ -513,8 +513,8 @@ namespace QopsModule.Helpers
         public static string GetProcessOwner(int processId)
         {
             string queryString = "Select * From Win32_Process Where ProcessID = " + processId;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
-            ManagementObjectCollection processList = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryString);
+            using ManagementObjectCollection processList = searcher.Get();
 
             foreach (ManagementObject obj in processList)
             {
@@ -562,6 +562,11 @@ namespace QopsModule.Helpers
                 Logger.LogInformation($"Updating update tool to {serverVersion}. Local version: {localVersion}");
 
                 var files = GetRepositoryFilesInfo("QopsUpdateTool", architectureString, beta, branch).GetAwaiter().GetResult();
+                if (files == null)
+                {
+                    Logger.LogInformation("Nothing to update");
+                    return;
+                }
 
                 GetFiles(files, "QopsUpdateTool", architectureString, beta, branch).GetAwaiter().GetResult();
 
@@ -600,7 +605,7 @@ namespace QopsModule.Helpers
                     ProcessStartInfo psi = new ProcessStartInfo("pwsh");
                     // Files downloaded over HTTP come without the execute bit, so it is set again
                     // before the tool is used.
-                    psi.Arguments = "-Command chmod 777 ./QopsUpdateTool";
+                    psi.Arguments = "-Command chmod 755 ./QopsUpdateTool";
                     psi.WorkingDirectory = toolUpdateLocation;
 
                     var process = Process.Start(psi);
