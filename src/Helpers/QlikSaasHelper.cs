@@ -511,13 +511,15 @@ namespace QopsModule.Helpers
                         stream.Close();
                         memstream.Position = 0;
                         string value;
+                        RequestDto redirected = null;
                         // Requests are sent with auto-redirect disabled, so a 308 is followed here
-                        // by repeating the same method at the Location URL. Only the Body of that
-                        // second call is kept. StatusCode and Original still describe the 308
-                        // response.
+                        // by repeating the same method with the same body at the Location URL. The
+                        // Body and Original of that second call are kept. StatusCode still
+                        // describes the 308 response.
                         if (response.StatusCode == (HttpStatusCode)308)
                         {
-                            value = MakeRequest(response.Headers["Location"], "", param, method).Body;
+                            redirected = MakeRequest(response.Headers["Location"], "", param, method, body);
+                            value = redirected.Body;
                         }
                         else
                         {
@@ -571,7 +573,7 @@ namespace QopsModule.Helpers
                         return new RequestDto()
                         {
                             StatusCode = (int)response.StatusCode,
-                            Original = memstream,
+                            Original = redirected?.Original ?? memstream,
                             Body = resultString
                         };
 

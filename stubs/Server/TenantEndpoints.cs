@@ -20,8 +20,8 @@ namespace StandIn.Server
     /// data-connections and reloads. Every request on the port needs "Authorization: Bearer
     /// &lt;key&gt;" with a key given on the command line; the engine documents under /engine-api
     /// are reached on the port as the key's user. Lists answer { data, links } in pages, with
-    /// links.next.href an absolute url while there is more; a GET whose path ends in "/" is
-    /// answered 308 to the path without it.
+    /// links.next.href an absolute url while there is more; a request whose path ends in "/" is
+    /// answered 308 to the path without it (which keeps the method and the body).
     /// </summary>
     public static class TenantEndpoints
     {
@@ -59,7 +59,7 @@ namespace StandIn.Server
                 context.Items[UserItem] = user;
                 context.Request.Headers["X-Engine-User"] = "UserDirectory=; UserId=" + (string)user["id"];
                 string path = context.Request.Path.Value ?? "";
-                if (HttpMethods.IsGet(context.Request.Method) && path.StartsWith("/api/v1/", StringComparison.Ordinal) && path.EndsWith("/", StringComparison.Ordinal))
+                if (path.StartsWith("/api/v1/", StringComparison.Ordinal) && path.EndsWith("/", StringComparison.Ordinal))
                 {
                     context.Response.StatusCode = StatusCodes.Status308PermanentRedirect;
                     context.Response.Headers.Location = Absolute(context, path.TrimEnd('/')) + context.Request.QueryString;

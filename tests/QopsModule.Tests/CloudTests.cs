@@ -535,6 +535,9 @@ namespace QopsModule.Tests
                 _tenant.Rest(HttpMethod.Post, "/api/v1/apps", $"{{\"attributes\":{{\"name\":\"Paged {i}\"}}}}");
             }
 
+            string media = MakeApp("Redirected media");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{media}/media/files/pic.png", bytes: new byte[] { 4, 5, 6 });
+
             int all = _tenant.Apps().Count;
             var read = Job<Tuple<List<string>, List<string>, int>>((cmdlet, config, actions) =>
             {
@@ -544,12 +547,15 @@ namespace QopsModule.Tests
                     helper.GetApps().Select(x => x.attributes.name).ToList(),
                     helper.GetItems().Count());
             });
+            byte[] content = Job<byte[]>((cmdlet, config, actions) =>
+                ((MemoryStream)new QlikSaasHelper(config, cmdlet.Logger, cmdlet).GetStaticContentFromUrl($"/api/v1/apps/{media}/media/files/pic.png/")).ToArray());
 
             Assert.True(read != null && all > TenantFixture.PageSizePlus, Output);
             Assert.Equal(all, read.Item1.Count);
             Assert.Equal(read.Item1, read.Item2);
             Assert.Equal(all, read.Item3);
             Assert.Equal(Enumerable.Range(0, TenantFixture.PageSizePlus).Select(x => $"Paged {x}"), read.Item1.Where(x => x.StartsWith("Paged ")));
+            Assert.Equal(new byte[] { 4, 5, 6 }, content);
         }
 
         [Fact]
