@@ -938,7 +938,8 @@ namespace QopsModule
                                 Description = appProperties.Get<string>("description"),
                                 Owner = senseApp.Owner,
                                 Published = senseApp.Published,
-                                Space = senseApp.Stream
+                                Space = senseApp.Stream,
+                                Properties = qsProp.Properties
                             };
 
                             qsProp = appFromFolder.Properites;

@@ -275,6 +275,12 @@ namespace QopsModule.Tests
             Assert.Equal("Done", Build("Name=Prep B", setOwner: "no-such-user").Single().Status);
             Assert.Contains("Can`t change app owner", Output);
             Assert.Equal(_tenant.UserId("alice@example.com"), Owner(newB));
+
+            // The custom properties the folder keeps for other hosts stay when it is prepared again.
+            string yaml = Path.Combine(_host.Work, "Prep A-prj/App.yaml");
+            File.WriteAllText(yaml, File.ReadAllText(yaml).Replace("QOpsVersion:", "Properties:\n- server: elsewhere\n  customProperties:\n  - name: Zone\n    values:\n    - Red\nQOpsVersion:"));
+            Assert.Equal("Done", Prepare("Name=Prep A").Single().Status);
+            Assert.Contains("server: elsewhere", File.ReadAllText(yaml));
         }
 
         [Fact]
