@@ -351,7 +351,7 @@ namespace QopsModule
                     var appId = GetCurrentAppId(qlikSaasHelper, qlikenginelocation, properties, localProperties, inplace, publish, currentOwner, ref createdNewApp);
                     // An app created in this pass has no earlier version to rebuild in place, so a
                     // new app always forces a full, non-in-place build for the rest of this item.
-                    inplace = inplace && !createdNewApp;
+                    var appInplace = inplace && !createdNewApp;
                     var currentAppInfo = appId.GetSenseAppInfo(qlikSaasHelper);
                     baseApp.Name = appId.AppName;
                     baseApp.Id = appId.AppId;
@@ -425,7 +425,7 @@ namespace QopsModule
                         SetAppSheets(app, 
                             qsApp.SheetAndWidgets.Where(x => x.Sheet.Approved || !qsApp.Properites.Published || !publish),
                             useLocalExtensions, RootDir);
-                        SetAppScript(app, qsApp, inplace);
+                        SetAppScript(app, qsApp, appInplace);
 
                         if (!reload)
                         {
@@ -433,7 +433,7 @@ namespace QopsModule
                             RestoreFieldSelections(app, qsApp.Selections);
                         }
 
-                        SaveApp(app, inplace);
+                        SaveApp(app, appInplace);
                         if (publish)
                         {
                             // An app with a space that is not yet published is moved into the

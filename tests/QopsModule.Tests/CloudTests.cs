@@ -308,6 +308,24 @@ namespace QopsModule.Tests
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", Script(id));
         }
 
+        [Fact]
+        public void BuildInplaceStaysInplaceForTheAppsAfterOneThatIsMadeAnew()
+        {
+            string a = MakeApp("Inplace A");
+            string b = MakeApp("Inplace B");
+            Prepare("Name=Inplace*");
+            _tenant.Rest(HttpMethod.Delete, $"/api/v1/apps/{a}");
+
+            var built = Build("Name=Inplace*", inplace: true).ToList();
+
+            Assert.True(built.Count == 2 && built.All(x => x.Status == "Done"), Output);
+            Assert.NotEqual(a, built[0].Id);
+            Assert.Equal(b, built[1].Id);
+            // Built in place, the existing app keeps its data: no technical reload runs on it.
+            Assert.Equal(string.Empty, (string)_tenant.App("Inplace B")["lastReloadTime"]);
+            Assert.NotEqual(string.Empty, (string)_tenant.App("Inplace A")["lastReloadTime"]);
+        }
+
         private void SetScript(string appId, string script)
         {
             Job<object>((cmdlet, config, actions) =>
