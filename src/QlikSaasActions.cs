@@ -735,7 +735,7 @@ namespace QopsModule
 
                             results.Add(baseApp.GetActionResult("Failed"));
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Failed"));
-
+                            continue;
                         }
                         else
                         {
@@ -745,8 +745,8 @@ namespace QopsModule
                             results.Add(baseApp.GetActionResult("Done"));
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Done"));
                         }
-                        // This runs even after the "Failed" branch above, and with ownerId null
-                        // when the owner filter is "*".
+                        // This runs only after a publish or replace. With the owner filter "*",
+                        // ownerId is null and no change is sent.
                         qlikHelper.ChangeAppOwner(baseApp.Id, ownerId, currentUserId);
                         
                     }

@@ -491,6 +491,8 @@ namespace QopsModule.Tests
             SetScript(b, "LOAD 9 as N AutoGenerate 1;");
             Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false).Single().Status);
             Assert.Contains("Use flag -Force", Output);
+            Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space,Owner=bob" }, false).Single().Status);
+            Assert.Equal(_tenant.UserId("alice@example.com"), Owner(b));
             Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space,Owner=nobody" }, false, "-Force").Single().Status);
             Assert.DoesNotContain("LOAD 9", Script(first.Id));
 
