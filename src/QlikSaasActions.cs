@@ -755,6 +755,8 @@ namespace QopsModule
                 catch (Exception e)
                 {
                     Logger.LogError(e);
+                    results.Add(baseApp.GetActionResult("Failed"));
+                    Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Failed"));
                     continue;
                 }
             }

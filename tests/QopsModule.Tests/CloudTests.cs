@@ -504,6 +504,11 @@ namespace QopsModule.Tests
             Assert.Empty(Publish(new[] { $"Id={b},Name=Publish B" }, false));
             Assert.Contains("Please fill empty values in this filter:", Output);
             Assert.DoesNotContain(_tenant.Rest(HttpMethod.Get, "/api/v1/spaces?limit=100")["data"], x => (string)x["name"] == "*");
+
+            // The tenant refuses to remove bob's app after publishing it: the app is reported failed.
+            string c = MakeApp("Publish C");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{c}/owner", $"{{\"ownerId\":\"{_tenant.UserId("bob@example.com")}\"}}");
+            Assert.Equal(("Failed", c), Publish(new[] { $"Id={c},Name=Publish C,Stream=Publish Space" }, true).Select(x => (x.Status, x.Id)).Single());
         }
 
         [Fact]
