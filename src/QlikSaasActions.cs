@@ -239,7 +239,7 @@ namespace QopsModule
         /// </summary>
         public void RestoreSheetsOwnership(QlikSaasHelper qlikSaasHelper, IApp app, QSApp qsApp)
         {
-            var users = qlikSaasHelper.GetUsers();
+            var users = qlikSaasHelper.GetUsers() ?? new List<QlikSaasUser>();
             foreach (var s in app.GetSheets())
             {
                 var localSheet = qsApp.SheetAndWidgets?.FirstOrDefault(x => x.Sheet.Id == s.Id);

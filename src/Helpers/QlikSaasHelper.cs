@@ -290,8 +290,8 @@ namespace QopsModule.Helpers
         {
             List<QlikSaasApp> apps = GetApps().ToList();
             List<QlikSaasItem> items = GetItems().ToList();
-            // GetUsers returns null on any failure, so ToList here throws in that case.
-            List<QlikSaasUser> users = GetUsers().ToList();
+            // GetUsers returns null on any failure; owners are then not looked up by user.
+            List<QlikSaasUser> users = GetUsers()?.ToList() ?? new List<QlikSaasUser>();
 
             List<SenseAppInfo> senseApps = new List<SenseAppInfo> { };
             foreach (QlikSaasApp app in apps)
