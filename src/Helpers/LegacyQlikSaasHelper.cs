@@ -129,6 +129,8 @@ namespace QopsModule.Helpers
             request.Method = method;
             request.Accept = "application/json";
             request.Headers.Add("Authorization", "Bearer " + _apiKey);
+            // Set before the body is written, while the request still takes headers.
+            request.ContentType = "application/json";
             
             // GET and DELETE never send a body even if one is passed.
             if (new[] { "GET", "DELETE" }.Contains(method.ToUpper()) || body == null || body.Length == 0)
@@ -138,12 +140,11 @@ namespace QopsModule.Helpers
             else
             {
                 request.ContentLength = body.Length;
-                request.GetRequestStream().Write(body, 0, body.Length);
+                using (var stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
             }
-
-            // Set after the body is written; the request is already committed for POST, so this
-            // header only reliably reaches bodyless requests.
-            request.ContentType = "application/json";
 
             try
             {
@@ -198,7 +199,10 @@ namespace QopsModule.Helpers
             request.Headers.Add("Authorization", "Bearer " + _apiKey);
             request.ContentType = "application/zip";
             request.ContentLength = body.Length;
-            request.GetRequestStream().Write(body, 0, body.Length);
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
 
             try
             {

@@ -482,18 +482,21 @@ namespace QopsModule.Helpers
             httpWebRequest.AllowAutoRedirect = false;
             httpWebRequest.Accept = "application/json";
             httpWebRequest.Headers.Add("Authorization", "Bearer " + _apiKey);
+            httpWebRequest.ContentType = "application/json";
             // A body is written only for methods other than GET and DELETE and only when it is
             // non-empty. Everything else is sent with a length of 0.
             if (!(new[] { "GET", "DELETE" }).Contains(method.ToUpper()) && body != null && body.Length != 0)
             {
                 httpWebRequest.ContentLength = body.Length;
-                httpWebRequest.GetRequestStream().Write(body, 0, body.Length);
+                using (var stream = httpWebRequest.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
             }
             else
             {
                 httpWebRequest.ContentLength = 0;
             }
-            httpWebRequest.ContentType = "application/json";
             return httpWebRequest;
         }
 
