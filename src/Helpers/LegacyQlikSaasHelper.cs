@@ -171,9 +171,9 @@ namespace QopsModule.Helpers
                 Console.WriteLine("Exceptions");
                 Console.WriteLine(wex.Message);
                 Console.WriteLine(wex.Data);
-                // wex.Response is null for failures with no HTTP response (DNS, timeout), so this
-                // line throws a NullReferenceException in those cases.
-                throw new Exception($"Status: {wex.Status}. Response: {new StreamReader(wex.Response.GetResponseStream()).ReadToEnd()}");
+                // wex.Response is null for failures with no HTTP response (DNS, timeout); their
+                // own message is given instead.
+                throw new Exception($"Status: {wex.Status}. Response: {(wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd())}");
             }
         }
 
@@ -224,7 +224,7 @@ namespace QopsModule.Helpers
             }
             catch (WebException wex)
             {
-                throw new Exception($"Status: {wex.Status}. Response: {new StreamReader(wex.Response.GetResponseStream()).ReadToEnd()}");
+                throw new Exception($"Status: {wex.Status}. Response: {(wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd())}");
             }
         }
 

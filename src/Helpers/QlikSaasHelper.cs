@@ -80,9 +80,8 @@ namespace QopsModule.Helpers
                 {
                     Logger.LogDebug(e);
                     Logger.LogError(e.Message);
-                    // This assumes the WebException carries an HTTP response. A network failure
-                    // with no response would make the cast fail inside the handler.
-                    var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                    // A network failure carries no HTTP response, and so no status.
+                    var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                     if (statusCode == 403)
                     {
                         Logger.LogError("Check if you have rights to create extension");
@@ -212,7 +211,7 @@ namespace QopsModule.Helpers
                 {
                     Logger.LogDebug(e);
                     Logger.LogError(e.Message);
-                    var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                    var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                     if (statusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to {type} data connections");
@@ -395,7 +394,7 @@ namespace QopsModule.Helpers
             {
                 this.Logger.LogDebug(e);
                 // A 403 becomes a readable message. Other statuses are rethrown unchanged.
-                var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                 if (statusCode == 403)
                 {
                     throw new Exception($"Can`t remove app {appId}. Check if you have rights to remove it.");
@@ -588,8 +587,9 @@ namespace QopsModule.Helpers
             catch (WebException e)
             {
                 // Every HTTP failure is rethrown as a WebException carrying the server's response
-                // text and the response, whose status the callers read.
-                throw new WebException($"Status: {e.Status}. Response: {new StreamReader(e.Response.GetResponseStream()).ReadToEnd()}", e, e.Status, e.Response);
+                // text and the response, whose status the callers read. A failure without a
+                // response (no connection, timeout) carries its own message instead.
+                throw new WebException($"Status: {e.Status}. Response: {(e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd())}", e, e.Status, e.Response);
             }
         }
 
