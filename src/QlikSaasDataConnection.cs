@@ -40,7 +40,7 @@ namespace QopsModule
 
         public QopsActionResult GetActionResult(string status)
         {
-            return new QopsActionResult { Id = Id, Name = qName, Status = status };
+            return new QopsActionResult { Id = Id, Name = Name, Status = status };
         }
     }
 }
