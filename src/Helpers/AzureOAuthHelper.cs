@@ -37,7 +37,7 @@ namespace QopsModule.Helpers
         public async Task<TokenPair> GetTokenFromCode(string code, string redirectUri)
         {
             string tokenEndpoint = _baseUrl + "/oauth2/v2.0/token";
-            string data = $"client_id={_clientId}\n&scope=user.read offline_access&code={code}\n&redirect_uri={redirectUri}\n&grant_type=authorization_code";
+            string data = $"client_id={Uri.EscapeDataString(_clientId)}&scope={Uri.EscapeDataString("user.read offline_access")}&code={Uri.EscapeDataString(code)}&redirect_uri={Uri.EscapeDataString(redirectUri)}&grant_type=authorization_code";
             data = data.Replace("{{redirectUri}}", redirectUri);
 
             var oldSecurityProtocol = ServicePointManager.SecurityProtocol;
@@ -55,8 +55,13 @@ namespace QopsModule.Helpers
             ServicePointManager.SecurityProtocol = oldSecurityProtocol;
 
             // Both tokens must be present. The refresh token is issued because the offline_access
-            // scope was requested.
+            // scope was requested. An error answer is reported as such.
             JToken contents = JToken.Parse(result);
+            if (!string.IsNullOrEmpty(contents.Value<string>("error")))
+            {
+                throw new Exception($"Sign-in failed: {contents.Value<string>("error")} {contents.Value<string>("error_description")}");
+            }
+
             return new TokenPair()
             {
                 AccessToken = contents["access_token"].ToString(),
@@ -83,7 +88,7 @@ namespace QopsModule.Helpers
 
             string authorizeResponse = await browser.InvokeAsync(authorizeUrl);
             NameValueCollection querySet = HttpUtility.ParseQueryString(authorizeResponse);
-            string code = querySet[Array.IndexOf(querySet.AllKeys, "code")];
+            string code = querySet["code"] ?? throw new Exception($"Sign-in failed: {querySet["error"]} {querySet["error_description"]}");
             TokenPair result = await GetTokenFromCode(code, redirectUri);
 
             return result;
@@ -92,7 +97,7 @@ namespace QopsModule.Helpers
         public async Task<TokenPair> RefreshToken(string refreshToken)
         {
             string tokenEndpoint = _baseUrl + "/oauth2/v2.0/token";
-            string data = $"client_id={_clientId}\n&scope=user.read offline_access&refresh_token={refreshToken}\n&grant_type=refresh_token";
+            string data = $"client_id={Uri.EscapeDataString(_clientId)}&scope={Uri.EscapeDataString("user.read offline_access")}&refresh_token={Uri.EscapeDataString(refreshToken)}&grant_type=refresh_token";
 
             var oldSecurityProtocol = ServicePointManager.SecurityProtocol;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
