@@ -54,7 +54,11 @@ namespace QopsModule.Helpers
                     var connection = Newtonsoft.Json.JsonConvert.DeserializeObject<QlikSaasDataConnection>(File.ReadAllText(cnnFile));
                     connections.Add(connection);
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    Logger.LogError("Can't read data connection file in " + folder + ": " + e.Message);
+                    Logger.LogDebug(e);
+                }
             }
 
             return connections;
