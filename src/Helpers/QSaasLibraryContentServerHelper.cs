@@ -29,7 +29,7 @@ namespace QopsModule.Helpers
                 {
                     var libraryContents = App.GetLibraryContent(lib.Name);
                     var items = libraryContents?.Items;
-                    foreach (var item in items)
+                    foreach (var item in items ?? new List<StaticContentListItem>())
                     {
                         Stream content = QSaasHelper.GetStaticContentFromUrl(item.Url);
                         if (content != null)
