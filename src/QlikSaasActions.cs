@@ -239,7 +239,7 @@ namespace QopsModule
         /// </summary>
         public void RestoreSheetsOwnership(QlikSaasHelper qlikSaasHelper, IApp app, QSApp qsApp)
         {
-            var users = qlikSaasHelper.GetUsers();
+            var users = qlikSaasHelper.GetUsers() ?? new List<QlikSaasUser>();
             foreach (var s in app.GetSheets())
             {
                 var localSheet = qsApp.SheetAndWidgets?.FirstOrDefault(x => x.Sheet.Id == s.Id);
@@ -351,7 +351,7 @@ namespace QopsModule
                     var appId = GetCurrentAppId(qlikSaasHelper, qlikenginelocation, properties, localProperties, inplace, publish, currentOwner, ref createdNewApp);
                     // An app created in this pass has no earlier version to rebuild in place, so a
                     // new app always forces a full, non-in-place build for the rest of this item.
-                    inplace = inplace && !createdNewApp;
+                    var appInplace = inplace && !createdNewApp;
                     var currentAppInfo = appId.GetSenseAppInfo(qlikSaasHelper);
                     baseApp.Name = appId.AppName;
                     baseApp.Id = appId.AppId;
@@ -425,7 +425,7 @@ namespace QopsModule
                         SetAppSheets(app, 
                             qsApp.SheetAndWidgets.Where(x => x.Sheet.Approved || !qsApp.Properites.Published || !publish),
                             useLocalExtensions, RootDir);
-                        SetAppScript(app, qsApp, inplace);
+                        SetAppScript(app, qsApp, appInplace);
 
                         if (!reload)
                         {
@@ -433,7 +433,7 @@ namespace QopsModule
                             RestoreFieldSelections(app, qsApp.Selections);
                         }
 
-                        SaveApp(app, inplace);
+                        SaveApp(app, appInplace);
                         if (publish)
                         {
                             // An app with a space that is not yet published is moved into the
@@ -735,7 +735,7 @@ namespace QopsModule
 
                             results.Add(baseApp.GetActionResult("Failed"));
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Failed"));
-
+                            continue;
                         }
                         else
                         {
@@ -745,8 +745,8 @@ namespace QopsModule
                             results.Add(baseApp.GetActionResult("Done"));
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Done"));
                         }
-                        // This runs even after the "Failed" branch above, and with ownerId null
-                        // when the owner filter is "*".
+                        // This runs only after a publish or replace. With the owner filter "*",
+                        // ownerId is null and no change is sent.
                         qlikHelper.ChangeAppOwner(baseApp.Id, ownerId, currentUserId);
                         
                     }
@@ -755,6 +755,8 @@ namespace QopsModule
                 catch (Exception e)
                 {
                     Logger.LogError(e);
+                    results.Add(baseApp.GetActionResult("Failed"));
+                    Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Failed"));
                     continue;
                 }
             }
@@ -938,7 +940,8 @@ namespace QopsModule
                                 Description = appProperties.Get<string>("description"),
                                 Owner = senseApp.Owner,
                                 Published = senseApp.Published,
-                                Space = senseApp.Stream
+                                Space = senseApp.Stream,
+                                Properties = qsProp.Properties
                             };
 
                             qsProp = appFromFolder.Properites;

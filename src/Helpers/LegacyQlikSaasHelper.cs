@@ -129,6 +129,8 @@ namespace QopsModule.Helpers
             request.Method = method;
             request.Accept = "application/json";
             request.Headers.Add("Authorization", "Bearer " + _apiKey);
+            // Set before the body is written, while the request still takes headers.
+            request.ContentType = "application/json";
             
             // GET and DELETE never send a body even if one is passed.
             if (new[] { "GET", "DELETE" }.Contains(method.ToUpper()) || body == null || body.Length == 0)
@@ -138,12 +140,11 @@ namespace QopsModule.Helpers
             else
             {
                 request.ContentLength = body.Length;
-                request.GetRequestStream().Write(body, 0, body.Length);
+                using (var stream = request.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
             }
-
-            // Set after the body is written; the request is already committed for POST, so this
-            // header only reliably reaches bodyless requests.
-            request.ContentType = "application/json";
 
             try
             {
@@ -170,9 +171,9 @@ namespace QopsModule.Helpers
                 Console.WriteLine("Exceptions");
                 Console.WriteLine(wex.Message);
                 Console.WriteLine(wex.Data);
-                // wex.Response is null for failures with no HTTP response (DNS, timeout), so this
-                // line throws a NullReferenceException in those cases.
-                throw new Exception($"Status: {wex.Status}. Response: {new StreamReader(wex.Response.GetResponseStream()).ReadToEnd()}");
+                // wex.Response is null for failures with no HTTP response (DNS, timeout); their
+                // own message is given instead.
+                throw new Exception($"Status: {wex.Status}. Response: {(wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd())}");
             }
         }
 
@@ -198,7 +199,10 @@ namespace QopsModule.Helpers
             request.Headers.Add("Authorization", "Bearer " + _apiKey);
             request.ContentType = "application/zip";
             request.ContentLength = body.Length;
-            request.GetRequestStream().Write(body, 0, body.Length);
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
 
             try
             {
@@ -220,7 +224,7 @@ namespace QopsModule.Helpers
             }
             catch (WebException wex)
             {
-                throw new Exception($"Status: {wex.Status}. Response: {new StreamReader(wex.Response.GetResponseStream()).ReadToEnd()}");
+                throw new Exception($"Status: {wex.Status}. Response: {(wex.Response == null ? wex.Message : new StreamReader(wex.Response.GetResponseStream()).ReadToEnd())}");
             }
         }
 

@@ -80,9 +80,8 @@ namespace QopsModule.Helpers
                 {
                     Logger.LogDebug(e);
                     Logger.LogError(e.Message);
-                    // This assumes the WebException carries an HTTP response. A network failure
-                    // with no response would make the cast fail inside the handler.
-                    var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                    // A network failure carries no HTTP response, and so no status.
+                    var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                     if (statusCode == 403)
                     {
                         Logger.LogError("Check if you have rights to create extension");
@@ -212,7 +211,7 @@ namespace QopsModule.Helpers
                 {
                     Logger.LogDebug(e);
                     Logger.LogError(e.Message);
-                    var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                    var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                     if (statusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to {type} data connections");
@@ -290,8 +289,8 @@ namespace QopsModule.Helpers
         {
             List<QlikSaasApp> apps = GetApps().ToList();
             List<QlikSaasItem> items = GetItems().ToList();
-            // GetUsers returns null on any failure, so ToList here throws in that case.
-            List<QlikSaasUser> users = GetUsers().ToList();
+            // GetUsers returns null on any failure; owners are then not looked up by user.
+            List<QlikSaasUser> users = GetUsers()?.ToList() ?? new List<QlikSaasUser>();
 
             List<SenseAppInfo> senseApps = new List<SenseAppInfo> { };
             foreach (QlikSaasApp app in apps)
@@ -395,7 +394,7 @@ namespace QopsModule.Helpers
             {
                 this.Logger.LogDebug(e);
                 // A 403 becomes a readable message. Other statuses are rethrown unchanged.
-                var statusCode = (int)((HttpWebResponse)e.Response).StatusCode;
+                var statusCode = (int?)((HttpWebResponse)e.Response)?.StatusCode;
                 if (statusCode == 403)
                 {
                     throw new Exception($"Can`t remove app {appId}. Check if you have rights to remove it.");
@@ -482,18 +481,21 @@ namespace QopsModule.Helpers
             httpWebRequest.AllowAutoRedirect = false;
             httpWebRequest.Accept = "application/json";
             httpWebRequest.Headers.Add("Authorization", "Bearer " + _apiKey);
+            httpWebRequest.ContentType = "application/json";
             // A body is written only for methods other than GET and DELETE and only when it is
             // non-empty. Everything else is sent with a length of 0.
             if (!(new[] { "GET", "DELETE" }).Contains(method.ToUpper()) && body != null && body.Length != 0)
             {
                 httpWebRequest.ContentLength = body.Length;
-                httpWebRequest.GetRequestStream().Write(body, 0, body.Length);
+                using (var stream = httpWebRequest.GetRequestStream())
+                {
+                    stream.Write(body, 0, body.Length);
+                }
             }
             else
             {
                 httpWebRequest.ContentLength = 0;
             }
-            httpWebRequest.ContentType = "application/json";
             return httpWebRequest;
         }
 
@@ -511,13 +513,15 @@ namespace QopsModule.Helpers
                         stream.Close();
                         memstream.Position = 0;
                         string value;
+                        RequestDto redirected = null;
                         // Requests are sent with auto-redirect disabled, so a 308 is followed here
-                        // by repeating the same method at the Location URL. Only the Body of that
-                        // second call is kept. StatusCode and Original still describe the 308
-                        // response.
+                        // by repeating the same method with the same body at the Location URL. The
+                        // Body and Original of that second call are kept. StatusCode still
+                        // describes the 308 response.
                         if (response.StatusCode == (HttpStatusCode)308)
                         {
-                            value = MakeRequest(response.Headers["Location"], "", param, method).Body;
+                            redirected = MakeRequest(response.Headers["Location"], "", param, method, body);
+                            value = redirected.Body;
                         }
                         else
                         {
@@ -571,7 +575,7 @@ namespace QopsModule.Helpers
                         return new RequestDto()
                         {
                             StatusCode = (int)response.StatusCode,
-                            Original = memstream,
+                            Original = redirected?.Original ?? memstream,
                             Body = resultString
                         };
 
@@ -583,8 +587,9 @@ namespace QopsModule.Helpers
             catch (WebException e)
             {
                 // Every HTTP failure is rethrown as a WebException carrying the server's response
-                // text and the response, whose status the callers read.
-                throw new WebException($"Status: {e.Status}. Response: {new StreamReader(e.Response.GetResponseStream()).ReadToEnd()}", e, e.Status, e.Response);
+                // text and the response, whose status the callers read. A failure without a
+                // response (no connection, timeout) carries its own message instead.
+                throw new WebException($"Status: {e.Status}. Response: {(e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd())}", e, e.Status, e.Response);
             }
         }
 

@@ -275,6 +275,12 @@ namespace QopsModule.Tests
             Assert.Equal("Done", Build("Name=Prep B", setOwner: "no-such-user").Single().Status);
             Assert.Contains("Can`t change app owner", Output);
             Assert.Equal(_tenant.UserId("alice@example.com"), Owner(newB));
+
+            // The custom properties the folder keeps for other hosts stay when it is prepared again.
+            string yaml = Path.Combine(_host.Work, "Prep A-prj/App.yaml");
+            File.WriteAllText(yaml, File.ReadAllText(yaml).Replace("QOpsVersion:", "Properties:\n- server: elsewhere\n  customProperties:\n  - name: Zone\n    values:\n    - Red\nQOpsVersion:"));
+            Assert.Equal("Done", Prepare("Name=Prep A").Single().Status);
+            Assert.Contains("server: elsewhere", File.ReadAllText(yaml));
         }
 
         [Fact]
@@ -300,6 +306,24 @@ namespace QopsModule.Tests
             File.WriteAllText(Path.Combine(_host.Work, "Diff A-prj/Script.qvs"), "LOAD 3 as Z AutoGenerate 1;");
             Assert.Equal("Done", Build("Name=Diff A", useBuildDiffs: true).Single().Status);
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", Script(id));
+        }
+
+        [Fact]
+        public void BuildInplaceStaysInplaceForTheAppsAfterOneThatIsMadeAnew()
+        {
+            string a = MakeApp("Inplace A");
+            string b = MakeApp("Inplace B");
+            Prepare("Name=Inplace*");
+            _tenant.Rest(HttpMethod.Delete, $"/api/v1/apps/{a}");
+
+            var built = Build("Name=Inplace*", inplace: true).ToList();
+
+            Assert.True(built.Count == 2 && built.All(x => x.Status == "Done"), Output);
+            Assert.NotEqual(a, built[0].Id);
+            Assert.Equal(b, built[1].Id);
+            // Built in place, the existing app keeps its data: no technical reload runs on it.
+            Assert.Equal(string.Empty, (string)_tenant.App("Inplace B")["lastReloadTime"]);
+            Assert.NotEqual(string.Empty, (string)_tenant.App("Inplace A")["lastReloadTime"]);
         }
 
         private void SetScript(string appId, string script)
@@ -467,6 +491,8 @@ namespace QopsModule.Tests
             SetScript(b, "LOAD 9 as N AutoGenerate 1;");
             Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space" }, false).Single().Status);
             Assert.Contains("Use flag -Force", Output);
+            Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space,Owner=bob" }, false).Single().Status);
+            Assert.Equal(_tenant.UserId("alice@example.com"), Owner(b));
             Assert.Equal("Failed", Publish(new[] { $"Id={b},Name=Publish B,Stream=Publish Space,Owner=nobody" }, false, "-Force").Single().Status);
             Assert.DoesNotContain("LOAD 9", Script(first.Id));
 
@@ -478,6 +504,11 @@ namespace QopsModule.Tests
             Assert.Empty(Publish(new[] { $"Id={b},Name=Publish B" }, false));
             Assert.Contains("Please fill empty values in this filter:", Output);
             Assert.DoesNotContain(_tenant.Rest(HttpMethod.Get, "/api/v1/spaces?limit=100")["data"], x => (string)x["name"] == "*");
+
+            // The tenant refuses to remove bob's app after publishing it: the app is reported failed.
+            string c = MakeApp("Publish C");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{c}/owner", $"{{\"ownerId\":\"{_tenant.UserId("bob@example.com")}\"}}");
+            Assert.Equal(("Failed", c), Publish(new[] { $"Id={c},Name=Publish C,Stream=Publish Space" }, true).Select(x => (x.Status, x.Id)).Single());
         }
 
         [Fact]
@@ -535,6 +566,9 @@ namespace QopsModule.Tests
                 _tenant.Rest(HttpMethod.Post, "/api/v1/apps", $"{{\"attributes\":{{\"name\":\"Paged {i}\"}}}}");
             }
 
+            string media = MakeApp("Redirected media");
+            _tenant.Rest(HttpMethod.Put, $"/api/v1/apps/{media}/media/files/pic.png", bytes: new byte[] { 4, 5, 6 });
+
             int all = _tenant.Apps().Count;
             var read = Job<Tuple<List<string>, List<string>, int>>((cmdlet, config, actions) =>
             {
@@ -544,12 +578,15 @@ namespace QopsModule.Tests
                     helper.GetApps().Select(x => x.attributes.name).ToList(),
                     helper.GetItems().Count());
             });
+            byte[] content = Job<byte[]>((cmdlet, config, actions) =>
+                ((MemoryStream)new QlikSaasHelper(config, cmdlet.Logger, cmdlet).GetStaticContentFromUrl($"/api/v1/apps/{media}/media/files/pic.png/")).ToArray());
 
             Assert.True(read != null && all > TenantFixture.PageSizePlus, Output);
             Assert.Equal(all, read.Item1.Count);
             Assert.Equal(read.Item1, read.Item2);
             Assert.Equal(all, read.Item3);
             Assert.Equal(Enumerable.Range(0, TenantFixture.PageSizePlus).Select(x => $"Paged {x}"), read.Item1.Where(x => x.StartsWith("Paged ")));
+            Assert.Equal(new byte[] { 4, 5, 6 }, content);
         }
 
         [Fact]
