@@ -20,18 +20,9 @@ namespace QopsModule
             while (parser.TryConsume<Scalar>(out var item))
             {
                 var str = item.Value;
-                if (item.Value == "1,0")
-                {
-                    Console.WriteLine("+++++++++++++++++++++++++++++++++++++++++++++++++++++++++++");
-                }
                 double resultValue = 0.0;
                 if (double.TryParse(str, out resultValue))
                 {
-                    if (item.Value == "1,0")
-                    {
-                        Console.WriteLine("PARSED");
-                        Console.ReadKey();
-                    }
                     result.Add(new QOpsFieldValue { IsNumeric = true, Number = resultValue, Text = str  });
                 }
                 else if (DateTime.TryParse(str, out DateTime dateTime))

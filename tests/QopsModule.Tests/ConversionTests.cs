@@ -66,6 +66,25 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void ConvertToJsonKeepsTheSelectedValuesAndQuotedStringsOfAYamlApp()
+        {
+            using var host = new ModuleHost();
+            File.WriteAllText(Path.Combine(host.Home, "qopsconfig", ".qopsconfig"), Profile + "SerializationType: Json\n");
+            File.WriteAllText(Path.Combine(host.Work, ".qopsconfig"), "SerializationType: Yaml\n");
+            Write(host.Work, "Sales/App.yaml", "Id: a1\nName: Sales\nProperties: []\nQOpsVersion: 1.0.0\n");
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            // Selected values as the field value converter writes them: their text.
+            Write(host.Work, "Sales/Selections/selections.yaml", "- Field: Ratio\n  IsExpression: false\n  QOpsVersion: 1.0.0\n  Selected:\n  - 1,0\n");
+
+            // Under a decimal-comma culture, where the text 1,0 reads as a number.
+            host.Run("$c = [cultureinfo]::CurrentCulture; [cultureinfo]::CurrentCulture = 'de-DE'; try { QOps-ConvertToJson } finally { [cultureinfo]::CurrentCulture = $c }");
+
+            string selections = Path.Combine(host.Work, "Sales/Selections/selections.json");
+            Assert.True(File.Exists(selections), host.Output.ToString());
+            Assert.Equal("1,0", (string)JArray.Parse(File.ReadAllText(selections))[0]["Selected"][0]["Text"]);
+        }
+
+        [Fact]
         public void FailedConversionLeavesTheConfigNamingTheOldType()
         {
             using var host = JsonRepository();
