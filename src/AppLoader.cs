@@ -248,8 +248,9 @@ namespace QopsModule
             {
                 var rootObject = JsonConvert.DeserializeObject<JObject>(appPropsText);
                 // A 1.0-format file holds Owner as a plain string; it has no child values, so it
-                // is wrapped into an owner object before the typed deserialize.
-                if (!rootObject["Owner"].Values().Any()) //it should be compatible with 1.0 format
+                // is wrapped into an owner object before the typed deserialize. A file without
+                // Owner is read as it is.
+                if (rootObject["Owner"] != null && !rootObject["Owner"].Values().Any()) //it should be compatible with 1.0 format
                 {
                     var ownerObj = new QopsOwner() { name = rootObject["Owner"].ToString() };
                     rootObject["Owner"] = JToken.FromObject(ownerObj);

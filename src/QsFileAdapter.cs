@@ -853,9 +853,9 @@ namespace QopsModule
             {
                 var jObj = JsonConvert.DeserializeObject<JObject>(appPropertiesText);
                 // Owner may be stored as a plain string in older files. It is wrapped into an
-                // object with a name so that it fits QSAppProperties. This indexing assumes Owner
-                // is present; a missing key throws.
-                if (jObj["Owner"].Values().Count() == 0)
+                // object with a name so that it fits QSAppProperties. A file without Owner is
+                // read as it is.
+                if (jObj["Owner"] != null && jObj["Owner"].Values().Count() == 0)
                 {
                     var qopsOwner = new QopsOwner { name = jObj["Owner"].ToString() };
                     jObj["Owner"] = JToken.FromObject(qopsOwner);
@@ -890,7 +890,7 @@ namespace QopsModule
             else
             {
                 var jObj = JsonConvert.DeserializeObject<JObject>(appPropertiesText);
-                if (jObj["Owner"].Values().Count() == 0)
+                if (jObj["Owner"] != null && jObj["Owner"].Values().Count() == 0)
                 {
                     var qopsOwner = new QopsOwner { name = jObj["Owner"].ToString() };
                     jObj["Owner"] = JToken.FromObject(qopsOwner);

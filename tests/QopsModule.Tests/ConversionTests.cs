@@ -66,6 +66,22 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void ConvertToYamlReadsAnAppLocalFileWithoutOwner()
+        {
+            using var host = JsonRepository();
+            Write(host.Work, "Sales/App.json", JToken.Parse(Sample["Sales/App.json"]).ToString());
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            // A local file written by hand: it names the target app only.
+            Write(host.Work, "Sales/App.local.json", "{\"Id\": \"a2\", \"Name\": \"Sales Test\", \"QOpsVersion\": \"1.0.0\"}");
+
+            host.Run("QOps-ConvertToYaml");
+
+            string local = Path.Combine(host.Work, "Sales/App.local.yaml");
+            Assert.True(File.Exists(local), host.Output.ToString());
+            Assert.Contains("Id: a2", File.ReadAllText(local));
+        }
+
+        [Fact]
         public void ConvertToJsonKeepsTheSelectedValuesAndQuotedStringsOfAYamlApp()
         {
             using var host = new ModuleHost();
