@@ -1399,9 +1399,9 @@ namespace QopsModule
         public virtual void Save(QSApp app, bool isAppFromWork, string server, bool includeBookmarks, bool allBookmarks, bool skipExtensions = false)
         {
             // Save writes the whole tree into a per-user temp folder first, then wipes the project
-            // folder and copies the temp tree over it. _rootPath is switched to the temp path for
-            // the rest of the call, and AppFolderPath keeps the real target, so SaveSheets can
-            // read the previous sheet files from it.
+            // folder and copies the temp tree over it. _rootPath is switched to the temp path until
+            // the copy is done, and AppFolderPath keeps the real target, so SaveSheets can read
+            // the previous sheet files from it.
             AppFolderPath = _rootPath;
             _rootPath = TempFolderPath.Cd(Path.GetFileName(_rootPath));
             if (Directory.Exists(_rootPath))
@@ -1454,6 +1454,7 @@ namespace QopsModule
             // are merged with the new content, not replaced.
             CopyFilesRecursively(new DirectoryInfo(_rootPath), new DirectoryInfo(AppFolderPath));
             Directory.Delete(_rootPath, true);
+            _rootPath = AppFolderPath;
         }
 
         private string AppFolderPath { get; set; }
