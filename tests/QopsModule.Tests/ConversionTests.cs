@@ -82,6 +82,24 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void ConversionUnderADecimalCommaCultureKeepsFractionalNumbers()
+        {
+            using var host = JsonRepository();
+            Write(host.Work, "Sales/App.json", JToken.Parse(Sample["Sales/App.json"]).ToString());
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            Write(host.Work, "Sales/Sheets/s1/sheet.json", JToken.Parse(Sample["Sales/Sheets/s1/sheet.json"].Replace("'rank':2", "'rank':1.5")).ToString());
+            const string German = "$c = [cultureinfo]::CurrentCulture; [cultureinfo]::CurrentCulture = 'de-DE'; try { {0} } finally { [cultureinfo]::CurrentCulture = $c }";
+
+            host.Run(German.Replace("{0}", "QOps-ConvertToYaml"));
+            string yaml = File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.yaml"));
+            host.Run(German.Replace("{0}", "QOps-ConvertToJson"));
+
+            Assert.Contains("rank: 1.5", yaml);
+            JToken rank = JToken.Parse(File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.json")))["SheetProperties"]["Properties"]["rank"];
+            Assert.True(rank.Type == JTokenType.Float && (double)rank == 1.5, rank + "\n" + host.Output);
+        }
+
+        [Fact]
         public void ConvertToJsonKeepsTheSelectedValuesAndQuotedStringsOfAYamlApp()
         {
             using var host = new ModuleHost();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using YamlDotNet.Core;
 using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
@@ -29,8 +30,8 @@ public class InferTypeFromValue : INodeTypeResolver
 			}
 			double result2;
 			// Values with a comma are left out, since the parse may read the comma as a culture's
-			// decimal or group separator.
-			if (double.TryParse(scalar.Value, out result2) && !scalar.Value.Contains(","))
+			// decimal or group separator. The parse is invariant, as the converter's is.
+			if (double.TryParse(scalar.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result2) && !scalar.Value.Contains(","))
 			{
 				currentType = typeof(double);
 				return true;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using YamlDotNet.Core;
 using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
@@ -24,9 +25,10 @@ public class NaNToDefaultYamlConverter : IYamlTypeConverter
 		{
 			return type == typeof(double) ? (object)0.0 : (object)0f;
 		}
-		// Convert.ChangeType uses the current culture, so a decimal comma culture may read "1.5"
-		// differently.
-		return Convert.ChangeType(value, type);
+		// Read with the invariant culture. A value that only a culture of its own writes (a
+		// decimal comma, another minus sign) is read with the current culture as before.
+		var culture = value.Contains(',') || !double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _) ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
+		return Convert.ChangeType(value, type, culture);
 	}
 
 	public void WriteYaml(IEmitter emitter, object? value, Type type)
@@ -44,6 +46,6 @@ public class NaNToDefaultYamlConverter : IYamlTypeConverter
 			emitter.Emit(new Scalar("0.0"));
 			return;
 		}
-		emitter.Emit(new Scalar(value.ToString()));
+		emitter.Emit(new Scalar(Convert.ToString(value, CultureInfo.InvariantCulture)));
 	}
 }
