@@ -9,15 +9,15 @@ namespace QopsModule.Helpers.Serialization;
 public class InferTypeFromValue : INodeTypeResolver
 {
 	/// <summary>
-	/// A quoted value always stays a string; otherwise int is tried before double, and double
-	/// before bool, so "5" gives an int.
+	/// A quoted or block value always stays a string; otherwise int is tried before double, and
+	/// double before bool, so "5" gives an int.
 	/// </summary>
 	public bool Resolve(NodeEvent? nodeEvent, ref Type currentType)
 	{
 		Scalar? scalar = nodeEvent as Scalar;
 		if (scalar != null)
 		{
-			if (scalar.Style == ScalarStyle.DoubleQuoted)
+			if (scalar.Style != ScalarStyle.Plain)
 			{
 				currentType = typeof(string);
 				return true;
