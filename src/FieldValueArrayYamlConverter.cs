@@ -34,6 +34,31 @@ namespace QopsModule
                     result.Add(new QOpsFieldValue { Text = str  });
                 }
             }
+            // Values as the plain serializer writes them, a mapping each; the JSON converter reads
+            // both forms too.
+            while (parser.TryConsume<MappingStart>(out _))
+            {
+                var value = new QOpsFieldValue();
+                while (parser.TryConsume<Scalar>(out var key))
+                {
+                    if (key.Value == "Number")
+                    {
+                        value.Number = (double)new Helpers.Serialization.NaNToDefaultYamlConverter().ReadYaml(parser, typeof(double));
+                        continue;
+                    }
+                    var text = parser.Consume<Scalar>().Value;
+                    if (key.Value == "IsNumeric")
+                    {
+                        value.IsNumeric = bool.Parse(text);
+                    }
+                    else if (key.Value == "Text")
+                    {
+                        value.Text = text;
+                    }
+                }
+                parser.Consume<MappingEnd>();
+                result.Add(value);
+            }
             parser.Consume<SequenceEnd>();
             return result;
         }

@@ -109,6 +109,8 @@ namespace QopsModule.Tests
             Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
             // Selected values as the field value converter writes them: their text.
             Write(host.Work, "Sales/Selections/selections.yaml", "- Field: Ratio\n  IsExpression: false\n  QOpsVersion: 1.0.0\n  Selected:\n  - 1,0\n");
+            // A bookmark with its selected values as Prepare writes them.
+            Write(host.Work, "Sales/Bookmarks/b1/bookmark.yaml", "Id: b1\nName: My view\nProperties:\n  qInfo:\n    qId: b1\n    qType: bookmark\nPublished: false\nQOpsVersion: 1.0.0\nSelections:\n- Field: Region\n  IsExpression: false\n  Selected:\n  - IsNumeric: false\n    Number: 0\n    Text: North\n");
             // Strings written quoted or as a literal block.
             Write(host.Work, "Sales/Sheets/s1/sheet.yaml", "QOpsVersion: 1.0.0\nSheet:\n  Id: s1\n  Published: true\nSheetProperties:\n  Id: s1\n  Properties:\n    footnote: |-\n      true\n    qInfo:\n      qId: s1\n      qType: sheet\n    title: '2024'\n");
 
@@ -118,6 +120,9 @@ namespace QopsModule.Tests
             string selections = Path.Combine(host.Work, "Sales/Selections/selections.json");
             Assert.True(File.Exists(selections), host.Output.ToString());
             Assert.Equal("1,0", (string)JArray.Parse(File.ReadAllText(selections))[0]["Selected"][0]["Text"]);
+            string bookmark = Path.Combine(host.Work, "Sales/Bookmarks/b1/bookmark.json");
+            Assert.True(File.Exists(bookmark), host.Output.ToString());
+            Assert.Equal("North", (string)JToken.Parse(File.ReadAllText(bookmark))["Selections"][0]["Selected"][0]["Text"]);
             JToken properties = JToken.Parse(File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.json")))["SheetProperties"]["Properties"];
             Assert.Equal((JTokenType.String, "2024"), (properties["title"].Type, (string)properties["title"]));
             Assert.Equal((JTokenType.String, "true"), (properties["footnote"].Type, (string)properties["footnote"]));
