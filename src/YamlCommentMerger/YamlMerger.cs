@@ -31,8 +31,8 @@ namespace QopsModule.YamlCommentMerger
                 {
                     multline = true;
                     // Indentation of the line that opened the block scalar. The block ends at the
-                    // first blank line or the first line indented less than this. That line is
-                    // then checked for comments like any other.
+                    // first blank line or the first line indented no deeper than this. That line
+                    // is then checked for comments like any other.
                     multlineTab = line.TakeWhile(char.IsWhiteSpace).Count();
                     continue;
                 }
@@ -40,7 +40,7 @@ namespace QopsModule.YamlCommentMerger
                 if (multline)
                 {
                     int tab = line.TakeWhile(char.IsWhiteSpace).Count();
-                    if (!string.IsNullOrWhiteSpace(line) && tab >= multlineTab)
+                    if (!string.IsNullOrWhiteSpace(line) && tab > multlineTab)
                         continue;
 
                     multline = false;
@@ -156,7 +156,8 @@ namespace QopsModule.YamlCommentMerger
         /// <summary>
         /// Index of the first '#' outside quotes that starts the line or follows whitespace, so
         /// "a#b" is not a comment. Example: "key: v # note" gives 7. A quote preceded by a
-        /// backslash does not toggle quoting.
+        /// backslash does not toggle quoting, and a quote opens quoting only where a value starts
+        /// (the line start or after whitespace), so the apostrophe of "don't" does not.
         /// </summary>
         private static int FindCommentIndex(string line)
         {
@@ -169,13 +170,14 @@ namespace QopsModule.YamlCommentMerger
                 if (c == '"')
                 {
                     // toggle only if not escaped
-                    if (i == 0 || line[i - 1] != '\\')                                 
+                    if ((i == 0 || line[i - 1] != '\\') && (inDoubleQ || i == 0 || char.IsWhiteSpace(line[i - 1])))
                         inDoubleQ = !inDoubleQ;
                 }
 
                 if (c == '\'')
                 {
-                    if (i == 0 || line[i - 1] != '\\') 
+                    // '' inside a single-quoted value closes and opens it again
+                    if ((i == 0 || line[i - 1] != '\\') && (inSingleQ || i == 0 || char.IsWhiteSpace(line[i - 1]) || line[i - 1] == '\''))
                         inSingleQ = !inSingleQ;
                 }
 

@@ -228,6 +228,34 @@ namespace QopsModule.Tests
                 QopsCmdlet.SplitBySemicolon(filter), false, false, false, false, "");
         }
 
+        [Fact]
+        public void PrepareKeepsTheCommentsOfAYamlAppFileItRewrites()
+        {
+            string id = MakeApp("Cmt Ann's", "LOAD 1 as X AutoGenerate 1;");
+            Action<string> describe = text => _fixture.Run((cmdlet, config) =>
+            {
+                using ILocation location = Actions(cmdlet, config).ConnectProtected();
+                using IApp app = location.App(id);
+                var properties = app.GetAppProperties();
+                properties.Set("description", text);
+                app.SetAppProperties(properties);
+                app.DoSave();
+            });
+            describe("Sales figures\n");
+            _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Cmt Ann*"));
+            string file = Path.Combine(_fixture.Host.Work, "Cmt Ann's-prj", "App.yaml");
+            // Comments on the key right after the description, a block scalar, and after a value with an apostrophe.
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Id: " + id, "Id: " + id + " # the work copy").Replace("Name: Cmt Ann's", "Name: Cmt Ann's # shown name"));
+            describe("Sales numbers\n");
+
+            var prepared = _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Cmt Ann*"));
+
+            string yaml = File.ReadAllText(file);
+            Assert.True(yaml.Contains("numbers"), prepared.Output + yaml);
+            Assert.Contains("Id: " + id + " # the work copy", yaml);
+            Assert.Contains("Name: Cmt Ann's # shown name", yaml);
+        }
+
         /// <summary>
         /// QOps-Build -Filter filter [-Inplace] [-UseBuildDiffs] after its check.
         /// </summary>
