@@ -198,6 +198,12 @@ namespace QopsModule
             var libraryEntries = new List<QsContentLibraryEntry>();
             var helper = new QsLibraryContentFileHelper(libraryEntries, this);
 
+            //skip processing if LibraryContent is not there
+            if (!Directory.Exists(libraryContentPath))
+            {
+                return helper;
+            }
+
             var locations = Directory.GetDirectories(libraryContentPath);
             foreach (var location in locations)
             {
