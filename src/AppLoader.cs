@@ -71,7 +71,7 @@ namespace QopsModule
             _eolStyle = config?.EOLStyle ?? QsFileAdapter.GetEOLStyle();
             _serializationService = serializationService;
             _fileAdapter = new QsFileAdapter(rootPath, logger, serializationService, _eolStyle);
-            _server = config.GetHost();
+            _server = config?.GetHost();
             // Without config extensions are skipped.
             _skipExtensions = config?.SkipExtensions ?? true;
             _skipCustomProperties = skipCustomProperties;
