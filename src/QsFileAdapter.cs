@@ -1002,7 +1002,10 @@ namespace QopsModule
                     measures.Add(measure);
                     _logger.LogDebug("Finished reading Measure " + measureFolder);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Error reading Measure " + measureFolder + ": " + ex.Message);
+                }
             }
             return measures;
         }
