@@ -20,7 +20,7 @@ namespace QopsModule.Helpers
             var serializerSettings = new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore,
-                Formatting = Formatting.Indented
+                Formatting = formatting
             };
             var sortedJToken = SortJToken(root, shouldReplaceAppId);
             return JsonConvert.SerializeObject(sortedJToken, serializerSettings);
@@ -30,7 +30,8 @@ namespace QopsModule.Helpers
         {
             var serializerSettings = new JsonSerializerSettings
             {
-                NullValueHandling = NullValueHandling.Ignore
+                NullValueHandling = NullValueHandling.Ignore,
+                Converters = jsonConverters
             };
             var jsonString = JsonConvert.SerializeObject(json, serializerSettings);
             return SortJson(jsonString, shouldReplaceAppId, formatting, jsonConverters);
