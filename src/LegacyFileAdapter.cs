@@ -473,7 +473,7 @@ namespace QopsModule
 
                     File.Delete(Path.Combine(_rootPath, @"App" + FileExtenstion));
                     if (File.Exists(Path.Combine(_rootPath, @"App.Local" + FileExtenstion)))
-                        File.Delete(Path.Combine(_rootPath, @"App" + FileExtenstion));
+                        File.Delete(Path.Combine(_rootPath, @"App.Local" + FileExtenstion));
                     File.Delete(Path.Combine(_rootPath, @"Script.qvs"));
                 }
                 catch (Exception ex)
