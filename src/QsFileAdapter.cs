@@ -1710,6 +1710,7 @@ namespace QopsModule
                 string extensionsDir = workWithApp ? extensionsSubPath.Cd(originalName) : extensionsSubPath;
                 var extensionPath = Path.Combine(extensionsDir, originalName);
                 var renamed = originalName != extension.Name;
+                var referenceFailed = false;
                 try
                 {
                     hookHelper?.StartBeforeScriptInLoop(extension.GetDictionary(extensionsDir));
@@ -1808,6 +1809,7 @@ namespace QopsModule
                             _logger.LogDebug(ex);
                             result.Add(qExt.GetActionResult("Failed"));
                             hookHelper?.StartAfterScriptInLoop(qExt.GetDictionary(extensionsDir, "Failed"));
+                            referenceFailed = true;
                         }
                     }
 
@@ -1851,6 +1853,11 @@ namespace QopsModule
                     result.Add(qExt.GetActionResult("Failed"));
                     hookHelper?.StartAfterScriptInLoop(qExt.GetDictionary(extensionsDir, "Failed"));
                     return result;
+                }
+                // An extension with a file that failed is reported Failed only.
+                if (referenceFailed)
+                {
+                    continue;
                 }
                 result.Add(extension.GetActionResult("Done"));
                 hookHelper?.StartAfterScriptInLoop(extension.GetDictionary(extensionsDir, "Done"));
