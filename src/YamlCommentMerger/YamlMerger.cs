@@ -27,7 +27,7 @@ namespace QopsModule.YamlCommentMerger
                 string line = lines[i];
 
                 // multiline string
-                if ((multline == false && (line.TrimEnd().EndsWith("|") || line.TrimEnd().EndsWith("|-") || line.TrimEnd().EndsWith(">") || line.TrimEnd().EndsWith(">-"))))
+                if ((multline == false && !line.Trim().StartsWith("#") && (line.TrimEnd().EndsWith("|") || line.TrimEnd().EndsWith("|-") || line.TrimEnd().EndsWith(">") || line.TrimEnd().EndsWith(">-"))))
                 {
                     multline = true;
                     // Indentation of the line that opened the block scalar. The block ends at the
