@@ -719,9 +719,9 @@ namespace QopsModule
 
             foreach (var extensionFile in GetAllFilePaths(extensionsDir))
             {
-                // Only a leading backslash is trimmed. On '/' systems the relative path keeps its
-                // slash, and the "CustomProperties" check fails.
-                var relativePath = extensionFile.Replace(extensionsDir, "").TrimStart('\\');
+                // The leading separator is trimmed, so the "CustomProperties" check works with
+                // either separator.
+                var relativePath = extensionFile.Replace(extensionsDir, "").TrimStart('\\', '/');
                 _logger.LogDebug(relativePath);
 
                 if (relativePath.StartsWith("CustomProperties"))
@@ -735,7 +735,7 @@ namespace QopsModule
                 references.Add(new ExtensionReference
                 {
                     Content = new ExtensionStream(File.OpenRead(extensionFile), Path.GetExtension(extensionFile)),
-                    Path = "/extensions/" + extensionFile.Replace(extensionsDir, "").TrimStart('\\')
+                    Path = "/extensions/" + extensionFile.Replace(extensionsDir, "").TrimStart('\\', '/')
                 });
             }
 
