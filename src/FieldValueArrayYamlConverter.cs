@@ -20,18 +20,9 @@ namespace QopsModule
             while (parser.TryConsume<Scalar>(out var item))
             {
                 var str = item.Value;
-                if (item.Value == "1,0")
-                {
-                    Console.WriteLine("+++++++++++++++++++++++++++++++++++++++++++++++++++++++++++");
-                }
                 double resultValue = 0.0;
                 if (double.TryParse(str, out resultValue))
                 {
-                    if (item.Value == "1,0")
-                    {
-                        Console.WriteLine("PARSED");
-                        Console.ReadKey();
-                    }
                     result.Add(new QOpsFieldValue { IsNumeric = true, Number = resultValue, Text = str  });
                 }
                 else if (DateTime.TryParse(str, out DateTime dateTime))
@@ -42,6 +33,31 @@ namespace QopsModule
                 {
                     result.Add(new QOpsFieldValue { Text = str  });
                 }
+            }
+            // Values as the plain serializer writes them, a mapping each; the JSON converter reads
+            // both forms too.
+            while (parser.TryConsume<MappingStart>(out _))
+            {
+                var value = new QOpsFieldValue();
+                while (parser.TryConsume<Scalar>(out var key))
+                {
+                    if (key.Value == "Number")
+                    {
+                        value.Number = (double)new Helpers.Serialization.NaNToDefaultYamlConverter().ReadYaml(parser, typeof(double));
+                        continue;
+                    }
+                    var text = parser.Consume<Scalar>().Value;
+                    if (key.Value == "IsNumeric")
+                    {
+                        value.IsNumeric = bool.Parse(text);
+                    }
+                    else if (key.Value == "Text")
+                    {
+                        value.Text = text;
+                    }
+                }
+                parser.Consume<MappingEnd>();
+                result.Add(value);
             }
             parser.Consume<SequenceEnd>();
             return result;

@@ -198,6 +198,12 @@ namespace QopsModule
             var libraryEntries = new List<QsContentLibraryEntry>();
             var helper = new QsLibraryContentFileHelper(libraryEntries, this);
 
+            //skip processing if LibraryContent is not there
+            if (!Directory.Exists(libraryContentPath))
+            {
+                return helper;
+            }
+
             var locations = Directory.GetDirectories(libraryContentPath);
             foreach (var location in locations)
             {
@@ -467,7 +473,7 @@ namespace QopsModule
 
                     File.Delete(Path.Combine(_rootPath, @"App" + FileExtenstion));
                     if (File.Exists(Path.Combine(_rootPath, @"App.Local" + FileExtenstion)))
-                        File.Delete(Path.Combine(_rootPath, @"App" + FileExtenstion));
+                        File.Delete(Path.Combine(_rootPath, @"App.Local" + FileExtenstion));
                     File.Delete(Path.Combine(_rootPath, @"Script.qvs"));
                 }
                 catch (Exception ex)

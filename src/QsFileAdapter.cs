@@ -719,9 +719,9 @@ namespace QopsModule
 
             foreach (var extensionFile in GetAllFilePaths(extensionsDir))
             {
-                // Only a leading backslash is trimmed. On '/' systems the relative path keeps its
-                // slash, and the "CustomProperties" check fails.
-                var relativePath = extensionFile.Replace(extensionsDir, "").TrimStart('\\');
+                // The leading separator is trimmed, so the "CustomProperties" check works with
+                // either separator.
+                var relativePath = extensionFile.Replace(extensionsDir, "").TrimStart('\\', '/');
                 _logger.LogDebug(relativePath);
 
                 if (relativePath.StartsWith("CustomProperties"))
@@ -735,7 +735,7 @@ namespace QopsModule
                 references.Add(new ExtensionReference
                 {
                     Content = new ExtensionStream(File.OpenRead(extensionFile), Path.GetExtension(extensionFile)),
-                    Path = "/extensions/" + extensionFile.Replace(extensionsDir, "").TrimStart('\\')
+                    Path = "/extensions/" + extensionFile.Replace(extensionsDir, "").TrimStart('\\', '/')
                 });
             }
 
@@ -853,9 +853,9 @@ namespace QopsModule
             {
                 var jObj = JsonConvert.DeserializeObject<JObject>(appPropertiesText);
                 // Owner may be stored as a plain string in older files. It is wrapped into an
-                // object with a name so that it fits QSAppProperties. This indexing assumes Owner
-                // is present; a missing key throws.
-                if (jObj["Owner"].Values().Count() == 0)
+                // object with a name so that it fits QSAppProperties. A file without Owner is
+                // read as it is.
+                if (jObj["Owner"] != null && jObj["Owner"].Values().Count() == 0)
                 {
                     var qopsOwner = new QopsOwner { name = jObj["Owner"].ToString() };
                     jObj["Owner"] = JToken.FromObject(qopsOwner);
@@ -890,7 +890,7 @@ namespace QopsModule
             else
             {
                 var jObj = JsonConvert.DeserializeObject<JObject>(appPropertiesText);
-                if (jObj["Owner"].Values().Count() == 0)
+                if (jObj["Owner"] != null && jObj["Owner"].Values().Count() == 0)
                 {
                     var qopsOwner = new QopsOwner { name = jObj["Owner"].ToString() };
                     jObj["Owner"] = JToken.FromObject(qopsOwner);
@@ -1002,7 +1002,10 @@ namespace QopsModule
                     measures.Add(measure);
                     _logger.LogDebug("Finished reading Measure " + measureFolder);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _logger.LogError("Error reading Measure " + measureFolder + ": " + ex.Message);
+                }
             }
             return measures;
         }
@@ -1399,9 +1402,9 @@ namespace QopsModule
         public virtual void Save(QSApp app, bool isAppFromWork, string server, bool includeBookmarks, bool allBookmarks, bool skipExtensions = false)
         {
             // Save writes the whole tree into a per-user temp folder first, then wipes the project
-            // folder and copies the temp tree over it. _rootPath is switched to the temp path for
-            // the rest of the call, and AppFolderPath keeps the real target, so SaveSheets can
-            // read the previous sheet files from it.
+            // folder and copies the temp tree over it. _rootPath is switched to the temp path until
+            // the copy is done, and AppFolderPath keeps the real target, so SaveSheets can read
+            // the previous sheet files from it.
             AppFolderPath = _rootPath;
             _rootPath = TempFolderPath.Cd(Path.GetFileName(_rootPath));
             if (Directory.Exists(_rootPath))
@@ -1454,6 +1457,7 @@ namespace QopsModule
             // are merged with the new content, not replaced.
             CopyFilesRecursively(new DirectoryInfo(_rootPath), new DirectoryInfo(AppFolderPath));
             Directory.Delete(_rootPath, true);
+            _rootPath = AppFolderPath;
         }
 
         private string AppFolderPath { get; set; }
@@ -1706,6 +1710,7 @@ namespace QopsModule
                 string extensionsDir = workWithApp ? extensionsSubPath.Cd(originalName) : extensionsSubPath;
                 var extensionPath = Path.Combine(extensionsDir, originalName);
                 var renamed = originalName != extension.Name;
+                var referenceFailed = false;
                 try
                 {
                     hookHelper?.StartBeforeScriptInLoop(extension.GetDictionary(extensionsDir));
@@ -1804,6 +1809,7 @@ namespace QopsModule
                             _logger.LogDebug(ex);
                             result.Add(qExt.GetActionResult("Failed"));
                             hookHelper?.StartAfterScriptInLoop(qExt.GetDictionary(extensionsDir, "Failed"));
+                            referenceFailed = true;
                         }
                     }
 
@@ -1847,6 +1853,11 @@ namespace QopsModule
                     result.Add(qExt.GetActionResult("Failed"));
                     hookHelper?.StartAfterScriptInLoop(qExt.GetDictionary(extensionsDir, "Failed"));
                     return result;
+                }
+                // An extension with a file that failed is reported Failed only.
+                if (referenceFailed)
+                {
+                    continue;
                 }
                 result.Add(extension.GetActionResult("Done"));
                 hookHelper?.StartAfterScriptInLoop(extension.GetDictionary(extensionsDir, "Done"));

@@ -66,6 +66,69 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void ConvertToYamlReadsAnAppLocalFileWithoutOwner()
+        {
+            using var host = JsonRepository();
+            Write(host.Work, "Sales/App.json", JToken.Parse(Sample["Sales/App.json"]).ToString());
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            // A local file written by hand: it names the target app only.
+            Write(host.Work, "Sales/App.local.json", "{\"Id\": \"a2\", \"Name\": \"Sales Test\", \"QOpsVersion\": \"1.0.0\"}");
+
+            host.Run("QOps-ConvertToYaml");
+
+            string local = Path.Combine(host.Work, "Sales/App.local.yaml");
+            Assert.True(File.Exists(local), host.Output.ToString());
+            Assert.Contains("Id: a2", File.ReadAllText(local));
+        }
+
+        [Fact]
+        public void ConversionUnderADecimalCommaCultureKeepsFractionalNumbers()
+        {
+            using var host = JsonRepository();
+            Write(host.Work, "Sales/App.json", JToken.Parse(Sample["Sales/App.json"]).ToString());
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            Write(host.Work, "Sales/Sheets/s1/sheet.json", JToken.Parse(Sample["Sales/Sheets/s1/sheet.json"].Replace("'rank':2", "'rank':1.5")).ToString());
+            const string German = "$c = [cultureinfo]::CurrentCulture; [cultureinfo]::CurrentCulture = 'de-DE'; try { {0} } finally { [cultureinfo]::CurrentCulture = $c }";
+
+            host.Run(German.Replace("{0}", "QOps-ConvertToYaml"));
+            string yaml = File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.yaml"));
+            host.Run(German.Replace("{0}", "QOps-ConvertToJson"));
+
+            Assert.Contains("rank: 1.5", yaml);
+            JToken rank = JToken.Parse(File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.json")))["SheetProperties"]["Properties"]["rank"];
+            Assert.True(rank.Type == JTokenType.Float && (double)rank == 1.5, rank + "\n" + host.Output);
+        }
+
+        [Fact]
+        public void ConvertToJsonKeepsTheSelectedValuesAndQuotedStringsOfAYamlApp()
+        {
+            using var host = new ModuleHost();
+            File.WriteAllText(Path.Combine(host.Home, "qopsconfig", ".qopsconfig"), Profile + "SerializationType: Json\n");
+            File.WriteAllText(Path.Combine(host.Work, ".qopsconfig"), "SerializationType: Yaml\n");
+            Write(host.Work, "Sales/App.yaml", "Id: a1\nName: Sales\nProperties: []\nQOpsVersion: 1.0.0\n");
+            Write(host.Work, "Sales/Script.qvs", "LOAD 1 AS x AUTOGENERATE 1;");
+            // Selected values as the field value converter writes them: their text.
+            Write(host.Work, "Sales/Selections/selections.yaml", "- Field: Ratio\n  IsExpression: false\n  QOpsVersion: 1.0.0\n  Selected:\n  - 1,0\n");
+            // A bookmark with its selected values as Prepare writes them.
+            Write(host.Work, "Sales/Bookmarks/b1/bookmark.yaml", "Id: b1\nName: My view\nProperties:\n  qInfo:\n    qId: b1\n    qType: bookmark\nPublished: false\nQOpsVersion: 1.0.0\nSelections:\n- Field: Region\n  IsExpression: false\n  Selected:\n  - IsNumeric: false\n    Number: 0\n    Text: North\n");
+            // Strings written quoted or as a literal block.
+            Write(host.Work, "Sales/Sheets/s1/sheet.yaml", "QOpsVersion: 1.0.0\nSheet:\n  Id: s1\n  Published: true\nSheetProperties:\n  Id: s1\n  Properties:\n    footnote: |-\n      true\n    qInfo:\n      qId: s1\n      qType: sheet\n    title: '2024'\n");
+
+            // Under a decimal-comma culture, where the text 1,0 reads as a number.
+            host.Run("$c = [cultureinfo]::CurrentCulture; [cultureinfo]::CurrentCulture = 'de-DE'; try { QOps-ConvertToJson } finally { [cultureinfo]::CurrentCulture = $c }");
+
+            string selections = Path.Combine(host.Work, "Sales/Selections/selections.json");
+            Assert.True(File.Exists(selections), host.Output.ToString());
+            Assert.Equal("1,0", (string)JArray.Parse(File.ReadAllText(selections))[0]["Selected"][0]["Text"]);
+            string bookmark = Path.Combine(host.Work, "Sales/Bookmarks/b1/bookmark.json");
+            Assert.True(File.Exists(bookmark), host.Output.ToString());
+            Assert.Equal("North", (string)JToken.Parse(File.ReadAllText(bookmark))["Selections"][0]["Selected"][0]["Text"]);
+            JToken properties = JToken.Parse(File.ReadAllText(Path.Combine(host.Work, "Sales/Sheets/s1/sheet.json")))["SheetProperties"]["Properties"];
+            Assert.Equal((JTokenType.String, "2024"), (properties["title"].Type, (string)properties["title"]));
+            Assert.Equal((JTokenType.String, "true"), (properties["footnote"].Type, (string)properties["footnote"]));
+        }
+
+        [Fact]
         public void FailedConversionLeavesTheConfigNamingTheOldType()
         {
             using var host = JsonRepository();
