@@ -985,7 +985,7 @@ namespace QopsModule
                     {
                         using (Stream stream = resp.GetResponseStream())
                         {
-                            using (FileStream writeStream = File.Open(finePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+                            using (FileStream writeStream = File.Open(finePath, FileMode.Create, FileAccess.Write, FileShare.Read))
                             {
                                 stream.CopyTo(writeStream);
                             }

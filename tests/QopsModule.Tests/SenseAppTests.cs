@@ -451,6 +451,9 @@ namespace QopsModule.Tests
             MakeApp("Qvf One", "SET vQ = 1;\nLOAD 1 as X AutoGenerate 1;");
             MakeApp("Qvf Two", "LOAD 1 as X AutoGenerate 1;");
             string folder = Path.Combine(_fixture.Host.Home, "exports");
+            // A larger file left by an earlier export is written over whole.
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Qvf One.qvf"), new string('x', 100000));
 
             // QOps-ExportQVF -Filter 'Name=Qvf*' -Path folder [-NoData] after its check.
             var exported = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).ExportQVF(folder, QopsCmdlet.SplitBySemicolon("Name=Qvf*"), true, ""), true));
