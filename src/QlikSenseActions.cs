@@ -1053,10 +1053,11 @@ namespace QopsModule
 
                         var existingApp = appIds.Where(x => x.AppName == filter.Name).Select(x => x.GetSenseAppInfo(qrsHelper)).FirstOrDefault(x => x.Stream == filter.Stream);
 
+                        var removeSource = removeArtefacts;
                         IAppIdentifier requiredApp;
                         if ((existingApp == null && !removeArtefacts) || senseApp.Published)
                         {
-                            removeArtefacts = senseApp.Published;
+                            removeSource = senseApp.Published;
                             var id = qrsHelper.CopyApp(senseApp.Id, senseApp.Name);
                             requiredApp = location.AppWithId(id);
                         }
@@ -1100,7 +1101,7 @@ namespace QopsModule
                                 if (existingApp != null && (bool) Cmdlet.Force)
                                 {
                                     Logger.LogInformation("Replacing app " + existingApp.Id);
-                                    qrsHelper.ReplaceApp(requiredApp.AppId, existingApp.Id, removeArtefacts);
+                                    qrsHelper.ReplaceApp(requiredApp.AppId, existingApp.Id, removeSource);
                                     qlikSenseBaseOutput.Id = existingApp.Id;
                                     qlikSenseBaseOutput.Name = existingApp.Name;
 

@@ -364,6 +364,22 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void PublishWithForceCopiesAPublishedAppAndStillCopiesTheDraftAfterIt()
+        {
+            string published = MakeApp("Pub Again", "LOAD 1 as X AutoGenerate 1;", "Pub Old Stream");
+            string draft = MakeApp("Pub Later", "LOAD 1 as X AutoGenerate 1;");
+
+            // QOps-Publish -Filter 'Id=..,Name=..,Stream=..;Id=..,Name=..,Stream=..' -Force after its check.
+            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).PublishDocuments(
+                QopsCmdlet.SplitBySemicolon($"Id={published},Name=Pub Again,Stream=Pub Force Stream;Id={draft},Name=Pub Later,Stream=Pub Force Stream"), "", false), true), "-Force");
+
+            Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Done", "Done" }), run.Output);
+            Assert.Equal("Pub Old Stream", (string)Document(published)["stream"]["name"]);
+            Assert.False(Document(draft)["published"].Value<bool>());
+            Assert.Equal("Pub Force Stream", (string)Document(ServerApp("Pub Later", true).id)["stream"]["name"]);
+        }
+
+        [Fact]
         public void ReleaseWithoutPullBuildsPublishesToTheFoldersStreamAndReloads()
         {
             string sourceId = MakeApp("Rel App", "SET vRel = 5;\nLOAD 1 as X AutoGenerate 1;");
