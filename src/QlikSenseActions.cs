@@ -257,7 +257,7 @@ namespace QopsModule
                             var identifiers = location.GetAppIdentifiers().ToList();
                             var identifier =
                                 GetCurrentAppId(qrsHelper, location, identifiers, props, localProps, inplace, publish, currentOwner, ref createdNewApp);
-                            inplace = inplace && !createdNewApp;
+                            var appInplace = inplace && !createdNewApp;
                             var senseApp = identifier.GetSenseAppInfo(qrsHelper);
                             reportElement.Name = identifier.AppName;
                             reportElement.Id = identifier.AppId;
@@ -327,7 +327,7 @@ namespace QopsModule
                                 SetAppLibraryContent(app, newApp, qrsHelper);
                                 SetAppSnapshots(app, newApp);
                                 SetAppStories(app, newApp);
-                                SetAppScript(app, newApp, inplace);
+                                SetAppScript(app, newApp, appInplace);
                                 SetAppVariables(app, newApp);
                                 SetAppSheets(app, newApp.SheetAndWidgets, useLocalExtensions, rootDir);
                                 if (!reload)
@@ -336,7 +336,7 @@ namespace QopsModule
                                     RestoreFieldSelections(app, newApp.Selections);
                                 }
 
-                                SaveApp(app, inplace);
+                                SaveApp(app, appInplace);
                                 if (publish)
                                 {
                                     PublishApp(newApp, location, qrsHelper, app, appProperty.prjPath, reportElement);

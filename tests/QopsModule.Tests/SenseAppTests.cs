@@ -296,6 +296,34 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void BuildInPlaceKeepsTheAppsAfterOneItMadeNewInPlace()
+        {
+            string gone = MakeApp("Inp A", "LOAD 1 as X AutoGenerate 1;");
+            string kept = MakeApp("Inp B", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Inp*"));
+            _fixture.Run((cmdlet, config) =>
+            {
+                using (ILocation location = Actions(cmdlet, config).ConnectProtected())
+                using (IApp app = location.App(kept))
+                {
+                    app.DoReload();
+                    app.DoSave();
+                }
+
+                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                qrs.Connect(config, cmdlet);
+                qrs.RemoveApp(gone);
+            });
+
+            // QOps-Build -Filter 'Name=Inp*' -Inplace after its check: Inp A is made new, Inp B is
+            // rebuilt in place and keeps the variable its script made.
+            var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Inp*", true), true));
+
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done", "Done" }), built.Output);
+            Assert.Contains("vB", Document(kept)["variables"].Select(x => (string)x["qProperty"]["qName"]));
+        }
+
+        [Fact]
         public void BuildUploadsTheFoldersMediaAndTheAppHashThatBuildDiffsReadsBack()
         {
             string id = MakeApp("Hash App", "LOAD 1 as X AutoGenerate 1;");
