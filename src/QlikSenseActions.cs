@@ -56,9 +56,8 @@ namespace QopsModule
 
                         if (destStream == null)
                         {
-                            Logger.LogError(
+                            throw new Exception(
                                 $"Cannot publish app '{qsApp.Properites.Name}' to stream '{qsApp.Properites.Stream}': Cannot create stream. Please, check if you have rights to create streams.");
-                            return;
                         }
 
                         Logger.LogInformation("Stream created...");
@@ -113,6 +112,7 @@ namespace QopsModule
             {
                 Logger.LogDebug(e.ToString());
                 Logger.LogError("Cannot publish app '" + qsApp.Properites.Name + "' to stream '" + qsApp.Properites.Stream + "'");
+                throw;
             }
         }
 
