@@ -720,7 +720,7 @@ namespace QopsModule
         {
             try
             {
-                MakeRequest(QrsUrl, "qrs/stream", "", "POST", "{name:'" + name + "'}");
+                MakeRequest(QrsUrl, "qrs/stream", "", "POST", JsonConvert.SerializeObject(new { name }));
             }
             catch (Exception ex)
             {

@@ -422,7 +422,8 @@ namespace QopsModule.Tests
             SignIn("TESTDIR\\releaser");
             _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Rel App"));
             string folder = Path.Combine(_fixture.Host.Work, "Rel App-prj");
-            File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel Stream\nQOpsVersion:"));
+            // The release makes the stream, whose name has an apostrophe.
+            File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel's Stream\nQOpsVersion:"));
             // The sheet is to belong to another user on the server.
             string sheet = Path.Combine(folder, "Sheets", "s1", "sheet.yaml");
             Assert.Contains("userId: tester", File.ReadAllText(sheet));
@@ -438,7 +439,7 @@ namespace QopsModule.Tests
             string releasedId = ((QopsActionResult)run.Objects.Single().BaseObject).Id;
             Assert.NotEqual(sourceId, releasedId);
             var released = Document(releasedId);
-            Assert.Equal("Rel Stream", (string)released["stream"]["name"]);
+            Assert.Equal("Rel's Stream", (string)released["stream"]["name"]);
             Assert.True(released["published"].Value<bool>());
             Assert.NotNull((string)released["lastReloadTime"]);
             JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
@@ -453,7 +454,7 @@ namespace QopsModule.Tests
             Assert.Equal(releasedId, ((QopsActionResult)again.Objects.Single().BaseObject).Id);
             Assert.Equal("SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;", (string)Document(releasedId)["script"]);
             string[] inStream = Directory.GetFiles(Path.Combine(_fixture.Server.DataFolder, "apps"), "*.json").Select(x => JObject.Parse(File.ReadAllText(x)))
-                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel Stream").Select(x => (string)x["id"]).ToArray();
+                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel's Stream").Select(x => (string)x["id"]).ToArray();
             Assert.Equal(new[] { releasedId }, inStream);
         }
 
