@@ -222,6 +222,29 @@ namespace QopsModule.Tests
             Assert.Contains("Revenue", string.Join("\n", Directory.GetFiles(Path.Combine(sales, "Sheets"), "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
         }
 
+        [Fact]
+        public void PrepareReadsTheBookmarksAndGivesBackTheAlwaysOneSelectedFlag()
+        {
+            string id = MakeApp("Bm Flag", "LOAD 1 as X AutoGenerate 1;");
+            (int Count, bool Flag) read = default;
+
+            // The bookmark reading of QOps-Prepare -IncludeBookmarks after its check, on an app
+            // whose field X has its one value always selected.
+            var run = _fixture.Run((cmdlet, config) =>
+            {
+                using ILocation location = Actions(cmdlet, config).ConnectProtected();
+                using IApp app = location.App(id);
+                var properties = app.GetField("X").GetNxProperties();
+                properties.OneAndOnlyOne = true;
+                app.GetField("X").SetNxProperties(properties);
+                app.GetField("X").Select("1", false, 0);
+                app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
+                read = (QopsModule.Dtos.QlikSense.QSBookmark.GetAppBookmarks(app, true, false).Count(), app.GetField("X").GetNxProperties().OneAndOnlyOne);
+            });
+
+            Assert.True(read == (1, true), run.Output);
+        }
+
         private static IEnumerable<QopsActionResult> Prepare(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
         {
             return Actions(cmdlet, config).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,

@@ -195,10 +195,10 @@ namespace QopsModule.Dtos.QlikSense {
             // Uses a non-short-circuit OR. Either flag enables collection.
             if (includeBookmarks | allBookmarks) {
                 // Set ONEANDONLY to FALSE for all current selections
-                var currentOneAndOnlyFieldsInitial = app.GetCurrentSelection().Where(x => x.OneAndOnlyOne).Select(x => app.GetField(x.Field)).Select(y => (y, y.GetNxProperties()));
+                var currentOneAndOnlyFieldsInitial = app.GetCurrentSelection().Where(x => x.OneAndOnlyOne).Select(x => app.GetField(x.Field)).Select(y => (y, y.GetNxProperties())).ToList();
 
                 foreach (var field in currentOneAndOnlyFieldsInitial) {
-                    var nxProps = field.Item2;
+                    var nxProps = field.y.GetNxProperties();
                     nxProps.OneAndOnlyOne = false;
                     field.y.SetNxProperties(nxProps);
                 }
