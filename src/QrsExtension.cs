@@ -93,11 +93,11 @@ namespace QopsModule
                 }
                 else
                 {
-                    // A server that has tags but no custom properties gets a new entry labelled
-                    // with currentServer. That entry has tags and no customProperties.
+                    // A server that has tags but no custom properties gets a new entry of its
+                    // own. That entry has tags and no customProperties.
                     result.Add(new QlikSensePropery
                     {
-                        server = currentServer,
+                        server = server,
                         tags = _tags,
                     });
                 }

@@ -57,16 +57,17 @@ namespace QopsModule.Tests
                 Properties = new[]
                 {
                     new QlikSensePropery { server = "prod", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Red", "Blue" } } }, tags = new[] { "Core" } },
-                    new QlikSensePropery { server = "test", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Green" } } } }
+                    new QlikSensePropery { server = "test", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Green" } } } },
+                    new QlikSensePropery { server = "stage", tags = new[] { "Edge" } }
                 }
             }.ToQrsReloadTask();
 
             Assert.Equal(new[] { ("Zone", "Red", "prod"), ("Zone", "Blue", "prod"), ("Zone", "Green", "test") }, task.customProperties.Select(x => (x.name, x.value, x.server)));
-            Assert.Equal(new[] { ("Core", "prod") }, task.tags.Select(x => (x.Name, x.server)));
+            Assert.Equal(new[] { ("Core", "prod"), ("Edge", "stage") }, task.tags.Select(x => (x.Name, x.server)));
 
-            // Written back, each server keeps its own entry, values sorted.
+            // Written back, each server keeps its own entry (one with tags alone too), values sorted.
             var properties = QrsExtensionFull.ToProperties(task.tags, task.customProperties, "prod").ToList();
-            Assert.Equal(new[] { "prod", "test" }, properties.Select(x => x.server));
+            Assert.Equal(new[] { "prod", "stage", "test" }, properties.Select(x => x.server));
             Assert.Equal(new[] { "Blue", "Red" }, properties[0].customProperties.Single().values);
             Assert.Equal(new[] { "Core" }, properties[0].tags);
 
