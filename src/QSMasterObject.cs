@@ -99,8 +99,9 @@ namespace QopsModule
 
                 if (!string.IsNullOrEmpty(markdown))
                 {
+                    // The replacement above has already turned "_self" into appId here.
                     var appIdWithEscape = appId.Replace("-", "\\-");
-                    var withAppId = markdown.Replace("_self", appIdWithEscape);
+                    var withAppId = markdown.Replace(appId, appIdWithEscape);
 
                     prop.Set<string>("markdown", withAppId);
                 }

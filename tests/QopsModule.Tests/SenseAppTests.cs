@@ -295,6 +295,10 @@ namespace QopsModule.Tests
             string yaml = File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:",
                 "Description: Built from the folder\nProperties:\n- server: localhost\n  customProperties:\n  - name: Region\n    values:\n    - North\n  tags:\n  - Finance\nQOpsVersion:");
             File.WriteAllText(Path.Combine(folder, "App.yaml"), yaml);
+            // A master object whose text links to a sheet of the app itself.
+            Directory.CreateDirectory(Path.Combine(folder, "MasterObjects", "m1"));
+            File.WriteAllText(Path.Combine(folder, "MasterObjects", "m1", "masterObject.yaml"),
+                "Id: m1\nName: Note\nProperties:\n  markdown: '[go](#/app/_self/sheet/s1)'\n  qInfo:\n    qId: m1\n    qType: masterobject\n  visualization: text\n");
             _fixture.Run((cmdlet, config) =>
             {
                 using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
@@ -310,6 +314,8 @@ namespace QopsModule.Tests
             Assert.Equal("Built from the folder", app.description);
             Assert.Equal(new[] { "Finance" }, app.tags.Select(x => x.Name));
             Assert.Equal(new[] { ("Region", "North") }, app.customProperties.Select(x => (x.name, x.value)));
+            Assert.Equal("[go](#/app/" + app.id.Replace("-", "\\-") + "/sheet/s1)",
+                (string)Document(app.id)["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "m1")["qProperty"]["markdown"]);
 
             File.WriteAllText(Path.Combine(folder, "Script.qvs"), "LOAD 3 as Z AutoGenerate 1;");
             var rebuilt = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Build Me", true), true));
