@@ -1514,7 +1514,7 @@ namespace QopsModule
             }
             catch (WebException e)
             {
-                var streamReader = new StreamReader(e.Response.GetResponseStream());
+                var streamReader = new StreamReader(e.Response?.GetResponseStream() ?? Stream.Null);
                 throw new Exception($"Status: {e.Status}. Response: {streamReader.ReadToEnd()}");
             }
         }

@@ -340,7 +340,7 @@ namespace QopsModule
                     {
                         Logger.LogDebug(ex);
                         Logger.LogError(ex.Message);
-                        if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                        if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                         {
                             Logger.LogError($"Check if you have rights to update custom properties");
                         }
@@ -371,7 +371,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(ex);
                     Logger.LogError(ex.Message);
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to create properties");
                     }
@@ -427,7 +427,7 @@ namespace QopsModule
                     {
                         Logger.LogDebug(ex);
                         Logger.LogError(ex.Message);
-                        if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                        if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                         {
                             Logger.LogError($"Check if you have rights to delete data connections");
                         }
@@ -460,7 +460,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(ex);
                     Logger.LogError(ex.Message);
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to create data connections");
                     }
@@ -511,7 +511,7 @@ namespace QopsModule
                     {
                         Logger.LogDebug(ex);
                         Logger.LogError(ex.Message);
-                        if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                        if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                         {
                             Logger.LogError($"Check if you have rights to delete extension");
                         }
@@ -542,7 +542,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(ex);
                     Logger.LogError(ex.Message);
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to create extension");
                     }
@@ -636,7 +636,7 @@ namespace QopsModule
                     {
                         Logger.LogDebug(ex);
                         Logger.LogError(ex.Message);
-                        if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                        if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                         {
                             Logger.LogError($"Check if you have rights to delete tasks");
                         }
@@ -691,7 +691,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(ex);
                     Logger.LogError(ex.Message);
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to create tasks");
                     }
@@ -765,7 +765,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(ex);
                     Logger.LogError(ex.Message);
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to create tags");
                     }
@@ -998,7 +998,7 @@ namespace QopsModule
                 {
                     Logger.LogDebug(e);
                     Logger.LogError(e.Message);
-                    if ((int)((HttpWebResponse)e.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)e.Response)?.StatusCode == 403)
                         Logger.LogError("Check if you have rights to export application");
                     Logger.LogInformation($"Can't export app with id: {app.AppId}");
                     exportList.Add(qlikSenseBaseOutput.GetActionResult("Failed"));
@@ -1546,7 +1546,7 @@ namespace QopsModule
             catch (WebException ex)
             {
                 Logger.LogDebug(ex);
-                if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     throw new Exception($"Can`t remove app {appId}. Check if you have rights to remove it.");
                 throw ex;
             }
@@ -1612,7 +1612,7 @@ namespace QopsModule
             catch (WebException ex)
             {
                 Logger.LogDebug(ex);
-                if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     throw new Exception($"Can`t replace apps. Check if you have rights to replace them.");
                 throw ex;
             }
@@ -1638,7 +1638,7 @@ namespace QopsModule
                     Logger.LogError(ex.Message);
                     result.Add(task.GetActionResult("Failed"));
                     Cmdlet.HookHelper.StartAfterScriptInLoop(task.GetDictionary(null, "Faild"));
-                    if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                    if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                     {
                         Logger.LogError($"Check if you have rights to start tasks");
                         return result;
@@ -1669,7 +1669,7 @@ namespace QopsModule
             {
                 Logger.LogDebug(ex);
                 Logger.LogError(ex.Message);
-                if ((int)((HttpWebResponse)ex.Response).StatusCode == 403)
+                if ((int?)((HttpWebResponse)ex.Response)?.StatusCode == 403)
                 {
                     Logger.LogError($"Check if you have rights to upload application");
                 }
@@ -1930,7 +1930,7 @@ namespace QopsModule
             }
             catch (System.Net.WebException e)
             {
-                Logger.LogDebug("Response: " + new StreamReader(e.Response.GetResponseStream()).ReadToEnd());
+                Logger.LogDebug("Response: " + new StreamReader(e.Response?.GetResponseStream() ?? Stream.Null).ReadToEnd());
                 throw new WebException($"Status: {e.Status}.", e, e.Status, e.Response);
             }
             catch (System.Exception e)

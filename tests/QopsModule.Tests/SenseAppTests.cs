@@ -755,4 +755,24 @@ namespace QopsModule.Tests
             Assert.Contains("Profile: onprem", local);
         }
     }
+
+    public class SenseRepositoryDownTests
+    {
+        [Fact]
+        public void AppsWithTheRepositoryServiceDownShowTheConnectionFailure()
+        {
+            // The proxy answers on its port; nothing listens on the repository service's.
+            using var server = new ServerHost(4747, $"--repository-port {ServerHost.FreePort()} --proxy-port 4243 --client-password {SenseFixture.Password}");
+            using var host = new ModuleHost(typeof(InvokeSenseJobCmdlet));
+            string certificate = Path.Combine(server.DataFolder, "client.pfx");
+            host.Run($"QOps-SetConfig -Mode QlikSense -SenseAuthMode Certificate -SenseURL https://localhost -SenseUser 'TESTDIR\\tester' -SenseCertificate '{certificate}' -SenseCertificatePasswordValue (ConvertTo-SecureString '{SenseFixture.Password}' -AsPlainText -Force)");
+
+            // QOps-Apps after its check.
+            InvokeSenseJobCmdlet.Job = (cmdlet, config) => cmdlet.WriteObject(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).ShowApps(cmdlet.RootDir, new[] { "*" }), true);
+            host.Run("Invoke-SenseJob");
+
+            // The request's own failure, not a null reference in its handling.
+            Assert.True(host.Output.ToString().Contains("Error happened: \nStatus: "), host.Output.ToString());
+        }
+    }
 }
