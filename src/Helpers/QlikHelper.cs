@@ -172,12 +172,13 @@ namespace QopsModule.Helpers
 
                     if (sort[1].ToLower() == "asc")
                     {
-                        // An app with no owner throws here.
-                        list = list.OrderBy(o => o.Owner.name).ToList();
+                        // An app with no owner (listed without the repository) sorts below every
+                        // owner name.
+                        list = list.OrderBy(o => o.Owner?.name).ToList();
                     }
                     else if (sort[1].ToLower() == "desc")
                     {
-                        list = list.OrderByDescending(o => o.Owner.name).ToList();
+                        list = list.OrderByDescending(o => o.Owner?.name).ToList();
                     }
                 }
                 else if (sort[0].ToLower() == "filesize")
