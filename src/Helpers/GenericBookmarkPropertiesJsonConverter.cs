@@ -28,10 +28,10 @@ namespace QopsModule.Helpers
         /// <param name="objectType">Type of json value.</param>
         /// <param name="existingValue">Unmodified value that correspond to the current value in the reader.</param>
         /// <param name="serializer">Serializer in use.</param>
-        /// <returns>Resulting GenericBookmarkProperties.</returns>
+        /// <returns>Resulting GenericBookmarkProperties, of the declared type.</returns>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            GenericBookmarkProperties result = new GenericBookmarkProperties();
+            GenericBookmarkProperties result = (GenericBookmarkProperties)Activator.CreateInstance(objectType);
             // The cast selects the overload taking a QlikConnection. It is null because this
             // conversion runs without an engine session.
             result.ReadJson(reader, (QlikConnection)null);
