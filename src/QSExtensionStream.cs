@@ -13,7 +13,8 @@ namespace QopsModule
 
     /// <summary>
     /// Wrapper stream that, for .wbl and .qext files, rewrites references from OriginalName to
-    /// LocalName the first time it is read.
+    /// LocalName the first time it is read. From then on it reports and positions the rewritten
+    /// copy, since reading has disposed the base stream.
     /// </summary>
     public class ExtensionStream : Stream
     {
@@ -36,12 +37,12 @@ namespace QopsModule
 
         public override bool CanRead
         {
-            get { return _baseStream.CanRead; }
+            get { return Changed ? OutputStream.CanRead : _baseStream.CanRead; }
         }
 
         public override bool CanSeek
         {
-            get { return _baseStream.CanSeek; }
+            get { return Changed ? OutputStream.CanSeek : _baseStream.CanSeek; }
         }
 
         public override bool CanWrite
@@ -51,13 +52,18 @@ namespace QopsModule
 
         public override long Length
         {
-            get { return _baseStream.Length; }
+            get
+            {
+                // A read of nothing makes a renamed file's rewrite, so its length is the one read.
+                Read(Array.Empty<byte>(), 0, 0);
+                return Changed ? OutputStream.Length : _baseStream.Length;
+            }
         }
 
         public override long Position
         {
-            get { return _baseStream.Position; }
-            set { _baseStream.Position = value; }
+            get { return Changed ? OutputStream.Position : _baseStream.Position; }
+            set { if (Changed) OutputStream.Position = value; else _baseStream.Position = value; }
         }
 
         private bool Changed { get; set; }
@@ -145,12 +151,11 @@ namespace QopsModule
         }
 
         /// <summary>
-        /// Seek acts on the base stream only, so a seek after the rewrite does not move the read
-        /// position in OutputStream.
+        /// Seek acts on the base stream until the rewrite, and on OutputStream after it.
         /// </summary>
         public override long Seek(long offset, SeekOrigin origin)
         {
-            return _baseStream.Seek(offset, origin);
+            return Changed ? OutputStream.Seek(offset, origin) : _baseStream.Seek(offset, origin);
         }
 
         public override void Flush()
