@@ -141,7 +141,7 @@ namespace QopsModule
                 References = references.Select(x => new ExtensionReference
                 {
                     Content = x.Content as ExtensionStream,
-                    Path = Path.Combine(prjPath, "Extensions", Name, Name) + string.Join("/", x.externalPath.Split('/').Skip(1))
+                    Path = Path.Combine(prjPath, "Extensions", Name, Name) + "/" + string.Join("/", x.externalPath.Split('/').Skip(1))
                 })
             };
         }
