@@ -28,7 +28,7 @@ namespace QopsModule.Helpers
                 if (lib.AppSpecific)
                 {
                     var libraryContents = App.GetLibraryContent(lib.Name);
-                    var items = libraryContents?.Items;
+                    var items = libraryContents?.Items ?? new List<StaticContentListItem>();
                     foreach (var item in items)
                     {
                         Stream content = QrsHelper.GetStaticContentFromUrl(item.Url);
