@@ -84,7 +84,7 @@ namespace QopsModule
                 throw new Exception("Invalid json for widget");
             }
 
-            var result = parent.GetChildInfos().Where(x => x.Id == parent.Id).Select(x => parent.GetChild(x.Id));
+            var result = parent.GetChildInfos().Where(x => x.Id == child.Id).Select(x => parent.GetChild(x.Id));
 
             // This methods removes the double rendering
             if (result.Any())
