@@ -37,8 +37,7 @@ namespace QopsModule.Dtos.QlikSense {
             if (Properties != null) { 
                 foreach (var property in Properties) {
                     foreach (var prop in property?.customProperties ?? Enumerable.Empty<ExtensionCustomProperty>()) {
-                        // A custom property whose values list is null throws here.
-                        foreach (var value in prop.values) {
+                        foreach (var value in prop.values ?? Enumerable.Empty<string>()) {
                             props.Add(new QopsCustomProperty {
                                 name = prop.name,
                                 value = value,
