@@ -56,9 +56,8 @@ namespace QopsModule
 
                         if (destStream == null)
                         {
-                            Logger.LogError(
+                            throw new Exception(
                                 $"Cannot publish app '{qsApp.Properites.Name}' to stream '{qsApp.Properites.Stream}': Cannot create stream. Please, check if you have rights to create streams.");
-                            return;
                         }
 
                         Logger.LogInformation("Stream created...");
@@ -113,6 +112,7 @@ namespace QopsModule
             {
                 Logger.LogDebug(e.ToString());
                 Logger.LogError("Cannot publish app '" + qsApp.Properites.Name + "' to stream '" + qsApp.Properites.Stream + "'");
+                throw;
             }
         }
 
@@ -257,7 +257,7 @@ namespace QopsModule
                             var identifiers = location.GetAppIdentifiers().ToList();
                             var identifier =
                                 GetCurrentAppId(qrsHelper, location, identifiers, props, localProps, inplace, publish, currentOwner, ref createdNewApp);
-                            inplace = inplace && !createdNewApp;
+                            var appInplace = inplace && !createdNewApp;
                             var senseApp = identifier.GetSenseAppInfo(qrsHelper);
                             reportElement.Name = identifier.AppName;
                             reportElement.Id = identifier.AppId;
@@ -327,7 +327,7 @@ namespace QopsModule
                                 SetAppLibraryContent(app, newApp, qrsHelper);
                                 SetAppSnapshots(app, newApp);
                                 SetAppStories(app, newApp);
-                                SetAppScript(app, newApp, inplace);
+                                SetAppScript(app, newApp, appInplace);
                                 SetAppVariables(app, newApp);
                                 SetAppSheets(app, newApp.SheetAndWidgets, useLocalExtensions, rootDir);
                                 if (!reload)
@@ -336,7 +336,7 @@ namespace QopsModule
                                     RestoreFieldSelections(app, newApp.Selections);
                                 }
 
-                                SaveApp(app, inplace);
+                                SaveApp(app, appInplace);
                                 if (publish)
                                 {
                                     PublishApp(newApp, location, qrsHelper, app, appProperty.prjPath, reportElement);
@@ -1053,10 +1053,11 @@ namespace QopsModule
 
                         var existingApp = appIds.Where(x => x.AppName == filter.Name).Select(x => x.GetSenseAppInfo(qrsHelper)).FirstOrDefault(x => x.Stream == filter.Stream);
 
+                        var removeSource = removeArtefacts;
                         IAppIdentifier requiredApp;
                         if ((existingApp == null && !removeArtefacts) || senseApp.Published)
                         {
-                            removeArtefacts = senseApp.Published;
+                            removeSource = senseApp.Published;
                             var id = qrsHelper.CopyApp(senseApp.Id, senseApp.Name);
                             requiredApp = location.AppWithId(id);
                         }
@@ -1100,7 +1101,7 @@ namespace QopsModule
                                 if (existingApp != null && (bool) Cmdlet.Force)
                                 {
                                     Logger.LogInformation("Replacing app " + existingApp.Id);
-                                    qrsHelper.ReplaceApp(requiredApp.AppId, existingApp.Id, removeArtefacts);
+                                    qrsHelper.ReplaceApp(requiredApp.AppId, existingApp.Id, removeSource);
                                     qlikSenseBaseOutput.Id = existingApp.Id;
                                     qlikSenseBaseOutput.Name = existingApp.Name;
 
@@ -1513,7 +1514,7 @@ namespace QopsModule
             }
             catch (WebException e)
             {
-                var streamReader = new StreamReader(e.Response.GetResponseStream());
+                var streamReader = new StreamReader(e.Response?.GetResponseStream() ?? Stream.Null);
                 throw new Exception($"Status: {e.Status}. Response: {streamReader.ReadToEnd()}");
             }
         }

@@ -222,6 +222,29 @@ namespace QopsModule.Tests
             Assert.Contains("Revenue", string.Join("\n", Directory.GetFiles(Path.Combine(sales, "Sheets"), "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
         }
 
+        [Fact]
+        public void PrepareReadsTheBookmarksAndGivesBackTheAlwaysOneSelectedFlag()
+        {
+            string id = MakeApp("Bm Flag", "LOAD 1 as X AutoGenerate 1;");
+            (int Count, bool Flag) read = default;
+
+            // The bookmark reading of QOps-Prepare -IncludeBookmarks after its check, on an app
+            // whose field X has its one value always selected.
+            var run = _fixture.Run((cmdlet, config) =>
+            {
+                using ILocation location = Actions(cmdlet, config).ConnectProtected();
+                using IApp app = location.App(id);
+                var properties = app.GetField("X").GetNxProperties();
+                properties.OneAndOnlyOne = true;
+                app.GetField("X").SetNxProperties(properties);
+                app.GetField("X").Select("1", false, 0);
+                app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
+                read = (QopsModule.Dtos.QlikSense.QSBookmark.GetAppBookmarks(app, true, false).Count(), app.GetField("X").GetNxProperties().OneAndOnlyOne);
+            });
+
+            Assert.True(read == (1, true), run.Output);
+        }
+
         private static IEnumerable<QopsActionResult> Prepare(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
         {
             return Actions(cmdlet, config).PrepareDocuments(false, cmdlet.RootDir, false, new string[0], false,
@@ -300,6 +323,10 @@ namespace QopsModule.Tests
             string yaml = File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:",
                 "Description: Built from the folder\nProperties:\n- server: localhost\n  customProperties:\n  - name: Region\n    values:\n    - North\n  tags:\n  - Finance\nQOpsVersion:");
             File.WriteAllText(Path.Combine(folder, "App.yaml"), yaml);
+            // A master object whose text links to a sheet of the app itself.
+            Directory.CreateDirectory(Path.Combine(folder, "MasterObjects", "m1"));
+            File.WriteAllText(Path.Combine(folder, "MasterObjects", "m1", "masterObject.yaml"),
+                "Id: m1\nName: Note\nProperties:\n  markdown: '[go](#/app/_self/sheet/s1)'\n  qInfo:\n    qId: m1\n    qType: masterobject\n  visualization: text\n");
             _fixture.Run((cmdlet, config) =>
             {
                 using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
@@ -315,12 +342,42 @@ namespace QopsModule.Tests
             Assert.Equal("Built from the folder", app.description);
             Assert.Equal(new[] { "Finance" }, app.tags.Select(x => x.Name));
             Assert.Equal(new[] { ("Region", "North") }, app.customProperties.Select(x => (x.name, x.value)));
+            Assert.Equal("[go](#/app/" + app.id.Replace("-", "\\-") + "/sheet/s1)",
+                (string)Document(app.id)["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "m1")["qProperty"]["markdown"]);
 
             File.WriteAllText(Path.Combine(folder, "Script.qvs"), "LOAD 3 as Z AutoGenerate 1;");
             var rebuilt = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Build Me", true), true));
 
             Assert.True(ServerApp("Build Me")?.id == app.id, rebuilt.Output);
             Assert.Equal("LOAD 3 as Z AutoGenerate 1;", (string)Document(app.id)["script"]);
+        }
+
+        [Fact]
+        public void BuildInPlaceKeepsTheAppsAfterOneItMadeNewInPlace()
+        {
+            string gone = MakeApp("Inp A", "LOAD 1 as X AutoGenerate 1;");
+            string kept = MakeApp("Inp B", "SET vB = 2;\nLOAD 1 as X AutoGenerate 1;");
+            _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Inp*"));
+            _fixture.Run((cmdlet, config) =>
+            {
+                using (ILocation location = Actions(cmdlet, config).ConnectProtected())
+                using (IApp app = location.App(kept))
+                {
+                    app.DoReload();
+                    app.DoSave();
+                }
+
+                using var qrs = new QrsHelper(cmdlet.Logger, new QopsModule.Helpers.Serialization.SerializationService(config));
+                qrs.Connect(config, cmdlet);
+                qrs.RemoveApp(gone);
+            });
+
+            // QOps-Build -Filter 'Name=Inp*' -Inplace after its check: Inp A is made new, Inp B is
+            // rebuilt in place and keeps the variable its script made.
+            var built = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Build(cmdlet, config, "Name=Inp*", true), true));
+
+            Assert.True(Statuses(built.Objects).SequenceEqual(new[] { "Done", "Done" }), built.Output);
+            Assert.Contains("vB", Document(kept)["variables"].Select(x => (string)x["qProperty"]["qName"]));
         }
 
         [Fact]
@@ -392,6 +449,22 @@ namespace QopsModule.Tests
         }
 
         [Fact]
+        public void PublishWithForceCopiesAPublishedAppAndStillCopiesTheDraftAfterIt()
+        {
+            string published = MakeApp("Pub Again", "LOAD 1 as X AutoGenerate 1;", "Pub Old Stream");
+            string draft = MakeApp("Pub Later", "LOAD 1 as X AutoGenerate 1;");
+
+            // QOps-Publish -Filter 'Id=..,Name=..,Stream=..;Id=..,Name=..,Stream=..' -Force after its check.
+            var run = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).PublishDocuments(
+                QopsCmdlet.SplitBySemicolon($"Id={published},Name=Pub Again,Stream=Pub Force Stream;Id={draft},Name=Pub Later,Stream=Pub Force Stream"), "", false), true), "-Force");
+
+            Assert.True(Statuses(run.Objects).SequenceEqual(new[] { "Done", "Done" }), run.Output);
+            Assert.Equal("Pub Old Stream", (string)Document(published)["stream"]["name"]);
+            Assert.False(Document(draft)["published"].Value<bool>());
+            Assert.Equal("Pub Force Stream", (string)Document(ServerApp("Pub Later", true).id)["stream"]["name"]);
+        }
+
+        [Fact]
         public void ReleaseWithoutPullBuildsPublishesToTheFoldersStreamAndReloads()
         {
             string sourceId = MakeApp("Rel App", "SET vRel = 5;\nLOAD 1 as X AutoGenerate 1;");
@@ -406,7 +479,8 @@ namespace QopsModule.Tests
             SignIn("TESTDIR\\releaser");
             _fixture.Run((cmdlet, config) => Prepare(cmdlet, config, "Name=Rel App"));
             string folder = Path.Combine(_fixture.Host.Work, "Rel App-prj");
-            File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel Stream\nQOpsVersion:"));
+            // The release makes the stream, whose name has an apostrophe.
+            File.WriteAllText(Path.Combine(folder, "App.yaml"), File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:", "Stream: Rel's Stream\nQOpsVersion:"));
             // The sheet is to belong to another user on the server.
             string sheet = Path.Combine(folder, "Sheets", "s1", "sheet.yaml");
             Assert.Contains("userId: tester", File.ReadAllText(sheet));
@@ -422,7 +496,7 @@ namespace QopsModule.Tests
             string releasedId = ((QopsActionResult)run.Objects.Single().BaseObject).Id;
             Assert.NotEqual(sourceId, releasedId);
             var released = Document(releasedId);
-            Assert.Equal("Rel Stream", (string)released["stream"]["name"]);
+            Assert.Equal("Rel's Stream", (string)released["stream"]["name"]);
             Assert.True(released["published"].Value<bool>());
             Assert.NotNull((string)released["lastReloadTime"]);
             JToken releasedSheet = released["objects"].Single(x => (string)x["qProperty"]["qInfo"]["qId"] == "s1");
@@ -437,7 +511,7 @@ namespace QopsModule.Tests
             Assert.Equal(releasedId, ((QopsActionResult)again.Objects.Single().BaseObject).Id);
             Assert.Equal("SET vRel = 6;\nLOAD 2 as X AutoGenerate 1;", (string)Document(releasedId)["script"]);
             string[] inStream = Directory.GetFiles(Path.Combine(_fixture.Server.DataFolder, "apps"), "*.json").Select(x => JObject.Parse(File.ReadAllText(x)))
-                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel Stream").Select(x => (string)x["id"]).ToArray();
+                .Where(x => (string)x["name"] == "Rel App" && x["stream"] is JObject stream && (string)stream["name"] == "Rel's Stream").Select(x => (string)x["id"]).ToArray();
             Assert.Equal(new[] { releasedId }, inStream);
         }
 
@@ -479,6 +553,9 @@ namespace QopsModule.Tests
             MakeApp("Qvf One", "SET vQ = 1;\nLOAD 1 as X AutoGenerate 1;");
             MakeApp("Qvf Two", "LOAD 1 as X AutoGenerate 1;");
             string folder = Path.Combine(_fixture.Host.Home, "exports");
+            // A larger file left by an earlier export is written over whole.
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Qvf One.qvf"), new string('x', 100000));
 
             // QOps-ExportQVF -Filter 'Name=Qvf*' -Path folder [-NoData] after its check.
             var exported = _fixture.Run((cmdlet, config) => cmdlet.WriteObject(Actions(cmdlet, config).ExportQVF(folder, QopsCmdlet.SplitBySemicolon("Name=Qvf*"), true, ""), true));
@@ -704,6 +781,26 @@ namespace QopsModule.Tests
             Assert.DoesNotContain("validation failed", output);
             string local = File.ReadAllText(Path.Combine(host.Work, ".qopsconfig"));
             Assert.Contains("Profile: onprem", local);
+        }
+    }
+
+    public class SenseRepositoryDownTests
+    {
+        [Fact]
+        public void AppsWithTheRepositoryServiceDownShowTheConnectionFailure()
+        {
+            // The proxy answers on its port; nothing listens on the repository service's.
+            using var server = new ServerHost(4747, $"--repository-port {ServerHost.FreePort()} --proxy-port 4243 --client-password {SenseFixture.Password}");
+            using var host = new ModuleHost(typeof(InvokeSenseJobCmdlet));
+            string certificate = Path.Combine(server.DataFolder, "client.pfx");
+            host.Run($"QOps-SetConfig -Mode QlikSense -SenseAuthMode Certificate -SenseURL https://localhost -SenseUser 'TESTDIR\\tester' -SenseCertificate '{certificate}' -SenseCertificatePasswordValue (ConvertTo-SecureString '{SenseFixture.Password}' -AsPlainText -Force)");
+
+            // QOps-Apps after its check.
+            InvokeSenseJobCmdlet.Job = (cmdlet, config) => cmdlet.WriteObject(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).ShowApps(cmdlet.RootDir, new[] { "*" }), true);
+            host.Run("Invoke-SenseJob");
+
+            // The request's own failure, not a null reference in its handling.
+            Assert.True(host.Output.ToString().Contains("Error happened: \nStatus: "), host.Output.ToString());
         }
     }
 }
