@@ -1889,7 +1889,7 @@ namespace QopsModule
             QrsExtensionFull oldExtension;
             if (!IsJson(oldExtString))
             {
-                oldExtension = serializationService.DeserializeYaml<QrsExtensionFull>(oldExtString);
+                oldExtension = serializationService.DeserializeYaml<QlikSenseExtension>(oldExtString).ToQrsExtension();
             }
             else
             {
@@ -1939,7 +1939,7 @@ namespace QopsModule
             QrsReloadTaskFull oldReloadTask;
             if (!IsJson(oldReloadTaskString))
             {
-                oldReloadTask = serializationService.DeserializeYaml<QrsReloadTaskFull>(oldReloadTaskString);
+                oldReloadTask = serializationService.DeserializeYaml<ReloadTask>(oldReloadTaskString).ToQrsReloadTask();
             }
             else
             {
@@ -1988,7 +1988,7 @@ namespace QopsModule
             QrsDataConnectionFull oldDataConnection = null;
             if (!IsJson(oldDataConnectionString))
             {
-                oldDataConnection = serializationService.DeserializeYaml<QrsDataConnectionFull>(oldDataConnectionString);
+                oldDataConnection = serializationService.DeserializeYaml<DataConnection>(oldDataConnectionString).ToQrsDataConnection();
             }
             else
             {

@@ -262,6 +262,10 @@ namespace QopsModule.Tests
             Assert.Equal("/data/Dc Sales 2", (string)sales["connectionstring"]);
             Assert.Equal(new[] { "Dc Tag" }, sales["tags"].Select(x => (string)x["name"]));
             Assert.Equal(new[] { "Blue" }, sales["customProperties"].Select(x => (string)x["value"]));
+
+            // Preparing again keeps the other server's entry of the file.
+            _fixture.Run((cmdlet, config) => QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).PrepareDataConnections(QopsCmdlet.SplitBySemicolon("Dc Sales").Select(QlikSensePrepareExtensionFilter.FromString).ToList(), "", cmdlet.RootDir).ToList());
+            Assert.Contains("server: elsewhere", File.ReadAllText(file));
         }
 
         /// <summary>
