@@ -1752,7 +1752,7 @@ namespace QopsModule
             IEnumerable<QSAppProperties> allApps =
                 appsContainer.Where(x => filters.Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase) &&
                                                           x.Name.IsMatch(f.Name,WildcardOptions.IgnoreCase) &&
-                                                          x.Owner.name.IsMatch(f.Owner,WildcardOptions.IgnoreCase) &&
+                                                          (x.Owner?.name ?? "").IsMatch(f.Owner,WildcardOptions.IgnoreCase) &&
                                                           (x.Stream ?? x.Space ?? "").IsMatch(f.Stream, WildcardOptions.IgnoreCase))
                 ).Union(appsContainerWL.Where(x => filters.Where(f => f.Id != "*").Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase))));
             allApps = allApps.Where(x => Directory.Exists(x.prjPath)).Distinct();

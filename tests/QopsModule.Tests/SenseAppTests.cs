@@ -322,6 +322,8 @@ namespace QopsModule.Tests
             File.WriteAllText(Path.Combine(folder, "Script.qvs"), "LOAD 2 as Y AutoGenerate 1;");
             string yaml = File.ReadAllText(Path.Combine(folder, "App.yaml")).Replace("QOpsVersion:",
                 "Description: Built from the folder\nProperties:\n- server: localhost\n  customProperties:\n  - name: Region\n    values:\n    - North\n  tags:\n  - Finance\nQOpsVersion:");
+            // A folder written by hand may name no owner.
+            yaml = System.Text.RegularExpressions.Regex.Replace(yaml, "^Owner:.*\n(  .*\n)*", "", System.Text.RegularExpressions.RegexOptions.Multiline);
             File.WriteAllText(Path.Combine(folder, "App.yaml"), yaml);
             // A master object whose text links to a sheet of the app itself.
             Directory.CreateDirectory(Path.Combine(folder, "MasterObjects", "m1"));
