@@ -103,7 +103,7 @@ namespace QopsModule
             var appProps = LoadProperties();
             var localAppProps = LoadLocalProperties();
 
-            AddQSProperies(appProps, localAppProps, _server);
+            AddQSProperties(appProps, localAppProps, _server);
 
             var variables = LoadVariables();
             var dimensions = LoadDimensions();
@@ -168,9 +168,9 @@ namespace QopsModule
                    Directory.Exists(SelectionsDirPath);
         }
 
-        private static void CreateFoldersIfNotExists(params string[] pathes)
+        private static void CreateFoldersIfNotExists(params string[] paths)
         {
-            foreach (var path in pathes)
+            foreach (var path in paths)
             {
                 Directory.CreateDirectory(path);
             }
@@ -183,11 +183,11 @@ namespace QopsModule
                 return value;
             }
 
-            foreach (var dict in _placeholders)
+            foreach (var placeholder in _placeholders)
             {
                 // Placeholders take the form @{key}; each is applied in turn, so a value that
                 // itself contains @{other} may be replaced again by a later entry.
-                value = value.Replace("@{" + dict.Key + "}", dict.Value);
+                value = value.Replace("@{" + placeholder.Key + "}", placeholder.Value);
             }
 
             return value;
@@ -210,8 +210,7 @@ namespace QopsModule
             path = new DirectoryInfo(path).FullName;
             // A file is selected when its full path starts with any listed entry, so an entry for
             // a folder selects every file below it.
-            var result = _filesForLoading.Any(path.StartsWith);
-            return result;
+            return _filesForLoading.Any(path.StartsWith);
         }
 
         public bool ShouldLoadFolder(string path)
@@ -224,8 +223,7 @@ namespace QopsModule
             path = new DirectoryInfo(path).FullName;
             // The reverse test of ShouldLoadFile: a folder is selected when some listed entry lies
             // inside it.
-            var result = _filesForLoading.Any(x => x.StartsWith(path));
-            return result;
+            return _filesForLoading.Any(x => x.StartsWith(path));
         }
 
         private QSAppProperties LoadPropertiesInternal(string filePath)
@@ -278,7 +276,7 @@ namespace QopsModule
             return LoadPropertiesInternal(AppLocalPropsPath);
         }
 
-        private void AddQSProperies(QSAppProperties props, QSAppProperties localProps, string server)
+        private void AddQSProperties(QSAppProperties props, QSAppProperties localProps, string server)
         {
             var customPropsDirPath = _rootPath.Cd("CustomProperties");
             var tagsDirPath = _rootPath.Cd("Tags");
@@ -349,8 +347,8 @@ namespace QopsModule
                         continue;
                     }
 
-                    var appPropsText = ReadAndReplace(filePath);
-                    var val = _serializationService.Deserialize<T>(appPropsText);
+                    var objectText = ReadAndReplace(filePath);
+                    var val = _serializationService.Deserialize<T>(objectText);
                     result.Add(val);
                     _logger.LogDebug("Finished reading " + objFileName + " " + dirName);
                 }
@@ -400,14 +398,14 @@ namespace QopsModule
                     continue;
                 }
 
-                var appPropsText = ReadAndReplace(filePath);
+                var objectText = ReadAndReplace(filePath);
 
                 if (typeof(T) == typeof(QSWidget) && _serializationService.FileExtension == ".json")
                 {
-                    appPropsText = GetUpdatedWidgetStructure(appPropsText);
+                    objectText = GetUpdatedWidgetStructure(objectText);
                 }
 
-                var val = _serializationService.Deserialize<T>(appPropsText);
+                var val = _serializationService.Deserialize<T>(objectText);
 
                 // Recursion passes the freshly read widget as parent so its Children list orders
                 // the subfolders, and passes loadAllFiles as false, so nested objects are still
@@ -443,7 +441,7 @@ namespace QopsModule
             return bookmarks?.Where(x => x.Published == false);
         }
 
-        public virtual IEnumerable<T> LoadObjects1<T>(string rootObjFolder, string objFileName, string excludeFilesPattern = null)
+        public virtual IEnumerable<T> LoadObjectsFromFiles<T>(string rootObjFolder, string objFileName, string excludeFilesPattern = null)
             where T : IAppObject
         {
             var objDirPath = _rootPath.Cd(rootObjFolder);
@@ -478,8 +476,8 @@ namespace QopsModule
                 }
 
                 _logger.LogDebug("Reading " + objFileName + " " + filePath);
-                var appPropsText = ReadAndReplace(filePath);
-                var val = _serializationService.Deserialize<T>(appPropsText);
+                var objectText = ReadAndReplace(filePath);
+                var val = _serializationService.Deserialize<T>(objectText);
                 result.Add(val);
                 _logger.LogDebug("Finished reading " + objFileName + " " + filePath);
             }
@@ -489,18 +487,18 @@ namespace QopsModule
 
         public virtual IEnumerable<QSVariable> LoadVariables()
         {
-            return LoadObjects1<QSVariable>("Variables", "variable");
+            return LoadObjectsFromFiles<QSVariable>("Variables", "variable");
         }
 
 
         public IEnumerable<QsSnapshot> LoadSnapshots()
         {
-            return LoadObjects1<QsSnapshot>("Snapshots", "snapshot");
+            return LoadObjectsFromFiles<QsSnapshot>("Snapshots", "snapshot");
         }
 
         public virtual IEnumerable<QsStory> LoadStories()
         {
-            return LoadObjects1<QsStory>("Stories", "story", "-data" + FileExtension);
+            return LoadObjectsFromFiles<QsStory>("Stories", "story", "-data" + FileExtension);
         }
 
         public virtual IEnumerable<QsMasterObject> LoadMasterObjects()
@@ -511,23 +509,23 @@ namespace QopsModule
 
         protected virtual IEnumerable<QsGenericObject> LoadGenericObjects()
         {
-            var masterObjDirPath = _rootPath.Cd("GenericObjects");
-            return LoadHierarchyObjects<QsGenericObject>(masterObjDirPath, "genericObject");
+            var genericObjDirPath = _rootPath.Cd("GenericObjects");
+            return LoadHierarchyObjects<QsGenericObject>(genericObjDirPath, "genericObject");
         }
 
         public virtual IEnumerable<QSSheetAndWidgets> LoadSheets()
         {
             // Sheets are always read in full because the publish and approval filter below needs
             // their flags.
-            var sheetIds = LoadObjects<QSSheetAndWidgets>(SheetsDirPath, "sheet", true);
+            var sheets = LoadObjects<QSSheetAndWidgets>(SheetsDirPath, "sheet", true);
             if (!_allSheets)
             {
                 // Unless all sheets are asked for, only published sheets stay, and of those only
                 // approved ones unless all published sheets are asked for.
-                sheetIds = sheetIds.Where(x => x.Sheet.Published && (_allPublishedSheets || x.Sheet.Approved));
+                sheets = sheets.Where(x => x.Sheet.Published && (_allPublishedSheets || x.Sheet.Approved));
             }
 
-            foreach (var sheet in sheetIds)
+            foreach (var sheet in sheets)
             {
                 // The widget folder is found by the sheet id, so each sheet folder must be named
                 // after its sheet's Id.
@@ -538,7 +536,7 @@ namespace QopsModule
                 sheet.ShouldProcess = ShouldLoadFolder(sheetDirPath);
             }
 
-            return sheetIds;
+            return sheets;
         }
 
         public static string GetUpdatedWidgetStructure(string widgetText)
@@ -553,8 +551,8 @@ namespace QopsModule
                 {
                     // Children are reduced to their Id values, e.g.
                     // [{"Id":"x1",...},{"Id":"x2",...}] becomes ["x1","x2"].
-                    var children2 = children.Select(x => x["Id"]).ToList();
-                    obj["Children"] = JArray.FromObject(children2);
+                    var childIds = children.Select(x => x["Id"]).ToList();
+                    obj["Children"] = JArray.FromObject(childIds);
                     widgetText = JsonConvert.SerializeObject(obj, Formatting.Indented);
                 }
                 catch
@@ -575,9 +573,7 @@ namespace QopsModule
             }
 
             var selectionsJson = ReadAndReplace(SelectionsFilepath);
-            var selections = _serializationService.Deserialize<IEnumerable<OneAndOnlyOneSelections>>(selectionsJson);
-
-            return selections;
+            return _serializationService.Deserialize<IEnumerable<OneAndOnlyOneSelections>>(selectionsJson);
         }
 
         public IQsLibraryContentHelper LoadLibraryContents()

@@ -304,7 +304,7 @@ namespace QopsModule
         () => SaveDimensions(_app.Dimensions),
         () => SaveMeasures(_app.Measures),
         () => SaveSelections(_app.Selections),
-        () => SaveBookMarks(_app.Bookmarks),
+        () => SaveBookmarks(_app.Bookmarks),
         () => SaveMasterObjects(_app.MasterObjects),
         () => SaveGenericObjects(_app.GenericObjects),
         () => SaveStories(_app.Stories),
@@ -504,7 +504,7 @@ namespace QopsModule
             _logger.LogInformation($"Written {stories.Count()} stories");
         }
 
-        public virtual void SaveBookMarks(IEnumerable<QSBookmark> bookmarks)
+        public virtual void SaveBookmarks(IEnumerable<QSBookmark> bookmarks)
         {
             SaveAppObject(bookmarks, TempBookmarksDirPath);
             _logger.LogInformation($"Written {bookmarks.Count()} bookmarks");

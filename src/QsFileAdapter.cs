@@ -378,7 +378,7 @@ namespace QopsModule
             var localProps = LoadLocalProperties(_rootPath, verbose);
             // This has a side effect: a top-level CustomProperties plus Tags pair is merged into
             // App, App is rewritten, and both folders are deleted.
-            AddQSProperies(props, localProps, server);
+            AddQSProperties(props, localProps, server);
 
             if (_loadOnlyProps)
             {
@@ -432,7 +432,7 @@ namespace QopsModule
             };
         }
 
-        private void AddQSProperies(QSAppProperties props, QSAppProperties localProps, string server)
+        private void AddQSProperties(QSAppProperties props, QSAppProperties localProps, string server)
         {
             string customPropertiesPath = _rootPath.Cd("CustomProperties");
             string tagsPath = _rootPath.Cd("Tags");
@@ -1434,7 +1434,7 @@ namespace QopsModule
             SaveDimensions(app.Dimensions);
             SaveMeasures(app.Measures);
             SaveSelections(app.Selections);
-            SaveBookMarks(app.Bookmarks);
+            SaveBookmarks(app.Bookmarks);
             SaveMasterObjects(app.MasterObjects);
             SaveGenericObjects(app.GenericObjects);
             SaveStories(app.Stories);
@@ -2162,7 +2162,7 @@ namespace QopsModule
             _logger.LogInformation(" Written measures");
         }
 
-        public virtual void SaveBookMarks(IEnumerable<QSBookmark> bookmarks)
+        public virtual void SaveBookmarks(IEnumerable<QSBookmark> bookmarks)
         {
             var bookmarksSubPath = _rootPath.Cd("Bookmarks");
             Directory.CreateDirectory(bookmarksSubPath);
