@@ -81,7 +81,7 @@ namespace QopsModule
         private readonly QSApp _app;
 
         /// <summary>
-        /// Save properites, script, variables, masterobjects etc of QlikApp
+        /// Save properties, script, variables, masterobjects etc of QlikApp
         /// </summary>
         /// <param name="rootPath">Folder where to save App json</param>
         public AppSaver(QSApp app, string rootPath, Logger logger, QopsModule.Helpers.Serialization.ISerializationService serializationService, QopsConfig? config, bool isAppFromWork, bool includeBookmarks, bool allBookmarks)
@@ -231,7 +231,7 @@ namespace QopsModule
         /// <returns>True when <paramref name="path" /> holds no files and only empty subdirectories, false otherwise</returns>
         private static bool CreateGitKeepsInEmptyDirs(string path)
         {
-            bool allSubDirectoriesRemoved = true;
+            bool allSubDirectoriesEmpty = true;
             foreach (var subDirectory in Directory.EnumerateDirectories(path))
             {
                 if (CreateGitKeepsInEmptyDirs(subDirectory))
@@ -243,11 +243,11 @@ namespace QopsModule
                 }
                 else
                 {
-                    allSubDirectoriesRemoved = false;
+                    allSubDirectoriesEmpty = false;
                 }
             }
 
-            if (allSubDirectoriesRemoved && !Directory.EnumerateFiles(path).Any())
+            if (allSubDirectoriesEmpty && !Directory.EnumerateFiles(path).Any())
             {
                 return true;
             }

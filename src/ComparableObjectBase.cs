@@ -38,7 +38,7 @@ namespace QopsModule
             {
                 var jo = JsonConvert.DeserializeObject<JObject>(localText);
 
-                var curver = QOpsVersion;
+                var currentVersion = QOpsVersion;
 
                 // The stored version is borrowed only for the comparison and restored afterward,
                 // even when they match.
@@ -48,19 +48,19 @@ namespace QopsModule
                 // in sorted form to match.
                 var result = this.SortJson() == localText;
 
-                QOpsVersion = curver;
+                QOpsVersion = currentVersion;
 
                 return result;
             }
 
             if (serializationService.FileExtension == ".yaml")
             {
-                var o = serializationService.DeserializeYaml<dynamic>(localText);
+                var yamlObject = serializationService.DeserializeYaml<dynamic>(localText);
 
-                string json = JsonConvert.SerializeObject(o);
+                string json = JsonConvert.SerializeObject(yamlObject);
                 JObject jo = JObject.Parse(json);
 
-                var curver = QOpsVersion;
+                var currentVersion = QOpsVersion;
 
                 QOpsVersion = jo?["QOpsVersion"]?.ToString() ?? QOpsVersion; // when comparing version it shall be always the same
 
@@ -68,7 +68,7 @@ namespace QopsModule
                 // the file make it unequal.
                 var result =  serializationService.Serialize(this, false) == localText;
 
-                QOpsVersion = curver;
+                QOpsVersion = currentVersion;
 
                 return result;
             }

@@ -41,16 +41,14 @@ namespace QopsModule.Helpers
             {
                 case YamlNodeType.Mapping:
                     var mappingNode = (YamlMappingNode)node;
-                    var sortedMappingNode = new YamlMappingNode(
+                    return new YamlMappingNode(
                         mappingNode.Children
                             .OrderBy(child => ((YamlScalarNode)child.Key).Value)
                             .ToDictionary(child => SortYamlNode(child.Key), child => SortYamlNode(child.Value)));
-                    return sortedMappingNode;
 
                 case YamlNodeType.Sequence:
                     var sequenceNode = (YamlSequenceNode)node;
-                    var sortedSequenceNode = new YamlSequenceNode(sequenceNode.Children.Select(SortYamlNode));
-                    return sortedSequenceNode;
+                    return new YamlSequenceNode(sequenceNode.Children.Select(SortYamlNode));
 
                 default:
                     return node;
@@ -74,8 +72,8 @@ namespace QopsModule.Helpers
         public void WriteYaml(IEmitter emitter, object value, Type type)
         {
             var stringExpressionContainer = (Qlik.Engine.StringExpressionContainer)value;
-            var valueJson = stringExpressionContainer.ToString();
-            emitter.Emit(new Scalar(valueJson));
+            var valueText = stringExpressionContainer.ToString();
+            emitter.Emit(new Scalar(valueText));
         }
     }
 }

@@ -20,30 +20,30 @@ namespace QopsModule.YamlCommentMerger
             string[] lines = yaml.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None); // splits on \r\n or \n
             List<YamlComment> comments = [];
             
-            bool multline = false;
-            int multlineTab = 0;
+            bool multiline = false;
+            int multilineTab = 0;
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = lines[i];
 
                 // multiline string
-                if ((multline == false && !line.Trim().StartsWith("#") && (line.TrimEnd().EndsWith("|") || line.TrimEnd().EndsWith("|-") || line.TrimEnd().EndsWith(">") || line.TrimEnd().EndsWith(">-"))))
+                if ((multiline == false && !line.Trim().StartsWith("#") && (line.TrimEnd().EndsWith("|") || line.TrimEnd().EndsWith("|-") || line.TrimEnd().EndsWith(">") || line.TrimEnd().EndsWith(">-"))))
                 {
-                    multline = true;
+                    multiline = true;
                     // Indentation of the line that opened the block scalar. The block ends at the
                     // first blank line or the first line indented no deeper than this. That line
                     // is then checked for comments like any other.
-                    multlineTab = line.TakeWhile(char.IsWhiteSpace).Count();
+                    multilineTab = line.TakeWhile(char.IsWhiteSpace).Count();
                     continue;
                 }
 
-                if (multline)
+                if (multiline)
                 {
                     int tab = line.TakeWhile(char.IsWhiteSpace).Count();
-                    if (!string.IsNullOrWhiteSpace(line) && tab > multlineTab)
+                    if (!string.IsNullOrWhiteSpace(line) && tab > multilineTab)
                         continue;
 
-                    multline = false;
+                    multiline = false;
                 }
                 //comments
                 if (line.Contains('#'))

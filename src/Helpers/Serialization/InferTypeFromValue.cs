@@ -22,22 +22,22 @@ public class InferTypeFromValue : INodeTypeResolver
 				currentType = typeof(string);
 				return true;
 			}
-			int result;
-			if (int.TryParse(scalar.Value, out result))
+			int intValue;
+			if (int.TryParse(scalar.Value, out intValue))
 			{
 				currentType = typeof(int);
 				return true;
 			}
-			double result2;
+			double doubleValue;
 			// Values with a comma are left out, since the parse may read the comma as a culture's
 			// decimal or group separator. The parse is invariant, as the converter's is.
-			if (double.TryParse(scalar.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result2) && !scalar.Value.Contains(","))
+			if (double.TryParse(scalar.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue) && !scalar.Value.Contains(","))
 			{
 				currentType = typeof(double);
 				return true;
 			}
-			bool result3;
-			if (bool.TryParse(scalar.Value, out result3))
+			bool boolValue;
+			if (bool.TryParse(scalar.Value, out boolValue))
 			{
 				currentType = typeof(bool);
 				return true;
