@@ -18,15 +18,15 @@ namespace QopsModule
 
         private readonly bool _loadOnlyProps;
 
-        public LegacyFileAdapter(string rootPath, Logger logger, ISerializationService serializationService, bool _loadOnlyProps = false)
+        public LegacyFileAdapter(string rootPath, Logger logger, ISerializationService serializationService, bool loadOnlyProps = false)
         {
             _rootPath = rootPath;
             Logger = logger;
             SerializationService = serializationService;
-            this._loadOnlyProps = _loadOnlyProps;
+            this._loadOnlyProps = loadOnlyProps;
         }
 
-        private string FileExtenstion => this.SerializationService.FileExtension;
+        private string FileExtension => this.SerializationService.FileExtension;
 
         public static QSAppProperties ReadAppJson(string prjPath, Logger logger, ISerializationService serializationService, bool skipLocal = false)
         {
@@ -117,12 +117,12 @@ namespace QopsModule
                 var dims = Directory.GetFiles(dimensionPath, @"*", SearchOption.TopDirectoryOnly);
                 foreach (var dim in dims)
                 {
-                    if (dim.ToLower().EndsWith(FileExtenstion) && !dim.ToLower().EndsWith($"-data{FileExtenstion}"))
+                    if (dim.ToLower().EndsWith(FileExtension) && !dim.ToLower().EndsWith($"-data{FileExtension}"))
                     {
                         var dimString = File.ReadAllText(dim);
                         var qsDim = SerializationService.Deserialize<QsDimesion>(dimString);
 
-                        var dataPath = dim.Replace(FileExtenstion, $"-data{FileExtenstion}");
+                        var dataPath = dim.Replace(FileExtension, $"-data{FileExtension}");
                         if (!File.Exists(dataPath))
                         {
                             Logger.LogInformation($"Can't get data of dimension {qsDim.Name}");
@@ -175,10 +175,10 @@ namespace QopsModule
                     var references = new List<Reference>(100);
                     var refPath = folder.TrimEnd('\\') + "\\" + ext.Name + "\\";
                     var refs = Directory.GetFiles(refPath, @"*", SearchOption.AllDirectories);
-                    foreach (var refI in refs)
+                    foreach (var refFile in refs)
                     {
-                        var refPart = SerializationService.Deserialize<Reference>(File.ReadAllText(refI));
-                        references.Add(refPart);
+                        var reference = SerializationService.Deserialize<Reference>(File.ReadAllText(refFile));
+                        references.Add(reference);
                     }
 
                     ext.references = references.ToArray();
@@ -223,11 +223,11 @@ namespace QopsModule
 
         public virtual QSAppProperties LoadLocalProperties(string prjPath, bool verbose = true)
         {
-            var appLocalPath = _rootPath + @"App.local" + FileExtenstion;
+            var appLocalPath = _rootPath + @"App.local" + FileExtension;
             QSAppProperties localProperties = null;
             if (File.Exists(appLocalPath))
             {
-                if (verbose) Logger.LogInformation($@"Reading App.local{FileExtenstion}");
+                if (verbose) Logger.LogInformation($@"Reading App.local{FileExtension}");
                 var localPropertiesString = File.ReadAllText(appLocalPath);
                 localProperties = SerializationService.Deserialize<QSAppProperties>(localPropertiesString);
             }
@@ -245,12 +245,12 @@ namespace QopsModule
                 var masterObjectsFiles = Directory.GetFiles(masterObjectPath, @"*", SearchOption.TopDirectoryOnly);
                 foreach (var masterObject in masterObjectsFiles)
                 {
-                    if (masterObject.ToLower().EndsWith(FileExtenstion) && !masterObject.ToLower().EndsWith($"-data{FileExtenstion}"))
+                    if (masterObject.ToLower().EndsWith(FileExtension) && !masterObject.ToLower().EndsWith($"-data{FileExtension}"))
                     {
                         var masterObjectString = File.ReadAllText(masterObject);
                         var qsMasterObject = SerializationService.Deserialize<QsMasterObject>(masterObjectString);
 
-                        var dataPath = masterObject.Replace(FileExtenstion, $"-data{FileExtenstion}");
+                        var dataPath = masterObject.Replace(FileExtension, $"-data{FileExtension}");
                         if (!File.Exists(dataPath))
                         {
                             Logger.LogInformation($"Cant get data of measure {qsMasterObject.Name}");
@@ -270,45 +270,43 @@ namespace QopsModule
 
         public virtual IEnumerable<QsMeasure> LoadMeasures()
         {
-            var masterObjectPath = _rootPath + @"Measures\";
-            var masterObjects = new List<QsMeasure>();
+            var measurePath = _rootPath + @"Measures\";
+            var measures = new List<QsMeasure>();
 
-            if (Directory.Exists(masterObjectPath))
+            if (Directory.Exists(measurePath))
             {
-                var masterObjectsFiles = Directory.GetFiles(masterObjectPath, @"*", SearchOption.TopDirectoryOnly);
-                foreach (var masterObject in masterObjectsFiles)
+                var measureFiles = Directory.GetFiles(measurePath, @"*", SearchOption.TopDirectoryOnly);
+                foreach (var measureFile in measureFiles)
                 {
-                    if (masterObject.ToLower().EndsWith(FileExtenstion) && !masterObject.ToLower().EndsWith($"-data{FileExtenstion}"))
+                    if (measureFile.ToLower().EndsWith(FileExtension) && !measureFile.ToLower().EndsWith($"-data{FileExtension}"))
                     {
-                        var masterObjectString = File.ReadAllText(masterObject);
-                        var qsMeasure = SerializationService.Deserialize<QsMeasure>(masterObjectString);
+                        var measureString = File.ReadAllText(measureFile);
+                        var qsMeasure = SerializationService.Deserialize<QsMeasure>(measureString);
 
-                        var dataPath = masterObject.Replace(FileExtenstion, $"-data{FileExtenstion}");
+                        var dataPath = measureFile.Replace(FileExtension, $"-data{FileExtension}");
                         if (!File.Exists(dataPath))
                         {
                             Logger.LogInformation($"Cant get data of measure {qsMeasure.Name}");
                             continue;
                         }
-                        var masterObjectData = File.ReadAllText(dataPath);
+                        var measureData = File.ReadAllText(dataPath);
 
-                        qsMeasure.PropertiesJson = masterObjectData;
+                        qsMeasure.PropertiesJson = measureData;
 
-                        masterObjects.Add(qsMeasure);
+                        measures.Add(qsMeasure);
                     }
                 }
             }
 
-            return masterObjects;
+            return measures;
         }
 
         public virtual QSAppProperties LoadProperties(string prjPath)
         {
-            var appPath = _rootPath + @"App" + FileExtenstion;
+            var appPath = _rootPath + @"App" + FileExtension;
             var appString = File.ReadAllText(appPath);
 
-            var props = SerializationService.Deserialize<QSAppProperties>(appString);
-
-            return props;
+            return SerializationService.Deserialize<QSAppProperties>(appString);
         }
 
         public Stream LoadQlikSenseLibraryContent(string name, string location)
@@ -328,7 +326,7 @@ namespace QopsModule
             var path = _rootPath + $@"Selections\";
             Directory.CreateDirectory(path);
 
-            var selectionPath = Path.Combine(path, "selections" + FileExtenstion);
+            var selectionPath = Path.Combine(path, "selections" + FileExtension);
             if (!File.Exists(selectionPath))
                 return Array.Empty<OneAndOnlyOneSelections>();
 
@@ -344,17 +342,17 @@ namespace QopsModule
 
             if (Directory.Exists(sheetPath))
             {
-                var sheetsFiles = Directory.GetFiles(sheetPath, @"*" + FileExtenstion, SearchOption.TopDirectoryOnly);
+                var sheetsFiles = Directory.GetFiles(sheetPath, @"*" + FileExtension, SearchOption.TopDirectoryOnly);
                 var sheetsFolders = Directory.GetDirectories(sheetPath, "*", SearchOption.TopDirectoryOnly);
                 foreach (var sheetFile in sheetsFiles)
                 {
-                    if (sheetsFolders.Contains(sheetFile.Replace(FileExtenstion, "")))
+                    if (sheetsFolders.Contains(sheetFile.Replace(FileExtension, "")))
                     {
                         var sheetAndWidgetString = File.ReadAllText(sheetFile);
                         var sheet = SerializationService.Deserialize<QSSheetAndWidgets>(sheetAndWidgetString);
 
                         var sheetFullPath = sheetPath + sheet.Sheet.Id + @"\";
-                        var propsPath = sheetFullPath + "Properties" + FileExtenstion;
+                        var propsPath = sheetFullPath + "Properties" + FileExtension;
                         var propsString = File.ReadAllText(propsPath);
                         var props = new QsSheetProperties()
                         {
@@ -366,9 +364,9 @@ namespace QopsModule
                         var widgetPath = sheetFullPath + @"Widgets\";
                         //загрузить виджеты.
 
-                        var wigets = LoadQsWidget(widgetPath, Logger, SerializationService);
+                        var widgets = LoadQsWidget(widgetPath, Logger, SerializationService);
 
-                        sheet.Widgets = wigets;
+                        sheet.Widgets = widgets;
 
 
                         sheets.Add(sheet);
@@ -386,13 +384,13 @@ namespace QopsModule
 
             if (Directory.Exists(snapshotPath))
             {
-                var storyFiles = Directory.GetFiles(snapshotPath, @"*", SearchOption.TopDirectoryOnly);
-                foreach (var storyFile in storyFiles)
+                var snapshotFiles = Directory.GetFiles(snapshotPath, @"*", SearchOption.TopDirectoryOnly);
+                foreach (var snapshotFile in snapshotFiles)
                 {
-                    if (storyFile.ToLower().EndsWith(FileExtenstion))
+                    if (snapshotFile.ToLower().EndsWith(FileExtension))
                     {
-                        var storyString = File.ReadAllText(storyFile);
-                        var snapshot = SerializationService.Deserialize<QsSnapshot>(storyString);
+                        var snapshotString = File.ReadAllText(snapshotFile);
+                        var snapshot = SerializationService.Deserialize<QsSnapshot>(snapshotString);
 
                         snapshots.Add(snapshot);
                     }
@@ -412,7 +410,7 @@ namespace QopsModule
                 var storiesFiles = Directory.GetFiles(storyPath, @"*", SearchOption.TopDirectoryOnly);
                 foreach (var storyFile in storiesFiles)
                 {
-                    if (storyFile.ToLower().EndsWith(FileExtenstion) && !storyFile.ToLower().EndsWith($"-data{FileExtenstion}"))
+                    if (storyFile.ToLower().EndsWith(FileExtension) && !storyFile.ToLower().EndsWith($"-data{FileExtension}"))
                     {
                         var storyString = File.ReadAllText(storyFile);
                         var story = SerializationService.Deserialize<QsStory>(storyString);
@@ -455,15 +453,15 @@ namespace QopsModule
                     var extensionPath = Path.Combine(_rootPath, "Extensions");
                     var masterObjectPath = Path.Combine(_rootPath, "MasterObjects");
                     var storyPath = Path.Combine(_rootPath, "Stories");
-                    var measuePath = Path.Combine(_rootPath, "Measures");
+                    var measurePath = Path.Combine(_rootPath, "Measures");
                     var variablePath = Path.Combine(_rootPath, "Variables");
                     var selectionPath = Path.Combine(_rootPath, "Selections");
-                    var storyShots = Path.Combine(_rootPath, "Snapshots");
+                    var snapshotsPath = Path.Combine(_rootPath, "Snapshots");
 
-                    var dirctoriesToDelete = new[]{sheetsPath, dimensionPath, extensionPath, masterObjectPath, 
-                        storyPath, measuePath, variablePath, selectionPath, storyShots};
+                    var directoriesToDelete = new[]{sheetsPath, dimensionPath, extensionPath, masterObjectPath, 
+                        storyPath, measurePath, variablePath, selectionPath, snapshotsPath};
 
-                    foreach (var dir in dirctoriesToDelete)
+                    foreach (var dir in directoriesToDelete)
                     {
                         if (Directory.Exists(dir))
                         {
@@ -471,9 +469,9 @@ namespace QopsModule
                         }
                     }
 
-                    File.Delete(Path.Combine(_rootPath, @"App" + FileExtenstion));
-                    if (File.Exists(Path.Combine(_rootPath, @"App.Local" + FileExtenstion)))
-                        File.Delete(Path.Combine(_rootPath, @"App.Local" + FileExtenstion));
+                    File.Delete(Path.Combine(_rootPath, @"App" + FileExtension));
+                    if (File.Exists(Path.Combine(_rootPath, @"App.Local" + FileExtension)))
+                        File.Delete(Path.Combine(_rootPath, @"App.Local" + FileExtension));
                     File.Delete(Path.Combine(_rootPath, @"Script.qvs"));
                 }
                 catch (Exception ex)
@@ -515,10 +513,10 @@ namespace QopsModule
             Directory.CreateDirectory(dimensionPath);
             foreach (var dim in dimensions)
             {
-                var dimPath = dimensionPath + dim.Id + FileExtenstion;
-                var dataPath = dimensionPath + dim.Id + "-Data" + FileExtenstion;
+                var dimPath = dimensionPath + dim.Id + FileExtension;
+                var dataPath = dimensionPath + dim.Id + "-Data" + FileExtension;
                 File.WriteAllText(dataPath, SerializationService.Serialize(dim.Properties));
-                dim.PropertiesJson = "./" + dim.Id + "-Data" + FileExtenstion;
+                dim.PropertiesJson = "./" + dim.Id + "-Data" + FileExtension;
                 File.WriteAllText(dimPath, SerializationService.Serialize(dim));
             }
             Logger.LogInformation(@" Written dimensions");
@@ -541,7 +539,7 @@ namespace QopsModule
                 {
                     extensionPathFixed = extensionPath;
                 }
-                GetPathWithin(extensionPath, extensionPathFixed + qrsExt.Name + FileExtenstion);
+                GetPathWithin(extensionPath, extensionPathFixed + qrsExt.Name + FileExtension);
 
                 Directory.CreateDirectory(extensionPathFixed);
 
@@ -583,7 +581,7 @@ namespace QopsModule
                 }
 
                 qrsExt.references = new Reference[0];
-                var path2 = extensionPathFixed + qrsExt.Name + FileExtenstion;
+                var path2 = extensionPathFixed + qrsExt.Name + FileExtension;
 
                 File.WriteAllText(path2, SerializationService.Serialize(qrsExt));
 
@@ -617,7 +615,7 @@ namespace QopsModule
 
         public virtual void SaveLocalProperties(QSAppProperties appProperties)
         {
-            var localPropPath = Path.Combine(_rootPath, "App.local" + FileExtenstion);
+            var localPropPath = Path.Combine(_rootPath, "App.local" + FileExtension);
             if (appProperties != null)
             {
                 File.WriteAllText(localPropPath, SerializationService.Serialize(appProperties));
@@ -627,15 +625,15 @@ namespace QopsModule
 
         public virtual void SaveMasterObjects(IEnumerable<QsMasterObject> qsMasterObjects)
         {
-            var measurePath = _rootPath + @"MasterObjects\";
-            Directory.CreateDirectory(measurePath);
+            var masterObjectPath = _rootPath + @"MasterObjects\";
+            Directory.CreateDirectory(masterObjectPath);
             foreach (var master in qsMasterObjects)
             {
-                var dimPath = measurePath + master.Id + FileExtenstion;
-                var dataPath = measurePath + master.Id + "-Data" + FileExtenstion;
+                var masterObjectFilePath = masterObjectPath + master.Id + FileExtension;
+                var dataPath = masterObjectPath + master.Id + "-Data" + FileExtension;
                 File.WriteAllText(dataPath, SerializationService.Serialize(master.Properties));
-                master.PropertiesJson = "./" + master.Id + "-Data" + FileExtenstion;
-                File.WriteAllText(dimPath, SerializationService.Serialize(master));
+                master.PropertiesJson = "./" + master.Id + "-Data" + FileExtension;
+                File.WriteAllText(masterObjectFilePath, SerializationService.Serialize(master));
 
             }
             Logger.LogInformation(@" Written measures");
@@ -647,18 +645,18 @@ namespace QopsModule
             Directory.CreateDirectory(measurePath);
             foreach (var measure in measures)
             {
-                var dimPath = measurePath + measure.Id + FileExtenstion;
-                var dataPath = measurePath + measure.Id + "-Data" + FileExtenstion;
+                var measureFilePath = measurePath + measure.Id + FileExtension;
+                var dataPath = measurePath + measure.Id + "-Data" + FileExtension;
                 File.WriteAllText(dataPath, SerializationService.Serialize(measure.Properties));
-                measure.PropertiesJson = "./" + measure.Id + "-Data" + FileExtenstion;
-                File.WriteAllText(dimPath, SerializationService.Serialize(measure));
+                measure.PropertiesJson = "./" + measure.Id + "-Data" + FileExtension;
+                File.WriteAllText(measureFilePath, SerializationService.Serialize(measure));
             }
             Logger.LogInformation(@" Written measures");
         }
 
         public virtual void SaveProperties(QSAppProperties appProperties)
         {
-            var appPath = Path.Combine(_rootPath, @"App" + FileExtenstion);
+            var appPath = Path.Combine(_rootPath, @"App" + FileExtension);
 
             File.WriteAllText(appPath, SerializationService.Serialize(appProperties));
             Logger.LogInformation(@" Written app info");
@@ -671,7 +669,7 @@ namespace QopsModule
 
             var sortedSelections = selections.OrderBy(x => x.Field).ToList();
 
-            var selectionPath = Path.Combine(path, "selections" + FileExtenstion);
+            var selectionPath = Path.Combine(path, "selections" + FileExtension);
             File.WriteAllText(selectionPath, SerializationService.Serialize(sortedSelections));
         }
 
@@ -683,13 +681,13 @@ namespace QopsModule
             {
                 if (sheetAndWidgets != null && sheetAndWidgets.Sheet != null && sheetAndWidgets.Widgets != null)
                 {
-                    var resultJsonPath = sheetPath + sheetAndWidgets.Sheet.Id + @"\";
-                    Directory.CreateDirectory(resultJsonPath);
+                    var sheetDirPath = sheetPath + sheetAndWidgets.Sheet.Id + @"\";
+                    Directory.CreateDirectory(sheetDirPath);
 
-                    var propsPath = resultJsonPath + "Properties" + FileExtenstion;
+                    var propsPath = sheetDirPath + "Properties" + FileExtension;
                     File.WriteAllText(propsPath, SerializationService.Serialize(sheetAndWidgets.SheetProperties.Properties));
 
-                    var widgetPath = resultJsonPath + @"Widgets\";
+                    var widgetPath = sheetDirPath + @"Widgets\";
                     Directory.CreateDirectory(widgetPath);
 
                     foreach (var widget in sheetAndWidgets.Widgets)
@@ -697,7 +695,7 @@ namespace QopsModule
                         SaveQsWidget(widget, widgetPath);
                     }
                     sheetAndWidgets.Widgets = new QSWidget[0];
-                    File.WriteAllText(sheetPath + sheetAndWidgets.Sheet.Id + FileExtenstion, SerializationService.Serialize(sheetAndWidgets));
+                    File.WriteAllText(sheetPath + sheetAndWidgets.Sheet.Id + FileExtension, SerializationService.Serialize(sheetAndWidgets));
                 }
             }
 
@@ -710,7 +708,7 @@ namespace QopsModule
             Directory.CreateDirectory(snapshotPath);
             foreach (var snapshot in snapshots)
             {
-                var snapshotItemPath = snapshotPath + snapshot.Properties.Info.Id + FileExtenstion;
+                var snapshotItemPath = snapshotPath + snapshot.Properties.Info.Id + FileExtension;
                 File.WriteAllText(snapshotItemPath, this.SerializationService.Serialize(snapshot));
             }
 
@@ -723,7 +721,7 @@ namespace QopsModule
             Directory.CreateDirectory(storyPath);
             foreach (var story in stories)
             {
-                var storyItemPath = storyPath + story.Id + FileExtenstion;
+                var storyItemPath = storyPath + story.Id + FileExtension;
                 File.WriteAllText(storyItemPath, SerializationService.Serialize(story));
             }
             Logger.LogInformation(@" Written stories");
@@ -735,7 +733,7 @@ namespace QopsModule
             Directory.CreateDirectory(variablePath);
             foreach (var qsVariable in variables)
             {
-                File.WriteAllText(variablePath + qsVariable.Name + FileExtenstion, SerializationService.Serialize(qsVariable));
+                File.WriteAllText(variablePath + qsVariable.Name + FileExtension, SerializationService.Serialize(qsVariable));
             }
 
             Logger.LogInformation(@" Written vars");
@@ -773,9 +771,9 @@ namespace QopsModule
             return path;
         }
 
-        private static void CreateFoldersIfNotExists(params string[] pathes)
+        private static void CreateFoldersIfNotExists(params string[] paths)
         {
-            foreach (var path in pathes)
+            foreach (var path in paths)
             {
                 if (!Directory.Exists(path))
                 {
@@ -784,7 +782,7 @@ namespace QopsModule
             }
         }
 
-        private static List<QSWidget> LoadQsWidget(string path, Logger Logger, ISerializationService serializationService)
+        private static List<QSWidget> LoadQsWidget(string path, Logger logger, ISerializationService serializationService)
         {
             var widgets = new List<QSWidget>();
             if (!Directory.Exists(path))
@@ -792,9 +790,9 @@ namespace QopsModule
                 return widgets;
             }
 
-            var jsonWidgets = Directory.GetFiles(path, @"*" + serializationService.FileExtension, SearchOption.TopDirectoryOnly);
+            var widgetFiles = Directory.GetFiles(path, @"*" + serializationService.FileExtension, SearchOption.TopDirectoryOnly);
 
-            foreach (var widgetFile in jsonWidgets)
+            foreach (var widgetFile in widgetFiles)
             {
                 if (widgetFile.ToLower().EndsWith("data" + serializationService.FileExtension))
                 {
@@ -807,7 +805,7 @@ namespace QopsModule
                 var dataPath = widgetFile.Replace(serializationService.FileExtension, "-data" + serializationService.FileExtension);
                 if (!File.Exists(dataPath))
                 {
-                    Logger.LogInformation($"Cant get data of widget {dataPath}");
+                    logger.LogInformation($"Cant get data of widget {dataPath}");
                     continue;
                 }
                 var widgetData = File.ReadAllText(dataPath);
@@ -815,7 +813,7 @@ namespace QopsModule
                 widget.WidgetJson = widgetData;
 
                 var childrenPath = path + widget.Id + @"\";
-                var children = LoadQsWidget(childrenPath, Logger, serializationService);
+                var children = LoadQsWidget(childrenPath, logger, serializationService);
                 widget.ChildrenFull = children;
 
                 widgets.Add(widget);
