@@ -236,12 +236,12 @@ namespace QopsModule
             SetLocalAppOutput setLocalAppOutput = new SetLocalAppOutput() { OriginAppId = originAppId, TargetAppId = targetAppId, Status = "Failed" };
             var dirs = QopsCmdlet.SplitBySemicolon(appSubfolders).ToList();
             dirs.Add(rootDir);
-            var scriptPath = QopsActions.GetAllProjectDirs(dirs, serializationService)
+            var projectDirs = QopsActions.GetAllProjectDirs(dirs, serializationService)
              .Select(x => x.Replace(rootDir, "").Trim('\\', '/'));
 
             //apps with all values
 
-            var apps = scriptPath.Select(x => ReadApp(rootDir.Cd(x), logger, serializationService, true));
+            var apps = projectDirs.Select(x => ReadApp(rootDir.Cd(x), logger, serializationService, true));
             // A folder without an App file makes ReadApp return null, and x.Id then throws.
             apps = apps.Where(x => x.Id == originAppId);
 
@@ -324,11 +324,11 @@ namespace QopsModule
                     return true;
             }
 
-            var masterObjSubFolderPath = Path.Combine(_rootPath, "MasterObjects");
-            if (Directory.Exists(masterObjSubFolderPath))
+            var masterObjPath = Path.Combine(_rootPath, "MasterObjects");
+            if (Directory.Exists(masterObjPath))
             {
-                var masterObjSubFolders = Directory.GetFiles(masterObjSubFolderPath, $"*{FileExtension}", SearchOption.TopDirectoryOnly);
-                if (masterObjSubFolders.Length > 0)
+                var masterObjFiles = Directory.GetFiles(masterObjPath, $"*{FileExtension}", SearchOption.TopDirectoryOnly);
+                if (masterObjFiles.Length > 0)
                     return true;
             }
 
@@ -499,8 +499,8 @@ namespace QopsModule
                     _logger.LogInformation($"Missing custom property file: {customPropertyDir}");
                     continue;
                 }
-                var qsCustomPropertyStrign = File.ReadAllText(qsCustomProperty);
-                var qsCustomPropertyObj = _serializationService.Deserialize<QrsCustomProperty>(qsCustomPropertyStrign);
+                var qsCustomPropertyString = File.ReadAllText(qsCustomProperty);
+                var qsCustomPropertyObj = _serializationService.Deserialize<QrsCustomProperty>(qsCustomPropertyString);
                 customProperties.Add(qsCustomPropertyObj);
             }
             return customProperties;
@@ -555,13 +555,13 @@ namespace QopsModule
                 return dimensions;
             }
 
-            IEnumerable<string> dimesionFolders = Directory.GetDirectories(dimensionsSubPath, "*", SearchOption.TopDirectoryOnly)
+            IEnumerable<string> dimensionFolderNames = Directory.GetDirectories(dimensionsSubPath, "*", SearchOption.TopDirectoryOnly)
                 .Select(x => x.Replace('\\', '/').Trim('/').Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Reverse().FirstOrDefault());
 
-            foreach (var dimesionFolder in dimesionFolders)
+            foreach (var dimensionFolderName in dimensionFolderNames)
             {
-                _logger.LogDebug("Reading dimensions " + dimesionFolder);
-                var dimensionFolder = dimesionFolder.Trim('.', '\\', '/');
+                _logger.LogDebug("Reading dimensions " + dimensionFolderName);
+                var dimensionFolder = dimensionFolderName.Trim('.', '\\', '/');
                 var dimensionStringPath = dimensionsSubPath.Cd(dimensionFolder).Cd("dimension" + FileExtension);
                 if (File.Exists(dimensionStringPath))
                 {
@@ -581,7 +581,7 @@ namespace QopsModule
 
                     QsDimesion dimension = _serializationService.Deserialize<QsDimesion>(dimensionString);
                     dimensions.Add(dimension);
-                    _logger.LogDebug("Finished reading dimensions " + dimesionFolder);
+                    _logger.LogDebug("Finished reading dimensions " + dimensionFolderName);
                 }
             }
             return dimensions;
@@ -816,20 +816,20 @@ namespace QopsModule
             {
                 var files = Directory.GetFiles(locationPath, "*", SearchOption.AllDirectories);
 
-                foreach (var qsCustomProperty in files)
+                foreach (var file in files)
                 {
-                    if (Path.GetFileName(qsCustomProperty) == ".gitkeep")
+                    if (Path.GetFileName(file) == ".gitkeep")
                     {
                         continue;
                     }
-                    if (ShouldLoadFile(qsCustomProperty))
+                    if (ShouldLoadFile(file))
                     {
 
                         // The Name keeps the path below the location folder, including its leading
                         // separator.
                         contentLibraryEntries.Add(new QsContentLibraryEntry
                         {
-                            Name = qsCustomProperty.Replace(locationPath, ""),
+                            Name = file.Replace(locationPath, ""),
                             Location = locationPath.Replace(contentLibrarySubPath, "").TrimStart('\\','/'),
                         });
                     }
@@ -840,8 +840,8 @@ namespace QopsModule
 
         public virtual QSAppProperties LoadProperties(string prjPath)
         {
-            var scriptPropertiesPath = _rootPath.Cd("App"+FileExtension);
-            var appPropertiesText =ReadAndReplace(scriptPropertiesPath);
+            var appPropertiesPath = _rootPath.Cd("App"+FileExtension);
+            var appPropertiesText =ReadAndReplace(appPropertiesPath);
             QSAppProperties appProps;
             // YAML files go straight through the service, and only the JSON path gets the Owner
             // change.
@@ -870,9 +870,9 @@ namespace QopsModule
 
         public virtual QSAppProperties LoadLocalProperties(string prjPath, bool verbose = true)
         {
-            var scriptPropertiesPath = _rootPath.Cd($"App.local{FileExtension}");
+            var appPropertiesPath = _rootPath.Cd($"App.local{FileExtension}");
             QSAppProperties appProps = null;
-            if (!File.Exists(scriptPropertiesPath))
+            if (!File.Exists(appPropertiesPath))
             {
                 return appProps;
             }
@@ -882,7 +882,7 @@ namespace QopsModule
                 _logger.LogInformation("Reading App.local" + FileExtension);
             }
 
-            var appPropertiesText = ReadAndReplace(scriptPropertiesPath);
+            var appPropertiesText = ReadAndReplace(appPropertiesPath);
             if (_serializationService.FileExtension.ToLower() == ".yaml")
             {
                 appProps = _serializationService.Deserialize<QSAppProperties>(appPropertiesText);
@@ -996,9 +996,9 @@ namespace QopsModule
                         continue;
                     }
 
-                    string dimensionString = ReadAndReplace(measureStringPath);
+                    string measureString = ReadAndReplace(measureStringPath);
 
-                    QsMeasure measure = _serializationService.Deserialize<QsMeasure>(dimensionString);
+                    QsMeasure measure = _serializationService.Deserialize<QsMeasure>(measureString);
                     measures.Add(measure);
                     _logger.LogDebug("Finished reading Measure " + measureFolder);
                 }
@@ -1046,9 +1046,9 @@ namespace QopsModule
                         continue;
                     }
 
-                    string dimensionString = ReadAndReplace(bookmarkStringPath);
+                    string bookmarkString = ReadAndReplace(bookmarkStringPath);
 
-                    QSBookmark bookmark = _serializationService.Deserialize<QSBookmark>(dimensionString);
+                    QSBookmark bookmark = _serializationService.Deserialize<QSBookmark>(bookmarkString);
                     // Published bookmarks are kept only with allBookmarks. Otherwise they become
                     // stubs that are not processed.
                     if (!bookmark.Published || allBookmarks)
@@ -1087,8 +1087,7 @@ namespace QopsModule
             // case-sensitive.
             path = new DirectoryInfo(path).FullName;
 
-            var isFolderOrParent = _filesForLoading.Any(path.StartsWith);
-            return isFolderOrParent;
+            return _filesForLoading.Any(path.StartsWith);
         }
 
         /// <summary>
@@ -1103,8 +1102,7 @@ namespace QopsModule
             }
             path = new DirectoryInfo(path).FullName;
 
-            var isFolderOrParent = _filesForLoading.Any(x => x.StartsWith(path));
-            return isFolderOrParent;
+            return _filesForLoading.Any(x => x.StartsWith(path));
         }
 
         public Stream LoadQlikSenseLibraryContent(string name, string location)
@@ -1173,8 +1171,8 @@ namespace QopsModule
             {
                 return Array.Empty<OneAndOnlyOneSelections>();
             }
-            var reloadTaskText = ReadAndReplace(selectionsPath);
-            return _serializationService.Deserialize<IEnumerable<OneAndOnlyOneSelections>>(reloadTaskText);
+            var selectionsText = ReadAndReplace(selectionsPath);
+            return _serializationService.Deserialize<IEnumerable<OneAndOnlyOneSelections>>(selectionsText);
         }
 
         public virtual IEnumerable<QSSheetAndWidgets> LoadSheets()
@@ -1444,7 +1442,7 @@ namespace QopsModule
             SaveLibraryContent(app.LibraryContent);
             // The return value is ignored. The call is made for its side effect: it writes a
             // .gitkeep into every empty subfolder so git keeps the folder.
-            IsDirectoryEmpty(_rootPath);
+            CreateGitKeepsInEmptyDirs(_rootPath);
             // Bookmarks are cleaned on their own, before CleanDirectory. CleanDirectory always
             // skips the Bookmarks folder, so this step alone decides which existing bookmark
             // folders survive the copy.
@@ -1463,11 +1461,11 @@ namespace QopsModule
         private string AppFolderPath { get; set; }
 
         /// <summary>
-        /// With allBokmarks, the whole Bookmarks folder is removed because the new set replaces it.
+        /// With allBookmarks, the whole Bookmarks folder is removed because the new set replaces it.
         /// With includeBookmarks, only unpublished bookmarks are removed, so published ones stay on
         /// disk. With neither flag, the folder is left untouched.
         /// </summary>
-        private void CleanBookmarks(string appFolder, bool allBokmarks, bool includeBookmarks)
+        private void CleanBookmarks(string appFolder, bool allBookmarks, bool includeBookmarks)
         {
             var bookmarkDir = appFolder.Cd("Bookmarks");
             if (!Directory.Exists(bookmarkDir))
@@ -1475,7 +1473,7 @@ namespace QopsModule
                 return;
             }
 
-            if (allBokmarks)
+            if (allBookmarks)
             {
                 Directory.Delete(bookmarkDir, true);
                 return;
@@ -1635,7 +1633,7 @@ namespace QopsModule
                     hookHelper?.StartBeforeScriptInLoop(con.GetDictionary(path));
                     Directory.CreateDirectory(path);
                     var dataConnectionPath = path.Cd(con.Name + FileExtension);
-                    AddPropertiesFromSerialized((IDataConnection)con, dataConnectionPath, server, _serializationService);
+                    AddPropertiesFromSerialized(con, dataConnectionPath, server, _serializationService);
                     var json = _serializationService.Serialize(con.ToQopsDataConnection(server));
                     // The previous file is read before it is deleted, which keeps other-server
                     // properties.
@@ -1664,8 +1662,8 @@ namespace QopsModule
 
         public virtual void SaveDimensions(IEnumerable<QsDimesion> dimensions)
         {
-            var DimensionsSubPath = _rootPath.Cd("Dimensions");
-            Directory.CreateDirectory(DimensionsSubPath);
+            var dimensionsSubPath = _rootPath.Cd("Dimensions");
+            Directory.CreateDirectory(dimensionsSubPath);
 
             if (dimensions == null)
             {
@@ -1674,11 +1672,11 @@ namespace QopsModule
 
             foreach (var dimension in dimensions)
             {
-                var dimensionStringPath = DimensionsSubPath.Cd(dimension.Id).Cd("dimension" + FileExtension);
+                var dimensionStringPath = dimensionsSubPath.Cd(dimension.Id).Cd("dimension" + FileExtension);
 
-                if (!Directory.Exists(DimensionsSubPath.Cd(dimension.Id)))
+                if (!Directory.Exists(dimensionsSubPath.Cd(dimension.Id)))
                 {
-                    Directory.CreateDirectory(DimensionsSubPath.Cd(dimension.Id));
+                    Directory.CreateDirectory(dimensionsSubPath.Cd(dimension.Id));
                 }
 
                 WriteWithRetries(dimensionStringPath, dimension, _eolStyle);
@@ -1826,8 +1824,8 @@ namespace QopsModule
                     var extPropertiesPath = renamed ? extensionsDir.Cd(originalName + ".local" + _serializationService.FileExtension) : extensionsDir.Cd(originalName + _serializationService.FileExtension);
                     _logger.LogDebug("Saving extension metadata " + extPropertiesPath);
                     AddPropertiesFromSerialized(extension, extPropertiesPath, server, _serializationService);
-                    var extension2 = extension.ToSenseExtension(server);
-                    var extString = _serializationService.Serialize(extension2);
+                    var senseExtension = extension.ToSenseExtension(server);
+                    var extString = _serializationService.Serialize(senseExtension);
                     WriteWithRetries(extPropertiesPath, extString, _eolStyle);
 
                     // A copy of the same file in the other format (json/yaml) is deleted, so that
@@ -1842,7 +1840,7 @@ namespace QopsModule
                     {
                         var originalExtPropertiesPath = extensionsDir.Cd(originalName + _serializationService.FileExtension);
                         var json = _serializationService.Deserialize<Dictionary<string, object>>(File.ReadAllText(originalExtPropertiesPath));
-                        json["Properties"] = extension2.Properties;
+                        json["Properties"] = senseExtension.Properties;
                         WriteWithRetries(originalExtPropertiesPath, _serializationService.Serialize(json), _eolStyle);
                     }
                 }
@@ -2303,10 +2301,10 @@ namespace QopsModule
                 {
                     // _rootPath is the temp folder at this point, so swapping it for AppFolderPath
                     // gives the matching path in the real project.
-                    var oldStructureSheoperties = sheetStringPath.Replace(_rootPath, AppFolderPath);
-                    if (File.Exists(oldStructureSheoperties))
+                    var existingSheetPath = sheetStringPath.Replace(_rootPath, AppFolderPath);
+                    if (File.Exists(existingSheetPath))
                     {
-                        var props = _serializationService.Deserialize<QSSheetAndWidgets>(File.ReadAllText(oldStructureSheoperties));
+                        var props = _serializationService.Deserialize<QSSheetAndWidgets>(File.ReadAllText(existingSheetPath));
                         sheet.Sheet.Published = props.Sheet.Published;
                     }
                     else
@@ -2349,9 +2347,9 @@ namespace QopsModule
 
             foreach (var qsStory in stories)
             {
-                var snapshotStringPath = storiesSubPath.Cd(qsStory.Id + FileExtension);
+                var storyStringPath = storiesSubPath.Cd(qsStory.Id + FileExtension);
                 qsStory.PropertiesJson = null;
-                WriteWithRetries(snapshotStringPath, _serializationService.Serialize(qsStory), _eolStyle);
+                WriteWithRetries(storyStringPath, _serializationService.Serialize(qsStory), _eolStyle);
             }
 
             _logger.LogInformation(" Written stories");
@@ -2370,16 +2368,16 @@ namespace QopsModule
 
             _logger.LogInformation($"Found {tags.Count} tags");
             var counter = 0;
-            foreach (var qtags in tags)
+            foreach (var tag in tags)
             {
                 try
                 {
-                    _logger.LogInformation($"[{++counter}/{tags.Count}] Getting tag {qtags.Name}");
-                    string targetFolder = tagsSubFolder.Cd(qtags.Name);
+                    _logger.LogInformation($"[{++counter}/{tags.Count}] Getting tag {tag.Name}");
+                    string targetFolder = tagsSubFolder.Cd(tag.Name);
                     Directory.CreateDirectory(targetFolder);
 
-                    string jsonPath = targetFolder.Cd(qtags.Name + FileExtension);
-                    WriteWithRetries(jsonPath, _serializationService.Serialize(qtags), _eolStyle);
+                    string jsonPath = targetFolder.Cd(tag.Name + FileExtension);
+                    WriteWithRetries(jsonPath, _serializationService.Serialize(tag), _eolStyle);
                 }
                 catch (Exception ex)
                 {
@@ -2404,30 +2402,30 @@ namespace QopsModule
             _logger.LogInformation($"Found {tags.Count} tags");
             var result = new List<ExtensionResult>();
             var counter = 0;
-            foreach (var qtags in tags)
+            foreach (var tag in tags)
             {
-                var path = tagsSubFolder.Cd(GetSafeFilename(qtags.Name));
+                var path = tagsSubFolder.Cd(GetSafeFilename(tag.Name));
                 try
                 {
-                    hookHelper?.StartBeforeScriptInLoop(qtags.GetDictionary(path));
-                    _logger.LogInformation($"[{++counter}/{tags.Count}] Getting tag {qtags.Name}");
+                    hookHelper?.StartBeforeScriptInLoop(tag.GetDictionary(path));
+                    _logger.LogInformation($"[{++counter}/{tags.Count}] Getting tag {tag.Name}");
                     Directory.CreateDirectory(path);
                     foreach (string file in Directory.GetFiles(path))
                     {
                         File.Delete(file);
                     }
 
-                    string jsonPath = path.Cd(GetSafeFilename(qtags.Name + FileExtension));
-                    WriteWithRetries(jsonPath, _serializationService.Serialize(qtags), _eolStyle);
-                    result.Add(qtags.GetActionResult("Done"));
-                    hookHelper?.StartAfterScriptInLoop(qtags.GetDictionary(path, "Done"));
+                    string jsonPath = path.Cd(GetSafeFilename(tag.Name + FileExtension));
+                    WriteWithRetries(jsonPath, _serializationService.Serialize(tag), _eolStyle);
+                    result.Add(tag.GetActionResult("Done"));
+                    hookHelper?.StartAfterScriptInLoop(tag.GetDictionary(path, "Done"));
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex.Message);
                     _logger.LogDebug(ex);
-                    result.Add(qtags.GetActionResult("Failed"));
-                    hookHelper?.StartAfterScriptInLoop(qtags.GetDictionary(path, "Failed"));
+                    result.Add(tag.GetActionResult("Failed"));
+                    hookHelper?.StartAfterScriptInLoop(tag.GetDictionary(path, "Failed"));
                     return result;
                 }
             }
@@ -2458,7 +2456,7 @@ namespace QopsModule
         private bool CheckProjectStructure(string path)
         {
             var scriptPath = path.Cd("Script.qvs");
-            var prjPath = path.Cd($"App"+ FileExtension);
+            var appPath = path.Cd($"App"+ FileExtension);
             var variablePath = path.Cd("Variables");
             var sheetsPath = path.Cd("Sheets");
             var dimensionPath = path.Cd("Dimensions");
@@ -2470,7 +2468,7 @@ namespace QopsModule
                                     measurePath,
                                     extensionsPath);
 
-            if (File.Exists(prjPath)
+            if (File.Exists(appPath)
                 && File.Exists(scriptPath)
                 && Directory.Exists(variablePath)
                 && Directory.Exists(sheetsPath)
@@ -2484,9 +2482,9 @@ namespace QopsModule
             return false;
         }
 
-        private static void CreateFoldersIfNotExists(params string[] pathes)
+        private static void CreateFoldersIfNotExists(params string[] paths)
         {
-            foreach (var path in pathes)
+            foreach (var path in paths)
             {
                 if (!Directory.Exists(path))
                 {
@@ -2576,7 +2574,7 @@ namespace QopsModule
             }
         }
 
-        private void AddCustomProppertiesToMapping(IEnumerable<string> customPropertiesNames, string server)
+        private void AddCustomPropertiesToMapping(IEnumerable<string> customPropertiesNames, string server)
         {
             var customPropName = "CustomPropertiesMapper." + FileExtension;
             var customPropsMapperPath = Path.Combine(_rootPath, "CustomProperties", customPropName);
@@ -2615,27 +2613,27 @@ namespace QopsModule
             _logger.LogInformation("Working with " + oldName + FileExtension);
             string extensionJson = File.ReadAllText(extensionPath.Cd(oldName + FileExtension))
                 .Replace(oldName + ".qext", newName + ".qext");
-            QrsExtensionFull jObj;
+            QrsExtensionFull extension;
             if (IsLegacyStructure(extensionJson, _serializationService))
             {
-                jObj = _serializationService.Deserialize<QrsExtensionFull>(extensionJson);
+                extension = _serializationService.Deserialize<QrsExtensionFull>(extensionJson);
             }
             else
             {
                 try
                 {
-                    jObj = _serializationService.Deserialize<QlikSenseExtension>(extensionJson).ToQrsExtension();
+                    extension = _serializationService.Deserialize<QlikSenseExtension>(extensionJson).ToQrsExtension();
                 }
                 catch
                 {
-                    jObj = _serializationService.Deserialize<LegacyQlikSenseExtension>(extensionJson).ToQrsExtension();
+                    extension = _serializationService.Deserialize<LegacyQlikSenseExtension>(extensionJson).ToQrsExtension();
                 }
             }
 
-            _logger.LogDebug("\n\"name\": \"" + jObj.Name + "\", ");
-            jObj.Name = newName;
-            _logger.LogDebug("\n\"name\": \"" + jObj.Name + "\", ");
-            WriteWithRetries(extensionPath.Cd(oldName+ FileExtension), _serializationService.Serialize(jObj.ToSenseExtension(currentServer)), _eolStyle);
+            _logger.LogDebug("\n\"name\": \"" + extension.Name + "\", ");
+            extension.Name = newName;
+            _logger.LogDebug("\n\"name\": \"" + extension.Name + "\", ");
+            WriteWithRetries(extensionPath.Cd(oldName+ FileExtension), _serializationService.Serialize(extension.ToSenseExtension(currentServer)), _eolStyle);
         }
 
         private void ChangeExtensionQextFile(string oldName, string newName, string qextPath)
@@ -2684,13 +2682,13 @@ namespace QopsModule
         /// An empty folder reports true to its parent, which then writes a .gitkeep into it. This
         /// makes that folder non-empty, but the parent's own result was already decided.
         /// </summary>
-        private bool IsDirectoryEmpty(string path)
+        private bool CreateGitKeepsInEmptyDirs(string path)
         {
             var empty = true;
 
             foreach (var subDirectory in Directory.EnumerateDirectories(path))
             {
-                if (IsDirectoryEmpty(subDirectory))
+                if (CreateGitKeepsInEmptyDirs(subDirectory))
                 {
                     File.WriteAllText(subDirectory.Cd(".gitkeep"), "");
                 }
@@ -2717,7 +2715,7 @@ namespace QopsModule
         /// When the parent widget lists Children ids, those ids decide the order and set of child
         /// folders that are read. Otherwise every subfolder is read in file-system order.
         /// </summary>
-        private List<QSWidget> LoadQsWidgets(string path, Logger Logger, QSWidget parent = null)
+        private List<QSWidget> LoadQsWidgets(string path, Logger logger, QSWidget parent = null)
         {
             var qsWidgets = new List<QSWidget>();
 
@@ -2726,17 +2724,17 @@ namespace QopsModule
                 return qsWidgets;
             }
 
-            IEnumerable<string> widTreegets = Directory.GetDirectories(path, "*", SearchOption.TopDirectoryOnly).Select(Path.GetFileName);
+            IEnumerable<string> widgetFolders = Directory.GetDirectories(path, "*", SearchOption.TopDirectoryOnly).Select(Path.GetFileName);
 
             if (parent != null && parent.Children != null && parent.Children.Any())
             {
-                widTreegets = parent.Children;
+                widgetFolders = parent.Children;
             }
 
-            foreach (var widTreget in widTreegets)
+            foreach (var widgetFolder in widgetFolders)
             {
-                Logger.LogDebug("Reading widget" + widTreget);
-                var widgetFilePath = path.Cd(widTreget).Cd("widget" + FileExtension);
+                logger.LogDebug("Reading widget" + widgetFolder);
+                var widgetFilePath = path.Cd(widgetFolder).Cd("widget" + FileExtension);
                 if (File.Exists(widgetFilePath))
                 {
                     var widgetText = ReadAndReplace(widgetFilePath);
@@ -2748,12 +2746,12 @@ namespace QopsModule
                     }
                     QSWidget widget = _serializationService.Deserialize<QSWidget>(widgetText);
 
-                    var widgetPath = path.Cd(widTreget);
-                    var children = LoadQsWidgets(widgetPath, Logger, widget);
+                    var widgetPath = path.Cd(widgetFolder);
+                    var children = LoadQsWidgets(widgetPath, logger, widget);
 
                     widget.ChildrenFull = children;
                     qsWidgets.Add(widget);
-                    Logger.LogDebug("Finished reading widget " + widTreget);
+                    logger.LogDebug("Finished reading widget " + widgetFolder);
                 }
             }
 
@@ -2766,16 +2764,16 @@ namespace QopsModule
         /// </summary>
         public static string GetUpdatedWidgetStructure(string widgetText)
         {
-            var wid = JsonConvert.DeserializeObject<JObject>(widgetText);
+            var widgetObject = JsonConvert.DeserializeObject<JObject>(widgetText);
 
-            var children = (JArray)wid["Children"];
+            var children = (JArray)widgetObject["Children"];
             if (children.Any())
             {
                 try
                 {
-                    var result = children.Select(x => x["Id"]).ToList();
-                    wid["Children"] = JArray.FromObject(result);
-                    widgetText = JsonConvert.SerializeObject(wid, Formatting.Indented);
+                    var childIds = children.Select(x => x["Id"]).ToList();
+                    widgetObject["Children"] = JArray.FromObject(childIds);
+                    widgetText = JsonConvert.SerializeObject(widgetObject, Formatting.Indented);
                 }
                 catch { }
             }
@@ -2891,16 +2889,16 @@ namespace QopsModule
             var files = Directory.GetFiles(dir, searchPattern);
             foreach (var file in files)
             {
-                var json = File.ReadAllText(file);
+                var text = File.ReadAllText(file);
                 if (isYaml)
                 {
-                    var entity = JsonConvert.DeserializeObject<T>(json);
+                    var entity = JsonConvert.DeserializeObject<T>(text);
                     var yamlText = service.Serialize(entity, false);
                     ReplaceFile(file, yamlText, yamlExt);
                 }
                 else
                 {
-                    var entity = service.Deserialize<T>(json);
+                    var entity = service.Deserialize<T>(text);
                     var jsonText = service.SerializeToJson(entity);
                     ReplaceFile(file, jsonText, jsonExt);
                 }
