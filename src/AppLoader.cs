@@ -424,9 +424,9 @@ namespace QopsModule
             return LoadObjects<QsMeasure>(MeasuresDirPath, "measure", false);
         }
 
-        public virtual IEnumerable<QsDimesion> LoadDimensions()
+        public virtual IEnumerable<QsDimension> LoadDimensions()
         {
-            return LoadObjects<QsDimesion>(DimensionsDirPath, "dimension", false);
+            return LoadObjects<QsDimension>(DimensionsDirPath, "dimension", false);
         }
 
         public virtual IEnumerable<QSBookmark> LoadBookmarks(bool allBookmarks)

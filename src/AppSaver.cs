@@ -486,7 +486,7 @@ namespace QopsModule
             _logger.LogInformation($"Written {variables.Count()} variables");
         }
 
-        public virtual void SaveDimensions(IEnumerable<QsDimesion> dimensions)
+        public virtual void SaveDimensions(IEnumerable<QsDimension> dimensions)
         {
             SaveAppObject(dimensions, TempDimensionsDirPath);
             _logger.LogInformation($"Written {dimensions.Count()} dimensions");

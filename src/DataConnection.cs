@@ -5,13 +5,13 @@ namespace QopsModule
 {
     public class DataConnection : QrsDataConnectionInfo
     {
-        public IEnumerable<QlikSensePropery> Properties { get; set; }
+        public IEnumerable<QlikSenseProperty> Properties { get; set; }
 
         public QrsDataConnectionFull ToQrsDataConnection()
         {
             List<QopsCustomProperty> prop = new List<QopsCustomProperty>();
             List<Tag> tags = new List<Tag>();
-            foreach (var item in Properties ?? Enumerable.Empty<QlikSensePropery>())
+            foreach (var item in Properties ?? Enumerable.Empty<QlikSenseProperty>())
             {
                 foreach (var custom in item.customProperties)
                 {

@@ -107,10 +107,10 @@ namespace QopsModule
             return app;
         }
 
-        public virtual IEnumerable<QsDimesion> LoadDimensions()
+        public virtual IEnumerable<QsDimension> LoadDimensions()
         {
             var dimensionPath = _rootPath + @"Dimensions\";
-            var dimensions = new List<QsDimesion>();
+            var dimensions = new List<QsDimension>();
 
             if (Directory.Exists(dimensionPath))
             {
@@ -120,7 +120,7 @@ namespace QopsModule
                     if (dim.ToLower().EndsWith(FileExtension) && !dim.ToLower().EndsWith($"-data{FileExtension}"))
                     {
                         var dimString = File.ReadAllText(dim);
-                        var qsDim = SerializationService.Deserialize<QsDimesion>(dimString);
+                        var qsDim = SerializationService.Deserialize<QsDimension>(dimString);
 
                         var dataPath = dim.Replace(FileExtension, $"-data{FileExtension}");
                         if (!File.Exists(dataPath))
@@ -507,7 +507,7 @@ namespace QopsModule
             this.SaveSelections(app.Selections);
         }
 
-        public virtual void SaveDimensions(IEnumerable<QsDimesion> dimensions)
+        public virtual void SaveDimensions(IEnumerable<QsDimension> dimensions)
         {
             var dimensionPath = _rootPath + @"Dimensions\";
             Directory.CreateDirectory(dimensionPath);

@@ -18,7 +18,7 @@ namespace QopsModule
 
         public string QOpsVersion = QopsVersion.GetMajorVersion();
 
-        public IEnumerable<QlikSensePropery> Properties { get; set; }
+        public IEnumerable<QlikSenseProperty> Properties { get; set; }
 
         /// <summary>
         /// Flattens per-server properties into one list: each custom property value becomes its own
@@ -30,7 +30,7 @@ namespace QopsModule
         {
             List<QopsCustomProperty> customProperties = new List<QopsCustomProperty>();
             List<Tag> tags = new List<Tag>();
-            foreach (var property in Properties ?? Enumerable.Empty<QlikSensePropery>())
+            foreach (var property in Properties ?? Enumerable.Empty<QlikSenseProperty>())
             {
                 foreach (var property2 in property.customProperties)
                 {
@@ -93,8 +93,8 @@ namespace QopsModule
         /// Tag objects are reduced to their names; privileges and ids are dropped in this
         /// conversion.
         /// </summary>
-        public QlikSensePropery ToProperty() {
-            return new QlikSensePropery {
+        public QlikSenseProperty ToProperty() {
+            return new QlikSenseProperty {
                 server = server,
                 customProperties = customProperties,
                 tags = tags.Select( x => x.Name).ToArray()
@@ -108,12 +108,12 @@ namespace QopsModule
         public IEnumerable<QlikSenseTag> tags { get; set; } = Array.Empty<QlikSenseTag>();
     }
 
-    public class QlikSensePropery
+    public class QlikSenseProperty
     {
         /// <summary>
         /// Gives one entry per value per server, in the same shape that ToQrsExtension builds.
         /// </summary>
-        public static IEnumerable<QopsCustomProperty> GetQopsCustomProperties(IEnumerable<QlikSensePropery> properies)
+        public static IEnumerable<QopsCustomProperty> GetQopsCustomProperties(IEnumerable<QlikSenseProperty> properies)
         {
             List<QopsCustomProperty> customProperties = new List<QopsCustomProperty>();
             foreach (var property in properies)
@@ -133,7 +133,7 @@ namespace QopsModule
         /// <summary>
         /// Gives one Tag per tag name per server; duplicate names across servers are kept.
         /// </summary>
-        public static IEnumerable<Tag> GetTags(IEnumerable<QlikSensePropery> properies)
+        public static IEnumerable<Tag> GetTags(IEnumerable<QlikSenseProperty> properies)
         {
             List<Tag> tags = new List<Tag>();
             foreach (var property in properies)

@@ -958,7 +958,7 @@ namespace QopsModule
                         var allInfos = app.GetAllInfos().ToList();
 
                         var dimensions = app.GetDimensionList().Items.AsParallel()
-                            .Select(x => app.GetGenericDimension(x.Info.Id)).Select(QsDimesion.Create);
+                            .Select(x => app.GetGenericDimension(x.Info.Id)).Select(QsDimension.Create);
                         var measures = app.GetMeasureList().Items.AsParallel()
                             .Select(x => app.GetMeasure(x.Info.Id)).Select(QsMeasure.Create);
                         var mesterObjects = app.GetMasterObjectList().Items.AsParallel().Select(x =>

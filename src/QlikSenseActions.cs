@@ -886,7 +886,7 @@ namespace QopsModule
                                 var entries = app.GetAllInfos().ToList();
 
                                 var dims = app.GetDimensionList().Layout.DimensionList.Items
-                                    .AsParallel().Select(x => app.GetGenericDimension(x.Info.Id)).Select(ax => QsDimesion.Create(ax)).ToList();
+                                    .AsParallel().Select(x => app.GetGenericDimension(x.Info.Id)).Select(ax => QsDimension.Create(ax)).ToList();
                                 var measures = app.GetMeasureList().Layout.MeasureList.Items
                                     .AsParallel().Select(x => app.GetGenericMeasure(x.Info.Id)).Select(ax => QsMeasure.Create(ax)).ToList();
                                 var masterObjects = app.GetMasterObjectList().Layout.AppObjectList.Items

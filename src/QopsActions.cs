@@ -1115,7 +1115,7 @@ namespace QopsModule
                 Logger.LogInformation("Deleting dimension " + dimension.Info.Id);
                 app.DestroyGenericDimension(dimension.Info.Id);
             }
-            foreach (QsDimesion dimension in qsApp.Dimensions?.Where(x => x.ShouldProcess))
+            foreach (QsDimension dimension in qsApp.Dimensions?.Where(x => x.ShouldProcess))
             {
                 if (dimensions.Any(x => x.Info.Id == dimension.Id))
                 {

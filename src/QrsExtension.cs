@@ -31,9 +31,9 @@ namespace QopsModule
         /// de-duplicated and sorted by Name, and the entries are ordered by server. Empty inputs
         /// give an empty list. Null inputs throw when they are enumerated.
         /// </summary>
-        public static IEnumerable<QlikSensePropery> ToProperties(IEnumerable<Tag> tags, IEnumerable<QopsCustomProperty> customProperties, string currentServer)
+        public static IEnumerable<QlikSenseProperty> ToProperties(IEnumerable<Tag> tags, IEnumerable<QopsCustomProperty> customProperties, string currentServer)
         {
-            var result = new List<QlikSensePropery>();
+            var result = new List<QlikSenseProperty>();
 
             var groups = customProperties.GroupBy(x => x.server);
 
@@ -55,7 +55,7 @@ namespace QopsModule
                     _customProperties.Add(extendsionCustomProperty);
                 }
 
-                result.Add(new QlikSensePropery
+                result.Add(new QlikSenseProperty
                 {
                     server = server,
                     customProperties = _customProperties.OrderBy(x => x.name),
@@ -95,7 +95,7 @@ namespace QopsModule
                 {
                     // A server that has tags but no custom properties gets a new entry of its
                     // own. That entry has tags and no customProperties.
-                    result.Add(new QlikSensePropery
+                    result.Add(new QlikSenseProperty
                     {
                         server = server,
                         tags = _tags,
@@ -494,7 +494,7 @@ namespace QopsModule
     {
         public IEnumerable<QopsModule.Dtos.QlikSense.QSBookmark> Bookmarks { get; set; }
 
-        public IEnumerable<QsDimesion> Dimensions { get; set; }
+        public IEnumerable<QsDimension> Dimensions { get; set; }
 
         public IEnumerable<QopsExtension> Extensions { get; set; }
 
@@ -575,7 +575,7 @@ namespace QopsModule
         public string Space { get; set; }
         public string ThumbnailUrl { get; set; }
         internal string prjPath { get; set; }
-        public List<QlikSensePropery> Properties { get; set; } = new List<QlikSensePropery>();
+        public List<QlikSenseProperty> Properties { get; set; } = new List<QlikSenseProperty>();
 
         public override string ToString()
         {

@@ -575,14 +575,14 @@ namespace QopsModule
                         QopsCustomProperty[] properties = Array.Empty<QopsCustomProperty>();
                         if (!skipCustomProperties)
                         {
-                            properties = QlikSensePropery.GetQopsCustomProperties(sextension.Properties).ToArray();
+                            properties = QlikSenseProperty.GetQopsCustomProperties(sextension.Properties).ToArray();
                         }
                         else if (exist?.customProperties?.Any() == true)
                         {
                             exist.customProperties.ForEach(c => c.server = Config.GetHost());
                             properties = exist?.customProperties?.ToArray() ?? Array.Empty<QopsCustomProperty>();
                         }
-                        json = AddProperties(json, properties, QlikSensePropery.GetTags(sextension.Properties));
+                        json = AddProperties(json, properties, QlikSenseProperty.GetTags(sextension.Properties));
                         var id = ((string)JsonConvert.DeserializeObject<JObject>(json)["id"]);
                         MakeRequest(QrsUrl, "/qrs/extension/" + id, "", "PUT", json);
                     }
@@ -1516,10 +1516,10 @@ namespace QopsModule
             }
         }
 
-        public void PutApp(string id, IEnumerable<QlikSensePropery> properties)
+        public void PutApp(string id, IEnumerable<QlikSenseProperty> properties)
         {
             var code = MakeRequest(QrsUrl, "/qrs/app/" + id, "", "Get").Body;
-            code = AddProperties(code, QlikSensePropery.GetQopsCustomProperties(properties), QlikSensePropery.GetTags(properties));
+            code = AddProperties(code, QlikSenseProperty.GetQopsCustomProperties(properties), QlikSenseProperty.GetTags(properties));
             PutApp(code, id);
         }
 

@@ -545,10 +545,10 @@ namespace QopsModule
             return connections;
         }
 
-        public virtual IEnumerable<QsDimesion> LoadDimensions()
+        public virtual IEnumerable<QsDimension> LoadDimensions()
         {
             var dimensionsSubPath = _rootPath.Cd("Dimensions");
-            var dimensions = new List<QsDimesion>();
+            var dimensions = new List<QsDimension>();
 
             if (!Directory.Exists(dimensionsSubPath))
             {
@@ -570,7 +570,7 @@ namespace QopsModule
                         // Filtered-out items are still returned as stubs with ShouldProcess false,
                         // with the Id taken from the folder name. This lets later steps tell
                         // "skip" apart from "deleted".
-                        dimensions.Add(new QsDimesion
+                        dimensions.Add(new QsDimension
                         {
                             Id = new DirectoryInfo(dimensionStringPath).Parent.Name,
                             ShouldProcess = false
@@ -579,7 +579,7 @@ namespace QopsModule
                     }
                     string dimensionString = ReadAndReplace(dimensionStringPath);
 
-                    QsDimesion dimension = _serializationService.Deserialize<QsDimesion>(dimensionString);
+                    QsDimension dimension = _serializationService.Deserialize<QsDimension>(dimensionString);
                     dimensions.Add(dimension);
                     _logger.LogDebug("Finished reading dimensions " + dimensionFolderName);
                 }
@@ -1660,7 +1660,7 @@ namespace QopsModule
             return result;
         }
 
-        public virtual void SaveDimensions(IEnumerable<QsDimesion> dimensions)
+        public virtual void SaveDimensions(IEnumerable<QsDimension> dimensions)
         {
             var dimensionsSubPath = _rootPath.Cd("Dimensions");
             Directory.CreateDirectory(dimensionsSubPath);

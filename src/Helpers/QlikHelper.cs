@@ -352,7 +352,7 @@ namespace QopsModule.Helpers
         public LegacySelf self { get; set; }
     }
 
-    public class LegacyLinks1
+    public class LegacyItemLinks
     {
         public LegacySelf collections { get; set; }
         public LegacySelf open { get; set; }

@@ -50,7 +50,7 @@ namespace QopsModule.Helpers
         public string creatorId { get; set; }
         public string id { get; set; }
         public bool isFavorited { get; set; }
-        public LegacyLinks1 links { get; set; }
+        public LegacyItemLinks links { get; set; }
         public LegacyMeta meta { get; set; }
         public string name { get; set; }
         public string ownerId { get; set; }

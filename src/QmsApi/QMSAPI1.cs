@@ -754,7 +754,7 @@ namespace QopsModule {
         /// Loads all dimensions
         /// </summary>
         /// <returns>The local dimensions</returns>
-        System.Collections.Generic.IEnumerable<QsDimesion> LoadDimensions();
+        System.Collections.Generic.IEnumerable<QsDimension> LoadDimensions();
 
         /// <summary>
         /// Loads the library content
@@ -834,7 +834,7 @@ namespace QopsModule {
         /// Saves local dimensions from the set of defintions
         /// </summary>
         /// <param name="dimensions">The dimensions from the Qlik Sense Engine API</param>
-        void SaveDimensions(System.Collections.Generic.IEnumerable<QopsModule.QsDimesion> dimensions);
+        void SaveDimensions(System.Collections.Generic.IEnumerable<QopsModule.QsDimension> dimensions);
 
         /// <summary>
         /// Saved the given extensions to the local development folder

@@ -179,7 +179,7 @@ namespace QopsModule.Tests
                 using ILocation location = actions.ConnectProtected();
                 using IApp app = location.App(location.GetAppIdentifiers().Single(x => x.AppName == "Prep Sales"));
                 AddSheet(actions, app, cmdlet.RootDir);
-                app.CreateGenericDimension(new QsDimesion { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
+                app.CreateGenericDimension(new QsDimension { Properties = Json("{\"qInfo\":{\"qId\":\"d1\",\"qType\":\"dimension\"},\"qDim\":{\"qFieldDefs\":[\"X\"]},\"qMetaDef\":{\"title\":\"Region\"}}") }.ToProperties());
                 app.CreateGenericBookmark(new QopsModule.Dtos.QlikSense.QSBookmark { Properties = Json("{\"qInfo\":{\"qId\":\"b1\",\"qType\":\"bookmark\"},\"qMetaDef\":{\"title\":\"My view\"}}") }.ToProperties());
                 var properties = app.GetAppProperties();
                 properties.Set("description", "Sales of the year");

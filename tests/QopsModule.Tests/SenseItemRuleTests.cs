@@ -56,9 +56,9 @@ namespace QopsModule.Tests
                 Name = "Nightly",
                 Properties = new[]
                 {
-                    new QlikSensePropery { server = "prod", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Red", "Blue" } } }, tags = new[] { "Core" } },
-                    new QlikSensePropery { server = "test", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Green" } } } },
-                    new QlikSensePropery { server = "stage", tags = new[] { "Edge" } }
+                    new QlikSenseProperty { server = "prod", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Red", "Blue" } } }, tags = new[] { "Core" } },
+                    new QlikSenseProperty { server = "test", customProperties = new[] { new ExtensionCustomProperty { name = "Zone", values = new[] { "Green" } } } },
+                    new QlikSenseProperty { server = "stage", tags = new[] { "Edge" } }
                 }
             }.ToQrsReloadTask();
 

@@ -8,7 +8,7 @@ namespace QopsModule.Dtos.QlikSense {
     /// Reload task definition in export form. Custom properties and tags are grouped per server.
     /// </summary>
     public class ReloadTask : QlikSenseBaseOutputNoId {
-        public IEnumerable<QlikSensePropery> Properties { get; set; }
+        public IEnumerable<QlikSenseProperty> Properties { get; set; }
         /// <summary>
         /// The internal getter keeps Id out of serialization while still letting it be set on
         /// import.

@@ -13,7 +13,7 @@ namespace QopsModule
     /// Snapshot of one app dimension as stored in version control; Properties is the editable tree,
     /// PropertiesJson the text fed back to the engine.
     /// </summary>
-    public class QsDimesion : ComparableObjectBase, IAppObject
+    public class QsDimension : ComparableObjectBase, IAppObject
     {
         public string Id { get; set; }
         public string Name { get; set; }
@@ -29,11 +29,11 @@ namespace QopsModule
         /// Properties and PropertiesJson start from the same parsed tree, so an unedited object
         /// round-trips to the same JSON.
         /// </summary>
-        public static QsDimesion Create(IGenericDimension dimension)
+        public static QsDimension Create(IGenericDimension dimension)
         {
             var converter = new ExpandoObjectConverter();
             var expandoObject = JsonConvert.DeserializeObject<ExpandoObject>(dimension.Properties.ToString(), converter);
-            return new QsDimesion
+            return new QsDimension
             {
                 Id = dimension.Id,
                 Name = dimension.Layout.Meta.Name,
