@@ -125,7 +125,7 @@ namespace QopsModule
             var sheets = LoadSheets();
             var app = new QSApp
             {
-                Properites = appProps,
+                Properties = appProps,
                 LocalProperties = localAppProps,
                 Script = script,
                 SheetAndWidgets = sheets,

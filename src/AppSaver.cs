@@ -298,7 +298,7 @@ namespace QopsModule
             var saveActions = new List<Action>
     {
         () => SaveScript(_app.Script),
-        () => SaveAppProperties(_app.Properites),
+        () => SaveAppProperties(_app.Properties),
         () => SaveAppLocalProperties(_app.LocalProperties),
         () => SaveVariables(_app.Variables),
         () => SaveDimensions(_app.Dimensions),

@@ -71,7 +71,7 @@ namespace QopsModule
             var localProperties = LoadLocalProperties(_rootPath);
             if (_loadOnlyProps)
             {
-                return new QSApp { Properites = props, LocalProperties = localProperties };
+                return new QSApp { Properties = props, LocalProperties = localProperties };
             }
             
             var variables = LoadVariables();
@@ -89,7 +89,7 @@ namespace QopsModule
 
             var app = new QSApp
             {
-                Properites = props,
+                Properties = props,
                 LocalProperties = localProperties,
                 Script = script,
                 SheetAndWidgets = sheets,
@@ -488,7 +488,7 @@ namespace QopsModule
             var scriptPath = _rootPath + @"Script.qvs";
             File.WriteAllText(scriptPath, app.Script ?? "");
             Logger.LogInformation(@" Written script");
-            SaveProperties(app.Properites);
+            SaveProperties(app.Properties);
             SaveLocalProperties(app.LocalProperties);
 
             SaveVariables(app.Variables);

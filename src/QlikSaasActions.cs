@@ -107,9 +107,9 @@ namespace QopsModule
         {
             string ownerIdToSet = null;
             var currentUserId = qlikHelper.GetCurrentUserId();
-            if (currentUserId != qsApp.Properites.Owner.ownerId && publish)
+            if (currentUserId != qsApp.Properties.Owner.ownerId && publish)
             {
-                ownerIdToSet = qsApp.Properites.Owner.ownerId;
+                ownerIdToSet = qsApp.Properties.Owner.ownerId;
             }
             else if (ownerToSet != null && !publish)
             {
@@ -423,7 +423,7 @@ namespace QopsModule
                         // into the build; otherwise every sheet is written. Unapproved sheets are
                         // added later, once the published target id is known.
                         SetAppSheets(app, 
-                            qsApp.SheetAndWidgets.Where(x => x.Sheet.Approved || !qsApp.Properites.Published || !publish),
+                            qsApp.SheetAndWidgets.Where(x => x.Sheet.Approved || !qsApp.Properties.Published || !publish),
                             useLocalExtensions, RootDir);
                         SetAppScript(app, qsApp, appInplace);
 
@@ -439,9 +439,9 @@ namespace QopsModule
                             // An app with a space that is not yet published is moved into the
                             // space as a shared app. Published apps have their sheets published
                             // and go through PublishApp.
-                            if (!string.IsNullOrEmpty(qsApp.Properites.Space) && !qsApp.Properites.Published)
+                            if (!string.IsNullOrEmpty(qsApp.Properties.Space) && !qsApp.Properties.Published)
                             {
-                                qlikSaasHelper.SetAppSpace(appId.AppId, qsApp.Properites.Space);
+                                qlikSaasHelper.SetAppSpace(appId.AppId, qsApp.Properties.Space);
                                 RestoreSheetsState(app, qsApp.SheetAndWidgets, true);
                                 SetAppOwner(qsApp, publish, baseApp.Id, qlikSaasHelper, ownerToSet);
                                 RestoreSheetsOwnership(qlikSaasHelper, app, qsApp);
@@ -459,7 +459,7 @@ namespace QopsModule
                             // PublishApp replaces baseApp.Id with the id of the app in the space,
                             // replaced or newly published. When nothing was published the ids
                             // still match, so unapproved sheets go into the app that is open now.
-                            if (baseApp.Id == appId.AppId && qsApp.Properites.Published)
+                            if (baseApp.Id == appId.AppId && qsApp.Properties.Published)
                             {
                               
                                 SetAppSheets(
@@ -480,7 +480,7 @@ namespace QopsModule
                     // After a publish, baseApp.Id points at the app in the space, so that
                     // app is opened separately to receive the unapproved sheets, their state and
                     // the ownership.
-                    if (publish && baseApp.Id != appId.AppId && qsApp.Properites.Published)
+                    if (publish && baseApp.Id != appId.AppId && qsApp.Properties.Published)
                     {
                         using (var app = qlikenginelocation.App(baseApp.Id, null, true))
                         {
@@ -564,21 +564,21 @@ namespace QopsModule
         /// </summary>
         private void PublishApp(QSApp qsApp, QcsLocation location, QlikSaasHelper qlikHelper, IAppIdentifier appId, string prjPath, QlikSenseBaseOutput baseApp)
         {
-            if (!string.IsNullOrEmpty(qsApp.Properites.Space) && qsApp.Properites.Published)
+            if (!string.IsNullOrEmpty(qsApp.Properties.Space) && qsApp.Properties.Published)
             {
                 var spaces = qlikHelper.GetManagedSpaces();
-                var space = spaces.FirstOrDefault(x => x.name == qsApp.Properites.Space);
+                var space = spaces.FirstOrDefault(x => x.name == qsApp.Properties.Space);
                 if (space == null)
                 {
-                    Logger.LogInformation($"Cannot publish app '{qsApp.Properites.Name}' to space '{qsApp.Properites.Space}': space not found. Creating space...");
-                    qlikHelper.CreateSpace(qsApp.Properites.Space);
+                    Logger.LogInformation($"Cannot publish app '{qsApp.Properties.Name}' to space '{qsApp.Properties.Space}': space not found. Creating space...");
+                    qlikHelper.CreateSpace(qsApp.Properties.Space);
                     Logger.LogInformation($"Space creating...");
                     spaces = qlikHelper.GetManagedSpaces();
-                    space = spaces.FirstOrDefault(x => x.name == qsApp.Properites.Space);
+                    space = spaces.FirstOrDefault(x => x.name == qsApp.Properties.Space);
 
                     if (space == null)
                     {
-                        throw new Exception($"Cannot publish app '{qsApp.Properites.Name}' to space '{qsApp.Properites.Space}': Cannot create space. Please, check if you have rights to create spaces.");
+                        throw new Exception($"Cannot publish app '{qsApp.Properties.Name}' to space '{qsApp.Properties.Space}': Cannot create space. Please, check if you have rights to create spaces.");
                     }
 
                     Logger.LogInformation($"Space created...");
@@ -588,7 +588,7 @@ namespace QopsModule
                 // An app of the same name already in the target space is replaced and its id is
                 // kept. Otherwise a new publish is done, and the published app's id is kept and
                 // saved as ReleaseId in the local properties.
-                var senseApp = location.GetAppIdentifiers(qlikHelper).Where(x => x.AppName == qsApp.Properites.Name).Select(x => x.GetSenseAppInfo(qlikHelper)).Where(x => x.Stream == qsApp.Properites.Space).FirstOrDefault();
+                var senseApp = location.GetAppIdentifiers(qlikHelper).Where(x => x.AppName == qsApp.Properties.Name).Select(x => x.GetSenseAppInfo(qlikHelper)).Where(x => x.Stream == qsApp.Properties.Space).FirstOrDefault();
                 if (senseApp != null)
                 {
                     Logger.LogInformation($"Replacing app {senseApp.Id}");
@@ -598,7 +598,7 @@ namespace QopsModule
                 }
                 else
                 {
-                    baseApp.Id = qlikHelper.Publish(appId.AppId, qsApp.Properites.Space, appId.AppName, true);
+                    baseApp.Id = qlikHelper.Publish(appId.AppId, qsApp.Properties.Space, appId.AppName, true);
                     qsApp.LocalProperties.ReleaseId = baseApp.Id;
                     QsFileAdapter.SaveLocalProperties(qsApp?.LocalProperties, prjPath, Logger, SerializationService);
                 }
@@ -888,7 +888,7 @@ namespace QopsModule
                     {
                         appFromFolder = QsFileAdapter.Create(path, Logger, SerializationService, Config.EOLStyle, true, null).Load(skipCustomProperties, null, includeBookmarks, allBookmarks, Config.GetHost(), false, true);
 
-                        Logger.LogInformation($"Working with app: {appFromFolder.Properites.Name}({appFromFolder.Properites.Id}) ");
+                        Logger.LogInformation($"Working with app: {appFromFolder.Properties.Name}({appFromFolder.Properties.Id}) ");
                         var sourceId = appFromFolder?.LocalProperties?.Id;
                         if (sourceId != null)
                         {
@@ -924,13 +924,13 @@ namespace QopsModule
 
                         QSAppProperties localQSApp = null;
 
-                        if (appFromFolder?.LocalProperties != null || appFromFolder?.Properites != null)
+                        if (appFromFolder?.LocalProperties != null || appFromFolder?.Properties != null)
                         {
-                            if (appFromFolder.Properites.Properties.Any())
+                            if (appFromFolder.Properties.Properties.Any())
                             {
                                 // Custom properties from other hosts are kept in the folder, while
                                 // this host's values come from the server.
-                                qsProp.Properties.AddRange(appFromFolder.Properites.Properties.Where(x => x.server != Config.GetHost()));
+                                qsProp.Properties.AddRange(appFromFolder.Properties.Properties.Where(x => x.server != Config.GetHost()));
                             }
                             localQSApp = new QSAppProperties
                             {
@@ -944,7 +944,7 @@ namespace QopsModule
                                 Properties = qsProp.Properties
                             };
 
-                            qsProp = appFromFolder.Properites;
+                            qsProp = appFromFolder.Properties;
                             qsProp.Properties = localQSApp.Properties;
                             qsProp.ThumbnailUrl = localQSApp.ThumbnailUrl;
                             qsProp.Description = localQSApp.Description;
@@ -985,7 +985,7 @@ namespace QopsModule
                         var appToSave = new QSApp
                         {
                             Script = script,
-                            Properites = qsProp,
+                            Properties = qsProp,
                             LocalProperties = localQSApp,
                             Variables = variables,
                             SheetAndWidgets = sheets,

@@ -40,33 +40,33 @@ namespace QopsModule
             {
                 var identifier = app.GetAppIdentifier();
 
-                 if (!string.IsNullOrEmpty(qsApp.Properites.Stream))
+                 if (!string.IsNullOrEmpty(qsApp.Properties.Stream))
                 {
                     var streams = qrsHelper.GetStreamList();
-                    var destStream = streams.FirstOrDefault(x => x.Name == qsApp.Properites.Stream);
+                    var destStream = streams.FirstOrDefault(x => x.Name == qsApp.Properties.Stream);
 
                     if (destStream == null)
                     {
                         Logger.LogInformation(
-                            $"Cannot publish app '{qsApp.Properites.Name}' to stream '{qsApp.Properites.Stream}': stream not found. Creating stream...");
-                        qrsHelper.CreateStream(qsApp.Properites.Stream);
+                            $"Cannot publish app '{qsApp.Properties.Name}' to stream '{qsApp.Properties.Stream}': stream not found. Creating stream...");
+                        qrsHelper.CreateStream(qsApp.Properties.Stream);
                         Logger.LogInformation("Stream creating...");
                         streams = qrsHelper.GetStreamList();
-                        destStream = streams.FirstOrDefault(x => x.Name == qsApp.Properites.Stream);
+                        destStream = streams.FirstOrDefault(x => x.Name == qsApp.Properties.Stream);
 
                         if (destStream == null)
                         {
                             throw new Exception(
-                                $"Cannot publish app '{qsApp.Properites.Name}' to stream '{qsApp.Properites.Stream}': Cannot create stream. Please, check if you have rights to create streams.");
+                                $"Cannot publish app '{qsApp.Properties.Name}' to stream '{qsApp.Properties.Stream}': Cannot create stream. Please, check if you have rights to create streams.");
                         }
 
                         Logger.LogInformation("Stream created...");
                     }
 
                     var senseApp = location.GetAppIdentifiers()
-                        .Where(x => x.AppName == qsApp.Properites.Name)
+                        .Where(x => x.AppName == qsApp.Properties.Name)
                         .Select(x => x.GetSenseAppInfo(qrsHelper))
-                        .FirstOrDefault(x => x.Stream == qsApp.Properites.Stream);
+                        .FirstOrDefault(x => x.Stream == qsApp.Properties.Stream);
 
                     if (senseApp != null)
                     {
@@ -78,7 +78,7 @@ namespace QopsModule
                     else
                     {
                         Logger.LogInformation("Publishing into " + destStream.Id + "...");
-                        app.Publish(destStream.Id, WebUtility.UrlEncode(qsApp.Properites.Name));
+                        app.Publish(destStream.Id, WebUtility.UrlEncode(qsApp.Properties.Name));
                         qsApp.LocalProperties.ReleaseId = identifier.AppId;
                         QsFileAdapter.SaveLocalProperties(qsApp?.LocalProperties, prjPath, Logger, SerializationService);
                     }
@@ -86,9 +86,9 @@ namespace QopsModule
                 else
                 {
                     string appForUpdate = null;
-                    if (location.HasAppWithId(qsApp.Properites.Id))
+                    if (location.HasAppWithId(qsApp.Properties.Id))
                     {
-                        appForUpdate = qsApp.Properites.Id;
+                        appForUpdate = qsApp.Properties.Id;
                     }
                     else if (!string.IsNullOrEmpty(qsApp.LocalProperties.ReleaseId) && location.HasAppWithId(qsApp.LocalProperties.ReleaseId))
                     {
@@ -111,7 +111,7 @@ namespace QopsModule
             catch (Exception e)
             {
                 Logger.LogDebug(e.ToString());
-                Logger.LogError("Cannot publish app '" + qsApp.Properites.Name + "' to stream '" + qsApp.Properites.Stream + "'");
+                Logger.LogError("Cannot publish app '" + qsApp.Properties.Name + "' to stream '" + qsApp.Properties.Stream + "'");
                 throw;
             }
         }
@@ -119,9 +119,9 @@ namespace QopsModule
         public void SetAppOwner(QSApp qsApp, bool publish, QrsHelper qrsHelper, string id, QopsOwner currentOwner, string ownerToSet)
         {
             string owner = null;
-            if (!(currentOwner == qsApp.Properites.Owner) & publish)
+            if (!(currentOwner == qsApp.Properties.Owner) & publish)
             {
-                owner = qsApp.Properites.Owner.userDirectory + @"\\" + qsApp.Properites.Owner.name;
+                owner = qsApp.Properties.Owner.userDirectory + @"\\" + qsApp.Properties.Owner.name;
             }
             else
             {
@@ -367,9 +367,9 @@ namespace QopsModule
                                 SetAppOwner(newApp, publish, qrsHelper, reportElement.Id, senseApp.Owner, ownerToSet);
                             }
 
-                            if (newApp.Properites.Properties.Any(x => x.server == Config.GetHost()))
+                            if (newApp.Properties.Properties.Any(x => x.server == Config.GetHost()))
                             {
-                                qrsHelper.PutApp(reportElement.Id, newApp.Properites.Properties);
+                                qrsHelper.PutApp(reportElement.Id, newApp.Properties.Properties);
                             }
 
                             gitHelper.SaveAppHash(reportElement.Id);
@@ -816,7 +816,7 @@ namespace QopsModule
                                     .Load(skipCustomProperties, null, includeBookmarks,
                                         allBookmarks,
                                         Config.GetHost());
-                                Logger.LogInformation("Working with app: " + sourceApp.Properites.Name + "(" + sourceApp.Properites.Id + ") ");
+                                Logger.LogInformation("Working with app: " + sourceApp.Properties.Name + "(" + sourceApp.Properties.Id + ") ");
 
                                 var sourceId = sourceApp?.LocalProperties?.Id;
                                 if (sourceId != null)
@@ -834,7 +834,7 @@ namespace QopsModule
                                 Logger.LogInformation("Working with app: " + identifier.AppName + "(" + identifier.AppId + ") ");
                             }
 
-                            Cmdlet.HookHelper.StartBeforeScriptInLoop(baseApp.GetDictionary(prjDir, null, sourceApp?.Properites?.Id));
+                            Cmdlet.HookHelper.StartBeforeScriptInLoop(baseApp.GetDictionary(prjDir, null, sourceApp?.Properties?.Id));
 
                             var info = identifier.GetSenseAppInfo(qrsHelper);
                             using (var app = location.App(identifier, noData: noData))
@@ -857,11 +857,11 @@ namespace QopsModule
                                 };
 
                                 QSAppProperties localProps = null;
-                                if (sourceApp != null && sourceApp.LocalProperties!=null || sourceApp!=null && sourceApp.Properites!=null)
+                                if (sourceApp != null && sourceApp.LocalProperties!=null || sourceApp!=null && sourceApp.Properties!=null)
                                 {
-                                    if (sourceApp.Properites.Properties.Any())
+                                    if (sourceApp.Properties.Properties.Any())
                                     {
-                                        props.Properties.AddRange(sourceApp.Properites.Properties.Where(x =>
+                                        props.Properties.AddRange(sourceApp.Properties.Properties.Where(x =>
                                             x.server != Config.GetHost()));
                                     }
                                     localProps = new QSAppProperties
@@ -875,7 +875,7 @@ namespace QopsModule
                                         Stream = info.Stream,
                                         Properties = props.Properties
                                     };
-                                    props = sourceApp.Properites;
+                                    props = sourceApp.Properties;
                                     props.Properties = localProps.Properties;
                                     props.ThumbnailUrl = localProps.ThumbnailUrl;
                                     props.Description = localProps.Description;
@@ -932,7 +932,7 @@ namespace QopsModule
                                 var qsApp = new QSApp()
                                 {
                                     Script = script,
-                                    Properites = props,
+                                    Properties = props,
                                     LocalProperties = localProps,
                                     Variables = vars,
                                     SheetAndWidgets = sheets,
@@ -953,7 +953,7 @@ namespace QopsModule
 
                             }
                             res.Add(baseApp.GetActionResult("Done"));
-                            Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(prjDir, "Done", sourceApp?.Properites?.Id));
+                            Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(prjDir, "Done", sourceApp?.Properties?.Id));
                         }
                         catch (Exception e)
                         {

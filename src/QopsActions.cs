@@ -968,8 +968,8 @@ namespace QopsModule
         {
             NxAppProperties appProperties = app.GetAppProperties();
             // "_self" in the thumbnail url is replaced with the target app's id.
-            appProperties.Thumbnail.Url = qsApp.Properites.ThumbnailUrl?.ChangeThumbnail(Config.Mode)?.Replace("_self", app.GetAppIdentifier().AppId);
-            appProperties.Set<string>("description", qsApp.Properites.Description);
+            appProperties.Thumbnail.Url = qsApp.Properties.ThumbnailUrl?.ChangeThumbnail(Config.Mode)?.Replace("_self", app.GetAppIdentifier().AppId);
+            appProperties.Set<string>("description", qsApp.Properties.Description);
             Logger.LogInformation("Writing app properties");
             app.SetAppProperties(appProperties);
         }

@@ -512,7 +512,7 @@ namespace QopsModule
         /// Initialised so that the parameter builders can read it without a null check, unlike
         /// LocalProperties.
         /// </summary>
-        public QSAppProperties Properites { get; set; } = new QSAppProperties();
+        public QSAppProperties Properties { get; set; } = new QSAppProperties();
 
         public string Script { get; set; }
 
@@ -528,7 +528,7 @@ namespace QopsModule
 
         public Dictionary<string, object> GetSenseParameters()
         {
-            return GetSenseParameters(Properites, LocalProperties);
+            return GetSenseParameters(Properties, LocalProperties);
         }
 
         /// <summary>
@@ -555,10 +555,10 @@ namespace QopsModule
             return new Dictionary<string, object>
             {
                 { "LocalId", LocalProperties?.Id ?? "" },
-                { "Id", Properites.Id },
-                { "Name", Properites.Name },
-                { "Space", Properites.Space },
-                { "Owner", Properites.Owner }
+                { "Id", Properties.Id },
+                { "Name", Properties.Name },
+                { "Space", Properties.Space },
+                { "Owner", Properties.Owner }
             };
         }
     }

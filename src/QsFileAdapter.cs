@@ -382,7 +382,7 @@ namespace QopsModule
 
             if (_loadOnlyProps)
             {
-                return new QSApp { Properites = props, LocalProperties = localProps };
+                return new QSApp { Properties = props, LocalProperties = localProps };
             }
 
             var variables = LoadVariables();
@@ -414,7 +414,7 @@ namespace QopsModule
 
             return new QSApp
             {
-                Properites = props,
+                Properties = props,
                 LocalProperties = localProps,
                 Script = script,
                 SheetAndWidgets = sheets,
@@ -1426,7 +1426,7 @@ namespace QopsModule
             Directory.CreateDirectory(_rootPath);
             WriteWithRetries(scriptFilePath, app.Script ?? "", _eolStyle);
             _logger.LogInformation(" Written script");
-            SaveProperties(app.Properites);
+            SaveProperties(app.Properties);
             SaveLocalProperties(app.LocalProperties);
             SaveVariables(app.Variables);
             SaveDimensions(app.Dimensions);
