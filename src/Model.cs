@@ -32,11 +32,11 @@ namespace QopsModule
             List<Tag> tags = new List<Tag>();
             foreach (var property in Properties ?? Enumerable.Empty<QlikSenseProperty>())
             {
-                foreach (var property2 in property.customProperties)
+                foreach (var customProperty in property.customProperties)
                 {
-                    foreach (var value in property2.values)
+                    foreach (var value in customProperty.values)
                     {
-                        customProperties.Add(new QopsCustomProperty { name = property2.name, value = value, server = property.server });
+                        customProperties.Add(new QopsCustomProperty { name = customProperty.name, value = value, server = property.server });
                     }
                 }
                 foreach (var tag in property.tags)
@@ -113,16 +113,16 @@ namespace QopsModule
         /// <summary>
         /// Gives one entry per value per server, in the same shape that ToQrsExtension builds.
         /// </summary>
-        public static IEnumerable<QopsCustomProperty> GetQopsCustomProperties(IEnumerable<QlikSenseProperty> properies)
+        public static IEnumerable<QopsCustomProperty> GetQopsCustomProperties(IEnumerable<QlikSenseProperty> properties)
         {
             List<QopsCustomProperty> customProperties = new List<QopsCustomProperty>();
-            foreach (var property in properies)
+            foreach (var property in properties)
             {
-                foreach (var property2 in property.customProperties)
+                foreach (var customProperty in property.customProperties)
                 {
-                    foreach (var value in property2.values)
+                    foreach (var value in customProperty.values)
                     {
-                        customProperties.Add(new QopsCustomProperty { name = property2.name, value = value, server = property.server } );
+                        customProperties.Add(new QopsCustomProperty { name = customProperty.name, value = value, server = property.server } );
                     }
                 }
             }
@@ -133,10 +133,10 @@ namespace QopsModule
         /// <summary>
         /// Gives one Tag per tag name per server; duplicate names across servers are kept.
         /// </summary>
-        public static IEnumerable<Tag> GetTags(IEnumerable<QlikSenseProperty> properies)
+        public static IEnumerable<Tag> GetTags(IEnumerable<QlikSenseProperty> properties)
         {
             List<Tag> tags = new List<Tag>();
-            foreach (var property in properies)
+            foreach (var property in properties)
             {
                 foreach (var tag in property.tags)
                 {

@@ -40,19 +40,19 @@ namespace QopsModule
             foreach (var group in groups)
             {
                 var server = group.Key;
-                var groupCusotmProperties = group.GroupBy(x => x.name);
+                var groupCustomProperties = group.GroupBy(x => x.name);
 
                 var _customProperties = new List<ExtensionCustomProperty>();
 
-                foreach (var prop in groupCusotmProperties)
+                foreach (var prop in groupCustomProperties)
                 {
-                    var extendsionCustomProperty = new ExtensionCustomProperty
+                    var extensionCustomProperty = new ExtensionCustomProperty
                     {
                         name = prop.Key,
                         values = prop.Select(x => x.value).Distinct().OrderBy(x => x).ToArray(),
                     };
 
-                    _customProperties.Add(extendsionCustomProperty);
+                    _customProperties.Add(extensionCustomProperty);
                 }
 
                 result.Add(new QlikSenseProperty
@@ -228,7 +228,7 @@ namespace QopsModule
         /// </summary>
         public bool Equals(QrsOwnerFull other)
         {
-            if (other == (QrsOwnerFull)null)
+            if (other == null)
                 return false;
 
             return name == other.name &&
@@ -310,16 +310,16 @@ namespace QopsModule
             // start falls in the minute of this fixed value is reported with an empty
             // LastExecution. A task with no operational data or no last result also gets an empty
             // string here.
-            var LastExecution = operational?.lastExecutionResult?.startTime.ToString("yyyy-MM-dd HH:mm") ?? "";
-            if (LastExecution == "1753-01-01 00:00")
-                LastExecution = "";
+            var lastExecution = operational?.lastExecutionResult?.startTime.ToString("yyyy-MM-dd HH:mm") ?? "";
+            if (lastExecution == "1753-01-01 00:00")
+                lastExecution = "";
 
             return new ReloadTaskOutput
             {
                 Name = Name ?? "",
                 Id = Id ?? "",
                 AppId = app?.id ?? "",
-                LastExecution = LastExecution,
+                LastExecution = lastExecution,
                 Status = operational?.lastExecutionResult == null ? "" : Enum.GetName(typeof(QlikStatus), operational.lastExecutionResult.status) ?? "",
             };
         }
