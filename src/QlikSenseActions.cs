@@ -424,7 +424,7 @@ namespace QopsModule
         public void RestoreSheetsOwnership(QrsHelper qrsHelper, IApp app, QSApp qsApp)
         {
             var owners = qrsHelper.GetAllUsers();
-            var senseObjects = qrsHelper.GetAppObjectsByid(app.GetAppIdentifier().AppId, "sheet");
+            var senseObjects = qrsHelper.GetAppObjectsById(app.GetAppIdentifier().AppId, "sheet");
             foreach (var sheet in app.GetSheets())
             {
                 var localSheet = qsApp.SheetAndWidgets?.FirstOrDefault(x => x.Sheet.Id == sheet.Id);

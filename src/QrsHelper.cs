@@ -54,7 +54,7 @@ namespace QopsModule
 
         public IEnumerable<QsContentLibraryEntry> GetAppHashContentEntries(AppHash appHash)
         {
-            var entries = new List<QsContentLibraryEntry>
+            return new List<QsContentLibraryEntry>
             {
                 new QsContentLibraryEntry
                 {
@@ -63,7 +63,6 @@ namespace QopsModule
                     Name = "\\appcontent\\AppHash.txt"
                 }
             };
-            return entries;
         }
 
         public string GetAppHashFromQlik(string appId)
@@ -180,8 +179,8 @@ namespace QopsModule
 
             if (ownerFull.userId != currentUserId)
             {
-                var code = MakeRequest(QrsUrl, "/qrs/app/" + appId, "", "Get").Body;
-                var jObject = JsonConvert.DeserializeObject<JObject>(code);
+                var appJson = MakeRequest(QrsUrl, "/qrs/app/" + appId, "", "Get").Body;
+                var jObject = JsonConvert.DeserializeObject<JObject>(appJson);
                 jObject["owner"] = JToken.FromObject(ownerFull);
                 SetNewModifiedDate(jObject);
                 var json = JsonConvert.SerializeObject(jObject, Formatting.Indented);
@@ -191,8 +190,8 @@ namespace QopsModule
 
         public void ChangeAppStream(string appId, NxStreamListEntry stream)
         {
-            var code = MakeRequest(QrsUrl, "/qrs/app/" + appId, "", "Get").Body;
-            var jObject = JsonConvert.DeserializeObject<JObject>(code);
+            var appJson = MakeRequest(QrsUrl, "/qrs/app/" + appId, "", "Get").Body;
+            var jObject = JsonConvert.DeserializeObject<JObject>(appJson);
             jObject["stream"]["name"] = JToken.FromObject(stream.Name);
             jObject["stream"]["id"] = JToken.FromObject(stream.Id);
             SetNewModifiedDate(jObject);
@@ -492,14 +491,14 @@ namespace QopsModule
 
             Logger.LogInformation($"Creating {extensions.Count()} extension");
 
-            foreach (var qsex in extensions)
+            foreach (var extension in extensions)
             {
-                var sextension = qsex.GetSenseExtension(publish, Config.SenseUser);
+                var senseExtension = extension.GetSenseExtension(publish, Config.SenseUser);
 
-                Cmdlet.HookHelper.StartBeforeScriptInLoop(sextension.GetDictionary());
-                Logger.LogInformation($"Extension {sextension.Name}. Files: {qsex.References.Count()}");
+                Cmdlet.HookHelper.StartBeforeScriptInLoop(senseExtension.GetDictionary());
+                Logger.LogInformation($"Extension {senseExtension.Name}. Files: {extension.References.Count()}");
 
-                var exist = existingExtensions.FirstOrDefault(x => x.Name.Equals(sextension.Name));
+                var exist = existingExtensions.FirstOrDefault(x => x.Name.Equals(senseExtension.Name));
 
                 if (exist != null)
                 {
@@ -515,24 +514,24 @@ namespace QopsModule
                         {
                             Logger.LogError($"Check if you have rights to delete extension");
                         }
-                        Logger.LogInformation($"Can't delete: {sextension.Name}");
-                        result.Add(sextension.GetActionResult("Failed"));
-                        Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Failed"));
+                        Logger.LogInformation($"Can't delete: {senseExtension.Name}");
+                        result.Add(senseExtension.GetActionResult("Failed"));
+                        Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Failed"));
                         continue;
                     }
                     catch (Exception ex)
                     {
                         Logger.LogError(ex.Message);
                         Logger.LogDebug(ex);
-                        Logger.LogInformation($"Can't delete: {sextension.Name}");
-                        result.Add(sextension.GetActionResult("Failed"));
-                        Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Failed"));
+                        Logger.LogInformation($"Can't delete: {senseExtension.Name}");
+                        result.Add(senseExtension.GetActionResult("Failed"));
+                        Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Failed"));
                         continue;
                     }
                 }
 
 
-                var zip = qsex.GetExtensionZip(publish, Config.SenseUser);
+                var zip = extension.GetExtensionZip(publish, Config.SenseUser);
                 string json;
                 try
                 {
@@ -546,28 +545,28 @@ namespace QopsModule
                     {
                         Logger.LogError($"Check if you have rights to create extension");
                     }
-                    Logger.LogInformation($"Can't create: {sextension.Name}");
-                    result.Add(sextension.GetActionResult("Failed"));
-                    Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Failed"));
+                    Logger.LogInformation($"Can't create: {senseExtension.Name}");
+                    result.Add(senseExtension.GetActionResult("Failed"));
+                    Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Failed"));
                     continue;
                 }
                 catch (Exception ex)
                 {
                     Logger.LogError(ex.Message);
                     Logger.LogDebug(ex);
-                    Logger.LogInformation($"Can't create: {sextension.Name}");
-                    result.Add(sextension.GetActionResult("Failed"));
-                    Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Failed"));
+                    Logger.LogInformation($"Can't create: {senseExtension.Name}");
+                    result.Add(senseExtension.GetActionResult("Failed"));
+                    Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Failed"));
                     continue;
                 }
 
                 if (!publish)
                 {
                     var qsFileRepo = new QsFileAdapter(rootDir, Logger, _serializationService);
-                    qsFileRepo.SaveExtensionLocalJson(sextension, rootDir.Cd("Extensions"),qsex.Properties.Name);
+                    qsFileRepo.SaveExtensionLocalJson(senseExtension, rootDir.Cd("Extensions"),extension.Properties.Name);
                 }
 
-                var prop = sextension.Properties?.FirstOrDefault(x => x.server == Config.GetHost());
+                var prop = senseExtension.Properties?.FirstOrDefault(x => x.server == Config.GetHost());
                 if (prop != null)
                 {
                     try
@@ -575,14 +574,14 @@ namespace QopsModule
                         QopsCustomProperty[] properties = Array.Empty<QopsCustomProperty>();
                         if (!skipCustomProperties)
                         {
-                            properties = QlikSenseProperty.GetQopsCustomProperties(sextension.Properties).ToArray();
+                            properties = QlikSenseProperty.GetQopsCustomProperties(senseExtension.Properties).ToArray();
                         }
                         else if (exist?.customProperties?.Any() == true)
                         {
                             exist.customProperties.ForEach(c => c.server = Config.GetHost());
                             properties = exist?.customProperties?.ToArray() ?? Array.Empty<QopsCustomProperty>();
                         }
-                        json = AddProperties(json, properties, QlikSenseProperty.GetTags(sextension.Properties));
+                        json = AddProperties(json, properties, QlikSenseProperty.GetTags(senseExtension.Properties));
                         var id = ((string)JsonConvert.DeserializeObject<JObject>(json)["id"]);
                         MakeRequest(QrsUrl, "/qrs/extension/" + id, "", "PUT", json);
                     }
@@ -590,15 +589,15 @@ namespace QopsModule
                     {
                         Logger.LogError(ex.Message);
                         Logger.LogDebug(ex);
-                        result.Add(sextension.GetActionResult("Failed"));
-                        Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Failed"));
+                        result.Add(senseExtension.GetActionResult("Failed"));
+                        Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Failed"));
                         continue;
                     }
 
                 }
 
-                result.Add(sextension.GetActionResult("Done"));
-                Cmdlet.HookHelper.StartAfterScriptInLoop(sextension.GetDictionary(null, "Done"));
+                result.Add(senseExtension.GetActionResult("Done"));
+                Cmdlet.HookHelper.StartAfterScriptInLoop(senseExtension.GetDictionary(null, "Done"));
             }
 
 
@@ -821,8 +820,7 @@ namespace QopsModule
             try
             {
                 var res = MakeRequest(QrsUrl, "qrs/user", "", "GET");
-                var users = JsonConvert.DeserializeObject<IEnumerable<QrsOwnerFull>>(res.Body);
-                return users;
+                return JsonConvert.DeserializeObject<IEnumerable<QrsOwnerFull>>(res.Body);
             }
             catch
             {
@@ -830,7 +828,7 @@ namespace QopsModule
             }
         }
 
-        public IEnumerable<SheetObj> GetAppObjectsByid(string appId, string objectType)
+        public IEnumerable<SheetObj> GetAppObjectsById(string appId, string objectType)
         {
 
             var payload = @"{
@@ -979,13 +977,13 @@ namespace QopsModule
                     {
                         Directory.CreateDirectory(folderPath);
                     }
-                    var finePath = folderPath.Cd(qvfName);
-                    Logger.LogInformation("Writing " + qvfName + " into " + finePath);
+                    var filePath = folderPath.Cd(qvfName);
+                    Logger.LogInformation("Writing " + qvfName + " into " + filePath);
                     using (HttpWebResponse resp = (HttpWebResponse) request.GetResponse())
                     {
                         using (Stream stream = resp.GetResponseStream())
                         {
-                            using (FileStream writeStream = File.Open(finePath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                            using (FileStream writeStream = File.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.Read))
                             {
                                 stream.CopyTo(writeStream);
                             }
@@ -1028,8 +1026,7 @@ namespace QopsModule
         public IEnumerable<QlikSenseBaseOutput> GetStreamList()
         {
             var res = MakeRequest(QrsUrl, "qrs/stream", "", "GET");
-            var streams = JsonConvert.DeserializeObject<IEnumerable<QlikSenseBaseOutput>>(res.Body);
-            return streams;
+            return JsonConvert.DeserializeObject<IEnumerable<QlikSenseBaseOutput>>(res.Body);
         }
 
         /// <summary>
@@ -1061,8 +1058,7 @@ namespace QopsModule
         public IEnumerable<App> GetAppNames()
         {
             var res = MakeRequest(QrsUrl, "qrs/app", "", "GET");
-            var apps = JsonConvert.DeserializeObject<App[]>(res.Body);
-            return apps;
+            return JsonConvert.DeserializeObject<App[]>(res.Body);
         }
 
         public QopsOwner GetAppOwner(string appId)
@@ -1082,11 +1078,11 @@ namespace QopsModule
                 }
 
             }
-            var ap = _qrsAppsCache.FirstOrDefault(x => x.id == appId);
-            if (ap != null)
+            var cachedApp = _qrsAppsCache.FirstOrDefault(x => x.id == appId);
+            if (cachedApp != null)
             {
 
-                return new QopsOwner { name = ap.owner.name, userDirectory = ap.owner.userDirectory };
+                return new QopsOwner { name = cachedApp.owner.name, userDirectory = cachedApp.owner.userDirectory };
             }
             var res = MakeRequest(QrsUrl, "qrs/app/" + appId, "", "GET");
 
@@ -1114,21 +1110,19 @@ namespace QopsModule
         public IEnumerable<QrsCustomProperty> GetCustomProperties()
         {
             var res = MakeRequest(QrsUrl, "qrs/CustomPropertyDefinition/full", "", "GET");
-            var customProperties = JsonConvert.DeserializeObject<QrsCustomProperty[]>(res.Body);
-            return customProperties;
+            return JsonConvert.DeserializeObject<QrsCustomProperty[]>(res.Body);
         }
 
         public IEnumerable<QrsCustomPropertyFull> GetCustomPropertiesWithId()
         {
             var res = MakeRequest(QrsUrl, "qrs/CustomPropertyDefinition/full", "", "GET");
-            var customProperties = JsonConvert.DeserializeObject<QrsCustomPropertyFull[]>(res.Body);
-            return customProperties;
+            return JsonConvert.DeserializeObject<QrsCustomPropertyFull[]>(res.Body);
         }
 
         public Definition GetCustomPropertyDefinition(string name, string value)
         {
-            var get = MakeRequest(QrsUrl, "/qrs/CustomPropertyDefinition", "", "Get").Body;
-            var definition = JsonConvert.DeserializeObject<Definition[]>(get).FirstOrDefault(x => x.name == name);
+            var json = MakeRequest(QrsUrl, "/qrs/CustomPropertyDefinition", "", "Get").Body;
+            var definition = JsonConvert.DeserializeObject<Definition[]>(json).FirstOrDefault(x => x.name == name);
             if (definition == null)
             {
                 Logger.LogInformation($"Warning: Can`t find custom property {name} with value {value}");
@@ -1138,13 +1132,13 @@ namespace QopsModule
 
         public TagWithId GetTagWithId(string name)
         {
-            var get = MakeRequest(QrsUrl, "/qrs/Tag", "", "Get").Body;
-            var definition = JsonConvert.DeserializeObject<TagWithId[]>(get).FirstOrDefault(x => x.Name == name);
-            if (definition == null)
+            var json = MakeRequest(QrsUrl, "/qrs/Tag", "", "Get").Body;
+            var tag = JsonConvert.DeserializeObject<TagWithId[]>(json).FirstOrDefault(x => x.Name == name);
+            if (tag == null)
             {
                 Logger.LogInformation($"Warning: Can`t find tag {name}");
             }
-            return definition;
+            return tag;
         }
 
         public IEnumerable<QrsDataConnectionFull> GetDataConnectionsInfo(string sortFilter, params string[] dataConnectionNames)
@@ -1180,28 +1174,24 @@ namespace QopsModule
         public IEnumerable<QrsDataConnectionInfo> GetDataConnectionsNames()
         {
             var res = MakeRequest(QrsUrl, "qrs/dataconnection/", "", "GET");
-            var customProperties = JsonConvert.DeserializeObject<QrsDataConnectionInfo[]>(res.Body);
-            return customProperties;
+            return JsonConvert.DeserializeObject<QrsDataConnectionInfo[]>(res.Body);
         }
         public IEnumerable<QlikSenseBaseOutput> GetDataConnectionsWithId()
         {
             var res = MakeRequest(QrsUrl, "qrs/dataconnection/", "", "GET");
-            var customProperties = JsonConvert.DeserializeObject<QlikSenseBaseOutput[]>(res.Body);
-            return customProperties;
+            return JsonConvert.DeserializeObject<QlikSenseBaseOutput[]>(res.Body);
         }
 
         public IEnumerable<QrsExtensionInfo> GetExtensionsInfo()
         {
             var res = MakeRequest(QrsUrl, "qrs/extension/", "", "GET");
-            var extension = JsonConvert.DeserializeObject<QrsExtensionInfo[]>(res.Body);
-            return extension;
+            return JsonConvert.DeserializeObject<QrsExtensionInfo[]>(res.Body);
         }
 
         public IEnumerable<QrsExtensionFull> GetExtensionsFull()
         {
             var response = MakeRequest(QrsUrl, "/qrs/extension/full", "", "Get").Body;
-            var jObject = JsonConvert.DeserializeObject<List<QrsExtensionFull>>(response);
-            return jObject;
+            return JsonConvert.DeserializeObject<List<QrsExtensionFull>>(response);
         }
         public IEnumerable<QrsExtensionFull> GetExtensions(string sortFilter, bool skipCustomProperties, params string[] extensionNames)
         {
@@ -1353,8 +1343,7 @@ namespace QopsModule
         public IEnumerable<QrsReloadTaskInfo> GetReloadTasksInfo()
         {
             var res = MakeRequest(QrsUrl, "qrs/reloadtask", "", "GET");
-            var infos = JsonConvert.DeserializeObject<QrsReloadTaskInfo[]>(res.Body);
-            return infos;
+            return JsonConvert.DeserializeObject<QrsReloadTaskInfo[]>(res.Body);
         }
 
         public string GetSessionCookie()
@@ -1378,14 +1367,12 @@ namespace QopsModule
         public QlikSenseTag[] GetTagsInfo()
         {
             var res = MakeRequest(QrsUrl, "qrs/tag/", "", "GET");
-            var tags = _serializationService.Deserialize<QlikSenseTag[]>(res.Body);
-            return tags;
+            return _serializationService.Deserialize<QlikSenseTag[]>(res.Body);
         }
         public IEnumerable<QlikSenseBaseOutput> GetTagsWithId()
         {
             var res = MakeRequest(QrsUrl, "qrs/tag/", "", "GET");
-            var tags = _serializationService.Deserialize<QlikSenseBaseOutput[]>(res.Body);
-            return tags;
+            return _serializationService.Deserialize<QlikSenseBaseOutput[]>(res.Body);
         }
 
         public string GetTaskId(string appId)
@@ -1397,7 +1384,7 @@ namespace QopsModule
 
         public List<QopsActionResult> GetTasksWithStatus(IEnumerable<QlikSenseTaskAppFilter> filters, bool wait, bool onlyManuallyTriggered = true)
         {
-            var IsOutputRedirected = Console.IsOutputRedirected;
+            var isOutputRedirected = Console.IsOutputRedirected;
 
             IEnumerable<QrsReloadTaskFull> reloadTasks = GetReloadTasksFull();
             reloadTasks = reloadTasks.Where(x => filters.Any(f => x.app.id.IsMatch(f.Id) && x.app.name.IsMatch(f.Name) && x.app.StreamIsMatch(f.Stream)));
@@ -1416,27 +1403,27 @@ namespace QopsModule
             {
                 // Waits while a task is triggered, started, queued or aborting; one that never
                 // started is not waited for.
-                while (reloadResult.Any(x => (int)Enum.Parse(typeof(QlikStatus), x.Status) is > 0 and < 6))
+                while (reloadResult.Any(x => (QlikStatus)Enum.Parse(typeof(QlikStatus), x.Status) is > QlikStatus.NeverStarted and < QlikStatus.Aborted))
                 {
-                    if (!IsOutputRedirected)
+                    if (!isOutputRedirected)
                     {
-                        PrintReloadResult(reloadResult, IsOutputRedirected);
+                        PrintReloadResult(reloadResult, isOutputRedirected);
                     }
 
                     Thread.Sleep(10 * 1000);
-                    if (!IsOutputRedirected)
+                    if (!isOutputRedirected)
                     {
                         ClearLastLines(reloadResult.Count + 3);
                     }
-                    var taskInfos1 = GetReloadTasksInfo()
+                    var refreshedTaskInfos = GetReloadTasksInfo()
                         .Where(x => ids.Any(f => x.Id.IsMatch(f)));
 
-                    reloadResult = taskInfos1
+                    reloadResult = refreshedTaskInfos
                         .Select(x => x.GetActionResult(Enum.GetName(typeof(QlikStatus), x.operational.lastExecutionResult.status))).ToList();
                 }
             }
 
-            PrintReloadResult(reloadResult, IsOutputRedirected);
+            PrintReloadResult(reloadResult, isOutputRedirected);
             Logger.LogDebug(reloadResult);
             return reloadResult;
         }
@@ -1518,9 +1505,9 @@ namespace QopsModule
 
         public void PutApp(string id, IEnumerable<QlikSenseProperty> properties)
         {
-            var code = MakeRequest(QrsUrl, "/qrs/app/" + id, "", "Get").Body;
-            code = AddProperties(code, QlikSenseProperty.GetQopsCustomProperties(properties), QlikSenseProperty.GetTags(properties));
-            PutApp(code, id);
+            var appJson = MakeRequest(QrsUrl, "/qrs/app/" + id, "", "Get").Body;
+            appJson = AddProperties(appJson, QlikSenseProperty.GetQopsCustomProperties(properties), QlikSenseProperty.GetTags(properties));
+            PutApp(appJson, id);
         }
 
         public void ReloadApp(string id)
