@@ -353,8 +353,8 @@ namespace QopsModule
                             {
                                 if (reportElement.Id != identifier.AppId)
                                 {
-                                    var location2 = location.AppWithId(reportElement.Id);
-                                    using (var app = location.App(location2))
+                                    var publishedAppIdentifier = location.AppWithId(reportElement.Id);
+                                    using (var app = location.App(publishedAppIdentifier))
                                     {
                                         RestoreSheetsState(app, newApp.SheetAndWidgets);
                                         SetAppOwner(newApp, publish, qrsHelper, reportElement.Id, senseApp.Owner, ownerToSet);
@@ -548,8 +548,8 @@ namespace QopsModule
                                             x.Stream.IsMatch(f.Stream, WildcardOptions.IgnoreCase)));
                     response = SenseAppInfo.Sort(response, sortFilters)
                         .Select(x => x);
-                    var identifiers2 = response.Select(x => appIds.FirstOrDefault(y => x.Id == y.AppId));
-                    return qrsHelper.GetAndSaveQVFFile(identifiers2, noData, folderPath);
+                    var sortedIdentifiers = response.Select(x => appIds.FirstOrDefault(y => x.Id == y.AppId));
+                    return qrsHelper.GetAndSaveQVFFile(sortedIdentifiers, noData, folderPath);
                 }
             }
         }
@@ -701,9 +701,9 @@ namespace QopsModule
 
             foreach (var invalidExtension in extensions.Except(validExtensions))
             {
-                foreach (var refenrece in invalidExtension.References)
+                foreach (var reference in invalidExtension.References)
                 {
-                    refenrece.Content.DisposeAllStreams();
+                    reference.Content.DisposeAllStreams();
                 }
             }
 
@@ -736,10 +736,10 @@ namespace QopsModule
 
                 var qsAdapter =
                     QsFileAdapter.Create(rootDir, Logger, SerializationService, Config.EOLStyle, false);
-                var extensions1 = qsAdapter.LoadExtensions(false, Config.GetHost());
-                Logger.LogDebug($"Loaded {extensions1.Count()} extensions ");
+                var loadedExtensions = qsAdapter.LoadExtensions(false, Config.GetHost());
+                Logger.LogDebug($"Loaded {loadedExtensions.Count()} extensions ");
 
-                var extensions = FilterAndDispose(extensions1, filters);
+                var extensions = FilterAndDispose(loadedExtensions, filters);
 
                 return qrsHelper.CreateExtensions(extensions, rootDir, skipCustomProperties, publish, sortFilter);
             }
@@ -839,20 +839,20 @@ namespace QopsModule
                             var info = identifier.GetSenseAppInfo(qrsHelper);
                             using (var app = location.App(identifier, noData: noData))
                             {
-                                QrsAppFull qrsApp2 = qrsHelper.GetAppFullById(identifier.AppId);
-                                var uProps = app.GetAppProperties();
+                                QrsAppFull qrsApp = qrsHelper.GetAppFullById(identifier.AppId);
+                                var appProperties = app.GetAppProperties();
                                 var props = new QSAppProperties()
                                 {
                                     Id = identifier.AppId,
                                     Name = identifier.AppName,
-                                    ThumbnailUrl = uProps.Thumbnail.Url?.Replace(identifier.AppId, "_self"),
-                                    Description = uProps.Get<string>("description"),
+                                    ThumbnailUrl = appProperties.Thumbnail.Url?.Replace(identifier.AppId, "_self"),
+                                    Description = appProperties.Get<string>("description"),
                                     Owner = info.Owner,
                                     Published = info.Published,
                                     Stream = info.Stream,
                                     Properties =
                                         QrsExtensionFull.ToProperties(
-                                            qrsApp2.tags.Select(x => x.ToTag(Config.GetHost())), qrsApp2.customProperties,
+                                            qrsApp.tags.Select(x => x.ToTag(Config.GetHost())), qrsApp.customProperties,
                                             Config.GetHost()).ToList()
                                 };
 
@@ -868,8 +868,8 @@ namespace QopsModule
                                     {
                                         Id = identifier.AppId,
                                         Name = identifier.AppName,
-                                        ThumbnailUrl = uProps.Thumbnail.Url?.Replace(identifier.AppId, "_self"),
-                                        Description = uProps.Get<string>("description"),
+                                        ThumbnailUrl = appProperties.Thumbnail.Url?.Replace(identifier.AppId, "_self"),
+                                        Description = appProperties.Get<string>("description"),
                                         Owner = info.Owner,
                                         Published = info.Published,
                                         Stream = info.Stream,
@@ -882,7 +882,7 @@ namespace QopsModule
                                 }
 
                                 var script = app.GetScript();
-                                var vars = QSVariable.GetQSVariablesFromApp(app, @allVariables);
+                                var vars = QSVariable.GetQSVariablesFromApp(app, allVariables);
                                 var entries = app.GetAllInfos().ToList();
 
                                 var dims = app.GetDimensionList().Layout.DimensionList.Items
@@ -1001,7 +1001,7 @@ namespace QopsModule
 
         public override IEnumerable<QopsActionResult> PublishDocuments(string[] filters, string sortFilter, bool  removeArtefacts=false)
         {
-            IEnumerable<AppFilter> filters1 = filters.Select(AppFilter.FromString);
+            IEnumerable<AppFilter> appFilters = filters.Select(AppFilter.FromString);
             using (var qrsHelper = new QrsHelper(Logger, SerializationService))
             {
                 qrsHelper.Connect(Config, Cmdlet);
@@ -1010,11 +1010,11 @@ namespace QopsModule
                 {
                     List<IAppIdentifier> appIds = location.GetAppIdentifiers().ToList();
 
-                    filters1 = filters1.Where(x => appIds.Any(f => x.Id.IsMatch(f.AppId, WildcardOptions.IgnoreCase)));
-                    filters1 = AppFilter.Sort(filters1, sortFilter, Logger);
+                    appFilters = appFilters.Where(x => appIds.Any(f => x.Id.IsMatch(f.AppId, WildcardOptions.IgnoreCase)));
+                    appFilters = AppFilter.Sort(appFilters, sortFilter, Logger);
 
                     var res = new List<QopsActionResult>();
-                    foreach (var filter in filters1)
+                    foreach (var filter in appFilters)
                     {
                         if (filter.Id == "*" || filter.Name == "*" || filter.Stream == "*")
                         {
@@ -1338,7 +1338,7 @@ namespace QopsModule
 
         public override IEnumerable<QopsActionResult> RemoveApps(string[] filters, string sortValue)
         {
-            IEnumerable<QlikSenseRemoveAppFilter> filters1 = filters.Select(x => QlikSenseRemoveAppFilter.FromString(x));
+            IEnumerable<QlikSenseRemoveAppFilter> removeAppFilters = filters.Select(x => QlikSenseRemoveAppFilter.FromString(x));
             using (var location = ConnectProtected())
             {
                 using (var qrsHelper = new QrsHelper(Logger, SerializationService))
@@ -1347,12 +1347,12 @@ namespace QopsModule
                     var mentions = "";
                     var appIds = location.GetAppIdentifiers().ToList();
 
-                    filters1 = filters1.Where(x => appIds.Any(f => x.Id.IsMatch(f.AppId, WildcardOptions.IgnoreCase)));
+                    removeAppFilters = removeAppFilters.Where(x => appIds.Any(f => x.Id.IsMatch(f.AppId, WildcardOptions.IgnoreCase)));
 
-                    filters1 = QlikSenseRemoveAppFilter.Sort(filters1, sortValue, Logger);
+                    removeAppFilters = QlikSenseRemoveAppFilter.Sort(removeAppFilters, sortValue, Logger);
 
                     var res = new List<QopsActionResult>();
-                    foreach (var filter in filters1)
+                    foreach (var filter in removeAppFilters)
                     {
                         var requiredApp = appIds.FirstOrDefault(x => x.AppId == filter.Id);
                         var baseOutput = new QlikSenseBaseOutput()
@@ -1406,7 +1406,7 @@ namespace QopsModule
                     List<IAppIdentifier> appIds = location.GetAppIdentifiers().ToList();
 
                     Logger.LogDebug("AppIds count: " + appIds.Count());
-                    var appIdss = appIds.Select(x => x.GetSenseAppInfo(qrsHelper)).ToArray();
+                    var appInfos = appIds.Select(x => x.GetSenseAppInfo(qrsHelper)).ToArray();
 
 
                     Logger.LogDebug("Getting filters");
@@ -1420,7 +1420,7 @@ namespace QopsModule
 
                     Logger.LogInformation();
 
-                    List<SenseAppInfo> res = (appIdss.Where(x =>
+                    List<SenseAppInfo> res = (appInfos.Where(x =>
                         senseFilters.Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase) 
                             && x.Name.IsMatch(f.Name, WildcardOptions.IgnoreCase)
                             && x.Owner.name.IsMatch(f.Owner, WildcardOptions.IgnoreCase)
@@ -1477,8 +1477,7 @@ namespace QopsModule
         private static string CreateReloadLine(string id, string name, string owner, string stream)
         {
             stream = string.IsNullOrEmpty(stream) ? "" : $" Stream: {stream},";
-            var result = $"Name: {name}, Id: {id}, Owner:{owner},{stream} Status: ";
-            return result;
+            return $"Name: {name}, Id: {id}, Owner:{owner},{stream} Status: ";
         }
 
         private Uri GetProxyOauthUrl()
