@@ -39,7 +39,7 @@ namespace QopsModule
         /// The writer is not disposed here; the builder is read directly once the properties have
         /// been written.
         /// </summary>
-        public static new QsStory Create(Qlik.Engine.IGenericObject story)
+        public static QsStory Create(Qlik.Engine.IGenericObject story)
         {
             var sb = new System.Text.StringBuilder();
             var sw = new StringWriter(sb);
@@ -50,15 +50,13 @@ namespace QopsModule
 
             story.Properties.WriteJson(writer);
             ExpandoObjectConverter converter = new ExpandoObjectConverter();
-            var qsStory = new QsStory
+            return new QsStory
             {
                 Id = story.Layout.Info.Id,
                 PropertiesJson = sb.ToString(),
                 Properties = JsonConvert.DeserializeObject<ExpandoObject>(story.Properties.ToString(), converter),
                 Slides = story.GetChildInfos().Select(x => QsStorySlide.Create(x.AsObject<GenericObject>())).ToList()
             };
-
-            return qsStory;
         }
 
         /// <summary>
@@ -73,10 +71,10 @@ namespace QopsModule
                 PropertiesJson = JsonConvert.SerializeObject(Properties);
             }
             var sr = new JsonTextReader(new System.IO.StringReader(PropertiesJson));
-            var sheetProp = new GenericObjectProperties();
+            var storyProperties = new GenericObjectProperties();
 
-            sheetProp.ReadJson(sr);
-            return sheetProp;
+            storyProperties.ReadJson(sr);
+            return storyProperties;
         }
 
         public IAppObject CreateInstance(string id, bool shouldProcess)
@@ -95,12 +93,11 @@ namespace QopsModule
         public static QsStorySlide Create(GenericObject slide)
         {
             var items = slide.GetChildInfos().Select(x => QsStorySlideItem.Create(x.AsObject<GenericObject>())).ToList();
-            var result = new QsStorySlide
+            return new QsStorySlide
             {
                 Items = items,
                 Properties = JsonConvert.DeserializeObject<ExpandoObject>(slide.Properties.ToString(), new ExpandoObjectConverter()),
             };
-            return result;
         }
     }
 
@@ -116,12 +113,11 @@ namespace QopsModule
         internal static QsStorySlideItem Create(GenericObject slideItem)
         {
             var items = slideItem.GetChildInfos().Select(x => Create(x.AsObject<GenericObject>())).ToList();
-            var result = new QsStorySlideItem
+            return new QsStorySlideItem
             {
                 Items = items,
                 Properties = JsonConvert.DeserializeObject<ExpandoObject>(slideItem.Properties.ToString(), new ExpandoObjectConverter()),
             };
-            return result;
         }
     }
 }

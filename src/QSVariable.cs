@@ -24,16 +24,16 @@ namespace QopsModule
         {
         }
 
-        public QSVariable(GenericVariable x)
+        public QSVariable(GenericVariable variable)
         {
-            this.Name = x.Properties.Name;
-            this.Description = x.Properties.Comment;
-            this.Definition = x.Properties.Definition;
-            this.IsScript = x.Layout.IsScriptCreated;
-            this.NumberPresentation = new QSFieldAttributes(x.Properties.NumberPresentation);
-            this.IncludeInBookmark = x.Properties.IncludeInBookmark;
+            this.Name = variable.Properties.Name;
+            this.Description = variable.Properties.Comment;
+            this.Definition = variable.Properties.Definition;
+            this.IsScript = variable.Layout.IsScriptCreated;
+            this.NumberPresentation = new QSFieldAttributes(variable.Properties.NumberPresentation);
+            this.IncludeInBookmark = variable.Properties.IncludeInBookmark;
             // Tags are read from a dynamic "tags" property rather than from a typed member.
-            this.Tags = x.Properties.Get<IEnumerable<string>>("tags");
+            this.Tags = variable.Properties.Get<IEnumerable<string>>("tags");
             this.Type = "variable";
         }
 
@@ -106,8 +106,7 @@ namespace QopsModule
                 QixNameAttribute attribute = fieldInfo.GetCustomAttribute<QixNameAttribute>();
                 if (attribute != null && attribute.Name == qixName)
                 {
-                    FieldAttrType value = (FieldAttrType)fieldInfo.GetValue(null);
-                    return value;
+                    return (FieldAttrType)fieldInfo.GetValue(null);
                 }
             }
             return FieldAttrType.Undef;
@@ -155,18 +154,18 @@ namespace QopsModule
                 // Bookmarks without variable items add nothing; Distinct lets each name be fetched
                 // only once.
                 var bookmarkVariables = bookmarks.SelectMany(x => x.Layout.Bookmark?.VariableItems?.Select(y => y.Name) ?? Enumerable.Empty<string>()).Distinct();
-                foreach (var var in bookmarkVariables)
+                foreach (var variableName in bookmarkVariables)
                 {
                     // Skips names that are already listed so a variable is never added twice.
-                    if (!list.Any(x => x.Properties.Name == var))
+                    if (!list.Any(x => x.Properties.Name == variableName))
                     {
-                        var v = app?.GetVariableByName(var);
+                        var bookmarkVariable = app?.GetVariableByName(variableName);
 
                         // A bookmark may name a variable the lookup does not find; such names are
                         // dropped.
-                        if (v != null)
+                        if (bookmarkVariable != null)
                         {
-                            list.Add(v);
+                            list.Add(bookmarkVariable);
                         }
                     }
                 }

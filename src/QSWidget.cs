@@ -124,7 +124,7 @@ namespace QopsModule
             var widgetProperties = genericObject.Properties.As<VisualizationBaseProperties>();
             var converter = new ExpandoObjectConverter();
 
-            var widget = new QSWidget
+            return new QSWidget
             {
                 Row = cell?.Row ?? 0,
                 Column = cell?.Col ?? 0,
@@ -136,7 +136,6 @@ namespace QopsModule
                 ChildrenFull = childrenWidgets,
                 Properties = JsonConvert.DeserializeObject<ExpandoObject>(JsonHelper.ReplaceAppIdInJson(sb.ToString(), "_self").Replace(app.GetAppIdentifier().AppId, "_self"), converter),
             };
-            return widget;
         }
 
         /// <summary>
@@ -146,13 +145,13 @@ namespace QopsModule
         public string GetObjectPath(string widgetsDir, string fileExtension, string parentFilePath = null)
         {
             string dirPath = parentFilePath == null ? widgetsDir : Path.GetDirectoryName(parentFilePath);
-            var dirPath2 = dirPath.Cd(this.Id).Cd("widget" + fileExtension);
-            var dirPath3 = dirPath.Cd(this.Id);
+            var widgetPath = dirPath.Cd(this.Id).Cd("widget" + fileExtension);
+            var widgetDir = dirPath.Cd(this.Id);
 
             // Creates the folder as a side effect so the returned path can be written to straight
             // away.
-            Directory.CreateDirectory(dirPath3);
-            return dirPath2;
+            Directory.CreateDirectory(widgetDir);
+            return widgetPath;
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace QopsModule
     /// Copies the properties by writing them to JSON and reading them into a new object, so the
     /// result does not share state with the live bookmark.
     /// </summary>
-    public static new QsSnapshot Create(Qlik.Engine.GenericBookmark snapshot)
+    public static QsSnapshot Create(Qlik.Engine.GenericBookmark snapshot)
     {
       var snapshotJson = new StringBuilder();
 
