@@ -17,7 +17,7 @@ public class AppObjResponse
 			// Each row must hold at least eight columns in this fixed order, or indexing throws;
 			// ColumnNames is never consulted. A null owner cell becomes "{}", giving an empty
 			// owner object, and Convert.ToBoolean turns a null cell into false.
-			SheetObj x = new SheetObj {
+			SheetObj sheet = new SheetObj {
 			EngineObjectId = row[0]?.ToString (),
 			Id = row[1]?.ToString (),
 			AppId = row[2]?.ToString (),
@@ -27,7 +27,7 @@ public class AppObjResponse
 			Approved = Convert.ToBoolean(row[6]),
 			Published = Convert.ToBoolean(row[7])};
 
-			sheets.Add(x);
+			sheets.Add(sheet);
 		}
 		return sheets;
 	}

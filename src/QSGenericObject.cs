@@ -58,7 +58,7 @@ namespace QopsModule
             value.Properties.WriteJson(jsonWriter);
             // Children are loaded one by one and converted recursively, so each level costs one
             // engine call per child.
-            var childrens = value.GetChildInfos().Select(x => value.GetChild(x.Id));
+            var children = value.GetChildInfos().Select(x => value.GetChild(x.Id));
 
             var converter = new ExpandoObjectConverter();
             // Properties is built from ToString while PropertiesJson comes from the indented
@@ -71,7 +71,7 @@ namespace QopsModule
                 Name = value.Layout.Meta.Name,
                 PropertiesJson = sb.ToString(),
                 Properties = expandoObject,
-                ChildrenFull = childrens.Select(x => Create(x, app)).ToList(),
+                ChildrenFull = children.Select(x => Create(x, app)).ToList(),
                 StateNames = stateNames
             };
         }

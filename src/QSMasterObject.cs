@@ -58,7 +58,7 @@ namespace QopsModule
             };
 
             value.Properties.WriteJson(jsonWriter);
-            var childrens = value.GetChildInfos().Select(x => value.GetChild(x.Id));
+            var children = value.GetChildInfos().Select(x => value.GetChild(x.Id));
 
             var converter = new ExpandoObjectConverter();
 
@@ -67,7 +67,7 @@ namespace QopsModule
                 Id = value.Id,
                 Name = value.Layout.Meta.Name,
                 Properties = JsonConvert.DeserializeObject<ExpandoObject>(sb.ToString().ReplaceAppIdInJson("_self").Replace(appId, "_self"), converter),
-                ChildrenFull = childrens.Select(x => Create(x, app)).ToList()
+                ChildrenFull = children.Select(x => Create(x, app)).ToList()
             };
         }
 

@@ -52,14 +52,12 @@ namespace QopsModule
                 sheet.Properties.WriteJson(writer);
 
                 ExpandoObjectConverter converter = new ExpandoObjectConverter();
-                var qsProperties = new QsSheetProperties
+                return new QsSheetProperties
                 {
                     Id = sheet.Id,
                     Properties = JsonConvert.DeserializeObject<ExpandoObject>(sheet.Properties.ToString(), converter),
                     PropertiesJson = sb.ToString()
                 };
-
-                return qsProperties;
             }
         }
 

@@ -24,11 +24,11 @@ namespace QopsModule
 
             // The properties are built and logged before the null check, so the raw widget JSON
             // still reaches the debug log when conversion fails.
-            var obj = widget.ToProperties(appId, mode);
+            var widgetProperties = widget.ToProperties(appId, mode);
 
             Logger.LogDebug(widget.WidgetJson);
 
-            if (obj == null)
+            if (widgetProperties == null)
             {
                 throw new Exception("Invalid json for widget");
             }
@@ -38,29 +38,29 @@ namespace QopsModule
             {
                 // A widget whose Id already exists on the sheet is updated in place, so running
                 // the same definition twice does not create a duplicate.
-                var result = sheet.GetChildInfos().Where(x => x.Id == widget.Id).Select(x => sheet.GetChild(x.Id));
+                var existingWidget = sheet.GetChildInfos().Where(x => x.Id == widget.Id).Select(x => sheet.GetChild(x.Id));
 
                 // This methods removes the double rendering
-                if (result.Any())
+                if (existingWidget.Any())
                 {
                     // On this update path only the properties and the position are refreshed.
                     // Children are not visited and no library link is made.
-                    result.First().SetProperties(obj);
-                    SetPosition(sheet, result.First(), widget);
+                    existingWidget.First().SetProperties(widgetProperties);
+                    SetPosition(sheet, existingWidget.First(), widget);
 
                     return;
                 }
                 // Normal creation of the widget
                 
-                var createdWidget = sheet.CreateChild<GenericObject>(obj);
+                var createdWidget = sheet.CreateChild<GenericObject>(widgetProperties);
 
                 // If there is sn-library-reference field place inside 'visualization' we then
                 // add a link between the visualization and the library item
-                if (!string.IsNullOrEmpty(obj.ExtendsId))
+                if (!string.IsNullOrEmpty(widgetProperties.ExtendsId))
                 {
                     // The library link is made only on first creation, right after the object
                     // exists.
-                    createdWidget.Link(obj.ExtendsId);
+                    createdWidget.Link(widgetProperties.ExtendsId);
                 }
 
                 foreach (QSWidget child in widget.ChildrenFull)
@@ -77,32 +77,32 @@ namespace QopsModule
         private static void CreateChild(GenericObject parent, QSWidget child, string appId, QopsMode mode, bool isLayoutContainer)
         {
             Logger.LogInformation("Creating " + child.Id + " from " + parent.Id);
-            var chObj = child.ToProperties(appId, mode);
+            var childProperties = child.ToProperties(appId, mode);
             Logger.LogDebug(child.WidgetJson);
-            if (chObj == null)
+            if (childProperties == null)
             {
                 throw new Exception("Invalid json for widget");
             }
 
-            var result = parent.GetChildInfos().Where(x => x.Id == child.Id).Select(x => parent.GetChild(x.Id));
+            var existingChild = parent.GetChildInfos().Where(x => x.Id == child.Id).Select(x => parent.GetChild(x.Id));
 
             // This methods removes the double rendering
-            if (result.Any())
+            if (existingChild.Any())
             {
-                result.First().SetProperties(chObj);
+                existingChild.First().SetProperties(childProperties);
 
                 return;
             }
 
-            var childWidget = parent.CreateChild<GenericObject>(chObj);
-            if (!string.IsNullOrEmpty(chObj.ExtendsId) && !isLayoutContainer)
+            var childWidget = parent.CreateChild<GenericObject>(childProperties);
+            if (!string.IsNullOrEmpty(childProperties.ExtendsId) && !isLayoutContainer)
             {
-                childWidget.Link(chObj.ExtendsId);
+                childWidget.Link(childProperties.ExtendsId);
             }
 
-            foreach (QSWidget ch in child.ChildrenFull)
+            foreach (QSWidget grandchild in child.ChildrenFull)
             {
-                CreateChild(childWidget, ch, appId, mode, isLayoutContainer);
+                CreateChild(childWidget, grandchild, appId, mode, isLayoutContainer);
             }
         }
 

@@ -78,9 +78,7 @@ namespace QopsModule.Dtos.QlikSense {
 
             var selections = GetBookmarkSelections(bookmark, app);
 
-            var bk = new QSBookmark(bookmark, strbuilder.ToString(), selections);
-
-            return bk;
+            return new QSBookmark(bookmark, strbuilder.ToString(), selections);
         }
 
         private static IEnumerable<BookmarkSelections> GetBookmarkSelections(GenericBookmark bookmark, IApp app) {
