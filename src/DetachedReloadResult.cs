@@ -5,7 +5,7 @@ namespace QopsModule
     public string Id { get; set; }
     public string Status { get; set; }
 
-    public void PrintWithColour()
+    public void Print()
     {
       // Writes the same text as ToString, "Id Status", without colour.
       System.Console.WriteLine(this);

@@ -104,7 +104,7 @@ namespace QopsModule
                 }
                 else
                 {
-                    result.PrintWithColour();
+                    result.Print();
                 }
             }
         }

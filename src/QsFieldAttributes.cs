@@ -62,9 +62,9 @@ namespace QopsModule
             var memberInfo = type.GetMember(fieldAttrType.ToString()).FirstOrDefault();
             if (memberInfo != null)
             {
-                var attributes = memberInfo.GetCustomAttributes(typeof(QixNameAttribute), false).FirstOrDefault() as QixNameAttribute;
+                var attribute = memberInfo.GetCustomAttributes(typeof(QixNameAttribute), false).FirstOrDefault() as QixNameAttribute;
 
-                return attributes?.Name;
+                return attribute?.Name;
             }
 
             return "U";

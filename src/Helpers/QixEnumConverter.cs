@@ -62,10 +62,10 @@ internal class QixEnumConverter : IYamlTypeConverter
             return;
         }
 
-        var enumvalue = (Enum)value;
+        var enumValue = (Enum)value;
         // The "G" name is looked up as a member; combined flag names find no member and are
         // written as is.
-        var name = enumvalue.ToString("G");
+        var name = enumValue.ToString("G");
         var typeInformation = value.GetType().GetMember(name).FirstOrDefault();
         var attribute = typeInformation?.GetCustomAttributes(typeof(QixNameAttribute), true).OfType<QixNameAttribute>().FirstOrDefault();
 
