@@ -15,7 +15,7 @@ namespace QopsModule.Helpers
     {
         private readonly string _apiKey;
         private readonly string _serverUrl;
-        private List<Space> _qrsSpacesCache = new List<Space>();
+        private List<Space> _spacesCache = new List<Space>();
 
         public QlikSaasHelper(QopsConfig config, Logger logger, QopsCmdlet cmdlet)
         {
@@ -112,8 +112,7 @@ namespace QopsModule.Helpers
         {
             var response =
                 MakeRequest(_serverUrl, "/api/v1/apps/" + appId, "", "GET");
-            var appResult = JsonConvert.DeserializeObject<QlikSaasApp>(response.Body);
-            return appResult;
+            return JsonConvert.DeserializeObject<QlikSaasApp>(response.Body);
         }
 
         public void SetAppSpace(string appId, string spaceName)
@@ -162,10 +161,9 @@ namespace QopsModule.Helpers
             webRequest.Method = "GET";
             webRequest.Headers.Add("Authorization", "Bearer " + _apiKey);
             webRequest.AllowAutoRedirect = false;
-            using (WebResponse Resp = webRequest.GetResponse())
+            using (WebResponse response = webRequest.GetResponse())
             {
-                string lastBit = Resp.Headers["Location"].Split('/').Last();
-                return lastBit;
+                return response.Headers["Location"].Split('/').Last();
             }
         }
 
@@ -261,8 +259,7 @@ namespace QopsModule.Helpers
                 const string path = "/api/v1/users";
 
                 var response = MakeRequest(_serverUrl, path);
-                var appResult = JsonConvert.DeserializeObject<IEnumerable<QlikSaasUser>>(response.Body);
-                return appResult;
+                return JsonConvert.DeserializeObject<IEnumerable<QlikSaasUser>>(response.Body);
             }
             catch
             {
@@ -281,8 +278,7 @@ namespace QopsModule.Helpers
             const string path = "/api/v1/apps/";
 
             var response = MakeRequest(_serverUrl, path);
-            var basicArray = JsonConvert.DeserializeObject<IEnumerable<QlikSaasApp>>(response.Body);
-            return basicArray;
+            return JsonConvert.DeserializeObject<IEnumerable<QlikSaasApp>>(response.Body);
         }
 
         public IEnumerable<SenseAppInfo> GetAllSenseAppsInfo(QcsLocation location)
@@ -336,15 +332,13 @@ namespace QopsModule.Helpers
         public IEnumerable<Space> GetSpaces()
         {
             var response = MakeRequest(_serverUrl, $"/api/v1/spaces", "", "GET");
-            var spaceResult = JsonConvert.DeserializeObject<IEnumerable<Space>>(response.Body);
-            return spaceResult;
+            return JsonConvert.DeserializeObject<IEnumerable<Space>>(response.Body);
         }
 
         public IEnumerable<QlikSaasItem> GetItems()
         {
             var response = MakeRequest(_serverUrl, $"/api/v1/items", "", "GET");
-            var result = JsonConvert.DeserializeObject<IEnumerable<QlikSaasItem>>(response.Body);
-            return result;
+            return JsonConvert.DeserializeObject<IEnumerable<QlikSaasItem>>(response.Body);
         }
 
         public IEnumerable<Space> GetManagedSpaces()
@@ -365,14 +359,14 @@ namespace QopsModule.Helpers
             // The cache is filled from the full space list on first use. Ids that are still
             // unknown are fetched one by one and appended. The cache lives as long as this helper
             // and is never refreshed.
-            if (_qrsSpacesCache.Count == 0)
+            if (_spacesCache.Count == 0)
             {
-                var getResponse = GetSpaces();
-                this.Logger.LogDebug(getResponse);
-                _qrsSpacesCache.AddRange(getResponse);
+                var spaces = GetSpaces();
+                this.Logger.LogDebug(spaces);
+                _spacesCache.AddRange(spaces);
             }
 
-            var s = _qrsSpacesCache.FirstOrDefault(x => x.id == id);
+            var s = _spacesCache.FirstOrDefault(x => x.id == id);
             if (s != null)
             {
                 return s;
@@ -380,7 +374,7 @@ namespace QopsModule.Helpers
 
             var response = MakeRequest(_serverUrl, $"/api/v1/spaces/{id}", "", "GET");
             var space = JsonConvert.DeserializeObject<Space>(response.Body);
-            _qrsSpacesCache.Add(space);
+            _spacesCache.Add(space);
             return space;
         }
 
@@ -418,8 +412,7 @@ namespace QopsModule.Helpers
         public IEnumerable<QlikSaasExtension> GetExtensions()
         {
             var response = MakeRequest(_serverUrl, "/api/v1/extensions", "", "GET");
-            var extensions = JsonConvert.DeserializeObject<IEnumerable<QlikSaasExtension>>(response.Body);
-            return extensions;
+            return JsonConvert.DeserializeObject<IEnumerable<QlikSaasExtension>>(response.Body);
         }
 
         public IEnumerable<QopsExtension> GetExtensionsInfo(string[] extensionNames)
@@ -432,12 +425,11 @@ namespace QopsModule.Helpers
             {
                 var response =
                     MakeRequest(_serverUrl, $"/api/v1/extensions/{extension.id}/file", "", "GET");
-                var result1 = response.Original;
                 result.Add(
                     new QlikSaasExtensionWithFile()
                     {
                         Extension = extension,
-                        File = result1
+                        File = response.Original
                     });
             }
 
@@ -518,7 +510,7 @@ namespace QopsModule.Helpers
                         // by repeating the same method with the same body at the Location URL. The
                         // Body and Original of that second call are kept. StatusCode still
                         // describes the 308 response.
-                        if (response.StatusCode == (HttpStatusCode)308)
+                        if (response.StatusCode == HttpStatusCode.PermanentRedirect)
                         {
                             redirected = MakeRequest(response.Headers["Location"], "", param, method, body);
                             value = redirected.Body;
@@ -538,24 +530,24 @@ namespace QopsModule.Helpers
                         // non-empty body must always have a content type.
                         if (response.ContentType.StartsWith("application/json") && !String.IsNullOrEmpty(value))
                         {
-                            var body1 = JObject.Parse(value)?["data"];
-                            var nextLink = JObject.Parse(value)?["links"];
+                            var data = JObject.Parse(value)?["data"];
+                            var links = JObject.Parse(value)?["links"];
 
-                            if (nextLink != null && nextLink.Type != JTokenType.Null && body1 != null && body1.Type != JTokenType.Null)
+                            if (links != null && links.Type != JTokenType.Null && data != null && data.Type != JTokenType.Null)
                             {
-                                JToken next = nextLink?["next"];
-                                resultString = body1.ToString();
+                                JToken next = links?["next"];
+                                resultString = data.ToString();
                                 if (next != null && next.Type != JTokenType.Null)
                                 {
                                     // The href is serialized to JSON and the quotes are trimmed to
                                     // get the raw link. It is then split at '?' so that
                                     // CreateRequest can rebuild it as base URL plus query. This
                                     // assumes the link always carries a query string.
-                                    string url1 = JsonConvert.SerializeObject(next?["href"]).Trim(new char[] { '\"' });
-                                    var responseBody = MakeRequest(url1.Split('?')[0], "", url1.Split('?')[1], "GET").Body;
-                                    var parse = JArray.Parse(responseBody);
+                                    string nextUrl = JsonConvert.SerializeObject(next?["href"]).Trim(new char[] { '\"' });
+                                    var responseBody = MakeRequest(nextUrl.Split('?')[0], "", nextUrl.Split('?')[1], "GET").Body;
+                                    var nextPage = JArray.Parse(responseBody);
                                     JArray jarray = JArray.Parse(resultString);
-                                    jarray.Merge(parse);
+                                    jarray.Merge(nextPage);
                                     resultString = jarray.ToString();
                                 }
                             }
@@ -564,7 +556,7 @@ namespace QopsModule.Helpers
                                 // Without a links block the body is "data" when present, otherwise
                                 // the whole JSON text. Single-object endpoints therefore still
                                 // return their full object.
-                                resultString = body1?.ToString() ?? value;
+                                resultString = data?.ToString() ?? value;
                             }
                         }
                         else
@@ -629,16 +621,14 @@ namespace QopsModule.Helpers
         {
             const string path = "/api/v1/data-connections";
             var response = MakeRequest(_serverUrl, path);
-            var basicArray = JsonConvert.DeserializeObject<QlikSaasDataConnection[]>(response.Body);
-            return basicArray;
+            return JsonConvert.DeserializeObject<QlikSaasDataConnection[]>(response.Body);
         }
 
         public IEnumerable<QlikSenseBaseOutput> GetExtensionsNames()
         {
             const string path = "/api/v1/extensions";
             var response = MakeRequest(_serverUrl, path);
-            var basicArray = JsonConvert.DeserializeObject<IEnumerable<QlikSenseBaseOutput>>(response.Body);
-            return basicArray;
+            return JsonConvert.DeserializeObject<IEnumerable<QlikSenseBaseOutput>>(response.Body);
         }
 
         public IEnumerable<QlikSaasDataConnection> GetDataConnectionsInfo(string sortFilter,
@@ -692,7 +682,7 @@ namespace QopsModule.Helpers
             try
             {
                 // The reload is always a full one, and errors are only logged.
-                var response = MakeRequest(
+                MakeRequest(
                 _serverUrl,
                 $"/api/v1/reloads", "", "POST",
                 $"{{\r\n  \"appId\": \"{id}\",\r\n  \"partial\": false\r\n}}");
@@ -707,7 +697,7 @@ namespace QopsModule.Helpers
         {
             try
             {
-                var response = MakeRequest(
+                MakeRequest(
                 _serverUrl,
                 $"/api/v1/apps/{appId}/objects/{sheetId}/actions/change-owner", "", "POST",
                 $"{{\r\n  \"ownerId\": \"{ownerId}\"\r\n}}");
@@ -777,23 +767,23 @@ namespace QopsModule.Helpers
 
             var module = Cmdlet.MyInvocation.MyCommand.Module.Path;
             var dir = Path.GetDirectoryName(module);
-            var file1 = ExifLibrary.ImageFile.FromFile(Path.Combine(dir, "LOGO.jpg"));
+            var logo = ExifLibrary.ImageFile.FromFile(Path.Combine(dir, "LOGO.jpg"));
 
             // Each chunk of the serialized hash holds at most 64512 characters and is stored in
             // the ImageDescription tag of its own copy of the logo. For example, a
             // 130000-character JSON gives ceil(130000/64512) = 3 files. They hold 64512, 64512 and
             // 976 characters, saved as LOGO0.jpg to LOGO2.jpg.
-            var dataInserted = 64512;
+            var chunkSize = 64512;
 
 
-            int numberOfParts = (int)Math.Ceiling(jsonString.Length / (double)dataInserted);
+            int numberOfParts = (int)Math.Ceiling(jsonString.Length / (double)chunkSize);
 
 
             for (int i = 0; i < numberOfParts; i++)
             {
 
-                int startIndex = i * dataInserted;
-                int length = Math.Min(dataInserted, jsonString.Length - startIndex);
+                int startIndex = i * chunkSize;
+                int length = Math.Min(chunkSize, jsonString.Length - startIndex);
                 string substring = jsonString.Substring(startIndex, length);
                 var fileName = String.Format("LOGO{0}.jpg", i);
                 var tmpPath = folder.Cd(fileName);
@@ -804,10 +794,10 @@ namespace QopsModule.Helpers
 
                 // The same ImageFile instance is reused for every part. The tag is added once and
                 // then overwritten, so each saved file carries only its own chunk.
-                var property = file1.Properties.FirstOrDefault(p => p.Name == "ImageDescription");
+                var property = logo.Properties.FirstOrDefault(p => p.Name == "ImageDescription");
                 if (property == null)
                 {
-                    file1.Properties.Add(ExifLibrary.ExifTag.ImageDescription, substring);
+                    logo.Properties.Add(ExifLibrary.ExifTag.ImageDescription, substring);
                 }
                 else
                 {
@@ -817,7 +807,7 @@ namespace QopsModule.Helpers
 
                 // Each part is written to a temporary file and read back into memory, so the
                 // returned streams do not depend on the temp file staying in place.
-                file1.Save(tmpPath);
+                logo.Save(tmpPath);
 
 
 
@@ -838,8 +828,8 @@ namespace QopsModule.Helpers
         public string GetAppHashFromStream(Stream stream)
         {
             var img = ExifLibrary.ImageFile.FromStream(stream);
-            var property = img.Properties.FirstOrDefault(p => p.Name == "ImageDescription")?.Value;
-            return property?.ToString();
+            var description = img.Properties.FirstOrDefault(p => p.Name == "ImageDescription")?.Value;
+            return description?.ToString();
         }
 
         public string GetAppHashFromQlik(string appId)
@@ -876,9 +866,9 @@ namespace QopsModule.Helpers
             httpWebRequest.Headers.Add("Authorization", "Bearer " + _apiKey);
             httpWebRequest.ContentType = "application/zip";
             httpWebRequest.ContentLength = body.Length;
-            using (var request = httpWebRequest.GetRequestStream())
+            using (var requestStream = httpWebRequest.GetRequestStream())
             {
-                request.Write(body, 0, body.Length);
+                requestStream.Write(body, 0, body.Length);
             }
 
             // The request body is written once, before the loop. A failed first attempt waits
@@ -914,7 +904,7 @@ namespace QopsModule.Helpers
                 }
                 catch (WebException e)
                 {
-                    if (attempts == 2)
+                    if (attempts == maxAttempts)
                     {
                         throw e;
                     }
