@@ -782,7 +782,7 @@ namespace QopsModule
                 throw new Exception("Error while connecting: " + e.Message, e);
             }
 
-            return location as QcsLocation;
+            return location;
         }
 
         public override IEnumerable<ExtensionResult> PrepareDataConnections(
@@ -795,7 +795,7 @@ namespace QopsModule
             var filteredDatacons = allDatacons.Where(
                 x => filters.Any(f => x.Id.IsMatch(f.Id) && x.Name.IsMatch(f.Name)));
 
-            var dataconnections = qlikSaasHelper.GetDataConnectionsInfo(sortFilter, filteredDatacons.Select(x => x.Name).ToArray());
+            qlikSaasHelper.GetDataConnectionsInfo(sortFilter, filteredDatacons.Select(x => x.Name).ToArray());
 
            return null;
         }
@@ -858,7 +858,7 @@ namespace QopsModule
             {
                 applications = applications.GroupBy(x => x.Name).Select(y => y.First()).ToList();
             }
-            applications = SenseAppInfo.Sort(applications, sortFilters).Select(x => x).ToList();
+            applications = SenseAppInfo.Sort(applications, sortFilters).ToList();
             if (!IsMoreTen(applications.Count()))
                 return null;
 
@@ -873,7 +873,7 @@ namespace QopsModule
                 };
                 try
                 {
-                    var qsApp = all.FirstOrDefault(x => application.Id == x.AppId);
+                    var appIdentifier = all.FirstOrDefault(x => application.Id == x.AppId);
 
                     // Prefers the working app recorded in the folder's local properties over the
                     // app that matched the filter, so exports read from the app the last build
@@ -882,7 +882,7 @@ namespace QopsModule
                     QSApp appFromFolder = null;
                     if (!Directory.Exists(path))
                     {
-                        Logger.LogInformation($"Working with app: {qsApp.AppName}({qsApp.AppId}) ");
+                        Logger.LogInformation($"Working with app: {appIdentifier.AppName}({appIdentifier.AppId}) ");
                     }
                     else
                     {
@@ -895,26 +895,26 @@ namespace QopsModule
                             var localApp = all.FirstOrDefault(x => x.AppId == sourceId);
                             if (localApp != null)
                             {
-                                qsApp = localApp;
-                                Logger.LogInformation($"Found app in Work: {qsApp.AppName}({qsApp.AppId})");
+                                appIdentifier = localApp;
+                                Logger.LogInformation($"Found app in Work: {appIdentifier.AppName}({appIdentifier.AppId})");
                             }
                         }
                     }
 
                     Cmdlet.HookHelper.StartBeforeScriptInLoop(baseApp.GetDictionary(path, null));
 
-                    var senseApp = qsApp.GetSenseAppInfo(helper);
+                    var senseApp = appIdentifier.GetSenseAppInfo(helper);
 
-                    using (var app = location.App(qsApp.AppId, null, true))
+                    using (var app = location.App(appIdentifier.AppId, null, true))
                     {
                         var appProperties = app.GetAppProperties();
                         // The app id in the thumbnail URL is replaced with "_self" so the stored
                         // path does not depend on which app it was exported from.
-                        var thumbnailPath = appProperties.Thumbnail.Url?.Replace(qsApp.AppId, "_self");
+                        var thumbnailPath = appProperties.Thumbnail.Url?.Replace(appIdentifier.AppId, "_self");
                         var qsProp = new QSAppProperties
                         {
-                            Id = qsApp.AppId,
-                            Name = qsApp.AppName,
+                            Id = appIdentifier.AppId,
+                            Name = appIdentifier.AppName,
                             ThumbnailUrl = thumbnailPath,
                             Description = appProperties.Get<string>("description"),
                             Owner = senseApp.Owner,
@@ -934,8 +934,8 @@ namespace QopsModule
                             }
                             localQSApp = new QSAppProperties
                             {
-                                Id = qsApp.AppId,
-                                Name = qsApp.AppName,
+                                Id = appIdentifier.AppId,
+                                Name = appIdentifier.AppName,
                                 ThumbnailUrl = thumbnailPath,
                                 Description = appProperties.Get<string>("description"),
                                 Owner = senseApp.Owner,
@@ -961,7 +961,7 @@ namespace QopsModule
                             .Select(x => app.GetGenericDimension(x.Info.Id)).Select(QsDimension.Create);
                         var measures = app.GetMeasureList().Items.AsParallel()
                             .Select(x => app.GetMeasure(x.Info.Id)).Select(QsMeasure.Create);
-                        var mesterObjects = app.GetMasterObjectList().Items.AsParallel().Select(x =>
+                        var masterObjects = app.GetMasterObjectList().Items.AsParallel().Select(x =>
                             app.GetMasterObject(x.Info.Id)).Select(x => QsMasterObject.Create(x, app));
 
                         var colors = app.GetAllInfos().Where(x => x.Type == "ColorMap" || x.Type == "appprops").Select(x => app.GetGenericObject(x.Id))
@@ -991,7 +991,7 @@ namespace QopsModule
                             SheetAndWidgets = sheets,
                             Dimensions = dimensions,
                             Measures = measures,
-                            MasterObjects = mesterObjects,
+                            MasterObjects = masterObjects,
                             GenericObjects = colors,
                             Extensions = extensions,
                             Stories = stories,
@@ -1141,7 +1141,7 @@ namespace QopsModule
             return null;
         }
 
-        private IEnumerable<QopsActionResult> ReloadAtached(IEnumerable<SenseAppInfo> apps, QlikSaasHelper qlikHelper,
+        private IEnumerable<QopsActionResult> ReloadAttached(IEnumerable<SenseAppInfo> apps, QlikSaasHelper qlikHelper,
             bool wait, bool showLogs, int tail, QcsLocation location)
         {
             var results = new List<QopsActionResult>();
@@ -1273,7 +1273,7 @@ namespace QopsModule
                     && x.Stream.IsMatch(f.Stream)))
                 .ToList();
 
-            apps = SenseAppInfo.Sort(apps, sortFilters).Select(x => x).ToList();
+            apps = SenseAppInfo.Sort(apps, sortFilters).ToList();
 
             if (detached)
             {
@@ -1281,7 +1281,7 @@ namespace QopsModule
             }
             else
             {
-                return ReloadAtached(apps, qlikSaasHelper, wait, showLogs, tail, qlikenginelocation);
+                return ReloadAttached(apps, qlikSaasHelper, wait, showLogs, tail, qlikenginelocation);
 
             }
         }
