@@ -30,7 +30,7 @@ namespace QopsModule
 
         public DateTime lastUpdated { get; set; }
 
-        public Links1 links { get; set; }
+        public Links links { get; set; }
 
         public string preferredLocale { get; set; }
 
@@ -43,12 +43,12 @@ namespace QopsModule
         public string zoneinfo { get; set; }
     }
 
-    public class Links1
+    public class Links
     {
-        public Self1 self { get; set; }
+        public Self self { get; set; }
     }
 
-    public class Self1
+    public class Self
     {
         public string href { get; set; }
     }

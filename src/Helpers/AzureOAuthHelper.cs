@@ -77,7 +77,7 @@ namespace QopsModule.Helpers
         public async Task<TokenPair> GetTokenPairAsync()
         {
             SystemBrowser browser = new(Logger);
-            string redirectUri = string.Format($"http://localhost:{browser.Port}");
+            string redirectUri = $"http://localhost:{browser.Port}";
 
             string authorizeUrl = _baseUrl + "/oauth2/v2.0/authorize?"
                                           + $"client_id={_clientId}"
@@ -89,9 +89,7 @@ namespace QopsModule.Helpers
             string authorizeResponse = await browser.InvokeAsync(authorizeUrl);
             NameValueCollection querySet = HttpUtility.ParseQueryString(authorizeResponse);
             string code = querySet["code"] ?? throw new Exception($"Sign-in failed: {querySet["error"]} {querySet["error_description"]}");
-            TokenPair result = await GetTokenFromCode(code, redirectUri);
-
-            return result;
+            return await GetTokenFromCode(code, redirectUri);
         }
 
         public async Task<TokenPair> RefreshToken(string refreshToken)

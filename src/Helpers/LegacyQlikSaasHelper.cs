@@ -80,8 +80,7 @@ namespace QopsModule.Helpers
         {
 
             var res = MakeRequest(_serverUrl, "/api/v1/extensions", "", "GET");
-            var list = JsonConvert.DeserializeObject<LegacyGetExtensionsResponse>(res.Body).data;
-            return list;
+            return JsonConvert.DeserializeObject<LegacyGetExtensionsResponse>(res.Body).data;
         }
 
         /// <summary>

@@ -83,8 +83,7 @@ namespace QopsModule.Helpers
             {
                 OpenBrowser(url);
 
-                var result = await listener.WaitForCallbackAsync(120).WaitAsync(cancellationToken);
-                return result;
+                return await listener.WaitForCallbackAsync(120).WaitAsync(cancellationToken);
             }
         }
 
