@@ -300,8 +300,8 @@ namespace QopsModule
             var qlikSaasHelper = new QlikSaasHelper(Config, Logger, Cmdlet);
             var qsAppProperties = GetFilteredAppProperties(RootDir, Filter, sortFilters);
 
-            // IsMoreTen can stop the build before anything is touched when many apps are selected.
-            if (!IsMoreTen(qsAppProperties.Count()))
+            // ConfirmIfMoreThanTen can stop the build before anything is touched when many apps are selected.
+            if (!ConfirmIfMoreThanTen(qsAppProperties.Count()))
                 return null;
 
             var repHelper = new RepositoryInfoHelper(Logger);
@@ -379,7 +379,7 @@ namespace QopsModule
                             Cmdlet.HookHelper.StartAfterScriptInLoop(baseApp.GetDictionary(null, "Done"));
                             continue;
                         }
-                        SetLocalProperies(currentAppInfo, properties, localProperties, item.prjPath, publish);
+                        SetLocalProperties(currentAppInfo, properties, localProperties, item.prjPath, publish);
                         Logger.LogInformation("Reading app: " + item.prjPath);
                         try
                         {
@@ -859,7 +859,7 @@ namespace QopsModule
                 applications = applications.GroupBy(x => x.Name).Select(y => y.First()).ToList();
             }
             applications = SenseAppInfo.Sort(applications, sortFilters).ToList();
-            if (!IsMoreTen(applications.Count()))
+            if (!ConfirmIfMoreThanTen(applications.Count()))
                 return null;
 
             var results = new List<QopsActionResult>();

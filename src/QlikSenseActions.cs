@@ -216,7 +216,7 @@ namespace QopsModule
             {
                 var properties = GetFilteredAppProperties(rootDir, Filter, sortFilters).ToList();
 
-                if (!IsMoreTen(properties.Count)) return null;
+                if (!ConfirmIfMoreThanTen(properties.Count)) return null;
 
                 using (var qrsHelper = new QrsHelper(Logger, SerializationService))
                 {
@@ -282,7 +282,7 @@ namespace QopsModule
                                     continue;
                                 }
 
-                                SetLocalProperies(senseApp, props, localProps, appProperty.prjPath, publish);
+                                SetLocalProperties(senseApp, props, localProps, appProperty.prjPath, publish);
 
                                 Logger.LogInformation("Reading app: " + appProperty.prjPath);
 
@@ -571,7 +571,7 @@ namespace QopsModule
         public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtesionFilter> filters)
         {
             var configurator = new QopsConfigurator(Cmdlet, Logger);
-            configurator.AppendLineToGitignore(@"Extensions/*.local" + FileExtenstion);
+            configurator.AppendLineToGitignore(@"Extensions/*.local" + FileExtension);
 
             using (var qrsHelper = new QrsHelper(Logger, SerializationService))
             {
@@ -585,7 +585,7 @@ namespace QopsModule
             }
         }
 
-        public override IEnumerable<QopsActionResult> ImportQVF(string[] filePathes, bool noData)
+        public override IEnumerable<QopsActionResult> ImportQVF(string[] filePaths, bool noData)
         {
             using (var qrsHelper = new QrsHelper(Logger, SerializationService))
             {
@@ -601,7 +601,7 @@ namespace QopsModule
                 }
 
                 var res = new List<QopsActionResult>();
-                foreach (string filePath in filePathes)
+                foreach (string filePath in filePaths)
                 {
                     string name = filePath;
                     name = filePath.Split('/', '\\').Last().Split('.').First();
@@ -791,7 +791,7 @@ namespace QopsModule
 
                     filteredSenseInfo = SenseAppInfo.Sort(filteredSenseInfo, sortFilters).Select(x => x).ToList();
 
-                    if (!IsMoreTen(filteredSenseInfo.Count)) return null;
+                    if (!ConfirmIfMoreThanTen(filteredSenseInfo.Count)) return null;
 
                     List<QopsActionResult> res = new List<QopsActionResult>();
                     foreach (var senseApp in filteredSenseInfo)
@@ -974,7 +974,7 @@ namespace QopsModule
             string rootDir, bool skipCustomProperties)
         {
             var configurator = new QopsConfigurator(Cmdlet, Logger);
-            configurator.AppendLineToGitignore(@"Extensions/*.local" + FileExtenstion);
+            configurator.AppendLineToGitignore(@"Extensions/*.local" + FileExtension);
 
             using (var qrsHelper = new QrsHelper(Logger, SerializationService))
             {

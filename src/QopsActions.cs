@@ -34,7 +34,7 @@ namespace QopsModule
         public QopsCmdlet Cmdlet { get; set; }
         public QopsConfig Config { get; set; }
 
-        protected string FileExtenstion => SerializationService.FileExtension;
+        protected string FileExtension => SerializationService.FileExtension;
 
         protected QopsActions(QopsConfig qopsConfig)
         {
@@ -200,7 +200,7 @@ namespace QopsModule
             return result;
         }
 
-        protected bool IsMoreTen(int count)
+        protected bool ConfirmIfMoreThanTen(int count)
         {
             var ans = "";
             if (!Cmdlet.Force && count > 10)
@@ -295,7 +295,7 @@ namespace QopsModule
                     if (appPropId.Item2 != null && appPropId.Item1 != null)
                     {
                         SenseAppInfo senseAppInfo;
-                        if (File.Exists(rootDir.Cd(appPropId.Item1).Cd("App.local" + FileExtenstion)))
+                        if (File.Exists(rootDir.Cd(appPropId.Item1).Cd("App.local" + FileExtension)))
                         {
                             var localp = QsFileAdapter.ReadApp(rootDir.Cd(appPropId.Item1), Logger,
                                 SerializationService, false);
@@ -584,7 +584,7 @@ namespace QopsModule
             throw new NotImplementedException();
         }
 
-        public virtual IEnumerable<QopsActionResult> ImportQVF(string[] filePathes, bool noData)
+        public virtual IEnumerable<QopsActionResult> ImportQVF(string[] filePaths, bool noData)
         {
             throw new NotImplementedException();
         }
@@ -974,7 +974,7 @@ namespace QopsModule
             app.SetAppProperties(appProperties);
         }
 
-        public void SetLocalProperies(SenseAppInfo appInfo, QSAppProperties properties, QSAppProperties localProperties, string prjPath, bool publish)
+        public void SetLocalProperties(SenseAppInfo appInfo, QSAppProperties properties, QSAppProperties localProperties, string prjPath, bool publish)
         {
             var appProperties = new QSAppProperties
             {

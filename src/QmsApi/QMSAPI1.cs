@@ -1061,9 +1061,9 @@ namespace QopsModule {
         /// <summary>
         /// Import from the qvf files to the local development folder
         /// </summary>
-        /// <param name="filepathes"></param>
+        /// <param name="filePaths"></param>
         /// <returns>QOpsActionResults</returns>
-        System.Collections.Generic.IEnumerable<QopsModule.QopsActionResult> ImportQVF(string[] filepathes, bool noData);
+        System.Collections.Generic.IEnumerable<QopsModule.QopsActionResult> ImportQVF(string[] filePaths, bool noData);
 
         /// <summary>
         /// Prepare data connections for the repository given in the rootDir
