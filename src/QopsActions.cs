@@ -225,26 +225,26 @@ namespace QopsModule
             var builder = new StringBuilder();
             // Each column is padded to 27 characters. Longer values are not cut, so those rows
             // overrun the column.
-            var space = 27 - name.Length;
-            if (space < 0)
+            var namePadding = 27 - name.Length;
+            if (namePadding < 0)
             {
-                space = 0;
+                namePadding = 0;
             }
 
-            var owned = 27 - owner.Length;
-            if (owned < 0)
+            var ownerPadding = 27 - owner.Length;
+            if (ownerPadding < 0)
             {
-                owned = 0;
+                ownerPadding = 0;
             }
 
-            var stream_c = 27 - stream.Length;
-            if (stream_c < 0)
+            var streamPadding = 27 - stream.Length;
+            if (streamPadding < 0)
             {
-                stream_c = 0;
+                streamPadding = 0;
             }
 
-            var line = builder.Append(id).Append("|").Append(name).Append(' ', space).Append("|").Append(owner).Append(' ', owned).Append("|")
-                .Append(stream).Append(' ', stream_c).Append("|").ToString();
+            var line = builder.Append(id).Append("|").Append(name).Append(' ', namePadding).Append("|").Append(owner).Append(' ', ownerPadding).Append("|")
+                .Append(stream).Append(' ', streamPadding).Append("|").ToString();
             builder.Clear();
             return line;
         }
@@ -276,18 +276,18 @@ namespace QopsModule
             List<string> dirs = GetAllProjectDirs(subFoldersWithRoot, SerializationService);
             // Each project folder is read twice: once for local properties and once for downloaded
             // properties. Folders where reading returns null are dropped.
-            var foundLocalAppsFull = dirs.Select(path => (path, QsFileAdapter.ReadApp(path, Logger, SerializationService, true))).Where(x=>x.Item2 is not null);
-            var foundDownloadedAppsFull = dirs.Select(path => (path, QsFileAdapter.ReadApp(path, Logger, SerializationService, false))).Where(x => x.Item2 is not null);
-            var foundDownloadedApps = foundLocalAppsFull.ToList();
+            var foundDownloadedAppsFull = dirs.Select(path => (path, QsFileAdapter.ReadApp(path, Logger, SerializationService, true))).Where(x=>x.Item2 is not null);
+            var foundLocalAppsFull = dirs.Select(path => (path, QsFileAdapter.ReadApp(path, Logger, SerializationService, false))).Where(x => x.Item2 is not null);
+            var foundDownloadedApps = foundDownloadedAppsFull.ToList();
 
-            var foundAppsFull = foundDownloadedAppsFull.Union(foundDownloadedApps).ToList();
+            var foundAppsFull = foundLocalAppsFull.Union(foundDownloadedApps).ToList();
             var result = new List<(string, SenseAppInfo)>();
             foreach (var filter in filters)
             {
                 IEnumerable<SenseAppInfo> matchedApp;
                 if (filter.IsOnlyId())
                 {
-                    // An id-only filter first looks for a project folder by its local properties.
+                    // An id-only filter first looks for a project folder by its App file properties.
                     // If an App.local file exists, the server app is matched by the id stored in
                     // it. When nothing matches, the code falls back to the wildcard matching
                     // below.
@@ -297,9 +297,9 @@ namespace QopsModule
                         SenseAppInfo senseAppInfo;
                         if (File.Exists(rootDir.Cd(appPropId.Item1).Cd("App.local" + FileExtension)))
                         {
-                            var localp = QsFileAdapter.ReadApp(rootDir.Cd(appPropId.Item1), Logger,
+                            var localProperties = QsFileAdapter.ReadApp(rootDir.Cd(appPropId.Item1), Logger,
                                 SerializationService, false);
-                            senseAppInfo = appsData.FirstOrDefault(x => x.Id.IsMatch(localp.Id, WildcardOptions.IgnoreCase));
+                            senseAppInfo = appsData.FirstOrDefault(x => x.Id.IsMatch(localProperties.Id, WildcardOptions.IgnoreCase));
                             if (senseAppInfo != null)
                             {
                                 result.Add((appPropId.Item1, senseAppInfo));
@@ -383,7 +383,7 @@ namespace QopsModule
                 }
             }
 
-            //based on selecetions from bookmarks
+            //based on selections from bookmarks
             var bookmarkSelections = app.Bookmarks.Where(x => x.ShouldProcess).SelectMany(x => x.Selections);
             script += GetScriptWithSelections(bookmarkSelections, false);
 
@@ -547,7 +547,7 @@ namespace QopsModule
         }
 
         /// <summary>
-        /// commmits directory to git repo
+        /// commits directory to git repo
         /// </summary>
         /// <param name="Folder"></param>
         /// <param name="Branch"></param>
@@ -568,10 +568,10 @@ namespace QopsModule
             var uri = new System.Uri(Folder);
             var isUnc = uri.IsUnc;
 
-            var c = new QopsConfigurator(Cmdlet, Logger);
+            var configurator = new QopsConfigurator(Cmdlet, Logger);
             foreach (string item in IgnoreList)
             {
-                c.AppendLineToGitignore(item);
+                configurator.AppendLineToGitignore(item);
             }
 
                 var cmd = "cd " + QuoteShellArgument(Folder) + " ; git init; git add .; (git checkout -b " + QuoteShellArgument(Branch) + ") -or (git checkout " + QuoteShellArgument(Branch) + ") ; git commit -am " + QuoteShellArgument(Message) + " ";
@@ -630,8 +630,8 @@ namespace QopsModule
             // git init is safe to run on an existing repository and makes sure the folder is one
             // before the remote is queried.
             var result = StartShellInWindows("git init", rootDir);
-            var git_url = GetCurrentGitUrl(rootDir);
-            if (git_url == null)
+            var originUrl = GetCurrentGitUrl(rootDir);
+            if (originUrl == null)
             {
                 if (!CheckRepo(rootDir, url ?? ""))
                 {
@@ -656,7 +656,7 @@ namespace QopsModule
             {
                 // When the given url is missing or cannot be reached, the url already configured
                 // as origin is used.
-                url = git_url;
+                url = originUrl;
             }
             if (branch != remoteBranch)
             {
@@ -707,8 +707,8 @@ namespace QopsModule
                 return null;
             }
 
-            var git_url = GetCurrentGitUrl(rootDir);
-            if (git_url == null)
+            var originUrl = GetCurrentGitUrl(rootDir);
+            if (originUrl == null)
             {
                 if (!CheckRepo(rootDir, url ?? ""))
                 {
@@ -719,7 +719,7 @@ namespace QopsModule
             }
             else if (!CheckRepo(rootDir, url ?? ""))
             {
-                url = git_url;
+                url = originUrl;
             }
             
             if (branch != remoteBranch)
@@ -770,19 +770,19 @@ namespace QopsModule
             {
                 Folder = Folder.Replace("Microsoft.PowerShell.Core\\FileSystem::", "");
             }
-            var c = new QopsConfigurator(Cmdlet, Logger);
+            var configurator = new QopsConfigurator(Cmdlet, Logger);
             foreach (string item in IgnoreList)
             {
-                c.AppendLineToGitignore(item);
+                configurator.AppendLineToGitignore(item);
             }
 
             // The trailing echo 0 makes this step report success even when the commit has nothing
             // to record. Only a failure before it would stop the push.
             var cmd = "cd " + QuoteShellArgument(Folder) + " ; git init ; (git add .) ; (git remote rm origin); git remote add origin " + QuoteShellArgument(GitUrl) + " ; (git checkout -b " + QuoteShellArgument(Branch) + ")-or (git checkout " + QuoteShellArgument(Branch) + ") ; (git commit -am " + QuoteShellArgument(Message) + ") ; echo 0";
-            var push_cmd = "cd " + QuoteShellArgument(Folder) + " ; git push origin " + QuoteShellArgument(Branch + ":" + remote);
+            var pushCmd = "cd " + QuoteShellArgument(Folder) + " ; git push origin " + QuoteShellArgument(Branch + ":" + remote);
             if (StartShell(cmd, Folder) == 0)
             {
-                StartShellInWindows(push_cmd, Folder);
+                StartShellInWindows(pushCmd, Folder);
             }
             Logger.LogInformation("Finished working with git");
         }
@@ -804,8 +804,8 @@ namespace QopsModule
                     return null;
                 }
 
-                var git_url = GetCurrentGitUrl(RootDir);
-                if (git_url == null)
+                var originUrl = GetCurrentGitUrl(RootDir);
+                if (originUrl == null)
                 {
                     if (!CheckRepo(RootDir, Url ?? ""))
                     {
@@ -821,7 +821,7 @@ namespace QopsModule
                 }
                 else if (!CheckRepo(RootDir, Url ?? ""))
                 {
-                    Url = git_url;
+                    Url = originUrl;
                 }
 
                 if (Branch != remoteBranch)
@@ -1406,20 +1406,20 @@ namespace QopsModule
                     parentObject.CreateChild<GenericObject>(slideProps, null);
                     // The new slide is looked up again by its id so that slide items can be
                     // attached as its children.
-                    GenericObject item = app.GetGenericObject(slideProps.Info.Id);
-                    foreach (QsStorySlideItem storySlide in slide.Items)
+                    GenericObject slideObject = app.GetGenericObject(slideProps.Info.Id);
+                    foreach (QsStorySlideItem slideItem in slide.Items)
                     {
-                        var storySlideProps = new GenericObjectProperties();
-                        var storyJson = JsonConvert.SerializeObject(storySlide.Properties);
-                        storySlideProps.ReadJson(new JsonTextReader(new StringReader(storyJson)), null);
-                        item.CreateChild<GenericObject>(storySlideProps, null);
+                        var slideItemProps = new GenericObjectProperties();
+                        var slideItemJson = JsonConvert.SerializeObject(slideItem.Properties);
+                        slideItemProps.ReadJson(new JsonTextReader(new StringReader(slideItemJson)), null);
+                        slideObject.CreateChild<GenericObject>(slideItemProps, null);
                         // Snapshot items also get the snapshot named by style.id embedded in them.
-                        if (storySlideProps.Get<string>("visualization") == "snapshot")
+                        if (slideItemProps.Get<string>("visualization") == "snapshot")
                         {
-                            GenericObject parent = item.GetChild(storySlideProps.Info.Id);
-                            string snapshotId = storySlideProps.Get<string>("style.id");
+                            GenericObject snapshotItem = slideObject.GetChild(slideItemProps.Info.Id);
+                            string snapshotId = slideItemProps.Get<string>("style.id");
                             Logger.LogInformation("Creating snapshot story item: " + snapshotId);
-                            parent.EmbedSnapshotObject(snapshotId);
+                            snapshotItem.EmbedSnapshotObject(snapshotId);
                         }
                     }
                 }
@@ -1455,10 +1455,10 @@ namespace QopsModule
                     Logger.LogError("Warning: script variable with name " + variable.Name + " already exists. If you want to rewrite it use build without -inplace");
                     continue;
                 }
-                foreach (GenericVariable var in appVariables.Where(x => x.Properties.Name == variable.Name))
+                foreach (GenericVariable appVariable in appVariables.Where(x => x.Properties.Name == variable.Name))
                 {
                     Logger.LogInformation("Deleting variable " + variable.Name);
-                    app.DestroyVariableById(var.Layout.Info.Id);
+                    app.DestroyVariableById(appVariable.Layout.Info.Id);
                 }
                 VariableProperties variableProperties = variable.GetVariableProperties();
                 Logger.LogInformation("Creating variable " + variableProperties.Name);
@@ -1482,7 +1482,7 @@ namespace QopsModule
             }
         }
 
-        public void RestoreSheetsState(IApp app, IEnumerable<QSSheetAndWidgets> shetsAndWidget, bool skipUpprove = false)
+        public void RestoreSheetsState(IApp app, IEnumerable<QSSheetAndWidgets> sheetsAndWidgets, bool skipApprove = false)
         {
             //set published and approved state
             foreach (ISheet sheet in app.GetSheets())
@@ -1490,12 +1490,12 @@ namespace QopsModule
                 var wasPublished = sheet.Layout.Meta.Get<bool>("published", false);
                 var wasApproved = sheet.Layout.Meta.Get<bool>("approved", false);
                 // Sheets with no stored entry keep their current published and approved state.
-                QSSheetAndWidgets sheetAndWidgets = shetsAndWidget?.FirstOrDefault(x => x.Sheet.Id == sheet.Id);
+                QSSheetAndWidgets sheetAndWidgets = sheetsAndWidgets?.FirstOrDefault(x => x.Sheet.Id == sheet.Id);
                 if (sheetAndWidgets != null)
                 {
                     // The order of these four checks matters. Unapprove runs before unpublish, and
                     // publish runs before approve.
-                    if (sheetAndWidgets.Sheet?.Approved == false && wasApproved && !skipUpprove)
+                    if (sheetAndWidgets.Sheet?.Approved == false && wasApproved && !skipApprove)
                     {
                         sheet.UnApprove();
                     }
@@ -1510,7 +1510,7 @@ namespace QopsModule
                         sheet.Publish();
                     }
 
-                    if (sheetAndWidgets.Sheet?.Approved == true && !wasApproved && !skipUpprove)
+                    if (sheetAndWidgets.Sheet?.Approved == true && !wasApproved && !skipApprove)
                     {
                         sheet.Approve();
                     }
@@ -1610,7 +1610,7 @@ namespace QopsModule
             ICurrentSelection currentSelection = app.GetCurrentSelection();
             // The current selection is copied with ToList before fields are cleared, so clearing
             // does not change the sequence being iterated.
-            foreach (var field in ((IEnumerable<NxCurrentSelectionItem>)currentSelection).ToList())
+            foreach (var field in currentSelection.ToList())
             {
                 app.GetField(field.Field).Clear();
             }
@@ -1630,12 +1630,12 @@ namespace QopsModule
                         NxFieldProperties fieldProperties;
                         if (selection.OneAndOnlyOne || selection.IsExpression)
                         {
-                            IEnumerable<string> selections_string = selection.GetStringValues();
+                            IEnumerable<string> selectionStrings = selection.GetStringValues();
                             // An expression or one-and-only-one selection with no string values is
                             // skipped. The field then keeps no selection.
-                            if (!selections_string.Any())
+                            if (!selectionStrings.Any())
                                 continue; //skip empty selection
-                            var str = selections_string.First();
+                            var str = selectionStrings.First();
                             if (str.StartsWith("=") && !afterreload)
                             {
                                 var variableProperties = new VariableProperties
@@ -1724,9 +1724,9 @@ namespace QopsModule
                 // deleted once the app has been saved in the new format.
                 var ext = isYaml ? ".json" : ".yaml";
                 string appOld = Path.Combine(dir, "App" + ext);
-                string appOldLockal = Path.Combine(dir, "App.local" + ext);
+                string appOldLocal = Path.Combine(dir, "App.local" + ext);
                 if (File.Exists(appOld)) File.Delete(appOld);
-                if (File.Exists(appOldLockal)) File.Delete(appOldLockal);
+                if (File.Exists(appOldLocal)) File.Delete(appOldLocal);
             }
         }
 
@@ -1746,15 +1746,15 @@ namespace QopsModule
             filters = filter.Select(AppFilter.FromString);
 
             IEnumerable<QSAppProperties> appsContainer = dirs.Select(x => QsFileAdapter.ReadApp(x, Logger, SerializationService, false)).Where(x=>x is not null);
-            IEnumerable<QSAppProperties> appsContainerWL = dirs.Select(x => QsFileAdapter.ReadApp(x, Logger, SerializationService, true)).Where(x => x is not null);
+            IEnumerable<QSAppProperties> appsContainerWithoutLocal = dirs.Select(x => QsFileAdapter.ReadApp(x, Logger, SerializationService, true)).Where(x => x is not null);
             // An app is selected when all four wildcard fields match some filter. An app is also
-            // selected when its local properties match a filter whose id is not "*".
+            // selected when its App file properties match a filter whose id is not "*".
             IEnumerable<QSAppProperties> allApps =
                 appsContainer.Where(x => filters.Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase) &&
                                                           x.Name.IsMatch(f.Name,WildcardOptions.IgnoreCase) &&
                                                           (x.Owner?.name ?? "").IsMatch(f.Owner,WildcardOptions.IgnoreCase) &&
                                                           (x.Stream ?? x.Space ?? "").IsMatch(f.Stream, WildcardOptions.IgnoreCase))
-                ).Union(appsContainerWL.Where(x => filters.Where(f => f.Id != "*").Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase))));
+                ).Union(appsContainerWithoutLocal.Where(x => filters.Where(f => f.Id != "*").Any(f => x.Id.IsMatch(f.Id, WildcardOptions.IgnoreCase))));
             allApps = allApps.Where(x => Directory.Exists(x.prjPath)).Distinct();
             // When several folders hold the same app id, GetClosestAppProperty picks one of them
             // relative to rootDir.
