@@ -77,10 +77,10 @@ namespace QopsModule.Helpers
         }
 
         /// <summary>
-        /// Gets list of modified but not yet commited changes
+        /// Gets list of modified but not yet committed changes
         /// </summary>
         /// <returns></returns>
-        public IEnumerable<string> GetUncommitedFiles()
+        public IEnumerable<string> GetUncommittedFiles()
         {
             SessionState.Path.SetLocation(AppPath);
             // Porcelain lines start with a two-character status and a space, so Substring(3)
@@ -95,15 +95,15 @@ namespace QopsModule.Helpers
         /// <summary>
         /// Gets list of pushed changes between given hashes
         /// </summary>
-        /// <param name="commitHash1"></param>
-        /// <param name="commitHash2"></param>
+        /// <param name="fromCommitHash"></param>
+        /// <param name="toCommitHash"></param>
         /// <returns></returns>
-        public IEnumerable<string> GetDiffs(string commitHash1, string commitHash2)
+        public IEnumerable<string> GetDiffs(string fromCommitHash, string toCommitHash)
         {
             SessionState.Path.SetLocation(AppPath);
             // An empty hash is quoted as nothing, so a missing hash drops that argument from the
             // command.
-            IEnumerable<string> result = RunScript($"git diff --name-only {QuoteArgument(commitHash1)} {QuoteArgument(commitHash2)} {QuoteArgument(AppPath)}")
+            IEnumerable<string> result = RunScript($"git diff --name-only {QuoteArgument(fromCommitHash)} {QuoteArgument(toCommitHash)} {QuoteArgument(AppPath)}")
                 .Select(x => x.ToString().TrimStart('"').TrimEnd('"'));
             SessionState.Path.SetLocation(CurrentLocation);
             return result;
@@ -163,11 +163,11 @@ namespace QopsModule.Helpers
                 {
                     Logger.LogDebug("Diff: " + item);
                 }
-                var uncommited = GetUncommitedFiles();
+                var uncommitted = GetUncommittedFiles();
                 // Union removes duplicates across uncommitted files, committed diffs and the files
                 // that were uncommitted when the hash was saved.
-                var uncommitedWithUntrackedFiles = uncommited.Union(diffs).Union(appHash.UntrackedFiles);
-                var files = uncommitedWithUntrackedFiles.Select(x => x.TrimStart('/'));
+                var uncommittedWithUntrackedFiles = uncommitted.Union(diffs).Union(appHash.UntrackedFiles);
+                var files = uncommittedWithUntrackedFiles.Select(x => x.TrimStart('/'));
                 if (files.Any(x => x.EndsWith(dirName + "/")))
                 {
                     return new List<string>() { "*" };
@@ -196,7 +196,7 @@ namespace QopsModule.Helpers
                 var hash = new AppHash
                 {
                     Hash = GetCurrentCommitHash(),
-                    UntrackedFiles = GetUncommitedFiles(),
+                    UntrackedFiles = GetUncommittedFiles(),
                 };
 
                 var entries = QOpsHelper.GetAppHashContentEntries(hash);
@@ -219,8 +219,7 @@ namespace QopsModule.Helpers
         {
             var scriptBlock = ScriptBlock.Create(script);
             Logger.LogDebug("Running script: \n" + script);
-            var returndata = SessionState.InvokeCommand.InvokeScript(SessionState, scriptBlock);
-            return returndata;
+            return SessionState.InvokeCommand.InvokeScript(SessionState, scriptBlock);
         }
 
         private static string QuoteArgument(string value)
