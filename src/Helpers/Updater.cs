@@ -167,14 +167,14 @@ namespace QopsModule.Helpers
             UpdateUpdateTool();
 
             modules = GetModulesWithVersions();
-            bool allCompleteSuccessfully = true;
+            bool lastCompletedSuccessfully = true;
             foreach (KeyValuePair<string, Version> module in modules)
             {
                 // Each result overwrites the previous one, so the return value reflects only the
                 // last module in the dictionary.
-                allCompleteSuccessfully = UpdateModule(module);
+                lastCompletedSuccessfully = UpdateModule(module);
             }
-            return allCompleteSuccessfully;
+            return lastCompletedSuccessfully;
         }
 
         /// <summary>
@@ -341,11 +341,10 @@ namespace QopsModule.Helpers
 
         public static Dictionary<string, Version> GetModulesWithVersions()
         {
-            var res = new Dictionary<string, Version>()
+            return new Dictionary<string, Version>()
             {
                 {"QOpsModule", new Version(QopsVersion.GetFullVersion()) }
             };
-            return res;
         }
 
         /// <summary>
@@ -365,9 +364,7 @@ namespace QopsModule.Helpers
                 using var response = await client.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
                 
-                var filesInfo = JsonConvert.DeserializeObject<List<FileInfo>>(responseBody);
-
-                return filesInfo;
+                return JsonConvert.DeserializeObject<List<FileInfo>>(responseBody);
             }
             catch (Exception e)
             {
@@ -382,8 +379,7 @@ namespace QopsModule.Helpers
             {
                 wmiService.Get();
                 var str = wmiService["PathName"].ToString();
-                var res= wmiService["PathName"].ToString();
-                return res;
+                return wmiService["PathName"].ToString();
             }
         }
 
