@@ -122,7 +122,7 @@ namespace QopsModule
             }
         }
 
-        public override IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtesionFilter> filters, string sortFilter, string rootDir)
+        public override IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtensionFilter> filters, string sortFilter, string rootDir)
         {
             var helper = new QlikSaasHelper(Config, Logger, Cmdlet);
             var dataConnections = QlikCloudFileAdapter.Create(rootDir, Logger, Config).LoadDataConnections();
@@ -135,7 +135,7 @@ namespace QopsModule
         }
 
 
-        public override IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtesionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
+        public override IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtensionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
         {
             var helper = new QlikSaasHelper(Config, Logger, Cmdlet);
             var extensions = QlikCloudFileAdapter.Create(rootDir, Logger, Config).LoadExtensions(false, Config.GetHost());
@@ -613,7 +613,7 @@ namespace QopsModule
             return datacons.Select(x => new QlikSenseBaseOutput { Id = x.Id, Name = x.Name }).ToList();
         }
 
-        public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtesionFilter> filters)
+        public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtensionFilter> filters)
         {
             var helper = new QlikSaasHelper(Config, Logger, Cmdlet);
             var extensions = helper.GetExtensionsNames();
@@ -800,7 +800,7 @@ namespace QopsModule
            return null;
         }
 
-        public override IEnumerable<ExtensionResult> PrepareExtensions(IEnumerable<ExtesionFilter> filters,
+        public override IEnumerable<ExtensionResult> PrepareExtensions(IEnumerable<ExtensionFilter> filters,
             string sortFilter, string rootDir, bool skipCustomProperties)
         {
             var qlikSaasHelper = new QlikSaasHelper(Config, Logger, Cmdlet);

@@ -568,7 +568,7 @@ namespace QopsModule
             }
         }
 
-        public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtesionFilter> filters)
+        public override IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtensionFilter> filters)
         {
             var configurator = new QopsConfigurator(Cmdlet, Logger);
             configurator.AppendLineToGitignore(@"Extensions/*.local" + FileExtension);
@@ -692,7 +692,7 @@ namespace QopsModule
         }
 
 
-        private static List<QSExtension> FilterAndDispose(ICollection<QSExtension> extensions, IEnumerable<ExtesionFilter> filters)
+        private static List<QSExtension> FilterAndDispose(ICollection<QSExtension> extensions, IEnumerable<ExtensionFilter> filters)
         {
 
             var validExtensions = extensions.Where(x => 
@@ -709,7 +709,7 @@ namespace QopsModule
 
             return validExtensions;
         }
-        public override IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtesionFilter> filters, string sortFilter, string rootDir)
+        public override IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtensionFilter> filters, string sortFilter, string rootDir)
         {
             using (var qrsHelper = new QrsHelper(Logger, SerializationService))
             {
@@ -724,7 +724,7 @@ namespace QopsModule
             }
         }
 
-        public override IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtesionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
+        public override IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtensionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
         {
             var configurator = new QopsConfigurator(Cmdlet, Logger);
             configurator.AppendLineToGitignore(@"Extensions/*.local.json");
@@ -970,7 +970,7 @@ namespace QopsModule
             }
         }
 
-        public override IEnumerable<ExtensionResult> PrepareExtensions(IEnumerable<ExtesionFilter> filters, string sortFilter,
+        public override IEnumerable<ExtensionResult> PrepareExtensions(IEnumerable<ExtensionFilter> filters, string sortFilter,
             string rootDir, bool skipCustomProperties)
         {
             var configurator = new QopsConfigurator(Cmdlet, Logger);

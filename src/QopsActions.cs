@@ -104,7 +104,7 @@ namespace QopsModule
             return files.Select(x => new DirectoryInfo(x).FullName).ToList();
         }
 
-        public virtual IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtesionFilter> filters, string sortFilter,
+        public virtual IEnumerable<ExtensionResult> BuildDataConnections(IEnumerable<ExtensionFilter> filters, string sortFilter,
             string rootDir)
         {
             throw new NotImplementedException();
@@ -132,7 +132,7 @@ namespace QopsModule
             throw new NotImplementedException();
         }
 
-        public virtual IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtesionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
+        public virtual IEnumerable<ExtensionResult> BuildExtensions(IEnumerable<ExtensionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish)
         {
             throw new NotImplementedException();
         }
@@ -255,7 +255,7 @@ namespace QopsModule
             throw new NotImplementedException();
         }
 
-        public virtual IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtesionFilter> filters)
+        public virtual IEnumerable<IQlikSenseBaseOutput> GetExtensions(IEnumerable<ExtensionFilter> filters)
         {
             throw new NotImplementedException();
         }
@@ -602,7 +602,7 @@ namespace QopsModule
         }
 
         public virtual IEnumerable<ExtensionResult> PrepareExtensions(
-            IEnumerable<ExtesionFilter> filters, string sortFilter,
+            IEnumerable<ExtensionFilter> filters, string sortFilter,
             string rootDir, bool skipCustomProperties)
         {
             throw new NotImplementedException();

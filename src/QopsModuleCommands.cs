@@ -671,7 +671,7 @@ namespace QopsModule
                     var filters = SplitBySemicolon(filter); //empty for all
                     // ToList parses the filter strings once. Otherwise each candidate in the Where
                     // below would parse them again.
-                    var customPropertiesWithIdFilters = filters.Select(ExtesionFilter.FromString).ToList();
+                    var customPropertiesWithIdFilters = filters.Select(ExtensionFilter.FromString).ToList();
                     // A Sense connection is opened and closed straight away, before QrsHelper
                     // connects. Any failure in it throws and ends the command through ShowError.
                     using (new QlikSenseActions(this, localConfig, Logger).ConnectProtected(false)) { }
@@ -738,7 +738,7 @@ namespace QopsModule
                     var filters = SplitBySemicolon(filter); //empty for all
                     // Not materialised, so the filter strings are parsed again for each data
                     // connection tested below.
-                    var dataConnectionsWithIdFilters = filters.Select(ExtesionFilter.FromString);
+                    var dataConnectionsWithIdFilters = filters.Select(ExtensionFilter.FromString);
                     using (new QlikSenseActions(this, localConfig, Logger).ConnectProtected(false)) { }
                     var serializationService = new SerializationService(localConfig);
 
@@ -807,7 +807,7 @@ namespace QopsModule
                     }
                     var filter = string.IsNullOrWhiteSpace(Filter) ? localConfig.ExtensionsFilter : Filter;
                     var filters = SplitBySemicolon(filter); //empty for all
-                    var extensionWithIdFilters = filters.Select(ExtesionFilter.FromString);
+                    var extensionWithIdFilters = filters.Select(ExtensionFilter.FromString);
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                     // ToList forces the build to run here, inside the try, so its errors reach
                     // ShowError.
@@ -924,7 +924,7 @@ namespace QopsModule
 
                     var filter = string.IsNullOrWhiteSpace(Filter) ? localConfig.TagsFilter : Filter;
                     var filters = SplitBySemicolon(filter); //empty for all
-                    var tagsFilters = filters.Select(ExtesionFilter.FromString);
+                    var tagsFilters = filters.Select(ExtensionFilter.FromString);
                     using (new QlikSenseActions(this, localConfig, Logger).ConnectProtected(false)) { }
                     var serializationService = new SerializationService(localConfig);
 
@@ -1886,7 +1886,7 @@ namespace QopsModule
 
                     var filter = string.IsNullOrWhiteSpace(Filter) ? localConfig.ExtensionsFilter : Filter;
                     var filters = SplitBySemicolon(filter); //empty for all
-                    var extensionWithIdFilters = filters.Select(ExtesionFilter.FromString);
+                    var extensionWithIdFilters = filters.Select(ExtensionFilter.FromString);
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
 
                     var res = actions.PrepareExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties).ToList();
@@ -2494,7 +2494,7 @@ namespace QopsModule
                     }
 
                     var filters = SplitBySemicolon(Filter);
-                    var extensionWithIdFilters = filters.Select(x => ExtesionFilter.FromString(x));
+                    var extensionWithIdFilters = filters.Select(x => ExtensionFilter.FromString(x));
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                     var extensions = actions.BuildExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties, true);
 
@@ -3889,7 +3889,7 @@ namespace QopsModule
                         Filter = localConfig.ExtensionsFilter;
                     }
                     var filters = SplitBySemicolon(Filter);
-                    var extensionFilters = filters.Select(ExtesionFilter.FromString).ToList();
+                    var extensionFilters = filters.Select(ExtensionFilter.FromString).ToList();
                     foreach (var filter in extensionFilters)
                     {
                         Logger.LogInformation($"{filter}");

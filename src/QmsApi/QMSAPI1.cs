@@ -965,7 +965,7 @@ namespace QopsModule {
         /// <param name="sortFilter">The simple filter information</param>
         /// <param name="rootDir">The root directory</param>
         /// <returns>QOpsActionResults</returns>
-        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> BuildDataConnections(System.Collections.Generic.IEnumerable<QopsModule.ExtesionFilter> filters, string sortFilter, string rootDir);
+        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> BuildDataConnections(System.Collections.Generic.IEnumerable<QopsModule.ExtensionFilter> filters, string sortFilter, string rootDir);
 
         /// <summary>
         /// Changes the serialization type of the given repository
@@ -1003,7 +1003,7 @@ namespace QopsModule {
         /// <param name="rootDir">The root directory</param>
         /// <param name="skipCustomProperties">Skip local CustomProperties?</param>
         /// <returns>QOpsActionResults</returns>
-        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> BuildExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtesionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish);
+        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> BuildExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtensionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties, bool publish);
 
         /// <summary>
         /// Clone the reopository from the remote to the local folder
@@ -1056,7 +1056,7 @@ namespace QopsModule {
         /// </summary>
         /// <param name="filters">The filters to apply</param>
         /// <returns>Extensions from the local development folder</returns>
-        System.Collections.Generic.IEnumerable<QopsModule.IQlikSenseBaseOutput> GetExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtesionFilter> filters);
+        System.Collections.Generic.IEnumerable<QopsModule.IQlikSenseBaseOutput> GetExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtensionFilter> filters);
 
         /// <summary>
         /// Import from the qvf files to the local development folder
@@ -1099,7 +1099,7 @@ namespace QopsModule {
         /// <param name="rootDir">The root directory</param>
         /// <param name="skipCustomProperties">Indicates whether the CustomProperties should be skipped</param>
         /// <returns>QOpsActionResults</returns>
-        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> PrepareExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtesionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties);
+        System.Collections.Generic.IEnumerable<QopsModule.ExtensionResult> PrepareExtensions(System.Collections.Generic.IEnumerable<QopsModule.ExtensionFilter> filters, string sortFilter, string rootDir, bool skipCustomProperties);
 
         /// <summary>
         /// Activates documents given in the repository to the target server

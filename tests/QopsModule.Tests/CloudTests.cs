@@ -439,7 +439,7 @@ namespace QopsModule.Tests
             string dcA = (string)_tenant.Rest(HttpMethod.Post, "/api/v1/data-connections", "{\"qName\":\"Show DC A\",\"qConnectStatement\":\"CUSTOM CONNECT TO y\",\"qType\":\"folder\"}")["id"];
 
             List<IQlikSenseBaseOutput> Extensions(string filter) => Job<IEnumerable<IQlikSenseBaseOutput>>((cmdlet, config, actions) =>
-                QlikSenseBaseOutput.Sort(actions.GetExtensions(new[] { ExtesionFilter.FromString(filter) }), "name=desc", cmdlet.Logger)).ToList();
+                QlikSenseBaseOutput.Sort(actions.GetExtensions(new[] { ExtensionFilter.FromString(filter) }), "name=desc", cmdlet.Logger)).ToList();
             List<IQlikSenseBaseOutput> Connections(string filter) => Job<IEnumerable<IQlikSenseBaseOutput>>((cmdlet, config, actions) =>
                 QlikSenseBaseOutput.Sort(actions.GetDataconnections(new[] { QlikSensePrepareExtensionFilter.FromString(filter) }), "", cmdlet.Logger)).ToList();
 

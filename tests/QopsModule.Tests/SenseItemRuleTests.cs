@@ -38,7 +38,7 @@ namespace QopsModule.Tests
             Assert.Equal("Name=Tag*,Id=*;Name=*,Id=42", saved);
             Assert.Equal(new[] { ("Tag*", "*"), ("*", "42") },
                 QopsCmdlet.SplitBySemicolon(saved).Select(QlikSensePrepareExtensionFilter.FromString).Select(x => (x.Name, x.Id)));
-            Assert.Equal("Name=Ext*", ExtesionFilter.FromString(ExtesionFilter.FromString("Ext*").ToString()).ToString());
+            Assert.Equal("Name=Ext*", ExtensionFilter.FromString(ExtensionFilter.FromString("Ext*").ToString()).ToString());
         }
 
         [Fact]

@@ -144,7 +144,7 @@ namespace QopsModule.Tests
             Qrs("DELETE", "qrs/tag/" + Id("tag", "Tag Beta"));
             var built = WithQrs((cmdlet, config, qrs) =>
             {
-                var tagsFilters = QopsCmdlet.SplitBySemicolon("Tag*").Select(ExtesionFilter.FromString);
+                var tagsFilters = QopsCmdlet.SplitBySemicolon("Tag*").Select(ExtensionFilter.FromString);
                 var tags = Files(cmdlet, config).LoadTags().Where(x => tagsFilters.Any(f => x.Name.IsMatch(f.Name))).ToList();
                 cmdlet.WriteObject(qrs.CreateTags(tags, ""), true);
             });
@@ -190,7 +190,7 @@ namespace QopsModule.Tests
             Qrs("DELETE", "qrs/CustomPropertyDefinition/" + Id("CustomPropertyDefinition", "Cp Owner"));
             var built = WithQrs((cmdlet, config, qrs) =>
             {
-                var filters = QopsCmdlet.SplitBySemicolon("Cp*").Select(ExtesionFilter.FromString).ToList();
+                var filters = QopsCmdlet.SplitBySemicolon("Cp*").Select(ExtensionFilter.FromString).ToList();
                 var local = Files(cmdlet, config).LoadCustomProperties().Where(x => filters.Any(f => x.Name.IsMatch(f.Name))).ToList();
                 cmdlet.WriteObject(qrs.CreateCustomProperties(QlikSenseBaseOutputNoId.Sort(local, "", cmdlet.Logger).Select(x => (QrsCustomProperty)x)), true);
             });
@@ -253,7 +253,7 @@ namespace QopsModule.Tests
                 using (new QlikSenseActions(cmdlet, config, cmdlet.Logger).ConnectProtected(false)) { }
                 using var qrs = new QrsHelper(cmdlet.Logger, new SerializationService(config));
                 qrs.Connect(config, cmdlet);
-                var filters = QopsCmdlet.SplitBySemicolon("Dc Sales").Select(ExtesionFilter.FromString);
+                var filters = QopsCmdlet.SplitBySemicolon("Dc Sales").Select(ExtensionFilter.FromString);
                 var local = Files(cmdlet, config).LoadDataConnections().Where(x => filters.Any(f => x.Name.IsMatch(f.Name))).ToList();
                 cmdlet.WriteObject(qrs.CreateDataConnections(local, ""), true);
             });
@@ -390,7 +390,7 @@ namespace QopsModule.Tests
 
         private static IEnumerable<ExtensionResult> BuildExtensions(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter, bool skipCustomProperties, bool publish)
         {
-            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtesionFilter.FromString);
+            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtensionFilter.FromString);
             return QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).BuildExtensions(filters, "", cmdlet.RootDir, skipCustomProperties, publish).ToList();
         }
 
@@ -410,7 +410,7 @@ namespace QopsModule.Tests
             // QOps-ShowExtensions -Filter 'Ext*' -Sort name=desc after its check.
             var shown = _fixture.Run((cmdlet, config) =>
             {
-                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtesionFilter.FromString).ToList();
+                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtensionFilter.FromString).ToList();
                 var found = QlikSenseBaseOutput.Sort(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).GetExtensions(filters), "name=desc", cmdlet.Logger);
                 QopsModuleCommands.QopsShowExtensions.SavedFilter = found.Any() ? (filters.All(x => x.IsEmpty) ? "*" : string.Join(";", filters)) : "";
                 cmdlet.WriteObject(found, true);
@@ -422,7 +422,7 @@ namespace QopsModule.Tests
             // QOps-PrepareExtensions -Filter 'Ext*' after its check: each with its files.
             var prepared = _fixture.Run((cmdlet, config) =>
             {
-                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtesionFilter.FromString);
+                var filters = QopsCmdlet.SplitBySemicolon("Ext*").Select(ExtensionFilter.FromString);
                 cmdlet.WriteObject(QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).PrepareExtensions(filters, "", cmdlet.RootDir, false).ToList(), true);
             });
             Assert.True(Statuses(prepared.Objects).SequenceEqual(new[] { "Done", "Done" }), prepared.Output);
@@ -473,7 +473,7 @@ namespace QopsModule.Tests
 
         private static IEnumerable<ExtensionResult> PrepareExtensions(InvokeSenseJobCmdlet cmdlet, QopsConfig config, string filter)
         {
-            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtesionFilter.FromString);
+            var filters = QopsCmdlet.SplitBySemicolon(filter).Select(ExtensionFilter.FromString);
             return QlikActionsFactory.Create(config.Mode, config, cmdlet, cmdlet.Logger).PrepareExtensions(filters, "", cmdlet.RootDir, false).ToList();
         }
 

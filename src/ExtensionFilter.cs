@@ -6,7 +6,7 @@ namespace QopsModule
     /// Wildcard filter naming extensions, tags, data connections or custom properties by Name;
     /// "*" (the default) means all.
     /// </summary>
-    public class ExtesionFilter
+    public class ExtensionFilter
     {
         public bool IsEmpty
         {
@@ -20,10 +20,10 @@ namespace QopsModule
         /// <summary>
         /// Keyless parts count as Name; every other key is ignored.
         /// </summary>
-        public static ExtesionFilter FromString(string x)
+        public static ExtensionFilter FromString(string x)
         {
             string[] v = QlikViewPrepareFilter.SplitValues(x).ToArray();
-            var filter = new ExtesionFilter() { Name = "*" };
+            var filter = new ExtensionFilter() { Name = "*" };
             foreach (string f in v)
             {
                 (string tag, string filterValue) = QlikViewPrepareFilter.GetKeyValueFromFilter(f);
