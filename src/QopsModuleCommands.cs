@@ -671,7 +671,7 @@ namespace QopsModule
                     var filters = SplitBySemicolon(filter); //empty for all
                     // ToList parses the filter strings once. Otherwise each candidate in the Where
                     // below would parse them again.
-                    var customPropertiesWithIdFilters = filters.Select(ExtensionFilter.FromString).ToList();
+                    var customPropertyFilters = filters.Select(ExtensionFilter.FromString).ToList();
                     // A Sense connection is opened and closed straight away, before QrsHelper
                     // connects. Any failure in it throws and ends the command through ShowError.
                     using (new QlikSenseActions(this, localConfig, Logger).ConnectProtected(false)) { }
@@ -680,11 +680,11 @@ namespace QopsModule
                     {
                         helper.Connect(localConfig, this);
                         var qvf = QsFileAdapter.Create(RootDir, Logger, serializationService, localConfig.EOLStyle, false, null);
-                        var extensions = qvf.LoadCustomProperties();
+                        var customProperties = qvf.LoadCustomProperties();
                         // A local item is sent only if its name matches the name part of at least
                         // one filter.
-                        var customPropertiesFulls = extensions
-                            .Where(x => customPropertiesWithIdFilters.Any(f => x.Name.IsMatch(f.Name)))
+                        var customPropertiesFulls = customProperties
+                            .Where(x => customPropertyFilters.Any(f => x.Name.IsMatch(f.Name)))
                             .ToList();
                         if (IsEmptyList(customPropertiesFulls))
                         {
@@ -738,7 +738,7 @@ namespace QopsModule
                     var filters = SplitBySemicolon(filter); //empty for all
                     // Not materialised, so the filter strings are parsed again for each data
                     // connection tested below.
-                    var dataConnectionsWithIdFilters = filters.Select(ExtensionFilter.FromString);
+                    var dataConnectionFilters = filters.Select(ExtensionFilter.FromString);
                     using (new QlikSenseActions(this, localConfig, Logger).ConnectProtected(false)) { }
                     var serializationService = new SerializationService(localConfig);
 
@@ -747,9 +747,9 @@ namespace QopsModule
                         helper.Connect(localConfig, this);
 
                         var qvf = QsFileAdapter.Create(RootDir, Logger, serializationService, localConfig.EOLStyle, false, null);
-                        var extensions = qvf.LoadDataConnections();
-                        var dataConnectionsFulls = extensions
-                            .Where(x => dataConnectionsWithIdFilters.Any(f => x.Name.IsMatch(f.Name)))
+                        var dataConnections = qvf.LoadDataConnections();
+                        var dataConnectionsFulls = dataConnections
+                            .Where(x => dataConnectionFilters.Any(f => x.Name.IsMatch(f.Name)))
                             .ToList();
                         if (IsEmptyList(dataConnectionsFulls))
                         {
@@ -807,11 +807,11 @@ namespace QopsModule
                     }
                     var filter = string.IsNullOrWhiteSpace(Filter) ? localConfig.ExtensionsFilter : Filter;
                     var filters = SplitBySemicolon(filter); //empty for all
-                    var extensionWithIdFilters = filters.Select(ExtensionFilter.FromString);
+                    var extensionFilters = filters.Select(ExtensionFilter.FromString);
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
                     // ToList forces the build to run here, inside the try, so its errors reach
                     // ShowError.
-                    var res = actions.BuildExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties, false)?.ToList();
+                    var res = actions.BuildExtensions(extensionFilters, Sort, RootDir, _skipCustomProperties, false)?.ToList();
                     if (IsEmptyList(res))
                     {
                         WriteObject(null);
@@ -1716,18 +1716,18 @@ namespace QopsModule
                     var reduces = SplitBySemicolon(Reduce);
                     var filters = SplitBySemicolon(Filter);
                     // Bookmark switches are OR-ed with the config, just as in Build.
-                    var preparedott = actions.PrepareDocuments(_includeBookmarks || localConfig.IncludeBookmarks, RootDir, _maintainExtensions, reduce: reduces,
+                    var prepareDocumentsOutput = actions.PrepareDocuments(_includeBookmarks || localConfig.IncludeBookmarks, RootDir, _maintainExtensions, reduce: reduces,
                         allBookmarks: _allbookmarks || localConfig.AllBookmarks,
                         filter: filters, allSheets: _allSheets, allVariables: _allVariables,
                         noData: _noData, skipCustomProperties: _skipCustomProperties, sortFilters: Sort);
-                    if (IsEmptyList(preparedott))
+                    if (IsEmptyList(prepareDocumentsOutput))
                     {
                         WriteObject(null);
                     }
                     else
                     {
-                        Output = preparedott;
-                        WriteObject(preparedott);
+                        Output = prepareDocumentsOutput;
+                        WriteObject(prepareDocumentsOutput);
                     }
                 }
                 catch (Exception e)
@@ -1886,10 +1886,10 @@ namespace QopsModule
 
                     var filter = string.IsNullOrWhiteSpace(Filter) ? localConfig.ExtensionsFilter : Filter;
                     var filters = SplitBySemicolon(filter); //empty for all
-                    var extensionWithIdFilters = filters.Select(ExtensionFilter.FromString);
+                    var extensionFilters = filters.Select(ExtensionFilter.FromString);
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
 
-                    var res = actions.PrepareExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties).ToList();
+                    var res = actions.PrepareExtensions(extensionFilters, Sort, RootDir, _skipCustomProperties).ToList();
                     if (IsEmptyList(res))
                     {
                         WriteObject(null);
@@ -2494,9 +2494,9 @@ namespace QopsModule
                     }
 
                     var filters = SplitBySemicolon(Filter);
-                    var extensionWithIdFilters = filters.Select(x => ExtensionFilter.FromString(x));
+                    var extensionFilters = filters.Select(x => ExtensionFilter.FromString(x));
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
-                    var extensions = actions.BuildExtensions(extensionWithIdFilters, Sort, RootDir, _skipCustomProperties, true);
+                    var extensions = actions.BuildExtensions(extensionFilters, Sort, RootDir, _skipCustomProperties, true);
 
                     if (IsEmptyList(extensions))
                     {
@@ -3496,7 +3496,7 @@ namespace QopsModule
                     {
                         return;
                     }
-                    localConfig.Mode = (QopsMode)Value;
+                    localConfig.Mode = Value;
                     Configurator.SaveConfig(localConfig);
                 }
                 catch (Exception e)
@@ -3826,8 +3826,8 @@ namespace QopsModule
                         ? "*"
                         : string.Join(";", senseFilters);
                     var actions = QlikActionsFactory.Create(localConfig.Mode, localConfig, this, Logger);
-                    var extensionsFull = actions.GetDataconnections(senseFilters);
-                    var res = QlikSenseBaseOutput.Sort(extensionsFull, Sort, Logger);
+                    var dataConnectionsFull = actions.GetDataconnections(senseFilters);
+                    var res = QlikSenseBaseOutput.Sort(dataConnectionsFull, Sort, Logger);
                     Logger.LogInformation(res.Any() ? $"Found data connections: " : "Nothing found.");
                     WriteObject(res);
                 }
@@ -4175,9 +4175,9 @@ namespace QopsModule
                     var filters = SplitBySemicolon(filter); //empty for all
 
                     var senseFilters = filters.Select(QlikSensePrepareExtensionFilter.FromString);
-                    foreach (var filter2 in senseFilters)
+                    foreach (var senseFilter in senseFilters)
                     {
-                        Logger.LogInformation($"{filter2}");
+                        Logger.LogInformation($"{senseFilter}");
                     }
 
                     if (localConfig.Mode != QopsMode.QlikSense)

@@ -59,7 +59,7 @@ namespace QopsModule.Cmdlets
         }
         #endregion
 
-        #region migrate
+        #region ClearFilters
         [Cmdlet("QOps", "ClearFilters")]
         [OutputType(typeof(object))]
         public class QopsClearFilters : QopsCmdlet
