@@ -48,7 +48,7 @@ namespace QopsModule
 
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => Cleanup();
 
-            Console.CancelKeyPress += Handler;
+            Console.CancelKeyPress += OnCancelKeyPress;
 
             var t = GetType();
 
@@ -321,7 +321,7 @@ if (Test-Path '.git'){
 }
 return ""$($prefix) $($executionContext.SessionState.Path.CurrentLocation)$($git)$('>' * ($nestedPromptLevel + 1))"";
 }");
-            Console.CancelKeyPress -= Handler;
+            Console.CancelKeyPress -= OnCancelKeyPress;
             SessionState.InvokeCommand.InvokeScript(SessionState, script);
             Cleanup();
         }
@@ -356,7 +356,7 @@ return ""$($prefix) $($executionContext.SessionState.Path.CurrentLocation)$($git
             }
 
             ActiveHelpers.Clear();
-            Console.CancelKeyPress -= Handler;
+            Console.CancelKeyPress -= OnCancelKeyPress;
         }
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -364,7 +364,7 @@ return ""$($prefix) $($executionContext.SessionState.Path.CurrentLocation)$($git
             Logger.LogException(e.ExceptionObject as Exception);
         }
 
-        private void Handler(object sender, ConsoleCancelEventArgs e)
+        private void OnCancelKeyPress(object sender, ConsoleCancelEventArgs e)
         {
             Cleanup();
             OpenPowerShell();
