@@ -1,7 +1,7 @@
 // The management service's SOAP client: the service contract IQMS (only the operations that
 // Helpers/QmsApiHelper.cs and QOps-StartQmcRunner call) and QMSClient, a WCF client over
-// BasicHttpBinding in the shape svcutil gives. Written from those callers; every request carries
-// the service key through ServiceKeyClientMessageInspector.
+// BasicHttpBinding. Every request carries the service key through
+// ServiceKeyClientMessageInspector.
 using System;
 using System.ServiceModel;
 

@@ -1,7 +1,6 @@
-// Data contracts of the management service that the generated files beside this one lack:
-// ServiceInfo, TaskStatus (with TaskStatusGeneral) and DocumentTask (with TaskGeneral). Written
-// from their callers (Helpers/QmsApiHelper.cs, QopsModuleCommands.cs QOps-StartQmcRunner) in the
-// style and data-contract namespace of the generated ones; they carry only the members used.
+// Data contracts of the management service: ServiceInfo, TaskStatus (with TaskStatusGeneral) and
+// DocumentTask (with TaskGeneral), as used by Helpers/QmsApiHelper.cs and QOps-StartQmcRunner
+// (QopsModuleCommands.cs); they carry only the members used.
 using System;
 using System.Runtime.Serialization;
 
