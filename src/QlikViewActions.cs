@@ -104,7 +104,7 @@ namespace QopsModule
 						Name = Dirs[i]
 					};
 
-					var a = DateTime.Now;
+					var startTime = DateTime.Now;
 					var path = Dirs[i];
 					if (path.StartsWith("Microsoft.PowerShell.Core\\FileSystem::"))
 					{
@@ -194,14 +194,14 @@ namespace QopsModule
 								doc = qlik.OpenDocEx(tempFilePath, 0, false);
 							}
 							doc.Activate();
-							var res = tempFilePath.Replace("__temp__", "").Replace(".qvw", "_variables");
-							if (!Directory.Exists(res)) Directory.CreateDirectory(res);
+							var variablesFolder = tempFilePath.Replace("__temp__", "").Replace(".qvw", "_variables");
+							if (!Directory.Exists(variablesFolder)) Directory.CreateDirectory(variablesFolder);
 							var docFileName = tempFilePath.Substring(tempFilePath.LastIndexOf("\\"));
-							var files = Directory.GetFiles(res, "*");
-							Logger.LogInformation($"Current folder is: {res} and document is {docFileName}");
+							var files = Directory.GetFiles(variablesFolder, "*");
+							Logger.LogInformation($"Current folder is: {variablesFolder} and document is {docFileName}");
 							int k = 1;
-							var tasksFiles = new Dictionary<string, string>();
-							Logger.LogInformation($"Searching Variable files in {res}");
+							var variableFiles = new Dictionary<string, string>();
+							Logger.LogInformation($"Searching Variable files in {variablesFolder}");
 							var count = files.Length;
 							foreach (var file in files)
 							{
@@ -210,14 +210,14 @@ namespace QopsModule
 								// the first file read.
 								if (file.IndexOf(".xml") > 0)
 								{
-									tasksFiles.Add(file, "");
-									Logger.LogInformation($"[{k}/{count}] {file.Replace($@"{res}\", "")}");
+									variableFiles.Add(file, "");
+									Logger.LogInformation($"[{k}/{count}] {file.Replace($@"{variablesFolder}\", "")}");
 									k++;
 
 								}
 							}
 							var vars = new Dictionary<string, string>();
-							foreach (var file in tasksFiles.Keys)
+							foreach (var file in variableFiles.Keys)
 							{
 								XmlDocument xDoc = new XmlDocument();
 								xDoc.Load(file);
@@ -236,13 +236,13 @@ namespace QopsModule
 							Logger.LogInformation(" ");
 							Logger.LogInformation("Loading variables to application");
 							k = 1;
-							foreach (var var in vars.Keys)
+							foreach (var variableName in vars.Keys)
 							{
-								doc.CreateVariable(var);
-								doc.Variables(var).SetContent(vars[var], true);
+								doc.CreateVariable(variableName);
+								doc.Variables(variableName).SetContent(vars[variableName], true);
 								// The progress count uses the number of files in the folder, not
 								// the number of variables, so the two may differ.
-								Logger.LogInformation($"[{k}/{count}] Loaded variable {var}");
+								Logger.LogInformation($"[{k}/{count}] Loaded variable {variableName}");
 								k++;
 							}
 							doc.SaveAs(tempFilePath);
@@ -258,44 +258,44 @@ namespace QopsModule
 								Logger.LogInformation("Started building reduced file");
 								var shortname = fileName.Substring(fileName.LastIndexOf('\\') + 1);
 								var reduceFile = reduceFileFolder + '\\' + shortname.Replace(".qvw", ".qv_");
-								var document1 = qlik.OpenDocEx(tempFilePath, 0, false);
+								var reduceDocument = qlik.OpenDocEx(tempFilePath, 0, false);
 								Logger.LogInformation("Opened document");
 								// vModelFilePath is pointed at the .qv_ file in the -Reduce folder
 								// for one reload, then set back to its earlier value, so the saved
 								// document keeps its own setting.
-								var variables = document1.Variables(vModelFilePath);
-								if (variables == null)
+								var modelPathVariable = reduceDocument.Variables(vModelFilePath);
+								if (modelPathVariable == null)
 								{
 									Logger.LogInformation("Create vModelFilePath variable");
-									var variable = document1.CreateVariable(vModelFilePath);
+									var variable = reduceDocument.CreateVariable(vModelFilePath);
 									if (!variable)
 									{
 										Logger.LogInformation("Failed creating variable");
 									}
-									variables = document1.Variables(vModelFilePath);
-									variables.SetContent(reduceFile, true);
+									modelPathVariable = reduceDocument.Variables(vModelFilePath);
+									modelPathVariable.SetContent(reduceFile, true);
 								}
 								Logger.LogInformation("Getting vModelFilePath content");
-								var variablesValue = variables.GetRawContent();
-								Logger.LogInformation("Current value of vModelFilePath: " + variablesValue);
+								var previousModelPath = modelPathVariable.GetRawContent();
+								Logger.LogInformation("Current value of vModelFilePath: " + previousModelPath);
 
 								Logger.LogInformation("Setting vModelFilePath content");
-								variables.SetContent(reduceFile, true);
-								Logger.LogInformation("Current value of vModelFilePath: " + variables.GetRawContent());
+								modelPathVariable.SetContent(reduceFile, true);
+								Logger.LogInformation("Current value of vModelFilePath: " + modelPathVariable.GetRawContent());
 
 								Logger.LogInformation("Reloading...");
 
-								document1.DoReload();
+								reduceDocument.DoReload();
 								Logger.LogInformation("Reloaded...");
 
-								variables = document1.GetVariable(vModelFilePath);
-								variables.SetContent(variablesValue, true);
-								Logger.LogInformation("Current value of vModelFilePath: " + variables.GetRawContent());
+								modelPathVariable = reduceDocument.GetVariable(vModelFilePath);
+								modelPathVariable.SetContent(previousModelPath, true);
+								Logger.LogInformation("Current value of vModelFilePath: " + modelPathVariable.GetRawContent());
 
 								Logger.LogInformation("Saving...");
 
-								document1.SaveAs(tempFilePath);
-								document1.CloseDoc();
+								reduceDocument.SaveAs(tempFilePath);
+								reduceDocument.CloseDoc();
 
 								Logger.LogInformation("Finished building reduced file");
 							}
@@ -323,11 +323,11 @@ namespace QopsModule
 									thumbnailSettings.Type = 0;
 									document.SetProperties(properties);
 
-									var projFolderPath = GetEnvironmentTemp();
-									if (!Directory.Exists(projFolderPath))
-										Directory.CreateDirectory(projFolderPath);
+									var tempFolder = GetEnvironmentTemp();
+									if (!Directory.Exists(tempFolder))
+										Directory.CreateDirectory(tempFolder);
 
-									newTempFile = Path.Combine(projFolderPath, "Thumbnail.png");
+									newTempFile = Path.Combine(tempFolder, "Thumbnail.png");
 									File.Copy(thumbnailFile, newTempFile, true);
 
 									thumbnailSettings.Type = 2;
@@ -376,7 +376,7 @@ namespace QopsModule
 						Logger.LogError($"Path {path} is invalid");
 					}
 
-					var time = (DateTime.Now - a).TotalSeconds;
+					var time = (DateTime.Now - startTime).TotalSeconds;
 					Logger.LogInformation($"Processed {i + 1} docs of {Dirs.Length} in {time}s");
 
 					result.Add(outp.GetActionResult("Done"));
@@ -408,9 +408,9 @@ namespace QopsModule
 		/// </summary>
 		public object GetQlik()
 		{
-			var type = "QlikTech.QlikView";
-			var type2 = Type.GetTypeFromProgID(type);
-			dynamic app = Activator.CreateInstance(type2);
+			var progId = "QlikTech.QlikView";
+			var qlikViewType = Type.GetTypeFromProgID(progId);
+			dynamic app = Activator.CreateInstance(qlikViewType);
 			int id = app.GetProcessId();
 			var qvProc = Process.GetProcessById(id);
 			if (qvProc.StartTime <= DateTime.Now.AddMinutes(-1) || app.ActiveDocument() != null)
@@ -481,7 +481,7 @@ namespace QopsModule
 						Name = files[i]
 					};
 
-					var a = DateTime.Now;
+					var startTime = DateTime.Now;
 					var path = files[i];
 					if (path.StartsWith("Microsoft.PowerShell.Core\\FileSystem::"))
 					{
@@ -495,12 +495,12 @@ namespace QopsModule
 						var tempFilePath = path.Replace(".qvw", "__temp__.qvw");
 						if (File.Exists(tempFilePath)) File.Delete(tempFilePath);
 						File.Copy(path, tempFilePath);
-						var qvwName = path.Substring(0, path.LastIndexOf(".qvw")) + "-prj";
-						Logger.LogInformation("Create: " + qvwName);
+						var prjFolder = path.Substring(0, path.LastIndexOf(".qvw")) + "-prj";
+						Logger.LogInformation("Create: " + prjFolder);
 						// The -prj folder is recreated empty, so QlikView rewrites every project
 						// file when the document is saved.
-						if (Directory.Exists(qvwName)) Directory.Delete(qvwName, true);
-						Directory.CreateDirectory(qvwName);
+						if (Directory.Exists(prjFolder)) Directory.Delete(prjFolder, true);
+						Directory.CreateDirectory(prjFolder);
 						dynamic doc;
 						try
 						{
@@ -526,14 +526,14 @@ namespace QopsModule
 						}
 						doc.RemoveAllData();
 						doc.SaveAs(path);
-						foreach (var docXmlFiles in Directory.GetFiles(qvwName))
+						foreach (var prjFile in Directory.GetFiles(prjFolder))
 						{
-							string res = File.ReadAllText(docXmlFiles);
+							string res = File.ReadAllText(prjFile);
 							// Presence markers are forced to PRESENT, so the project files do not
 							// change with the data state of the document.
 							res = res.Replace("<Present>false</Present>", "<Present>true</Present>").Replace("<Type>NOT_PRESENT</Type>", "<Type>PRESENT</Type>").Replace("<Type>IS_VAR</Type>", "<Type>PRESENT</Type>");
 							var qsFileAdapter = new QsFileAdapter(RootDir, Logger, SerializationService);
-							qsFileAdapter.WriteWithRetries(docXmlFiles, res, Config.EOLStyle);
+							qsFileAdapter.WriteWithRetries(prjFile, res, Config.EOLStyle);
 						}
 
 						if (IsDashboard(path, ReduceList))
@@ -556,7 +556,7 @@ namespace QopsModule
 							Logger.LogInformation("Finished creating reduced file");
 						}
 						Logger.LogInformation("Preparing to work with variables");
-						if (Directory.GetFiles(qvwName, "*", SearchOption.AllDirectories).Length > 0)
+						if (Directory.GetFiles(prjFolder, "*", SearchOption.AllDirectories).Length > 0)
 						{
 							JobsCompleted++;
 							doc.Activate();
@@ -565,7 +565,7 @@ namespace QopsModule
 							var dir = path.Replace(".qvw", "_variables");
 							if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
 
-							var tasksVars = new Dictionary<string, object>();
+							var writtenVariableFiles = new Dictionary<string, object>();
 
 							var vars = doc.GetVariableDescriptions();
 							if (vars == null)
@@ -574,14 +574,14 @@ namespace QopsModule
 							}
 
 							var docVars = new Dictionary<string, string>();
-							var k2 = 0;
+							var variableIndex = 0;
 
-							var N = 0;
+							var variableCount = 0;
 							try
 							{
 								// A failure reading Count surfaces as a reflection exception; the
 								// inner exception is rethrown so the real COM error is visible.
-								N = (int)vars.Count;
+								variableCount = (int)vars.Count;
 							}
 							catch (System.Reflection.TargetInvocationException ex)
 							{
@@ -590,38 +590,38 @@ namespace QopsModule
 
 							Logger.LogInformation("");
 							Logger.LogInformation("Searching for variables");
-							Logger.LogInformation(N);
-							k2 = 0;
-							for (; k2 < N; k2++)
+							Logger.LogInformation(variableCount);
+							variableIndex = 0;
+							for (; variableIndex < variableCount; variableIndex++)
 							{
-								var v_N = vars.Item(k2);
-								var variable = doc.Variables(v_N.Name);
-								var name = (string)v_N.Name;
+								var variableDescription = vars.Item(variableIndex);
+								var variable = doc.Variables(variableDescription.Name);
+								var name = (string)variableDescription.Name;
 								var content = (string)variable.GetRawContent();
 								if (!docVars.ContainsKey(name))
 								{
 									docVars.Add(name, content);
 								}
-								Logger.LogInformation($"[{k2 + 1}/{N}] Found variable {name}");
+								Logger.LogInformation($"[{variableIndex + 1}/{variableCount}] Found variable {name}");
 							}
 							Logger.LogInformation("");
 							Logger.LogInformation("Saving variables");
-							k2 = 0;
-							foreach (var var in docVars.Keys)
+							variableIndex = 0;
+							foreach (var variableName in docVars.Keys)
 							{
 								var docFile = new XmlDocument();
 								var topNode = docFile.AppendChild(docFile.CreateElement("Variables"));
-								var content = docVars[var];
+								var content = docVars[variableName];
 								var variableNode = topNode.AppendChild(docFile.CreateElement("Variable"));
 								var nodeX = variableNode.AppendChild(docFile.CreateElement("Name"));
-								var text = docFile.CreateTextNode(var);
+								var text = docFile.CreateTextNode(variableName);
 								nodeX.AppendChild(text);
 								nodeX = variableNode.AppendChild(docFile.CreateElement("Content"));
 								text = docFile.CreateTextNode(content);
 								nodeX.AppendChild(text);
 								// Each variable gets its own file, <name>_<variable>.xml. For
 								// Sales.qvw and vX this gives Sales_variables\Sales_vX.xml.
-								var varPath = path.Replace(".qvw", "_variables") + docFileName.Replace(".qvw", "_" + var + ".xml");
+								var varPath = path.Replace(".qvw", "_variables") + docFileName.Replace(".qvw", "_" + variableName + ".xml");
 
 								if (File.Exists(varPath))
 								{
@@ -642,12 +642,12 @@ namespace QopsModule
 									docFile.Save(varPath);
 								}
 
-								Logger.LogInformation($"[{k2 + 1}/{N}] Processed variable: {var}");
-								if (!tasksVars.ContainsKey(varPath))
+								Logger.LogInformation($"[{variableIndex + 1}/{variableCount}] Processed variable: {variableName}");
+								if (!writtenVariableFiles.ContainsKey(varPath))
 								{
-									tasksVars.Add(varPath, "");
+									writtenVariableFiles.Add(varPath, "");
 								}
-								k2++;
+								variableIndex++;
 								docFile = null;
 								topNode = null;
 								nodeX = null;
@@ -660,23 +660,23 @@ namespace QopsModule
 							var xmlFiles = Directory.GetFiles(path.Replace(".qvw", "_variables"), "*");
 							Logger.LogInformation("");
 							Logger.LogInformation("Starting searching deleted vars in");
-							var tasksXmlFiles = new Dictionary<string, string>();
+							var xmlFilesToCheck = new Dictionary<string, string>();
 							foreach (var xmlFile in xmlFiles)
 							{
-								tasksXmlFiles.Add(xmlFile, "");
+								xmlFilesToCheck.Add(xmlFile, "");
 							}
 							var j = 1;
-							var j2 = xmlFiles.Length;
-							foreach (var xmlFile in tasksXmlFiles.Keys)
+							var xmlFileCount = xmlFiles.Length;
+							foreach (var xmlFile in xmlFilesToCheck.Keys)
 							{
 								var trash = true;
-								Logger.LogInformation($"[{j}/{j2}] Checking file {xmlFile.Substring(xmlFile.LastIndexOf('\\') + 1)}");
-								foreach (var tasksFile in tasksVars.Keys)
+								Logger.LogInformation($"[{j}/{xmlFileCount}] Checking file {xmlFile.Substring(xmlFile.LastIndexOf('\\') + 1)}");
+								foreach (var writtenFile in writtenVariableFiles.Keys)
 								{
 									// Any file in the variables folder whose path does not match a
 									// file written in this run, ignoring case, belongs to a
 									// variable that no longer exists, and it is deleted.
-									if (xmlFile.ToUpper().Equals(tasksFile.ToUpper()))
+									if (xmlFile.ToUpper().Equals(writtenFile.ToUpper()))
 									{
 										trash = false;
 										break;
@@ -705,11 +705,11 @@ namespace QopsModule
 						Logger.LogInformation($"Finished with doc: {path}");
 
 						// reset doc properties on qvw update
-						string docPropertiesFileName = Path.Combine(qvwName, "DocProperties.xml");
+						string docPropertiesFileName = Path.Combine(prjFolder, "DocProperties.xml");
 						// Reload times and the active script tab are reset on every prepare, so
 						// those values do not show up as changes between runs.
 						ResetDocProperties(docPropertiesFileName);
-						string projFileName = Path.Combine(qvwName, "QlikViewProject.xml");
+						string projFileName = Path.Combine(prjFolder, "QlikViewProject.xml");
 						ChangeComments(projFileName);
 					}
 					else
@@ -718,7 +718,7 @@ namespace QopsModule
 					}
 
 
-					var time = (DateTime.Now - a).TotalSeconds;
+					var time = (DateTime.Now - startTime).TotalSeconds;
 					Logger.LogInformation($"Processed {i + 1} docs of {files.Length} in {time}s");
 
 					result.Add(outp.GetActionResult("Done"));
@@ -746,7 +746,7 @@ namespace QopsModule
 			XmlDocument doc = new XmlDocument();
 			doc.Load(docXmlPath);
 
-			// Обновляем значения в DocProperties.xml
+			// Update the values in DocProperties.xml
 			XmlNode lastReloadTimeAsString = doc.SelectSingleNode("//LastReloadTimeAsString");
 			if (lastReloadTimeAsString != null)
 			{
@@ -793,7 +793,7 @@ namespace QopsModule
 				}
 			}
 
-			// Сохраняем изменения
+			// Save the changes
 			SaveXmlWithBom(doc, qlikViewProjectXmlPath);
 		}
 
@@ -801,7 +801,7 @@ namespace QopsModule
 		{
 			XmlWriterSettings settings = new XmlWriterSettings
 			{
-				Encoding = new System.Text.UTF8Encoding(true), // UTF-8 с BOM
+				Encoding = new System.Text.UTF8Encoding(true), // UTF-8 with BOM
 				Indent = true,
 				OmitXmlDeclaration = true
 			};
@@ -872,13 +872,13 @@ namespace QopsModule
 			int tail,
 			string sortFilters = null)
 		{
-			var qrsHelper = new QmsApiHelper(Logger)
+			var qmsHelper = new QmsApiHelper(Logger)
 			{
 				ServiceUrl = ServiceUrl
 			};
 			// The reload runs synchronously. The wait, detached and logs options are not used, and
 			// the method always returns null.
-			qrsHelper.ReloadTaskAsync(Name).GetAwaiter().GetResult();
+			qmsHelper.ReloadTaskAsync(Name).GetAwaiter().GetResult();
 			return null;
 		}
 
