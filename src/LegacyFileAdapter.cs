@@ -362,7 +362,7 @@ namespace QopsModule
                         sheet.SheetProperties = props;
 
                         var widgetPath = sheetFullPath + @"Widgets\";
-                        //загрузить виджеты.
+                        // Load the widgets.
 
                         var widgets = LoadQsWidget(widgetPath, Logger, SerializationService);
 
