@@ -19,8 +19,7 @@ namespace QopsModule
         //An example: -filter Name=SALES*
         public static QlikViewPrepareFilter FromString(string x)
         {
-            IEnumerable<string> values = SplitValues(x);
-            string[] v = values.ToArray();
+            string[] v = SplitValues(x).ToArray();
             var filter = new QlikViewPrepareFilter() { Name = "*" };
             foreach (string f in v)
             {

@@ -20,9 +20,9 @@ namespace QopsModule.Helpers
         {
             var client = new QMSClient(QMSClient.EndpointConfiguration.BasicHttpBinding_IQMS, ServiceUrl);
             ServiceKeyClientMessageInspector.ServiceKey = await client.GetTimeLimitedServiceKeyAsync();
-            var services = await client.GetServicesAsync(ServiceTypes.All);
-            var qlikViewServer = await client.GetServicesAsync(ServiceTypes.QlikViewServer);
-            var nodes = await client.GetUserDocumentsAsync(qlikViewServer[0].ID);
+            await client.GetServicesAsync(ServiceTypes.All);
+            var qlikViewServers = await client.GetServicesAsync(ServiceTypes.QlikViewServer);
+            var nodes = await client.GetUserDocumentsAsync(qlikViewServers[0].ID);
 
             var filters = QopsCmdlet.SplitBySemicolon(name).Select(x => QlikViewPrepareFilter.FromString(x));
             foreach (var doc in nodes.Where(x => filters.Any(f => x.Name.IsMatch(f.Name))))
