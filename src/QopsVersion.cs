@@ -11,10 +11,9 @@ namespace QopsModule
         {
             get
             {
-                var codeBase = Assembly.GetExecutingAssembly().Location;
-                var directoryName = Path.GetDirectoryName(codeBase);
+                var assemblyLocation = Assembly.GetExecutingAssembly().Location;
 
-                return directoryName;
+                return Path.GetDirectoryName(assemblyLocation);
             }
         }
 
@@ -27,9 +26,9 @@ namespace QopsModule
             get
             {
                 var directoryName = AssemblyDirectory;
-                var appdataPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                var userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-                return !directoryName.StartsWith(appdataPath);
+                return !directoryName.StartsWith(userProfilePath);
             }
         }
 

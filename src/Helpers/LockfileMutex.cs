@@ -19,8 +19,7 @@ namespace QopsModule.Helpers
             // use directory of the executed assembly
             string assemblyPath = Path.GetDirectoryName(typeof(LockfileMutex).Assembly.Location) ??
                                   throw new FileNotFoundException("cannot determine assembly location");
-            string cwd = Path.GetFullPath(Path.Combine(assemblyPath, name));
-            _fileName = cwd;
+            _fileName = Path.GetFullPath(Path.Combine(assemblyPath, name));
         }
 
         public bool Acquire()

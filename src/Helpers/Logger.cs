@@ -46,9 +46,9 @@ public class Logger
             var lastCleaningRaw = GetLastCleaning();
             // A missing or unparseable stamp falls back to 1900, so cleaning runs.
             var lastCleaning = new DateTime(1900, 1, 1);
-            if (long.TryParse(lastCleaningRaw, out var lastCleaningOutcome))
+            if (long.TryParse(lastCleaningRaw, out var lastCleaningFileTime))
             {
-                lastCleaning = DateTime.FromFileTime(lastCleaningOutcome);
+                lastCleaning = DateTime.FromFileTime(lastCleaningFileTime);
             }
             // Example: last cleaned 20 hours ago gives 0.83 days, so it skips; 25 hours gives 1.04
             // and cleans.

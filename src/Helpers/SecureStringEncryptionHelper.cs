@@ -11,8 +11,7 @@ namespace QopsModule.Helpers
             using (PowerShell powerShell = PowerShell.Create(RunspaceMode.CurrentRunspace))
             {
                 powerShell.AddCommand("ConvertFrom-SecureString").AddParameter("SecureString", secureString);
-                var result = powerShell.Invoke()[0].ToString();
-                return result;
+                return powerShell.Invoke()[0].ToString();
             }
         }
 
@@ -34,8 +33,7 @@ namespace QopsModule.Helpers
                     }
                     throw new EncryptionException("Failed to encrypt the string" + errorMessage);
                 }
-                var encryptedString = results[0].ToString();
-                return encryptedString;
+                return results[0].ToString();
             }
         }
         public string DecryptEncryptedString(string encryptedString)
@@ -56,8 +54,7 @@ namespace QopsModule.Helpers
                     }
                     throw new EncryptionException("Failed to decrypt the string" + errorMessage);
                 }
-                var clearText = results[0].ToString();
-                return clearText;
+                return results[0].ToString();
             }
         }
     }
