@@ -1483,14 +1483,14 @@ namespace QopsModule
                 catch (Exception)
                 {
                     // maybe serialize json
-                    var serializedGlobalConfig = JsonConvert.DeserializeObject<List<QopsConfigProfile>>(globalConfigFile);
+                    var globalProfiles = JsonConvert.DeserializeObject<List<QopsConfigProfile>>(globalConfigFile);
 
                     if (QsFileAdapter.IsJson(file))
                     {
                         qopsConfig.SerializationType = SerializationType.Json;
                     }
 
-                    qopsConfig = qopsConfig.AddProfileInfo(serializedGlobalConfig, this.Cmdlet.Profile, this.EnvironmentProfile, ProfilePath, newProfile);
+                    qopsConfig = qopsConfig.AddProfileInfo(globalProfiles, this.Cmdlet.Profile, this.EnvironmentProfile, ProfilePath, newProfile);
 
                     this.SaveConfig(qopsConfig);
                 }
@@ -1674,18 +1674,18 @@ namespace QopsModule
                 currentProfile.ProfileName = "default";
             }
 
-            GlobalConfig file;
+            GlobalConfig globalConfig;
             if (File.Exists(StringExtensions.Cd(ProfilePath, ".qopsconfig")))
             {
                 var cfg = File.ReadAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"));
                 try
                 {
-                    file = _serializationService.Deserialize<GlobalConfig>(cfg);
+                    globalConfig = _serializationService.Deserialize<GlobalConfig>(cfg);
                 }
                 catch(Exception)
                 {
                     // maybe json
-                    file = new GlobalConfig()
+                    globalConfig = new GlobalConfig()
                     {
                         SerializationType = SerializationType.Yaml,
                         Profiles = JsonConvert.DeserializeObject<List<QopsConfigProfile>>(cfg)
@@ -1694,30 +1694,30 @@ namespace QopsModule
             }
             else
             {
-                file = new GlobalConfig() { SerializationType = SerializationType.Yaml, Profiles = new List<QopsConfigProfile>() };
+                globalConfig = new GlobalConfig() { SerializationType = SerializationType.Yaml, Profiles = new List<QopsConfigProfile>() };
             }
 
-            if (file.Profiles == null)
+            if (globalConfig.Profiles == null)
             {
-                file.Profiles = new List<QopsConfigProfile>();
+                globalConfig.Profiles = new List<QopsConfigProfile>();
             }
 
             // A profile with the same name replaces the existing entry, so names stay unique. The
             // match is case-sensitive, but both sides are lower-cased by GetProfile and the
             // override above.
-            int index = file.Profiles.FindIndex(c => c.ProfileName == currentProfile.ProfileName);
+            int index = globalConfig.Profiles.FindIndex(c => c.ProfileName == currentProfile.ProfileName);
             if (index != -1)
             {
-                file.Profiles[index] = currentProfile;
+                globalConfig.Profiles[index] = currentProfile;
             }
             else
             {
-                file.Profiles.Add(currentProfile);
+                globalConfig.Profiles.Add(currentProfile);
             }
 
             // The profile file is written before the local file, so the local file can only name a
             // profile that exists.
-            File.WriteAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"), _serializationService.Serialize(file));
+            File.WriteAllText(StringExtensions.Cd(ProfilePath, ".qopsconfig"), _serializationService.Serialize(globalConfig));
 
             this.SaveLocalConfig(config, rewriteProfile);
         }
@@ -1732,13 +1732,13 @@ namespace QopsModule
             var fieldsInfo = type.GetFields();
             // Only public fields that carry a PowershellParamsAttribute are considered, and only
             // the first such attribute of each field is used.
-            IEnumerable<PowershellParamsAttribute> field = fieldsInfo.Select(x => x.GetCustomAttributes(typeof(PowershellParamsAttribute), true) as PowershellParamsAttribute[])
+            IEnumerable<PowershellParamsAttribute> paramsAttributes = fieldsInfo.Select(x => x.GetCustomAttributes(typeof(PowershellParamsAttribute), true) as PowershellParamsAttribute[])
                 .Where(x => x is not null && x.Length > 0)
                 .Select(x => x[0]);
 
 #pragma warning disable SA1008 // Opening parenthesis should be spaced correctly
             IEnumerable<PowershellParamsAttribute> missingParams =
-                field
+                paramsAttributes
                 .Where(x => x.Mandatory)
                 .Where(x => type.GetField(x.PropertyName).GetValue(cmdlet) is null);
 #pragma warning restore SA1008 // Opening parenthesis should be spaced correctly
@@ -1756,15 +1756,15 @@ namespace QopsModule
                                        string.Join(", ", missingParams.Select(x => x.PropertyName)).TrimEnd(' ') +
                                        "):");
 
-            foreach (var fieldInfo in missingParams)
+            foreach (var missingParam in missingParams)
             {
-                var f = type.GetField(fieldInfo.PropertyName);
+                var field = type.GetField(missingParam.PropertyName);
 
-                this.Logger.LogInformation(fieldInfo.PropertyName + ": ");
+                this.Logger.LogInformation(missingParam.PropertyName + ": ");
                 var input = cmdlet.Host.UI.ReadLine();
                 // The input is stored as a string, so each mandatory field must be able to hold a
                 // string or SetValue throws.
-                f.SetValue(cmdlet, input);
+                field.SetValue(cmdlet, input);
             }
 
             // The check runs again until no mandatory field is null. Each prompt always sets a
